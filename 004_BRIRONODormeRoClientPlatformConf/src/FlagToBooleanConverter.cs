@@ -1,0 +1,39 @@
+using System;
+using System.Windows.Data;
+using System.Globalization;
+using BRIRONO.DormeRo.Client.Platform.Shared;
+
+namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
+{
+    /// <summary>
+    /// Generic enum-flag checkbox converter; parameter is the flag, as an enum or an integer.
+    /// </summary>
+    public sealed class FlagToBooleanConverter : IValueConverter
+    {
+        private int target;
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            int flag = System.Convert.ToInt32(parameter);           
+
+            // Cached so ConvertBack can flip one flag while keeping the others.
+            target = System.Convert.ToInt32(value);
+            return (flag & target) != 0;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            int flag = System.Convert.ToInt32(parameter); 
+
+            // Toggles instead of reading the checked state; a stale cache flips the wrong way.
+            target ^= flag;
+
+            // targetType must be the enum type of the bound property.
+            object result = Enum.ToObject(targetType, target);
+
+            
+            return result;
+                       
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Microsoft.Win32;
+
+namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
+{
+	/// <summary>
+	/// Interaction logic for MonitoredDeviceEditor.xaml
+	/// </summary>
+	public partial class MonitoredDeviceEditor : System.Windows.Controls.UserControl
+	{
+		/// <summary>
+		/// This code-behind only loads the layout defined in XAML.
+		/// </summary>
+		public MonitoredDeviceEditor()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

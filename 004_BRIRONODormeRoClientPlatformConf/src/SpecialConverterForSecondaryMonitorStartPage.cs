@@ -1,0 +1,36 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+
+namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
+    /*
+do not use ConverterParameter as you can not pass a form of Binding or like Markup extenion
+*/
+    public class SpecialConverterForSecondaryMonitorStartPage : IMultiValueConverter {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) {
+            // Missing or non-bool inputs fall back to false, KioWareScreenSaver and 0 monitors.
+            var showAttractScreen = values[0] as bool? ?? false;
+            // A cast rather than "as", so a non-null value of another type throws.
+            var attractModeType = (AttractDisplay.AttractModes?)values[1] ?? AttractDisplay.AttractModes.KioWareScreenSaver;
+            var additionalMonitorsActive = values[2] as int? ?? 0;
+
+            // Shown when the attract screen is on, when the screen saver mode is used, or when web
+            // page mode runs without extra monitors.
+            if (showAttractScreen) {
+                return Visibility.Visible;
+            } else if (attractModeType == AttractDisplay.AttractModes.KioWareScreenSaver) {
+                return Visibility.Visible;
+            } else if (attractModeType == AttractDisplay.AttractModes.WebPage && additionalMonitorsActive == 0) {
+                return Visibility.Visible;
+            }
+            return Visibility.Collapsed;
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) {
+            throw new NotImplementedException();
+        }
+
+    }
+}
