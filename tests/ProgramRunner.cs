@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace DormeRo.Tests
+{
+    /// <summary>Starts a built program of the solution from the shared program folder.</summary>
+    static class ProgramRunner
+    {
+        public static readonly string ProgramDir = typeof(ProgramRunner).Assembly
+            .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProgramDir").Value;
+
+        public static string NewTempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dormero-tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static (int ExitCode, string Output) Run(string exe, string arguments, IDictionary<string, string> environment = null, int timeoutMs = 60000)
+        {
+            var psi = new ProcessStartInfo(Path.Combine(ProgramDir, exe), arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = ProgramDir,
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (environment != null)
+                foreach (var pair in environment)
+                    psi.EnvironmentVariables[pair.Key] = pair.Value;
+            using (var process = Process.Start(psi))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(timeoutMs))
+                {
+                    process.Kill();
+                    throw new TimeoutException(exe + " did not end");
+                }
+                return (process.ExitCode, output + error.Result);
+            }
+        }
+    }
+}
