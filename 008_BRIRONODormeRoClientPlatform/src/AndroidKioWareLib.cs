@@ -9,7 +9,7 @@ namespace BRIRONO.DormeRo.Client.Platform
     /// Static wrapper over the native licence library; each call turns a non-zero ErrCode into an
     /// exception.
     /// </summary>
-    internal class AndroidKioWareLib
+    internal class AndroidDormeRoLib
     {
         #region Private DLL Imports
 
@@ -109,7 +109,7 @@ namespace BRIRONO.DormeRo.Client.Platform
         /// <summary>
         /// Exception that is thrown when our license library throws an error.
         /// </summary>
-        internal class AndroidKioWareLibException : Exception
+        internal class AndroidDormeRoLibException : Exception
         {
             /// <summary>
             /// See ErrorCode enum for error code values.
@@ -120,7 +120,7 @@ namespace BRIRONO.DormeRo.Client.Platform
             /// Creates a new exception using an error code.
             /// </summary>
             /// <param name="err"></param>
-            public AndroidKioWareLibException(ErrCode err)
+            public AndroidDormeRoLibException(ErrCode err)
                 : this("AndroidKioWareLib error " + (int)err + ':' + err.ToString(), err)
             {
             }
@@ -130,7 +130,7 @@ namespace BRIRONO.DormeRo.Client.Platform
             /// </summary>
             /// <param name="message"></param>
             /// <param name="err"></param>
-            public AndroidKioWareLibException(string message, ErrCode err)
+            public AndroidDormeRoLibException(string message, ErrCode err)
                 : base(message)
             {
                 this.ErrorCode = err;
@@ -180,7 +180,7 @@ namespace BRIRONO.DormeRo.Client.Platform
             ErrLocalTimeAPI,
         }
 
-        internal class KioWareLib
+        internal class DormeRoLib
         {
             #region DLL Imports
 
@@ -231,7 +231,7 @@ namespace BRIRONO.DormeRo.Client.Platform
             // succeeds.
             _lastErr = err;
             if (err != ErrCode.ErrNone)
-                throw new AndroidKioWareLibException("AndroidKioWareLib error " + (int)err + ':' + err.ToString(), err);
+                throw new AndroidDormeRoLibException("AndroidKioWareLib error " + (int)err + ':' + err.ToString(), err);
         }
 
         #endregion Helper Methods

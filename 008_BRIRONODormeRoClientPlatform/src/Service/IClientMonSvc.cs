@@ -1,7 +1,7 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using BRIRONO.DormeRo.Client.Platform.Shared.DormeRoServer;
+using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 
 namespace BRIRONO.DormeRo.Client.Platform.Service

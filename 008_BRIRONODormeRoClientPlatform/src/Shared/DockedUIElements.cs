@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 using System.ComponentModel;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.Utils;
+using static BRIRONO.DormeRo.Client.Platform.Shared.Utils;
 
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 
@@ -49,7 +49,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             [Description("During Attract")]
             Attract = 1<<1,
             [Description("Close When Hidden")]
-            CloseOnHidden = 1<<2
+            CloseOnHidden = 1<<2,
+            /// <summary>The show state a site's toolbar starts with.</summary>
+            AutohideSite = Session | CloseOnHidden
         }
 
         [Flags]

@@ -170,7 +170,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             {
                 // The cast is reached only for Browser elements, because && stops at a false type
                 // check.
-                if (element.elementType == DockedUIElementType.Browser && string.IsNullOrWhiteSpace(((DockedUIBrowser)element).contextId))
+                if (element.elementType == DockedUIElement.ElementTypes.Browser && string.IsNullOrWhiteSpace(((DockedUIBrowser)element).contextId))
                 {
                     ((DockedUIBrowser)element).contextId = Guid.NewGuid().ToString();
                     // A freshly generated id must be saved. Otherwise every load would create a

@@ -1,7 +1,5 @@
 using BRIRONO.DormeRo.Client.Platform.Shared.JSONConverters;
-using BRIRONO.DormeRo.Client.Platform.Shared.Network.Communication;
 using BRIRONO.DormeRo.Client.Platform.Shared.Scheduling;
-using BRIRONO.Shared.UtilityLib.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
@@ -367,14 +365,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             get { return _altitude; }
             set { _altitude = value; OnPropertyChanged(); }
           }
-          private Boolable<double> _altitude = 0;
+          private Boolable<double> _altitude = (Boolable<double>)0;
 
           public Boolable<double> altitudeAccuracy
           {
             get { return _altitudeAccuracy; }
             set { _altitudeAccuracy = value; OnPropertyChanged(); }
           }
-          private Boolable<double> _altitudeAccuracy = 0;
+          private Boolable<double> _altitudeAccuracy = (Boolable<double>)0;
 
           private string _jsPrototype;
 

@@ -2,10 +2,8 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Windows.Forms;
-using BRIRONO.Shared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using BRIRONO.DormeRo.Shared;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared
 {

@@ -37,6 +37,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 			public enum VirtualKeyboardType : UInt32
 			{
 				[Description("[Disabled]")] None = 0,
+				[Description("Legacy Keyboard")] Legacy = 1,
 				[Description("Use HTML Keyboard")] HTML = 2
 			};
 

@@ -3,7 +3,8 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using BRIRONO.DormeRo.Client.Platform.Shared.UserInput;
+using Keyboard = BRIRONO.DormeRo.Client.Platform.Shared.UserInput.Keyboard;
+using Mouse = BRIRONO.DormeRo.Client.Platform.Shared.UserInput.Mouse;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared
 {
@@ -68,8 +69,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                         Utils.AltControlDelStatusTypes altDelStatus = Utils.GetAltControlDelDriverStatus();
                         // The driver status is checked only when CtrlAltDel goes from off to on. A
                         // value that already held it keeps it without a new check. Any status
-                        // other than On drops the bit.
-                        if (altDelStatus != Utils.AltControlDelStatusTypes.On)
+                        // other than InstallOK drops the bit.
+                        if (altDelStatus != Utils.AltControlDelStatusTypes.InstallOK)
                         {
                             newValue &= ~(ulong)(FauxEnum<ulong>)Keyboard.KeyBlock.CtrlAltDel;
                         }

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Schema;
 using Newtonsoft.Json;
-using DormeRoLicenseLib;
 using System.ComponentModel;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared

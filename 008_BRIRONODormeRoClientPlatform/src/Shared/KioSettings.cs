@@ -14,7 +14,6 @@ using System.Runtime.InteropServices;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using System.Printing;
 using System.Windows.Forms;
-using BRIRONO.Utility;
 using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
 using BRIRONO.Shared.UtilityLib;
 

@@ -1,5 +1,4 @@
 using System;
-using BRIRONO.Shared.UtilityLib.KwConfig;
 
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared

@@ -1,4 +1,4 @@
-using KioSettings.UserInterface;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

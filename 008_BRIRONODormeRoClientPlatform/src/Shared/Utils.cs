@@ -1,5 +1,4 @@
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using BRIRONO.DormeRo.Client.Platform.Shared.System.Serialization;
 using BRIRONO.Shared.UtilityLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -26,8 +25,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Windows.Forms;
-using BRIRONO.DormeRo.Client.Platform.Shared.System.Collections.Generic;
-using KioSettings.DormeRoServer.Heartbeats;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer.Heartbeats;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared
 {
@@ -361,7 +359,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             return func(enumType);
         }
 
-        public static string GetDescriptionAttribute<T>(T EnumType)
+        public static string GetDescriptionAttribute<T>(this T EnumType)
         {
             Type type = typeof(T);
             FieldInfo fi = type.GetField(EnumType.ToString());
@@ -1078,7 +1076,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             return rv;
         }
 
-        private static Log.SimpleThrottle _printClearLogThrottle = new Log.SimpleThrottle(3600, LogType.Application | LogType.WARN | LogType.ERROR);
+        private static Log.SimpleThrottle _printClearLogThrottle = new Log.SimpleThrottle(3600, LogType.Warn | LogType.Err);
 
         public static bool ClearDefaultPrintQueue()
         {

@@ -1,9 +1,7 @@
 using System;
 using System.Printing;
 using System.Windows;
-using Utils;
 using System.ServiceModel;
-using BRIRONO.Net.Utils;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport
 {

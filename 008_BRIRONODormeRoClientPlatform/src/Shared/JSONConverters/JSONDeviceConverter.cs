@@ -56,7 +56,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.JSONConverters
 
                 default:
                     string errMsg = "Unrecognized device category during deserializing.";
-                    BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.Err(errMsg, throttle: null);
+                    BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.Err(errMsg, tl: null);
 
                     return null;
             }

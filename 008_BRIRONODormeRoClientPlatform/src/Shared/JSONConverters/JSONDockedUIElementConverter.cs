@@ -48,7 +48,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.JSONConverters
                 // ElementTypes member needs a case added.
                 default:
                     string errMsg = "Unrecognized docked UI element type during deserializing.";
-                    BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.Err(errMsg, throttle: null);
+                    BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.Err(errMsg, tl: null);
 
                     return null;
             }

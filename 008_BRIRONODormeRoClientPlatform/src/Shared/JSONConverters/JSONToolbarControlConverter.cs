@@ -58,7 +58,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.JSONConverters
                 // as errors and dropped.
                 default:
                     string errMsg = "Unrecognized toolbar control type during deserializing.";
-                    BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.Err(errMsg, throttle: null);
+                    BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.Err(errMsg, tl: null);
 
                     return null;
             }

@@ -271,8 +271,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
                     }
                 }
 
-                SQLiteConnectionString scs = new SQLiteConnectionString(Globals.DefaultStatsDBPath, true);
-                SQLiteConnectionWithLock conn = new SQLiteConnectionWithLock(scs, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
+                SQLiteConnectionString scs = new SQLiteConnectionString(Globals.DefaultStatsDBPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create, true);
+                SQLiteConnectionWithLock conn = new SQLiteConnectionWithLock(scs);
 
                 using (conn.Lock())
                 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Web;
 using System.Xml.Linq;
 
-using BRIRONO.DormeRo.Client.Platform.Shared.ContentUpdates;
 
 using BRIRONO.Shared.UtilityLib.HttpPostHelper;
 

@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
 using BRIRONO.Shared.UtilityLib.HttpPostHelper;
-using KioSettings.KioWareServer.Heartbeats;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer.Heartbeats;
 using Newtonsoft.Json;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
@@ -171,7 +171,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
                         if (string.IsNullOrEmpty(driveName)) continue;
 
                         var throttle = _FailedDriveThrottles.GetOrAdd(driveName,
-                                                                      dn => new Log.ManualThrottle(1, LogType.Hour));
+                                                                      dn => new Log.ManualThrottle(1, LogType.Err));
                         Log.Err(string.Format("Failed to get heartbeat info for drive '{0}'.\r\n\r\n{1}", driveName, err),
                                 LogCategory.NoUrgent, throttle);
                     }
@@ -240,7 +240,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
                     // Each status detail becomes an NV child with a name and value.
                     if (device.Status.Details != null && device.Status.Details.Count > 0)
                     {
-                        foreach (var detailname in device.Status.Details.Keys)
+                        foreach (string detailname in device.Status.Details.Keys)
                         {
                             var detail = new XElement("NV");
                             detail.SetAttributeValue("n", detailname);

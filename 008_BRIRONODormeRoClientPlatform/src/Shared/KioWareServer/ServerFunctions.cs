@@ -1,8 +1,5 @@
 using System.Security;
-using Utils;
 using System.Web.Script.Serialization;
-using BRIRONO.KioWareNetUtils;
-using BRIRONO.Net.Utils;
 using Newtonsoft.Json;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer

@@ -1,8 +1,6 @@
-using Utils;
 using System.ComponentModel.Design;
 using System.Security.Cryptography;
 using System.Security;
-using BRIRONO.Net.Utils;
 using System.Web.Script.Serialization;
 using Newtonsoft.Json;
 

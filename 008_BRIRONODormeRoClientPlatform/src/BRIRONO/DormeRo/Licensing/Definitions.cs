@@ -83,7 +83,7 @@ namespace BRIRONO.DormeRo.Licensing
 
         public ProductLicenseCount()
         {
-            ProductCode = LicenseServerProductTypes.DormeRoBrowserWindows;
+            ProductCode = LicenseServerProductTypes.KioWareBrowserWindows;
             LicenseCount = 0;
         }
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using Utils;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared.UserInput.Mouse
 {

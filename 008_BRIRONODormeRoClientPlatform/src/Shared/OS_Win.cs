@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace BRIRONO.DormeRo.Client.Platform.Shared
+{
+    /// <summary>
+    /// The Windows API calls of the platform, and the small helpers built on them.
+    /// </summary>
+    internal static class OS_Win
+    {
+        #region Input
+
+        public const uint INPUT_MOUSE = 0;
+        public const uint INPUT_KEYBOARD = 1;
+        public const uint KEYEVENTF_KEYUP = 0x0002;
+        public const uint MOUSEEVENTF_MOVE = 0x0001;
+        public const uint MOUSEEVENTF_ABSOLUTE = 0x8000;
+        public const short VK_LSHIFT = 0xA0;
+        public const short VK_LCONTROL = 0xA2;
+        public const short VK_LMENU = 0xA4;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct KEYBDINPUT
+        {
+            public short wVk;
+            public short wScan;
+            public uint dwFlags;
+            public uint time;
+            public IntPtr dwExtraInfo;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MOUSEINPUT
+        {
+            public int dx;
+            public int dy;
+            public uint mouseData;
+            public uint dwFlags;
+            public uint time;
+            public IntPtr dwExtraInfo;
+        }
+
+        [StructLayout(LayoutKind.Explicit)]
+        public struct INPUTUNION
+        {
+            [FieldOffset(0)] public MOUSEINPUT mi;
+            [FieldOffset(0)] public KEYBDINPUT ki;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct INPUT
+        {
+            public uint type;
+            public INPUTUNION U;
+        }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern uint SendInput(int nInputs, INPUT[] pInputs, int cbSize);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern ushort VkKeyScan(char ch);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetFocus();
+
+        #endregion
+
+        #region Monitors
+
+        public const uint MONITOR_DEFAULTTONEAREST = 2;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct POINT
+        {
+            public int x;
+            public int y;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct RECT
+        {
+            public int l;
+            public int t;
+            public int r;
+            public int b;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MINMAXINFO
+        {
+            public POINT ptReserved;
+            public POINT ptMaxSize;
+            public POINT ptMaxPosition;
+            public POINT ptMinTrackSize;
+            public POINT ptMaxTrackSize;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MONITORINFO
+        {
+            public int cbSize;
+            public RECT rcMonitor;
+            public RECT rcWork;
+            public uint dwFlags;
+        }
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint dwFlags);
+
+        [DllImport("user32.dll")]
+        public static extern bool GetMonitorInfo(IntPtr hMonitor, ref MONITORINFO lpmi);
+
+        #endregion
+
+        #region System figures
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MEMORYSTATUSEX
+        {
+            public uint dwLength;
+            public uint dwMemoryLoad;
+            public ulong ullTotalPhys;
+            public ulong ullAvailPhys;
+            public ulong ullTotalPageFile;
+            public ulong ullAvailPageFile;
+            public ulong ullTotalVirtual;
+            public ulong ullAvailVirtual;
+            public ulong ullAvailExtendedVirtual;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct IO_COUNTERS
+        {
+            public ulong ReadOperationCount;
+            public ulong WriteOperationCount;
+            public ulong OtherOperationCount;
+            public ulong ReadTransferCount;
+            public ulong WriteTransferCount;
+            public ulong OtherTransferCount;
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "GetSystemTimes")]
+        private static extern bool GetSystemTimesNative(out long idleTime, out long kernelTime, out long userTime);
+
+        [DllImport("kernel32.dll", EntryPoint = "GlobalMemoryStatusEx")]
+        private static extern bool GlobalMemoryStatusExNative(ref MEMORYSTATUSEX status);
+
+        [DllImport("kernel32.dll", EntryPoint = "GetProcessIoCounters")]
+        private static extern bool GetProcessIoCountersNative(IntPtr hProcess, out IO_COUNTERS counters);
+
+        [DllImport("kernel32.dll", EntryPoint = "GetSystemRegistryQuota")]
+        private static extern bool GetSystemRegistryQuotaNative(out uint quotaAllowed, out uint quotaUsed);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool GetVolumeInformation(string rootPathName, StringBuilder volumeName, int volumeNameSize, out uint volumeSerialNumber, out uint maximumComponentLength, out uint fileSystemFlags, StringBuilder fileSystemName, int fileSystemNameSize);
+
+        [DllImport("user32.dll")]
+        private static extern int GetGuiResources(IntPtr hProcess, int uiFlags);
+
+        [DllImport("wininet.dll")]
+        private static extern bool InternetGetConnectedState(out int flags, int reserved);
+
+        /// <summary>Processor time since boot, over all processors.</summary>
+        public static void GetSystemTimes(out TimeSpan idle, out TimeSpan kernel, out TimeSpan user)
+        {
+            long i, k, u;
+            GetSystemTimesNative(out i, out k, out u);
+            idle = TimeSpan.FromTicks(i);
+            kernel = TimeSpan.FromTicks(k);
+            user = TimeSpan.FromTicks(u);
+        }
+
+        public static MEMORYSTATUSEX GlobalMemoryStatus()
+        {
+            var status = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX)) };
+            GlobalMemoryStatusExNative(ref status);
+            return status;
+        }
+
+        public static IO_COUNTERS GetProcessIoCounters(Process process)
+        {
+            IO_COUNTERS counters;
+            GetProcessIoCountersNative(process.Handle, out counters);
+            return counters;
+        }
+
+        public static void GetSystemRegistryQuota(out long allowed, out long used)
+        {
+            uint a, u;
+            GetSystemRegistryQuotaNative(out a, out u);
+            allowed = a;
+            used = u;
+        }
+
+        public static uint GetVolumeSerialNumber(char drive)
+        {
+            uint serial, maxLength, flags;
+            GetVolumeInformation(drive + @":\", null, 0, out serial, out maxLength, out flags, null, 0);
+            return serial;
+        }
+
+        public static int GetGDIObjectCount(Process process)
+        {
+            return GetGuiResources(process.Handle, 0);
+        }
+
+        public static int GetUserObjectCount(Process process)
+        {
+            return GetGuiResources(process.Handle, 1);
+        }
+
+        /// <summary>1 when the machine has an internet connection, else 0.</summary>
+        public static int GetHeartbeatInternetConnValue()
+        {
+            int flags;
+            return InternetGetConnectedState(out flags, 0) ? 1 : 0;
+        }
+
+        #endregion
+
+        #region Sessions
+
+        private static readonly IntPtr WTS_CURRENT_SERVER_HANDLE = IntPtr.Zero;
+        private const int WTS_CURRENT_SESSION = -1;
+        private const int WTSClientName = 10;
+
+        [DllImport("kernel32.dll")]
+        private static extern bool ProcessIdToSessionId(int processId, out int sessionId);
+
+        [DllImport("kernel32.dll")]
+        private static extern int WTSGetActiveConsoleSessionId();
+
+        [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, int infoClass, out IntPtr buffer, out int bytesReturned);
+
+        [DllImport("wtsapi32.dll")]
+        private static extern void WTSFreeMemory(IntPtr memory);
+
+        public static int GetCurrentSessionId()
+        {
+            int sessionId;
+            ProcessIdToSessionId(Process.GetCurrentProcess().Id, out sessionId);
+            return sessionId;
+        }
+
+        public static bool GetIsCurrentSessionConsoleSession()
+        {
+            return WTSGetActiveConsoleSessionId() == GetCurrentSessionId();
+        }
+
+        /// <summary>The name of the remote client of this session, or null.</summary>
+        public static string GetSessionClientName()
+        {
+            IntPtr buffer;
+            int length;
+            if (!WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, WTS_CURRENT_SESSION, WTSClientName, out buffer, out length))
+                return null;
+            try
+            {
+                return Marshal.PtrToStringUni(buffer);
+            }
+            finally
+            {
+                WTSFreeMemory(buffer);
+            }
+        }
+
+        #endregion
+
+        #region Processes
+
+        private const uint TH32CS_SNAPPROCESS = 0x00000002;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct PROCESSENTRY32
+        {
+            public uint dwSize;
+            public uint cntUsage;
+            public int th32ProcessID;
+            public IntPtr th32DefaultHeapID;
+            public uint th32ModuleID;
+            public uint cntThreads;
+            public int th32ParentProcessID;
+            public int pcPriClassBase;
+            public uint dwFlags;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            public string szExeFile;
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr CreateToolhelp32Snapshot(uint flags, int processId);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool Process32First(IntPtr snapshot, ref PROCESSENTRY32 entry);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool Process32Next(IntPtr snapshot, ref PROCESSENTRY32 entry);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr handle);
+
+        /// <summary>Process id to parent process id, for every process running.</summary>
+        private static Dictionary<int, int> GetParentIds()
+        {
+            var parents = new Dictionary<int, int>();
+            IntPtr snapshot = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+            try
+            {
+                var entry = new PROCESSENTRY32 { dwSize = (uint)Marshal.SizeOf(typeof(PROCESSENTRY32)) };
+                for (bool more = Process32First(snapshot, ref entry); more; more = Process32Next(snapshot, ref entry))
+                    parents[entry.th32ProcessID] = entry.th32ParentProcessID;
+            }
+            finally
+            {
+                CloseHandle(snapshot);
+            }
+            return parents;
+        }
+
+        /// <summary>Adds the process and, among the candidates, its children and their children.</summary>
+        public static void GetProcAndChildren(Process[] candidates, Process parent, List<Process> result)
+        {
+            var parents = GetParentIds();
+            var pending = new Queue<Process>();
+            pending.Enqueue(parent);
+            while (pending.Count > 0)
+            {
+                Process proc = pending.Dequeue();
+                result.Add(proc);
+                foreach (Process candidate in candidates)
+                {
+                    int parentId;
+                    if (candidate.Id != proc.Id && parents.TryGetValue(candidate.Id, out parentId) && parentId == proc.Id && !result.Contains(candidate))
+                        pending.Enqueue(candidate);
+                }
+            }
+        }
+
+        #endregion
+    }
+}
