@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using BRIRONO.DormeRo.Client.Platform.Shared;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace DormeRo.Tests
+{
+    public class SharedSettingsTests
+    {
+        [Fact]
+        public void SettingsFile_RoundTripsValues_AndKeepsEncryptedFieldsUnreadable()
+        {
+            string path = Path.Combine(ProgramRunner.NewTempDir(), "settings.kwconfig");
+            var settings = new KioSettings();
+            settings.kwServer.serverUrl = "http://127.0.0.1:8080/kws";
+            settings.communication.brironoCF.vidyoEngine.password = "s3cret-pass";
+
+            settings.ToJSONFile(path);
+            var loaded = KioSettings.FromJSONFile(path);
+
+            Assert.DoesNotContain("s3cret-pass", File.ReadAllText(path));
+            Assert.Equal("http://127.0.0.1:8080/kws", loaded.kwServer.serverUrl);
+            Assert.Equal("s3cret-pass", loaded.communication.brironoCF.vidyoEngine.password);
+            Assert.Equal(settings._saveId, loaded._saveId);
+        }
+
+        [Fact]
+        public void SettingsFile_DamagedEncryptedFieldLoadsEmpty_DamagedJsonThrows()
+        {
+            string path = Path.Combine(ProgramRunner.NewTempDir(), "settings.kwconfig");
+            var settings = new KioSettings();
+            settings.communication.brironoCF.vidyoEngine.password = "s3cret-pass";
+            settings.ToJSONFile(path);
+
+            var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+            var vidyo = json["communication"]["brironoCF"]["vidyoEngine"];
+            string encrypted = (string)vidyo["password"];
+            byte[] bytes = Convert.FromBase64String(encrypted);
+            bytes[bytes.Length / 2] ^= 0x5a;
+            vidyo["password"] = Convert.ToBase64String(bytes);
+            File.WriteAllText(path, json.ToString());
+            Assert.Null(KioSettings.FromJSONFile(path).communication.brironoCF.vidyoEngine.password);
+
+            File.WriteAllText(path, "{ \"_saveId\": \"x\", ");
+            Assert.ThrowsAny<JsonException>(() => KioSettings.FromJSONFile(path));
+        }
+
+        [Fact]
+        public void SettingsPackage_ExportValidateImport_AndNonPackageRefused()
+        {
+            string dir = ProgramRunner.NewTempDir();
+            string package = Path.Combine(dir, "export.kwpkg");
+            Globals.DefaultSettingsPath = Path.Combine(dir, "installed", "settings.kwconfig");
+            var settings = new KioSettings();
+            settings.kwServer.siteName = "Lobby";
+
+            settings.ExportPackage(package, KioSettings.PackageOptions.Default);
+            Assert.True(KioSettings.ValidatePackage(package));
+            KioSettings.GetPackageDetails(package, out int assetCount, out long assetSize);
+            Assert.Equal(0, assetCount);
+
+            KioSettings.ImportPackage(package);
+            var installed = KioSettings.FromJSONFile(Globals.DefaultSettingsPath);
+            Assert.Equal("Lobby", installed.kwServer.siteName);
+            Assert.Equal(settings._saveId, installed._saveId);
+
+            string notPackage = Path.Combine(dir, "plain.txt");
+            File.WriteAllText(notPackage, new string('x', 2000));
+            Assert.False(KioSettings.ValidatePackage(notPackage));
+            Assert.ThrowsAny<Exception>(() => KioSettings.ImportPackage(notPackage));
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+
+// Usage: RetargetEventing <assembly> <stand-in assembly>
+// Every type reference of the namespace System.Diagnostics.Eventing.Reader that the assembly
+// takes from System.Core is taken from the stand-in instead. The assembly is rewritten in place.
+static class Program
+{
+    const string Namespace = "System.Diagnostics.Eventing.Reader";
+
+    static int Main(string[] args)
+    {
+        string target = args[0];
+        var standIn = AssemblyNameReference.Parse(AssemblyDefinition.ReadAssembly(args[1]).Name.FullName);
+
+        byte[] image = File.ReadAllBytes(target);
+        using (var module = ModuleDefinition.ReadModule(new MemoryStream(image), new ReaderParameters { ReadSymbols = false }))
+        {
+            var moved = module.GetTypeReferences()
+                .Where(t => t.Namespace == Namespace && t.Scope is AssemblyNameReference scope && scope.Name == "System.Core")
+                .ToList();
+            if (moved.Count == 0)
+                return 0;
+
+            var reference = module.AssemblyReferences.FirstOrDefault(r => r.Name == standIn.Name);
+            if (reference == null)
+            {
+                reference = standIn;
+                module.AssemblyReferences.Add(reference);
+            }
+            foreach (var type in moved)
+                type.Scope = reference;
+
+            module.Write(target);
+            Console.WriteLine("RetargetEventing: " + moved.Count + " type references of " + Path.GetFileName(target) + " now point at " + standIn.Name);
+        }
+        return 0;
+    }
+}
