@@ -27,7 +27,7 @@ namespace System.Diagnostics.Eventing.Reader
         public long RecordId { get; set; }
     }
 
-    public abstract class EventRecord : IDisposable
+    public abstract class EventRecord
     {
         public abstract string LogName { get; }
         public abstract byte? Level { get; }
@@ -37,22 +37,14 @@ namespace System.Diagnostics.Eventing.Reader
         public abstract DateTime? TimeCreated { get; }
         public abstract EventBookmark Bookmark { get; }
         public abstract string FormatDescription();
-
-        public void Dispose() { }
     }
 
     public class EventLogQuery
     {
         public EventLogQuery(string path, PathType pathType, string query)
         {
-            Path = path;
-            ThePathType = pathType;
-            Query = query;
         }
 
-        public string Path { get; private set; }
-        public PathType ThePathType { get; private set; }
-        public string Query { get; private set; }
         public bool TolerateQueryErrors { get; set; }
     }
 

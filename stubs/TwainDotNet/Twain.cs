@@ -14,7 +14,6 @@ namespace TwainDotNet
     public class Twain
     {
         readonly IWindowsMessageHook _messageHook;
-        string _sourceName;
 
         public event EventHandler<TransferImageEventArgs> TransferImage;
         public event EventHandler<ScanningCompleteEventArgs> ScanningComplete;
@@ -24,9 +23,9 @@ namespace TwainDotNet
             _messageHook = messageHook;
         }
 
+        // There is one scanner here, whatever source is named.
         public void SelectSource(string sourceName)
         {
-            _sourceName = sourceName;
         }
 
         public void StartScanning(ScanSettings settings)
