@@ -10,8 +10,13 @@ namespace DormeRo.Tests
     /// <summary>Starts a built program of the solution from the shared program folder.</summary>
     static class ProgramRunner
     {
-        public static readonly string ProgramDir = typeof(ProgramRunner).Assembly
-            .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProgramDir").Value;
+        public static readonly string ProgramDir = Metadata("ProgramDir");
+        public static readonly string RootDir = Metadata("RootDir");
+
+        static string Metadata(string key)
+        {
+            return typeof(ProgramRunner).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
+        }
 
         public static string NewTempDir()
         {
@@ -22,18 +27,7 @@ namespace DormeRo.Tests
 
         public static (int ExitCode, string Output) Run(string exe, string arguments, IDictionary<string, string> environment = null, int timeoutMs = 60000)
         {
-            var psi = new ProcessStartInfo(Path.Combine(ProgramDir, exe), arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = ProgramDir,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (environment != null)
-                foreach (var pair in environment)
-                    psi.EnvironmentVariables[pair.Key] = pair.Value;
-            using (var process = Process.Start(psi))
+            using (var process = Process.Start(StartInfo(Path.Combine(ProgramDir, exe), arguments, environment)))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
@@ -44,6 +38,23 @@ namespace DormeRo.Tests
                 }
                 return (process.ExitCode, output + error.Result);
             }
+        }
+
+        public static ProcessStartInfo StartInfo(string exePath, string arguments, IDictionary<string, string> environment = null)
+        {
+            var psi = new ProcessStartInfo(exePath, arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = true,
+                WorkingDirectory = Path.GetDirectoryName(exePath),
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (environment != null)
+                foreach (var pair in environment)
+                    psi.EnvironmentVariables[pair.Key] = pair.Value;
+            return psi;
         }
     }
 }

@@ -10,6 +10,11 @@ namespace DormeRo.Tests
 {
     public class SharedRulesTests
     {
+        public SharedRulesTests()
+        {
+            SharedDataFolder.Ensure();
+        }
+
         [Fact]
         public void Schedule_NextOccurrence_FollowsModeIntervalAndEndDate()
         {

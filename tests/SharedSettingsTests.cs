@@ -8,6 +8,11 @@ namespace DormeRo.Tests
 {
     public class SharedSettingsTests
     {
+        public SharedSettingsTests()
+        {
+            SharedDataFolder.Ensure();
+        }
+
         [Fact]
         public void SettingsFile_RoundTripsValues_AndKeepsEncryptedFieldsUnreadable()
         {

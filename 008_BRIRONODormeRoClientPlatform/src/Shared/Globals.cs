@@ -162,6 +162,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared {
 
 				return _defDataDir;
 			}
+			set {
+				_defDataDir = value;
+			}
 		}
 
 		static string _defSettsFileName = "DormeRoClientSettings.kwconfig";

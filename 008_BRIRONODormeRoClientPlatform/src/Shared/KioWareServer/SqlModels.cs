@@ -22,11 +22,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
         }
 
         /// <summary>
-        /// Stays null until SQLite assigns the autoincrement key on insert. The protected setter
-        /// keeps callers from choosing the value.
+        /// Stays null until SQLite assigns the autoincrement key on insert. The setter is public
+        /// because sqlite-net maps only properties with a public getter and setter.
         /// </summary>
         [SQLite.PrimaryKey, SQLite.AutoIncrement, SQLite.Column("stats_id")]
-        public long? RowId { get; protected set; } = null;
+        public long? RowId { get; set; } = null;
 
         [SQLite.Unique, SQLite.Column("session_guid"), SQLite.NotNull, SQLite.Indexed]
         public Guid SessionId { get; set; }
@@ -116,7 +116,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
         }
 
         [SQLite.PrimaryKey, SQLite.AutoIncrement, SQLite.Column("stats_det_id")]
-        public long? RowId { get; protected set; } = null;
+        public long? RowId { get; set; } = null;
 
         [SQLite.Indexed, SQLite.NotNull, SQLite.Column("session_guid")]
         public Guid SessionId { get; set; }

@@ -1,0 +1,222 @@
+/* Stand-in for kernel32.dll (Windows itself, the host) on Linux: the entry points that
+ * DormeRo.Shared imports, answered from what Linux has (/proc, sysinfo, statvfs). Windows
+ * sessions and the registry do not exist here: every process is in session 0, which is the
+ * console session, and the registry quota is empty. Built with gcc into libkernel32.so. */
+#include <ctype.h>
+#include <dirent.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/statvfs.h>
+#include <sys/sysinfo.h>
+#include <unistd.h>
+
+typedef int BOOL;
+typedef uint16_t WCHAR;
+
+/* FILETIME-like counts are 100-ns ticks. */
+static int64_t ticks_from_jiffies(unsigned long long j)
+{
+    return (int64_t)(j * (10000000ULL / (unsigned long long)sysconf(_SC_CLK_TCK)));
+}
+
+BOOL GetSystemTimes(int64_t *idle, int64_t *kernel, int64_t *user)
+{
+    unsigned long long u = 0, n = 0, s = 0, i = 0, w = 0, irq = 0, sirq = 0;
+    FILE *f = fopen("/proc/stat", "r");
+    if (!f) return 0;
+    int got = fscanf(f, "cpu %llu %llu %llu %llu %llu %llu %llu", &u, &n, &s, &i, &w, &irq, &sirq);
+    fclose(f);
+    if (got < 4) return 0;
+    /* As on Windows, kernel time includes idle time. */
+    *idle = ticks_from_jiffies(i + w);
+    *kernel = ticks_from_jiffies(s + irq + sirq + i + w);
+    *user = ticks_from_jiffies(u + n);
+    return 1;
+}
+
+typedef struct {
+    uint32_t dwLength, dwMemoryLoad;
+    uint64_t ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile,
+             ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
+} MEMORYSTATUSEX;
+
+BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
+{
+    struct sysinfo si;
+    if (sysinfo(&si) != 0) return 0;
+    uint64_t unit = si.mem_unit ? si.mem_unit : 1;
+    m->ullTotalPhys = si.totalram * unit;
+    m->ullAvailPhys = (si.freeram + si.bufferram) * unit;
+    m->ullTotalPageFile = (si.totalram + si.totalswap) * unit;
+    m->ullAvailPageFile = (si.freeram + si.bufferram + si.freeswap) * unit;
+    m->ullTotalVirtual = (uint64_t)1 << 47;
+    m->ullAvailVirtual = m->ullTotalVirtual;
+    m->ullAvailExtendedVirtual = 0;
+    m->dwMemoryLoad = m->ullTotalPhys ? (uint32_t)(100 - m->ullAvailPhys * 100 / m->ullTotalPhys) : 0;
+    return 1;
+}
+
+typedef struct {
+    uint64_t ReadOperationCount, WriteOperationCount, OtherOperationCount,
+             ReadTransferCount, WriteTransferCount, OtherTransferCount;
+} IO_COUNTERS;
+
+/* The handle does not name a Linux process, so the figures are this process's own. */
+BOOL GetProcessIoCounters(void *process, IO_COUNTERS *io)
+{
+    char key[64];
+    unsigned long long value;
+    memset(io, 0, sizeof *io);
+    FILE *f = fopen("/proc/self/io", "r");
+    if (!f) return 0;
+    while (fscanf(f, "%63[^:]: %llu\n", key, &value) == 2) {
+        if (!strcmp(key, "syscr")) io->ReadOperationCount = value;
+        else if (!strcmp(key, "syscw")) io->WriteOperationCount = value;
+        else if (!strcmp(key, "rchar")) io->ReadTransferCount = value;
+        else if (!strcmp(key, "wchar")) io->WriteTransferCount = value;
+    }
+    fclose(f);
+    return 1;
+}
+
+BOOL GetSystemRegistryQuota(uint32_t *allowed, uint32_t *used)
+{
+    *allowed = 0;
+    *used = 0;
+    return 1;
+}
+
+/* The root is a drive name such as "C:\"; its serial is that of the root file system. */
+BOOL GetVolumeInformationW(const WCHAR *root, WCHAR *name, int nameSize, uint32_t *serial,
+                           uint32_t *maxComponent, uint32_t *flags, WCHAR *fsName, int fsNameSize)
+{
+    struct statvfs st;
+    if (statvfs("/", &st) != 0) return 0;
+    if (serial) *serial = (uint32_t)st.f_fsid;
+    if (maxComponent) *maxComponent = (uint32_t)st.f_namemax;
+    if (flags) *flags = 0;
+    if (name && nameSize > 0) name[0] = 0;
+    if (fsName && fsNameSize > 0) fsName[0] = 0;
+    return 1;
+}
+
+BOOL ProcessIdToSessionId(int processId, int *sessionId)
+{
+    *sessionId = 0;
+    return 1;
+}
+
+int WTSGetActiveConsoleSessionId(void)
+{
+    return 0;
+}
+
+typedef struct {
+    uint32_t dwOSVersionInfoSize, dwMajorVersion, dwMinorVersion, dwBuildNumber, dwPlatformId;
+    WCHAR szCSDVersion[128];
+    uint16_t wServicePackMajor, wServicePackMinor, wSuiteMask;
+    uint8_t wProductType, wReserved;
+} OSVERSIONINFOEXW;
+
+/* A workstation without terminal services. */
+BOOL GetVersionExW(OSVERSIONINFOEXW *info)
+{
+    info->dwMajorVersion = 10;
+    info->dwMinorVersion = 0;
+    info->dwBuildNumber = 19045;
+    info->dwPlatformId = 2;
+    info->szCSDVersion[0] = 0;
+    info->wServicePackMajor = info->wServicePackMinor = 0;
+    info->wSuiteMask = 0x0100;
+    info->wProductType = 1;
+    return 1;
+}
+
+/* Process snapshots: a list of (pid, parent pid, name) read from /proc. */
+typedef struct {
+    uint32_t dwSize, cntUsage;
+    int th32ProcessID;
+    void *th32DefaultHeapID;
+    uint32_t th32ModuleID, cntThreads;
+    int th32ParentProcessID, pcPriClassBase;
+    uint32_t dwFlags;
+    WCHAR szExeFile[260];
+} PROCESSENTRY32W;
+
+#define SNAPSHOT_MAGIC 0x534e4150u
+typedef struct { uint32_t magic; int count, next; int *pid, *ppid; char (*name)[260]; } snapshot;
+
+void *CreateToolhelp32Snapshot(uint32_t flags, int processId)
+{
+    snapshot *s = calloc(1, sizeof *s);
+    s->magic = SNAPSHOT_MAGIC;
+    DIR *d = opendir("/proc");
+    struct dirent *e;
+    int cap = 0;
+    while (d && (e = readdir(d))) {
+        if (!isdigit((unsigned char)e->d_name[0])) continue;
+        char path[300], line[512];
+        snprintf(path, sizeof path, "/proc/%s/stat", e->d_name);
+        FILE *f = fopen(path, "r");
+        if (!f) continue;
+        int pid = 0, ppid = 0;
+        char name[260] = "";
+        if (fgets(line, sizeof line, f)) {
+            char *open = strchr(line, '('), *close = strrchr(line, ')');
+            if (open && close && close > open) {
+                pid = atoi(line);
+                snprintf(name, sizeof name, "%.*s", (int)(close - open - 1), open + 1);
+                sscanf(close + 2, "%*c %d", &ppid);
+            }
+        }
+        fclose(f);
+        if (!pid) continue;
+        if (s->count == cap) {
+            cap = cap ? cap * 2 : 256;
+            s->pid = realloc(s->pid, cap * sizeof *s->pid);
+            s->ppid = realloc(s->ppid, cap * sizeof *s->ppid);
+            s->name = realloc(s->name, cap * sizeof *s->name);
+        }
+        s->pid[s->count] = pid;
+        s->ppid[s->count] = ppid;
+        memcpy(s->name[s->count], name, sizeof name);
+        s->count++;
+    }
+    if (d) closedir(d);
+    return s;
+}
+
+BOOL Process32NextW(void *handle, PROCESSENTRY32W *entry)
+{
+    snapshot *s = handle;
+    if (s->next >= s->count) return 0;
+    int i = s->next++;
+    entry->th32ProcessID = s->pid[i];
+    entry->th32ParentProcessID = s->ppid[i];
+    int k = 0;
+    for (; s->name[i][k] && k < 259; k++) entry->szExeFile[k] = (unsigned char)s->name[i][k];
+    entry->szExeFile[k] = 0;
+    return 1;
+}
+
+BOOL Process32FirstW(void *handle, PROCESSENTRY32W *entry)
+{
+    ((snapshot *)handle)->next = 0;
+    return Process32NextW(handle, entry);
+}
+
+/* Snapshots are freed; any other handle has nothing to release here. */
+BOOL CloseHandle(void *handle)
+{
+    snapshot *s = handle;
+    if (!s) return 0;
+    if (s->magic != SNAPSHOT_MAGIC) return 1;
+    s->magic = 0;
+    free(s->pid);
+    free(s->ppid);
+    free(s->name);
+    free(s);
+    return 1;
+}
