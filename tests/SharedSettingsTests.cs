@@ -75,5 +75,44 @@ namespace DormeRo.Tests
             Assert.False(KioSettings.ValidatePackage(notPackage));
             Assert.ThrowsAny<Exception>(() => KioSettings.ImportPackage(notPackage));
         }
+
+        [Fact]
+        public void SettingsPackage_CarriesAssets_ReplaceClearsDataFolders_MergeKeepsWhatThePackageLacks()
+        {
+            string dir = ProgramRunner.NewTempDir();
+            Globals.DefaultSettingsPath = Path.Combine(dir, "installed", "settings.kwconfig");
+            string logo = Path.Combine(Globals.DefaultAssetsDirectory, "img", "logo.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(logo));
+            File.WriteAllText(logo, "logo bytes");
+            var packaged = new KioSettings();
+            packaged.kwServer.siteName = "Lobby";
+            string replacePackage = Path.Combine(dir, "replace.kwpkg");
+            string mergePackage = Path.Combine(dir, "merge.kwpkg");
+            packaged.ExportPackage(replacePackage, KioSettings.PackageOptions.IncludeAssets);
+            packaged.ExportPackage(mergePackage, KioSettings.PackageOptions.MergePackage);
+
+            KioSettings.GetPackageDetails(replacePackage, out int assetCount, out long assetSize);
+            Assert.Equal(1, assetCount);
+            Assert.Equal(new FileInfo(logo).Length, assetSize);
+
+            // What is installed before: another server URL, and an asset the package lacks.
+            var present = new KioSettings();
+            present.kwServer.serverUrl = "http://127.0.0.1:8080/kws";
+            present.ToJSONFile(Globals.DefaultSettingsPath);
+            string stray = Path.Combine(Globals.DefaultAssetsDirectory, "stray.txt");
+            File.WriteAllText(stray, "left over");
+            File.Delete(logo);
+
+            KioSettings.ImportPackage(mergePackage);
+            var merged = KioSettings.FromJSONFile(Globals.DefaultSettingsPath);
+            Assert.Equal("Lobby", merged.kwServer.siteName);
+            Assert.Equal("http://127.0.0.1:8080/kws", merged.kwServer.serverUrl);
+            Assert.True(File.Exists(stray));
+
+            KioSettings.ImportPackage(replacePackage);
+            Assert.Null(KioSettings.FromJSONFile(Globals.DefaultSettingsPath).kwServer.serverUrl);
+            Assert.False(File.Exists(stray));
+            Assert.Equal("logo bytes", File.ReadAllText(logo));
+        }
     }
 }
