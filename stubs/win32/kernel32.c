@@ -1,13 +1,20 @@
 /* Stand-in for kernel32.dll (Windows itself, the host) on Linux: the entry points that
  * DormeRo.Shared imports, answered from what Linux has (/proc, sysinfo, statvfs). Windows
  * sessions and the registry do not exist here: every process is in session 0, which is the
- * console session, and the registry quota is empty. Built with gcc into libkernel32.so. */
+ * console session, and the registry quota is empty. Processes are started and ended for real.
+ * Built with gcc into libkernel32.so. */
+#define _GNU_SOURCE
 #include <ctype.h>
 #include <dirent.h>
+#include <errno.h>
+#include <fcntl.h>
+#include <signal.h>
+#include <sys/wait.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/statvfs.h>
 #include <sys/sysinfo.h>
 #include <unistd.h>
@@ -207,9 +214,148 @@ BOOL Process32FirstW(void *handle, PROCESSENTRY32W *entry)
     return Process32NextW(handle, entry);
 }
 
-/* Snapshots are freed; any other handle has nothing to release here. */
+/* Process handles name a process id. */
+#define PROCESS_MAGIC 0x50524f43u
+typedef struct { uint32_t magic; int pid; } process_handle;
+
+static process_handle *new_process_handle(int pid)
+{
+    process_handle *h = malloc(sizeof *h);
+    h->magic = PROCESS_MAGIC;
+    h->pid = pid;
+    return h;
+}
+
+void *OpenProcess(uint32_t access, BOOL inherit, int processId)
+{
+    if (kill(processId, 0) != 0 && errno != EPERM) return NULL;
+    return new_process_handle(processId);
+}
+
+/* Linux sets no exit code for a killed process: it ends by SIGKILL. */
+BOOL TerminateProcess(void *handle, int exitCode)
+{
+    process_handle *h = handle;
+    if (!h || h->magic != PROCESS_MAGIC) return 0;
+    return kill(h->pid, SIGKILL) == 0;
+}
+
+typedef struct {
+    void *hProcess, *hThread;
+    int dwProcessId, dwThreadId;
+} PROCESS_INFORMATION;
+
+static char *utf8_from_utf16(const WCHAR *w, size_t n)
+{
+    char *out = malloc(n * 3 + 1), *o = out;
+    for (size_t i = 0; i < n; i++) {
+        unsigned c = w[i];
+        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n) { c = 0x10000 + ((c - 0xD800) << 10) + (w[++i] - 0xDC00); }
+        if (c < 0x80) *o++ = (char)c;
+        else if (c < 0x800) { *o++ = (char)(0xC0 | c >> 6); *o++ = (char)(0x80 | (c & 0x3F)); }
+        else if (c < 0x10000) { *o++ = (char)(0xE0 | c >> 12); *o++ = (char)(0x80 | ((c >> 6) & 0x3F)); *o++ = (char)(0x80 | (c & 0x3F)); }
+        else { out = realloc(out, n * 4 + 1); *o++ = (char)(0xF0 | c >> 18); *o++ = (char)(0x80 | ((c >> 12) & 0x3F)); *o++ = (char)(0x80 | ((c >> 6) & 0x3F)); *o++ = (char)(0x80 | (c & 0x3F)); }
+    }
+    *o = 0;
+    return out;
+}
+
+static size_t wlen(const WCHAR *w) { size_t n = 0; while (w[n]) n++; return n; }
+
+/* Splits a Windows command line into arguments (quotes group, backslashes before a quote escape it). */
+static char **split_command_line(const char *line, int *count)
+{
+    char **argv = calloc(strlen(line) + 2, sizeof *argv);
+    int n = 0;
+    const char *p = line;
+    while (*p) {
+        while (*p == ' ' || *p == '\t') p++;
+        if (!*p) break;
+        char *arg = malloc(strlen(p) + 1), *a = arg;
+        int quoted = 0;
+        while (*p && (quoted || (*p != ' ' && *p != '\t'))) {
+            int slashes = 0;
+            while (*p == '\\') { slashes++; p++; }
+            if (*p == '"') {
+                for (int i = 0; i < slashes / 2; i++) *a++ = '\\';
+                if (slashes % 2) *a++ = '"'; else quoted = !quoted;
+                p++;
+            } else {
+                for (int i = 0; i < slashes; i++) *a++ = '\\';
+                if (*p && (quoted || (*p != ' ' && *p != '\t'))) *a++ = *p++;
+            }
+        }
+        *a = 0;
+        argv[n++] = arg;
+    }
+    argv[n] = NULL;
+    *count = n;
+    return argv;
+}
+
+/* Starts the command line (a .NET program through mono) in a process of its own, detached from
+ * the caller so that it is reaped when it ends, with the given environment and folder. */
+BOOL CreateProcessW(const WCHAR *appName, WCHAR *cmdLine, void *pa, void *ta, BOOL inherit, uint32_t flags,
+                    void *environment, const WCHAR *currentDirectory, void *startupInfo, PROCESS_INFORMATION *pi)
+{
+    const WCHAR *source = cmdLine ? cmdLine : appName;
+    if (!source) { errno = EINVAL; return 0; }
+    char *line = utf8_from_utf16(source, wlen(source));
+    int argc;
+    char **argv = split_command_line(line, &argc);
+    if (argc == 0) { errno = EINVAL; return 0; }
+    size_t first = strlen(argv[0]);
+    if (first > 4 && strcasecmp(argv[0] + first - 4, ".exe") == 0) {
+        memmove(argv + 1, argv, (argc + 1) * sizeof *argv);
+        argv[0] = strdup("mono");
+        argc++;
+    }
+    char **envp = NULL;
+    if (environment && (flags & 0x400)) {
+        const WCHAR *e = environment;
+        int n = 0;
+        for (const WCHAR *v = e; *v; v += wlen(v) + 1) n++;
+        envp = calloc(n + 1, sizeof *envp);
+        n = 0;
+        for (const WCHAR *v = e; *v; v += wlen(v) + 1) envp[n++] = utf8_from_utf16(v, wlen(v));
+    }
+    char *dir = currentDirectory ? utf8_from_utf16(currentDirectory, wlen(currentDirectory)) : NULL;
+
+    int fds[2];
+    if (pipe2(fds, O_CLOEXEC) != 0) return 0;
+    pid_t child = fork();
+    if (child == 0) {
+        pid_t grandchild = fork();
+        if (grandchild == 0) {
+            setsid();
+            if (dir && chdir(dir) != 0) { int err = errno; write(fds[1], &err, sizeof err); _exit(127); }
+            if (envp) execvpe(argv[0], argv, envp); else execvp(argv[0], argv);
+            int err = errno;
+            write(fds[1], &err, sizeof err);
+            _exit(127);
+        }
+        int pid = grandchild;
+        write(fds[1], &pid, sizeof pid);
+        _exit(0);
+    }
+    close(fds[1]);
+    int pid = -1, err = 0;
+    if (child > 0) waitpid(child, NULL, 0);
+    if (child < 0 || read(fds[0], &pid, sizeof pid) != sizeof pid || pid <= 0) { close(fds[0]); return 0; }
+    if (read(fds[0], &err, sizeof err) == sizeof err) { close(fds[0]); errno = err; return 0; }
+    close(fds[0]);
+    pi->hProcess = new_process_handle(pid);
+    pi->hThread = NULL;
+    pi->dwProcessId = pid;
+    pi->dwThreadId = 0;
+    return 1;
+}
+
+/* Snapshots and process handles are freed; any other handle has nothing to release here. */
 BOOL CloseHandle(void *handle)
 {
+    process_handle *h = handle;
+    if (h && h->magic == PROCESS_MAGIC) { h->magic = 0; free(h); return 1; }
     snapshot *s = handle;
     if (!s) return 0;
     if (s->magic != SNAPSHOT_MAGIC) return 1;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Text;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared
@@ -338,6 +340,121 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                 }
             }
         }
+
+        #endregion
+        #region Process creation and termination
+
+        public const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;
+        private const uint PROCESS_TERMINATE = 0x0001;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct PROCESS_INFORMATION
+        {
+            public IntPtr hProcess;
+            public IntPtr hThread;
+            public int dwProcessId;
+            public int dwThreadId;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct STARTUPINFO
+        {
+            public int cb;
+            public string lpReserved;
+            public string lpDesktop;
+            public string lpTitle;
+            public int dwX;
+            public int dwY;
+            public int dwXSize;
+            public int dwYSize;
+            public int dwXCountChars;
+            public int dwYCountChars;
+            public int dwFillAttribute;
+            public int dwFlags;
+            public short wShowWindow;
+            public short cbReserved2;
+            public IntPtr lpReserved2;
+            public IntPtr hStdInput;
+            public IntPtr hStdOutput;
+            public IntPtr hStdError;
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern bool CreateProcess(string lpApplicationName, string lpCommandLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes,
+            bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern bool CreateProcessAsUser(IntPtr hToken, string lpApplicationName, string lpCommandLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes,
+            bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
+
+        [DllImport("wtsapi32.dll", EntryPoint = "WTSQueryUserToken", SetLastError = true)]
+        private static extern bool WTSQueryUserTokenNative(int sessionId, out IntPtr token);
+
+        [DllImport("userenv.dll", EntryPoint = "CreateEnvironmentBlock", SetLastError = true)]
+        private static extern bool CreateEnvironmentBlockNative(out IntPtr environment, IntPtr token, bool inherit);
+
+        [DllImport("userenv.dll", SetLastError = true)]
+        public static extern bool DestroyEnvironmentBlock(IntPtr environment);
+
+        [DllImport("advapi32.dll", EntryPoint = "OpenProcessToken", SetLastError = true)]
+        private static extern bool OpenProcessTokenNative(IntPtr process, uint desiredAccess, out IntPtr token);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, int processId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool TerminateProcess(IntPtr process, int exitCode);
+
+        /// <summary>The primary token of the user logged on to the session.</summary>
+        public static IntPtr WTSQueryUserToken(int sessionId)
+        {
+            IntPtr token;
+            if (!WTSQueryUserTokenNative(sessionId, out token))
+                throw new Win32Exception();
+            return token;
+        }
+
+        /// <summary>The environment of the token's user, for CreateProcessAsUser.</summary>
+        public static IntPtr CreateEnvironmentBlock(IntPtr token, bool inherit)
+        {
+            IntPtr environment;
+            if (!CreateEnvironmentBlockNative(out environment, token, inherit))
+                throw new Win32Exception();
+            return environment;
+        }
+
+        public static IntPtr OpenProcessToken(Process process, TokenAccessLevels access)
+        {
+            IntPtr token;
+            if (!OpenProcessTokenNative(process.Handle, (uint)access, out token))
+                throw new Win32Exception();
+            return token;
+        }
+
+        /// <summary>Ends the process and every process started from it, children first.</summary>
+        public static void TerminateProcessTree(Process process, int exitCode)
+        {
+            var tree = new List<Process>();
+            GetProcAndChildren(Process.GetProcesses(), process, tree);
+            for (int i = tree.Count - 1; i >= 0; i--)
+            {
+                IntPtr handle = OpenProcess(PROCESS_TERMINATE, false, tree[i].Id);
+                if (handle == IntPtr.Zero)
+                    continue;
+                TerminateProcess(handle, exitCode);
+                CloseHandle(handle);
+            }
+        }
+
+        #endregion
+
+        #region Windows
+
+        [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, uint flags, int timeout, out IntPtr result);
+
+        [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern IntPtr FindWindow(string className, string windowName);
 
         #endregion
     }

@@ -10,6 +10,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
+using KioWareServer = BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 
 namespace BRIRONO.DormeRo.Client.Platform.Service
 {

@@ -7,7 +7,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Service
 	/// <summary>
 	/// Default value is None (0).
 	/// </summary>
-	internal enum DormeRoInstanceState
+	internal enum KioWareInstanceState
 	{
 		None,
 		Running,
