@@ -21,7 +21,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Service.ServiceSessionApp
         static void Main()
         {
             bool isNew;
-            _singleInstObj = new EventWaitHandle(false, EventResetMode.AutoReset, "FenriTec" + "-" + Process.GetCurrentProcess().SessionId, out isNew);
+            _singleInstObj = new EventWaitHandle(false, EventResetMode.AutoReset, "KioWare_Client_Platform_Service_Session_App" + "-" + Process.GetCurrentProcess().SessionId, out isNew);
             if (!isNew)
             {
                 return;
