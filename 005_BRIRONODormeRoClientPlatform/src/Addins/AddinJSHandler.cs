@@ -1,7 +1,7 @@
 using BRIRONO.DormeRo.Client.Platform.Addins.JavaScript;
 using BRIRONO.DormeRo.Client.Platform.Client;
-using BRIRONO.DormeRo.Client.Platform.Client.KioBrowserControl;
-using BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
+using static BRIRONO.DormeRo.Client.Platform.Client.KioBrowserControl;
+using static BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
+using static BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
 using System;
 using System.Reflection;
 

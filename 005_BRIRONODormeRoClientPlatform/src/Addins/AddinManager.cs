@@ -5,8 +5,8 @@ using System.Runtime.CompilerServices;
 using System.Security.Permissions;
 using System.Security.Policy;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.Shared.UtilityLib;
 

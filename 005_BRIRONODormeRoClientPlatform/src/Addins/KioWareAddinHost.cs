@@ -1,7 +1,6 @@
 using BRIRONO.DormeRo.Client.Platform.Addins.Configuration;
 using BRIRONO.DormeRo.Client.Platform.Addins.JavaScript;
-using BRIRONO.DormeRo.Client.Platform.Addins.KioWareServer;
-using BRIRONO.DormeRo.Client.Platform.Addins.Methods;
+using BRIRONO.DormeRo.Client.Platform.Addins.DormeRoServer;
 using BRIRONO.DormeRo.Client.Platform.Client;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;

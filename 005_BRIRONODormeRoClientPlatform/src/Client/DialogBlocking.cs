@@ -10,11 +10,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
     using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;
 
     using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-    using BRIRONO.DormeRo.Client.Platform.Shared.Win.Server.IPC;
-    using BRIRONO.DormeRo.Client.Platform.Shared.Transformers;
-    using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
-    using BRIRONO.DormeRo.Client.Platform.Shared.Utilities;
-    using BRIRONO.DormeRo.Client.Platform.Shared.Win.Server;
+    using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 
     using static BRIRONO.DormeRo.Client.Platform.Shared.KioNativeWnd;
     using static BRIRONO.DormeRo.Client.Platform.Shared.OS_Win;

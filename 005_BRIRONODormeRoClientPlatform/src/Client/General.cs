@@ -1,5 +1,5 @@
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.DormeRo.Client.Platform.Shared.Scheduling;
 using BRIRONO.Shared.UtilityLib;

@@ -1,6 +1,6 @@
 using BRIRONO.DormeRo.Client.Platform.Client.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer;
 using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.Shared.UtilityLib;

@@ -4,10 +4,10 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using BRIRONO.DormeRo.Client.Platform.Shared.Utils;
+using static BRIRONO.DormeRo.Client.Platform.Shared.Utils;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client
 {

@@ -17,16 +17,11 @@ using BRIRONO.DormeRo.Client.Platform.Addins;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.DormeRo.Client.Platform.Shared.UserInput.Keyboard;
-using BRIRONO.DormeRo.Client.Platform.Shared.Exceptions;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioArgsParser;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Informational;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession.Metrics;
-using BRIRONO.DormeRo.Client.Platform.Shared.DormeRoServer;
-using BRIRONO.DormeRo.Client.Platform.Shared.XmlSerialization;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client
 {

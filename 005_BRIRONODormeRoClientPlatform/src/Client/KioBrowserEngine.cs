@@ -1,5 +1,5 @@
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -50,7 +50,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             // The native engine starts child processes that run this same program; a child exits
             // its message loop right after engine creation and never takes the extra reference
             // below.
-            if (Program._subProcType != KioApp.SubProcType.Unknown)
+            if (Program._subProcType != (int)ConfigSwitches.ProcType.Main)
             {
                 // If sub-process exit now
                 Application.Exit();

@@ -1,12 +1,11 @@
 using System;
 using System.Windows.Forms;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 using System.Drawing;
-using BRIRONO.DormeRo.Client.Platform.Shared.InputDevice;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using System.Drawing.Drawing2D;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface.TabStyle;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface.TabStyle;
 using System.Web;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client

@@ -8,7 +8,7 @@ using BRIRONO.DormeRo.Client.Platform.Client;
 using BRIRONO.DormeRo.Client.Platform.Client.Devices;
 using BRIRONO.DormeRo.Client.Platform.Service;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client

@@ -6,8 +6,8 @@ using System.Windows.Forms;
 using System.IO;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client
 {

@@ -9,7 +9,6 @@ using BRIRONO.DormeRo.Client.Platform.Client.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using BRIRONO.DormeRo.Client.Platform.Shared.Settings;
 using BRIRONO.Shared.UtilityLib;
 using Creditcall.ChipDna.ClientLib;
 using Newtonsoft.Json;
@@ -782,29 +781,29 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return base.OnBeforeCall(fr, url, name, aclLevels);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void GoHome()
             {
                 _fr.LoadUrl(_br.GetDefaultPage());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public string GetUrl()
             {
                 return _fr.GetUrl();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void LoadUrl(string u)
             {
                 _fr.LoadUrl(u);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void InjectJavaScript(string v, string contextUrl = null)
             {
                 _fr.InjectJavaScript(v, contextUrl);
             }
 
             private static int _printAuth = 0;
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public void Print()
             {
                 byte[] buf = new byte[4];
@@ -815,7 +814,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 _printAuth = (int)(BitConverter.ToUInt32(buf, 0) % 1879048190u) + 1;
                 _fr.InjectJavaScript("window.print(" + _printAuth + ')');
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public void _JsPrint(int printAuth = 0)
             {
                 bool isAdminAuthorized = (printAuth != 0 && printAuth == _printAuth);
@@ -863,7 +862,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     KioMessageControl.ShowMessage(Globals.Settings.browser.printedMsg, System.Drawing.Color.Black);
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public int GetTrustLevels(string u = null)
             {
                 string url = u == null ? _fr.GetUrl() : u;
@@ -892,57 +891,57 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return true;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public void _DocReady()
             {
                 _br.BE_DocumentReady(_fr);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public bool CanGoBack()
             {
                 return _br.CanGoBack();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public bool CanGoForward()
             {
                 return _br.CanGoForward();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void GoBack()
             {
                 _br.GoBack();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void GoForward()
             {
                 _br.GoForward();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public double GetZoom()
             {
                 return _br.GetOpticZoom();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void SetZoom(double v)
             {
                 _br.SetOpticZoom(v);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void ResetZoom()
             {
                 _br.AutoSetOpticZoom(true);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void Reload()
             {
                 _br.Reload(true);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void StopLoad()
             {
                 _br.StopLoad();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public void Focus()
             {
                 if (!_br.ParentWnd.IsSecondary ||
@@ -952,7 +951,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public void _NodeFocusChange(int nodeId, bool focused, string tagName, string id, string name, string type, string kiotype)
             {
                 _br.ParentWnd.ActiveDockedBrowser = _br.IsDockedBrowser ? _br : null;
@@ -971,12 +970,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public int GetScreenNumber()
             {
                 return _br.ParentWnd.SystemDisplayNumber;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public int GetHeight(bool considerZoomAndScrollbar = false)
             {
                 int height = _br.ParentControl.Height;
@@ -991,7 +990,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return height;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public void _SIV(int nodeId, int scrollDown)
             {
                 if (_fr.IsMainFrame())
@@ -1000,7 +999,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public void Move(int x, int y, bool rel = false)
             {
                 if ((_br.ParentWnd.IsPopup && !_br.IsDockedBrowser) || _br.ParentWnd.IsKeyboard)
@@ -1038,7 +1037,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     _br.ParentWnd.Location = new System.Drawing.Point(x, y);
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public void Resize(int w, int h, bool rel = false)
             {
                 if ((_br.ParentWnd.IsPopup && !_br.IsDockedBrowser) || _br.ParentWnd.IsKeyboard)
@@ -1085,7 +1084,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public int SetDockedElementsVisible(bool? v = null, string name = null, KioApp_JS.DockedElementTypeMask elTypeMask = (KioApp_JS.DockedElementTypeMask)(-1))
             {
                 return KioApp_JS._SetDockedElementsVisible(_br.ParentWnd, v, name, elTypeMask);
@@ -1111,7 +1110,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 _currentACLLevels = null;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SendKey(int k, int m = 0, int t = 0)
             {
                 if (!HandleSendAndPasteTarget(t))
@@ -1120,7 +1119,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return Utils.SendKey(k, (uint)m);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SendKeyString(string v, int t = 0)
             {
                 if (!HandleSendAndPasteTarget(t))
@@ -1130,12 +1129,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return Utils.SendKeyString(v);
 
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetClipboard(string v)
             {
                 return Utils.SetClipboard(v);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Paste(int t = 0)
             {
                 if (!HandleSendAndPasteTarget(t))
@@ -1144,7 +1143,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return Utils.Paste();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetClipboardPaste(string v, int t = 0)
             {
                 return Utils.SetClipboard(v) && Paste(t);
@@ -1170,7 +1169,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return true;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static int Execute(string cmdLine, bool asSys = false)
             {
                 int? pid = Globals.ServiceCommHelper.ExecuteCommandLine(cmdLine, asSys);
@@ -1181,12 +1180,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return (int)pid;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool IsProcRunning(int pid)
             {
                 return NativeCalls.IsProcRunning(pid);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static IntPtr GetProcMainWnd(int pid)
             {
                 try
@@ -1199,7 +1198,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     return IntPtr.Zero;
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool KillProc(int pid)
             {
                 try
@@ -1213,73 +1212,73 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     return false;
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool CloseWnd(IntPtr hWnd)
             {
                 const uint WM_CLOSE = 0x0010;
                 return OS_Win.PostMessage(hWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool ShowWnd(IntPtr hWnd, bool noActivate = false)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return noActivate ? knw.ShowNoActivate() : knw.Show();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool RestoreWnd(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.Restore();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool HideWnd(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.Hide();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool MinimizeWnd(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.Minimize();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool MaximizeWnd(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.Maximize();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool IsWndVisible(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.IsVisible();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool IsWndMinimized(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.IsMinimized();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetActiveWnd(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.BringToFront();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SendWndToBack(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.SendToBack();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetWndTopMost(IntPtr hWnd, bool topMost)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.SetTopMost(topMost);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetWndBounds(IntPtr hWnd)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
@@ -1290,44 +1289,44 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return "{\"x\":" + bounds.X + ",\"y\":" + bounds.Y + ",\"w\":" + bounds.Width + ",\"h\":" + bounds.Height + '}';
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetWndBounds(IntPtr hWnd, int x, int y, int w, int h)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.SetBounds(x, y, w, h);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetWndPosition(IntPtr hWnd, int x, int y)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.SetPosition(x, y);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetWndSize(IntPtr hWnd, int w, int h)
             {
                 KioNativeWnd knw = new KioNativeWnd(hWnd);
                 return knw.SetSize(w, h);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static IntPtr FindWnd(string title = null, string className = null)
             {
                 IntPtr hWnd = OS_Win.FindWindow(className, title);
                 return hWnd;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static double GetMasterVolume()
             {
                 return CoreAudio.GetMasterVolume() * 100;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetMasterVolume(double v)
             {
                 CoreAudio.SetMasterVolume((float)(v / 100));
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool LogOffMachine(bool force = false)
             {
                 try
@@ -1340,7 +1339,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool RestartMachine(bool force = false)
             {
                 try
@@ -1353,7 +1352,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool ShutDownMachine(bool force = false)
             {
                 try
@@ -1367,13 +1366,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return true;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static Guid NewGuid()
             {
                 return System.Guid.NewGuid();
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static bool CapsLockEnabled(bool? value = null)
             {
                 if (value != null && value != System.Windows.Forms.Control.IsKeyLocked(System.Windows.Forms.Keys.Capital) && ensureSecurity(KioScriptingUrlACL.AclActions.Execute, "Setting the value of 'caps lock enabled' requires 'High' security."))
@@ -1382,7 +1381,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return System.Windows.Forms.Control.IsKeyLocked(System.Windows.Forms.Keys.Capital);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static bool NumLockEnabled(bool? value = null)
             {
                 if (value != null && value != System.Windows.Forms.Control.IsKeyLocked(System.Windows.Forms.Keys.NumLock) && ensureSecurity(KioScriptingUrlACL.AclActions.Execute, "Setting the value of 'num lock enabled' requires 'High' security."))
@@ -1391,7 +1390,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return System.Windows.Forms.Control.IsKeyLocked(System.Windows.Forms.Keys.NumLock);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static bool ScrollLockEnabled(bool? value = null)
             {
                 if (value != null && value != System.Windows.Forms.Control.IsKeyLocked(System.Windows.Forms.Keys.Scroll) && ensureSecurity(KioScriptingUrlACL.AclActions.Execute, "Setting the value of 'scroll lock enabled' requires 'High' security."))
@@ -1413,7 +1412,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         internal static class KioDevice
         {
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetData(string name)
             {
                 try
@@ -1426,7 +1425,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     throw new Exception("Device not found, or not a valid device type.", ex);
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static DeviceSupport.StatusFlags GetStatus(string name = null)
             {
                 Devices.KioDevice dev = Devices.KioDevice.FindDeviceByName(name);
@@ -1436,7 +1435,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return dev.GetStatus().Status;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetStatusEx(string name = null)
             {
                 Devices.KioDevice dev = Devices.KioDevice.FindDeviceByName(name);
@@ -1451,22 +1450,22 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         internal static class KioImagingDevice
         {
             // exposes all KioDevice methods as well
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetData(string name)
             {
                 return KioJavaScript.KioDevice.GetData(name);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static DeviceSupport.StatusFlags GetStatus(string name = null)
             {
                 return KioJavaScript.KioDevice.GetStatus(name);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetStatusEx(string name = null)
             {
                 return KioJavaScript.KioDevice.GetStatusEx(name);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Acquire(string name)
             {
                 var dev = (Client.Devices.KioImagingDevice)Client.Devices.KioDevice.FindDeviceByName(name);
@@ -1476,39 +1475,39 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         internal static class KioChipDNA
         {
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void SetParameters(string TerminalID, string ServerAddress, int ServerPort, string DeviceName = null)
             {
                 ChipDNADevice dev = Devices.KioDevice.FindDevice<ChipDNADevice>(DeviceName, false);
                 dev.SetParameters(TerminalID, ServerAddress, ServerPort);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static DeviceSupport.StatusFlags GetStatus(string DeviceName = null)
             {
                 ChipDNADevice dev = Devices.KioDevice.FindDevice<ChipDNADevice>(DeviceName, false);
                 return dev.GetStatus().Status;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetStatusEx(string DeviceName = null)
             {
                 ChipDNADevice dev = Devices.KioDevice.FindDevice<ChipDNADevice>(DeviceName, false);
                 return JsonConvert.SerializeObject(dev.GetStatus());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static ChipDNADeviceStates GetState(string DeviceName = null)
             {
                 ChipDNADevice dev = Devices.KioDevice.FindDevice<ChipDNADevice>(DeviceName, false);
                 return dev.DeviceState;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetLastResult(string DeviceName = null)
             {
                 ChipDNADevice dev = Devices.KioDevice.FindDevice<ChipDNADevice>(DeviceName, false);
                 return JsonConvert.SerializeObject(dev.LastTransactionResult);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Payment(int PaymentAmount, string DeviceName = null)
             {
                 if (PaymentAmount <= 0)
@@ -1517,7 +1516,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return PaymentCommon(DeviceName, ChipDNACmds.Payment, PaymentAmount, String.Empty);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Refund(int PaymentAmount, string TransactionRef, string DeviceName = null)
             {
                 if (PaymentAmount <= 0)
@@ -1530,7 +1529,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return PaymentCommon(DeviceName, ChipDNACmds.Refund, PaymentAmount, TransactionRef);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Void(string TransactionRef, string DeviceName = null)
             {
                 if (String.IsNullOrEmpty(TransactionRef))
@@ -1539,7 +1538,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return PaymentCommon(DeviceName, ChipDNACmds.VoidTrans, 0, TransactionRef);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Confirm(string TransactionRef, string DeviceName = null)
             {
                 if (String.IsNullOrEmpty(TransactionRef))
@@ -1548,12 +1547,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return PaymentCommon(DeviceName, ChipDNACmds.Confirm, 0, TransactionRef);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool Terminate(string DeviceName = null)
             {
                 return PaymentCommon(DeviceName, ChipDNACmds.Terminate, 0, String.Empty);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool SetMessage(string TransactionRef, string DeviceName = null)
             {
                 if (String.IsNullOrEmpty(TransactionRef))
@@ -1572,7 +1571,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         internal static class KioSankyoSHT610
         {
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool ExecuteCommand(int CommandCode, int ParameterCode, int[] Data, string DeviceName = null)
             {
                 SankyoSHT610Dispenser dev = Devices.KioDevice.FindDevice<SankyoSHT610Dispenser>(DeviceName, false);
@@ -1589,19 +1588,19 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static DeviceSupport.StatusFlags GetStatus(string DeviceName = null)
             {
                 SankyoSHT610Dispenser dev = Devices.KioDevice.FindDevice<SankyoSHT610Dispenser>(DeviceName, false);
                 return dev.GetStatus().Status;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetStatusEx(string DeviceName = null)
             {
                 SankyoSHT610Dispenser dev = Devices.KioDevice.FindDevice<SankyoSHT610Dispenser>(DeviceName, false);
                 return JsonConvert.SerializeObject(dev.GetStatus());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetLastResult(string DeviceName = null)
             {
                 SankyoSHT610Dispenser dev = Devices.KioDevice.FindDevice<SankyoSHT610Dispenser>(DeviceName, false);
@@ -1671,7 +1670,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 AlphanumericSort                = 1 << 2,
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetDirectoryList(string rootdir, bool listDirectories = true, string extensionFilter = null, KioFileIO.SortFlags sort = KioFileIO.SortFlags.Undefined)
             {
                 if (string.IsNullOrEmpty(rootdir))
@@ -1754,7 +1753,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
                 return JsonConvert.SerializeObject(retVal, Formatting.Indented);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetDirectoryList2(string rootdir, string dirRegex = null, string fileRegex = null, SortFlags sort = SortFlags.Alphabetical)
             {
                 System.IO.DirectoryInfo di = null;
@@ -1921,7 +1920,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             }
             private static readonly CircularBuffer< KeyValuePair<string, System.Text.RegularExpressions.Regex> > _compiledRegex = new CircularBuffer< KeyValuePair<string, System.Text.RegularExpressions.Regex> >(5);
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetAllDrives(int typeMask = -1)
             {
                 var ret = new List<DriveInfo>();
@@ -1965,7 +1964,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return JsonConvert.SerializeObject(ret, Formatting.Indented);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetFileDetails(string filepath)
             {
                 if (string.IsNullOrEmpty(filepath))
@@ -1997,7 +1996,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 ret.Length = fi.Exists ? fi.Length : 0;
                 return ret.ToString();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string GetDirectoryDetails(string path)
             {
                 if (string.IsNullOrEmpty(path))
@@ -2030,7 +2029,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return ret.ToString();
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool CreateDirectory(string dirPath)
             {
                 if (string.IsNullOrEmpty(dirPath))
@@ -2053,7 +2052,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 System.IO.Directory.CreateDirectory(dirPath);
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool DeleteDirectory(string dirPath)
             {
                 if (string.IsNullOrEmpty(dirPath))
@@ -2076,14 +2075,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 Utils.DeleteDirectory(dirPath);
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             // from and to can be a dir to another dir, or a file to a new file name
             public static void MoveDirectory(string from, string to)
             {
                 System.IO.Directory.Move(new Uri(from).LocalPath, new Uri(to).LocalPath);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool CreateFile(string filePath, bool createDir = false)
             {
                 if (string.IsNullOrEmpty(filePath))
@@ -2114,7 +2113,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 System.IO.File.Create(filePath).Dispose();
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool DeleteFile(string filePath)
             {
                 if (string.IsNullOrEmpty(filePath))
@@ -2139,7 +2138,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 System.IO.File.Delete(filePath);
                 return true;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void MoveFile(string from, string to)
             {
                 System.IO.File.Move(new Uri(from).LocalPath, new Uri(to).LocalPath);
@@ -2185,7 +2184,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     return d;
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static int[] ReadFileData(string filepath, long skip, int count)
             {
                 byte[] fileData = ReadFileBytes(filepath, skip, count);
@@ -2196,13 +2195,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return d;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string ReadFileDataBase64(string filepath, long skip, int count)
             {
                 byte[] fileData = ReadFileBytes(filepath, skip, count);
                 return Convert.ToBase64String(fileData);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string ReadFileText(string filepath, int maxChars = -1, string encoding = null, bool useByteOrderMarks = true)
             {
                 if (string.IsNullOrEmpty(filepath))
@@ -2256,7 +2255,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void WriteFileData(string filepath, int[] data, bool append)
             {
                 if (string.IsNullOrEmpty(filepath))
@@ -2291,7 +2290,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     rs.Write(d, 0, d.Length);
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void WriteFileText(string filepath, string data, bool append, string encoding = null)
             {
                 if (string.IsNullOrEmpty(filepath))
@@ -2337,7 +2336,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     sw.Write(data);
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void WriteFileDataBase64(string path, string base64Data, bool append)
             {
                 byte[] d = Convert.FromBase64String(base64Data);
@@ -2369,12 +2368,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)] // purposely requireCall rather than requireRead
+            [MethodSecurityAttribute(MethodSecurity.Medium)] // purposely requireCall rather than requireRead
             public static string GetSessionTempDir()
             {
                 return Globals.DefaultSessionTempDataDirectory;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)] // purposely requireCall rather than requireRead
+            [MethodSecurityAttribute(MethodSecurity.Medium)] // purposely requireCall rather than requireRead
             public static string GenerateSessionTempFilepath(string ext)
             {
                 return GetSessionTempDir() + System.Guid.NewGuid().ToString("N") + ext;
@@ -2402,7 +2401,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 throw new NotImplementedException("This should never be called since it is handled directly in the renderer before making it this far.");
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static string GetProperty(string name)
             {
                 switch (name ?? "")
@@ -2414,12 +2413,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 throw new ArgumentException(String.Format("Unknown property '{0}'", name ?? "[NULL]"), "name");
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static bool IsSessionActive()
             {
                 return UserSession.Active;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static string GetSessionId()
             {
                 if (UserSession.StatsSession == null)
@@ -2428,47 +2427,47 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return UserSession.StatsSession.SessionId.ToString();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void BeginSession()
             {
                 UserSession.Begin(false);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void EndSession()
             {
                 UserSession.End();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void StartKeyboard()
             {
                 UserInterface.StartKeyboard(_currentBrowser.ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.SystemKB, "", "", "", "", "", false);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void CloseKeyboard()
             {
                 UserInterface.CloseKeyboard();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireRead)]
+            [MethodSecurityAttribute(MethodSecurity.Low)]
             public static bool IsKeyboardShowing()
             {
                 return UserInterface.IsKeyboardShowing();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public static KioBrowserWndType GetKioBrowserWndType()
             {
                 return _currentBrowser.ParentWnd.WndType;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetDataDir()
             {
                 return Globals.DefaultDataDirectory;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetUserDataDir()
             {
                 return Globals.DefaultUserDataDirectory;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetSimpleLooperSettings()
             {
                 KioSettings.UserSession.AttractDisplay attrDispl = null;
@@ -2489,7 +2488,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return "null";
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetToolbarSettings()
             {
                 if (!_currentBrowser.IsToolbar)
@@ -2509,7 +2508,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return retVal;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static int SetDockedElementsVisible(bool? v = null, string name = null, DockedElementTypeMask elTypeMask = (DockedElementTypeMask)(-1), Client.KioBrowserWndType wndTypeMask = KioBrowserWndType.Any)
             {
                 int elCount = 0;
@@ -2577,7 +2576,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 Spacer                                                                          = 1 << 2,
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetHtmlVkSettings()
             {
                 if (!_currentBrowser.ParentWnd.IsKeyboard)
@@ -2586,12 +2585,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return JsonConvert.SerializeObject(Globals.Settings.userInterface.HtmlVirtKBSettings, Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetHtmlVkLanguage()
             {
                 return UserInterface._vkLang;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetHtmlVkLanguage(string v)
             {
                 if (UserInterface._vkLang == v)
@@ -2637,17 +2636,17 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     }
                 }
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)]
+            [MethodSecurityAttribute(MethodSecurity.None)]
             public static string GetPdfViewerSettings()
             {
                 return JsonConvert.SerializeObject(Globals.Settings.userInterface.pdfViewerSettings, Formatting.None, Utils.GetJSONSerializerSettings());;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetMediaCaptureSettings()
             {
                 return JsonConvert.SerializeObject(Globals.Settings.userInterface.mediaCaptureSettings, Formatting.None, Utils.GetJSONSerializerSettings());;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetDriveBrowserSettings()
             {
                 KioSettings.UserInterface.DriveBrowserSettings s = JsonConvert.DeserializeObject<KioSettings.UserInterface.DriveBrowserSettings>(JsonConvert.SerializeObject(Globals.Settings.userInterface.driveBrowserSettings, Formatting.None, Utils.GetJSONSerializerSettings()), Utils.GetJSONSerializerSettings());
@@ -2659,51 +2658,51 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return JsonConvert.SerializeObject(s, Formatting.None, Utils.GetJSONSerializerSettings());
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void LogInfo(string m)
             {
                 Log.Info("[JavaScript] " + m ?? "");
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void LogWarn(string m)
             {
                 Log.Warn("[JavaScript] " + m ?? "");
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void LogErr(string m)
             {
                 Log.Err("[JavaScript] " + m ?? "");
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireNone)] // admin sites can always use this no matter what, others can too for the time being
+            [MethodSecurityAttribute(MethodSecurity.None)] // admin sites can always use this no matter what, others can too for the time being
             public static void _LE(string m)
             {
                 LogErr(m);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void LogDiag(string m)
             {
                 Log.Diag("[JavaScript] " + m ?? "");
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void Exit()
             {
                 KioApp.Exit(false);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool ExitPrompt()
             {
                 return ExitActionHandler(null);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static bool ExitActionHandler(string p)
             {
                 return KioApp.ExitActionHandler(p) == KioApp.ExitActionHandlerResult.Valid;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static Guid? CreateAppLog(string groupName, string message)
             {
                 AppLogEntry appLogEntry = new AppLogEntry() {
@@ -2717,7 +2716,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 return appLogEntry.Id;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static Guid? AddAppLogData(Guid appLogId, string name, string value)
             {
                 AppLogData appLogData = new AppLogData(appLogId) {
@@ -2731,13 +2730,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return appLogData.Id;
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string DoUrlSubstitution(string url, Globals.UrlReplacementMode mode = Globals.UrlReplacementMode.UrlJsEncoded)
             {
                 url = Globals.UrlReplacement.DoUrlSubsitution(url, mode);
                 return url;
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void DoFileOpenDialogResult(string path)
             {
                 UserInterface.DoFileOpenDialogResult(path);
@@ -2746,99 +2745,99 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         internal static class KioVidyo
         {
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void AnswerCall()
             {
                 KioJavaScript.KioVidyo.AnswerCall();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void DeclineCall()
             {
                 KioJavaScript.KioVidyo.DeclineCall();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void Leave()
             {
                 KioJavaScript.KioVidyo.Leave();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetSpeakerVolume(double perc)
             {
                 KioJavaScript.KioVidyo.SetSpeakerVolume(perc);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static double GetSpeakerVolume()
             {
                 return KioJavaScript.KioVidyo.GetSpeakerVolume();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetMicVolume(double perc)
             {
                 KioJavaScript.KioVidyo.SetMicVolume(perc);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static double GetMicVolume()
             {
                 return KioJavaScript.KioVidyo.GetMicVolume();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void MuteSpeaker(bool mute)
             {
                 KioJavaScript.KioVidyo.MuteSpeaker(mute);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static bool IsSpeakerMuted()
             {
                 return KioJavaScript.KioVidyo.IsSpeakerMuted();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void MuteMic(bool mute)
             {
                 KioJavaScript.KioVidyo.MuteMic(mute);
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static bool IsMicMuted()
             {
                 return KioJavaScript.KioVidyo.IsMicMuted();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetPreviewMode(Client.KioVidyo.PreviewMode v)
             {
                 KioJavaScript.KioVidyo.SetPreviewMode(v);
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string CallUserByEmail(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.CallUserByEmail(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string CallUserByDisplayName(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.CallUserByDisplayName(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string CallUserByNumber(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.CallUserByNumber(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string CallUserById(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.CallUserById(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string CallRoomById(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.CallRoomById(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string CallRoomByNumber(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.CallRoomByNumber(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
 
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static string GetUserIdFromEmail(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioVidyo.GetUserIdFromEmail(v), Formatting.None, Utils.GetJSONSerializerSettings());
@@ -2847,17 +2846,17 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         internal static class KioBrironoCF
         {
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static string JoinRoom(string v)
             {
                 return JsonConvert.SerializeObject(Client.KioBrironoCF.JoinRoom(v), Formatting.None, Utils.GetJSONSerializerSettings());
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireExecute)]
+            [MethodSecurityAttribute(MethodSecurity.High)]
             public static void Leave()
             {
                 Client.KioBrironoCF.Leave();
             }
-            [MethodSecurityAttribute(MethodSecurity.RequireCall)]
+            [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetPreview(bool v)
             {
                 Client.KioBrironoCF.SetPreview(v);

@@ -1,8 +1,8 @@
 using System;
 using BRIRONO.Shared.UtilityLib;
-using BRIRONO.Shared.UtilityLib.ActionScheduler;
+using static BRIRONO.Shared.UtilityLib.ActionScheduler;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.DormeRoServer;
+using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client {
 	/// <summary>

@@ -1,9 +1,9 @@
 using System;
 using System.Threading;
 using BRIRONO.Shared.UtilityLib;
-using BRIRONO.Shared.UtilityLib.ActionScheduler;
+using static BRIRONO.Shared.UtilityLib.ActionScheduler;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.DormeRoServer;
+using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client {
 	internal partial class ServerTaskRunner<T,U> :

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using BRIRONO.Shared.UtilityLib;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.InputHandling;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.DormeRo.Licensing;
 

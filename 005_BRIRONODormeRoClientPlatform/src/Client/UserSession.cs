@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using BRIRONO.DormeRo.Client.Platform.Addins;
 using BRIRONO.DormeRo.Client.Platform.Client.Devices;
-using BRIRONO.DormeRo.Client.Platform.Client.Dialogs;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 
@@ -342,7 +341,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             bool rotateCache = false;
             foreach (KioBrowserWnd w in Globals.BrowserWndList)
             {
-                if ((w.WndType & (KioBrowserWndType.MAIN | KioBrowserWndType.SECONDARY)) != 0)
+                if ((w.WndType & (KioBrowserWndType.Main | KioBrowserWndType.Secondary)) != 0)
                 {
                     w.ActiveBrowser.CallDockedToolbars("try{OnSessionBegin('" + StatsSession.SessionId + "')}catch(e){}");
 
@@ -554,7 +553,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             bool rotateCache = false;
             foreach (KioBrowserWnd w in Globals.BrowserWndList)
             {
-                if ((w.WndType & (KioBrowserWndType.MAIN | KioBrowserWndType.SECONDARY)) != 0)
+                if ((w.WndType & (KioBrowserWndType.Main | KioBrowserWndType.Secondary)) != 0)
                 {
                     if ((w.MessageControl != null) && Globals.Settings.userInterface.hidePublicLogOnEndSess)
                     {

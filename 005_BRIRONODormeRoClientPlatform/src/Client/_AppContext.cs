@@ -7,10 +7,8 @@ using System.Web;
 using System.Text.RegularExpressions;
 using BRIRONO.Shared.UtilityLib;
 using Microsoft.Win32;
-using BRIRONO.DormeRo.Client.Platform.Client.Properties;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using BRIRONO.DormeRo.Client.Platform.Shared.Security;
 using BRIRONO.DormeRo.Client.Platform.Shared.UserInput.Keyboard;
 using BRIRONO.DormeRo.Client.Platform.Shared.UserInput.Mouse;
 using BRIRONO.DormeRo.Client.Platform.Addins;
@@ -25,7 +23,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
 
             // Sub-processes load settings and hook exit but skip all kiosk setup, service
             // registration and input hooks.
-            if (Program._subProcType != Program.SubProcTypes.None) {
+            if (Program._subProcType != (int)ConfigSwitches.ProcType.Main) {
                 return;
             }
 
@@ -195,7 +193,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
         }
 
         internal void OnAppExit(object sender, EventArgs e) {
-            if (Program._subProcType == Program.SubProcTypes.None) {
+            if (Program._subProcType == (int)ConfigSwitches.ProcType.Main) {
                 // A null main window means the constructor never finished, so there is nothing of
                 // this process's setup to undo.
                 if (Program._mainWnd == null) {

@@ -6,7 +6,7 @@ using System.Net.Security;
 
 using BRIRONO.DormeRo.Client.Platform.Client;
 using Newtonsoft.Json;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 using System.Text;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared

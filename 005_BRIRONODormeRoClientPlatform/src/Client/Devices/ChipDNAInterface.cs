@@ -1,5 +1,5 @@
 using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using System.Threading;
 

@@ -5,7 +5,7 @@ using System.Threading;
 using static BRIRONO.DormeRo.Client.Platform.Shared.OS_Win;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 using BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport;
 
 using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;

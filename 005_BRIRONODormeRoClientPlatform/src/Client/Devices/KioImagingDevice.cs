@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;
 

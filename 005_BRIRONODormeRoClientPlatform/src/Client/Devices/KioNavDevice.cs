@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO.Ports;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using System.Globalization;
 using System.Timers;

@@ -1,6 +1,6 @@
 using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;
 using BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using System;
 using System.Windows.Forms;

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 
 using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client.Devices

@@ -7,7 +7,7 @@ using System.Threading;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces;
 
