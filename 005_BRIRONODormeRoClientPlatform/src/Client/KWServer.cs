@@ -48,7 +48,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         private static Log.SlidingThrottle _urgentEventMonitorThrottle = new Log.SlidingThrottle((byte)5, (ushort)2 * 60, LogType.Developer_Debugging);
         private static long _urgentEventPumpCounter = (long)0;
-        private static readonly Log.IThrottle _urgentEventPumpThrottle = new Log.ManualThrottle(1, (LogType)Utils.GetHighestTotalEnumValue<LogType>());
+        private static readonly Shared.Logging.Log.IThrottle _urgentEventPumpThrottle = new Shared.Logging.Log.ManualThrottle(1, (LogType)Utils.GetHighestTotalEnumValue<LogType>());
         private static EventLogWatcher _elwUrgentEventMonitor = null;
 
         private static long _shouldShutdown = (long)0;

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Web;
 using System.Windows.Forms;
 using BRIRONO.DormeRo.Client.Platform.Addins;
-using BRIRONO.DormeRo.Client.Platform.KioBrirono;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.Shared.UtilityLib.ExtensionMethods;
@@ -150,7 +149,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 userAgentStr = "|(KioWare Client Platform r" + 1595;
                 if (string.IsNullOrWhiteSpace(settings.browser.userAgentInsert) == false)
                 {
-                    userAgentStr += "; " + Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Globals.UrlReplacementMode.PlainTextUrlEncode);
+                    userAgentStr += "; " + Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.PlainTextUrlEncode);
                 }
                 userAgentStr += ')';
 
@@ -160,7 +159,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             {
                 // With overwrite on, the substituted insert text becomes the whole user agent,
                 // with no product tag or Chrome version added.
-                userAgentStr = Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Globals.UrlReplacementMode.PlainTextUrlEncode);
+                userAgentStr = Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.PlainTextUrlEncode);
             }
 
             pUserAgentProductJs.Set(userAgentStr);

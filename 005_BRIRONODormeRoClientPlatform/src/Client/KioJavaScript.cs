@@ -9,6 +9,7 @@ using BRIRONO.DormeRo.Client.Platform.Client.Devices;
 using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
+using DeviceSupport = BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport;
 using BRIRONO.Shared.UtilityLib;
 using Creditcall.ChipDna.ClientLib;
 using Newtonsoft.Json;
@@ -2407,9 +2408,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 switch (name ?? "")
                 {
                     case "StartPage":
-                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(Globals.Settings.userSession.MainDisplay.startPage, Globals.UrlReplacementMode.UrlJsEncoded);
+                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(Globals.Settings.userSession.MainDisplay.startPage, Shared.Globals.UrlReplacementMode.UrlJsEncoded);
                     case "DefaultPage":
-                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(_currentBrowser.GetDefaultPage(), Globals.UrlReplacementMode.UrlJsEncoded);
+                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(_currentBrowser.GetDefaultPage(), Shared.Globals.UrlReplacementMode.UrlJsEncoded);
                 }
                 throw new ArgumentException(String.Format("Unknown property '{0}'", name ?? "[NULL]"), "name");
             }
@@ -2503,7 +2504,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 string retVal = JsonConvert.SerializeObject(dui, Formatting.None, Utils.GetJSONSerializerSettings());
 
-                retVal = Globals.UrlReplacement.DoUrlSubsitution(retVal, Globals.UrlReplacementMode.UrlJsEncoded);
+                retVal = Shared.Globals.UrlReplacement.DoUrlSubsitution(retVal, Shared.Globals.UrlReplacementMode.UrlJsEncoded);
 
                 return retVal;
             }
@@ -2650,10 +2651,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             public static string GetDriveBrowserSettings()
             {
                 KioSettings.UserInterface.DriveBrowserSettings s = JsonConvert.DeserializeObject<KioSettings.UserInterface.DriveBrowserSettings>(JsonConvert.SerializeObject(Globals.Settings.userInterface.driveBrowserSettings, Formatting.None, Utils.GetJSONSerializerSettings()), Utils.GetJSONSerializerSettings());
-                s.defaultRoot.path = DoUrlSubstitution(s.defaultRoot.path, Globals.UrlReplacementMode.AsIs);
+                s.defaultRoot.path = DoUrlSubstitution(s.defaultRoot.path, Shared.Globals.UrlReplacementMode.AsIs);
                 foreach (KioSettings.UserInterface.DriveBrowserSettings.RootPath rp in s.roots)
                 {
-                    rp.path = DoUrlSubstitution(rp.path, Globals.UrlReplacementMode.AsIs);
+                    rp.path = DoUrlSubstitution(rp.path, Shared.Globals.UrlReplacementMode.AsIs);
                 }
                 return JsonConvert.SerializeObject(s, Formatting.None, Utils.GetJSONSerializerSettings());
             }
@@ -2731,9 +2732,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             }
 
             [MethodSecurityAttribute(MethodSecurity.Medium)]
-            public static string DoUrlSubstitution(string url, Globals.UrlReplacementMode mode = Globals.UrlReplacementMode.UrlJsEncoded)
+            public static string DoUrlSubstitution(string url, Shared.Globals.UrlReplacementMode mode = Shared.Globals.UrlReplacementMode.UrlJsEncoded)
             {
-                url = Globals.UrlReplacement.DoUrlSubsitution(url, mode);
+                url = Shared.Globals.UrlReplacement.DoUrlSubsitution(url, mode);
                 return url;
             }
             [MethodSecurityAttribute(MethodSecurity.High)]

@@ -86,7 +86,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         }
         internal static bool ExitAtEndSession { get; set; }
 
-        public static Platform.Shared.DormeRoServer.ClientStatsSession StatsSession { get; private set; }
+        public static Platform.Shared.KioWareServer.ClientStatsSession StatsSession { get; private set; }
 
         public static int SessionPageCounter { get; set; }
         public static int SessionPrintCounter { get; set; }
@@ -314,8 +314,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             SessionPageCounter = 0;
             Globals.RuntimeStats.OnSessionBegin(_sessionBeginTime);
 
-            StatsSession = new Platform.Shared.DormeRoServer.ClientStatsSession();
-            DormeRoServer.ClientStatsHelper.InsertSession(StatsSession);
+            StatsSession = new Platform.Shared.KioWareServer.ClientStatsSession();
+            Shared.KioWareServer.ClientStatsHelper.InsertSession(StatsSession);
             AddinManager.OnSessionBegin(StatsSession.SessionId);
             
             // Session data is cleared here only when leaving an attract screen. Otherwise End has
@@ -497,7 +497,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             
             if (StatsSession != null)
             {
-                DormeRoServer.ClientStatsHelper.EndSession(StatsSession);
+                Shared.KioWareServer.ClientStatsHelper.EndSession(StatsSession);
                 StatsSession = null;
             }
 

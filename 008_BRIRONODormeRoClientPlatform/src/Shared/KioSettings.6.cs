@@ -38,7 +38,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 			{
 				[Description("[Disabled]")] None = 0,
 				[Description("Legacy Keyboard")] Legacy = 1,
-				[Description("Use HTML Keyboard")] HTML = 2
+				[Description("Use HTML Keyboard")] HTML = 2,
+				/// <summary>Not a setting: the keyboard that the settings choose.</summary>
+				Default = 0xFFFFFFFF
 			};
 
 			#region Context Menu Settings

@@ -457,5 +457,248 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         public static extern IntPtr FindWindow(string className, string windowName);
 
         #endregion
+        #region Client: windows, messages, power and the session
+
+        public const uint WM_PAINT = 0x000F;
+        public const uint WM_CLOSE = 0x0010;
+        public const uint WM_ERASEBKGND = 0x0014;
+        public const uint WM_SYSCOMMAND = 0x0112;
+        public const uint WM_LBUTTONDOWN = 0x0201;
+        public const int SC_MONITORPOWER = 0xF170;
+        public const int MONITOR_ON = -1;
+        public const int MONITOR_OFF = 2;
+        public const int GWLP_WNDPROC = -4;
+        public const uint SPIF_SENDCHANGE = 0x0002;
+        public const uint SEM_FAILCRITICALERRORS = 0x0001;
+        public const uint SEM_NOGPFAULTERRORBOX = 0x0002;
+        public const uint SEM_NOOPENFILEERRORBOX = 0x8000;
+
+        public enum SystemParametersInfoConstants : uint
+        {
+            SPI_GETSCREENSAVEACTIVE = 0x0010,
+            SPI_SETSCREENSAVEACTIVE = 0x0011,
+        }
+
+        [Flags]
+        public enum ExecutionState : uint
+        {
+            SystemRequired = 0x00000001,
+            DisplayRequired = 0x00000002,
+            AwayModeRequired = 0x00000040,
+            Continuous = 0x80000000,
+        }
+
+        public delegate IntPtr WndProcDelegate(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+        public delegate bool EnumWindowsDelegate(IntPtr hWnd, IntPtr lParam);
+
+        [DllImport("kernel32.dll")]
+        public static extern uint SetErrorMode(uint mode);
+
+        [DllImport("kernel32.dll")]
+        public static extern bool FreeConsole();
+
+        [DllImport("kernel32.dll")]
+        public static extern ExecutionState SetThreadExecutionState(ExecutionState flags);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern bool SetProp(IntPtr hWnd, string name, IntPtr data);
+
+        [DllImport("user32.dll")]
+        public static extern bool EnumWindows(EnumWindowsDelegate callback, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        public static extern bool ShowWindow(IntPtr hWnd, int cmdShow);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);
+
+        [DllImport("user32.dll")]
+        public static extern bool GetUpdateRect(IntPtr hWnd, ref RECT rect, bool erase);
+
+        [DllImport("user32.dll")]
+        public static extern bool ValidateRect(IntPtr hWnd, ref RECT rect);
+
+        [DllImport("user32.dll")]
+        public static extern bool InvalidateRect(IntPtr hWnd, ref RECT rect, bool erase);
+
+        [DllImport("user32.dll")]
+        public static extern bool UpdateWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr CallWindowProc(IntPtr prevWndProc, IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll", EntryPoint = "SetWindowLongPtr")]
+        private static extern IntPtr SetWindowLongPtr64(IntPtr hWnd, int index, IntPtr value);
+
+        [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
+        private static extern IntPtr SetWindowLong32(IntPtr hWnd, int index, IntPtr value);
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowLongPtr")]
+        private static extern IntPtr GetWindowLongPtr64(IntPtr hWnd, int index);
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
+        private static extern IntPtr GetWindowLong32(IntPtr hWnd, int index);
+
+        /// <summary>SetWindowLongPtr on 64-bit Windows, SetWindowLong on 32-bit.</summary>
+        public static IntPtr SetWindowLong(IntPtr hWnd, int index, IntPtr value)
+        {
+            return IntPtr.Size == 8 ? SetWindowLongPtr64(hWnd, index, value) : SetWindowLong32(hWnd, index, value);
+        }
+
+        public static IntPtr GetWindowLong(IntPtr hWnd, int index)
+        {
+            return IntPtr.Size == 8 ? GetWindowLongPtr64(hWnd, index) : GetWindowLong32(hWnd, index);
+        }
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowText", CharSet = CharSet.Unicode)]
+        private static extern int GetWindowTextNative(IntPtr hWnd, StringBuilder text, int maxCount);
+
+        [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
+        private static extern int GetClassNameNative(IntPtr hWnd, StringBuilder name, int maxCount);
+
+        /// <summary>The window's title, at most maxLength characters.</summary>
+        public static string GetWindowText(IntPtr hWnd, int maxLength)
+        {
+            var text = new StringBuilder(maxLength + 1);
+            GetWindowTextNative(hWnd, text, text.Capacity);
+            return text.ToString();
+        }
+
+        public static string GetClassName(IntPtr hWnd, int maxLength)
+        {
+            var name = new StringBuilder(maxLength + 1);
+            GetClassNameNative(hWnd, name, name.Capacity);
+            return name.ToString();
+        }
+
+        [DllImport("user32.dll")]
+        public static extern bool SystemParametersInfo(SystemParametersInfoConstants action, uint param, ref bool value, uint winIni);
+
+        [DllImport("user32.dll")]
+        public static extern bool SystemParametersInfo(SystemParametersInfoConstants action, uint param, IntPtr value, uint winIni);
+
+        [DllImport("user32.dll")]
+        public static extern uint MsgWaitForMultipleObjects(uint count, IntPtr[] handles, bool waitAll, int milliseconds, uint wakeMask);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct LASTINPUTINFO
+        {
+            public uint cbSize;
+            public uint dwTime;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
+
+        /// <summary>The tick count of the last keyboard or mouse input in the session.</summary>
+        public static uint GetLastInputTimeVal()
+        {
+            var info = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf(typeof(LASTINPUTINFO)) };
+            GetLastInputInfo(ref info);
+            return info.dwTime;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern short GetKeyState(int virtualKey);
+
+        /// <summary>The modifier keys held down now.</summary>
+        public static UserInput.Keyboard.KeyMod GetKeyMod()
+        {
+            var mods = UserInput.Keyboard.KeyMod.None;
+            if (GetKeyState(0xA2) < 0) mods |= UserInput.Keyboard.KeyMod.CtrlL;
+            if (GetKeyState(0xA3) < 0) mods |= UserInput.Keyboard.KeyMod.CtrlR;
+            if (GetKeyState(0xA4) < 0) mods |= UserInput.Keyboard.KeyMod.AltL;
+            if (GetKeyState(0xA5) < 0) mods |= UserInput.Keyboard.KeyMod.AltR;
+            if (GetKeyState(0x5B) < 0) mods |= UserInput.Keyboard.KeyMod.WinL;
+            if (GetKeyState(0x5C) < 0) mods |= UserInput.Keyboard.KeyMod.WinR;
+            if (GetKeyState(0xA0) < 0) mods |= UserInput.Keyboard.KeyMod.ShiftL;
+            if (GetKeyState(0xA1) < 0) mods |= UserInput.Keyboard.KeyMod.ShiftR;
+            return mods;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern int ShowCursor(bool show);
+
+        /// <summary>Shows or hides the mouse pointer, whatever the display count was.</summary>
+        public static bool CursorVisible
+        {
+            set
+            {
+                if (value)
+                    while (ShowCursor(true) < 0) { }
+                else
+                    while (ShowCursor(false) >= 0) { }
+            }
+        }
+
+        /// <summary>The string form of the SID of the user that the process runs as.</summary>
+        public static string GetProcSid(IntPtr processHandle)
+        {
+            IntPtr token;
+            if (!OpenProcessTokenNative(processHandle, (uint)TokenAccessLevels.Query, out token))
+                throw new Win32Exception();
+            try
+            {
+                using (var identity = new WindowsIdentity(token))
+                    return identity.User.Value;
+            }
+            finally
+            {
+                CloseHandle(token);
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
+        private struct TOKEN_PRIVILEGES
+        {
+            public int PrivilegeCount;
+            public long Luid;
+            public int Attributes;
+        }
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool LookupPrivilegeValue(string systemName, string name, out long luid);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool AdjustTokenPrivileges(IntPtr token, bool disableAll, ref TOKEN_PRIVILEGES newState, int length, IntPtr previous, IntPtr returnLength);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool ExitWindowsEx(uint flags, uint reason);
+
+        private const uint EWX_LOGOFF = 0x0, EWX_SHUTDOWN = 0x1, EWX_REBOOT = 0x2, EWX_FORCE = 0x4, EWX_POWEROFF = 0x8;
+
+        /// <summary>Ends the Windows session, with the shutdown privilege enabled first.</summary>
+        private static bool ExitWindows(uint flags, bool force)
+        {
+            IntPtr token;
+            if (OpenProcessTokenNative(Process.GetCurrentProcess().Handle, (uint)(TokenAccessLevels.AdjustPrivileges | TokenAccessLevels.Query), out token))
+            {
+                var privileges = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = 2 /* SE_PRIVILEGE_ENABLED */ };
+                if (LookupPrivilegeValue(null, "SeShutdownPrivilege", out privileges.Luid))
+                    AdjustTokenPrivileges(token, false, ref privileges, 0, IntPtr.Zero, IntPtr.Zero);
+                CloseHandle(token);
+            }
+            return ExitWindowsEx(flags | (force ? EWX_FORCE : 0), 0);
+        }
+
+        public static bool RebootWindows(bool force) { return ExitWindows(EWX_REBOOT, force); }
+
+        public static bool ShutDownWindows(bool force) { return ExitWindows(EWX_SHUTDOWN | EWX_POWEROFF, force); }
+
+        public static bool LogOffWindows(bool force) { return ExitWindows(EWX_LOGOFF, force); }
+
+        #endregion
     }
 }
