@@ -149,7 +149,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 userAgentStr = "|(KioWare Client Platform r" + 1595;
                 if (string.IsNullOrWhiteSpace(settings.browser.userAgentInsert) == false)
                 {
-                    userAgentStr += "; " + Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.PlainTextUrlEncode);
+                    userAgentStr += "; " + Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.UriUnescaped);
                 }
                 userAgentStr += ')';
 
@@ -159,7 +159,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             {
                 // With overwrite on, the substituted insert text becomes the whole user agent,
                 // with no product tag or Chrome version added.
-                userAgentStr = Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.PlainTextUrlEncode);
+                userAgentStr = Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.UriUnescaped);
             }
 
             pUserAgentProductJs.Set(userAgentStr);

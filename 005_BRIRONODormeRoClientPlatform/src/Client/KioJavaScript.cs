@@ -2408,9 +2408,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 switch (name ?? "")
                 {
                     case "StartPage":
-                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(Globals.Settings.userSession.MainDisplay.startPage, Shared.Globals.UrlReplacementMode.UrlJsEncoded);
+                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(Globals.Settings.userSession.MainDisplay.startPage, Shared.Globals.UrlReplacementMode.UriUnescaped);
                     case "DefaultPage":
-                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(_currentBrowser.GetDefaultPage(), Shared.Globals.UrlReplacementMode.UrlJsEncoded);
+                        return KioJavaScript.KioApp_JS.DoUrlSubstitution(_currentBrowser.GetDefaultPage(), Shared.Globals.UrlReplacementMode.UriUnescaped);
                 }
                 throw new ArgumentException(String.Format("Unknown property '{0}'", name ?? "[NULL]"), "name");
             }
@@ -2504,7 +2504,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 string retVal = JsonConvert.SerializeObject(dui, Formatting.None, Utils.GetJSONSerializerSettings());
 
-                retVal = Shared.Globals.UrlReplacement.DoUrlSubsitution(retVal, Shared.Globals.UrlReplacementMode.UrlJsEncoded);
+                retVal = Shared.Globals.UrlReplacement.DoUrlSubsitution(retVal, Shared.Globals.UrlReplacementMode.UriUnescaped);
 
                 return retVal;
             }
@@ -2651,10 +2651,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             public static string GetDriveBrowserSettings()
             {
                 KioSettings.UserInterface.DriveBrowserSettings s = JsonConvert.DeserializeObject<KioSettings.UserInterface.DriveBrowserSettings>(JsonConvert.SerializeObject(Globals.Settings.userInterface.driveBrowserSettings, Formatting.None, Utils.GetJSONSerializerSettings()), Utils.GetJSONSerializerSettings());
-                s.defaultRoot.path = DoUrlSubstitution(s.defaultRoot.path, Shared.Globals.UrlReplacementMode.AsIs);
+                s.defaultRoot.path = DoUrlSubstitution(s.defaultRoot.path, Shared.Globals.UrlReplacementMode.Local);
                 foreach (KioSettings.UserInterface.DriveBrowserSettings.RootPath rp in s.roots)
                 {
-                    rp.path = DoUrlSubstitution(rp.path, Shared.Globals.UrlReplacementMode.AsIs);
+                    rp.path = DoUrlSubstitution(rp.path, Shared.Globals.UrlReplacementMode.Local);
                 }
                 return JsonConvert.SerializeObject(s, Formatting.None, Utils.GetJSONSerializerSettings());
             }
@@ -2732,7 +2732,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             }
 
             [MethodSecurityAttribute(MethodSecurity.Medium)]
-            public static string DoUrlSubstitution(string url, Shared.Globals.UrlReplacementMode mode = Shared.Globals.UrlReplacementMode.UrlJsEncoded)
+            public static string DoUrlSubstitution(string url, Shared.Globals.UrlReplacementMode mode = Shared.Globals.UrlReplacementMode.UriUnescaped)
             {
                 url = Shared.Globals.UrlReplacement.DoUrlSubsitution(url, mode);
                 return url;

@@ -25,7 +25,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 			try
 			{
 				KioMessageControl.ShowMessage("Checking remote settings file.");
-				remoteFileUrl = Shared.Globals.UrlReplacement.DoUrlSubsitution(remoteFileUrl, Shared.Globals.UrlReplacementMode.Http);
+				remoteFileUrl = Shared.Globals.UrlReplacement.DoUrlSubsitution(remoteFileUrl, Shared.Globals.UrlReplacementMode.UriEscaped);
 
 				// Check if this is a local file
 				var uri = new Uri(remoteFileUrl);

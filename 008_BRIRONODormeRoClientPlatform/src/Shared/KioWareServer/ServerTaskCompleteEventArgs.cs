@@ -13,6 +13,6 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
 
         public bool Success { get; private set; }
         public T Result { get; private set; }
-        public TimeSpan? NextWork { get; private set; }
+        public TimeSpan? NextWork { get; set; }
     }
 }
