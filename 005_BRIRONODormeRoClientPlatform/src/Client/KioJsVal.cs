@@ -228,6 +228,15 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			return values;
 		}
 
+		/// <summary>Gives back the value's own buffer (not those of its elements); it is left Invalid.</summary>
+		public void Free()
+		{
+			if (type >= KioJsValType.String)
+				FreeSelf();
+			else
+				SetInvalid();
+		}
+
 		private void FreeSelf()
 		{
 			IntPtr p = v;
