@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace BRIRONO.DormeRo.Client.Platform.Shared
 {
@@ -11,9 +10,6 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         private const uint SWP_NOZORDER = 0x0004;
         private const uint SWP_NOACTIVATE = 0x0010;
 
-        [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);
-
         public IntPtr Handle { get; private set; }
 
         public KioNativeWnd(IntPtr handle)
@@ -24,7 +20,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         /// <summary>Moves and sizes the window; false when Windows refuses (see GetLastWin32Error).</summary>
         public bool SetBounds(int x, int y, int w, int h)
         {
-            return SetWindowPos(Handle, IntPtr.Zero, x, y, w, h, SWP_NOZORDER | SWP_NOACTIVATE);
+            return OS_Win.SetWindowPos(Handle, IntPtr.Zero, x, y, w, h, SWP_NOZORDER | SWP_NOACTIVATE);
         }
     }
 }
