@@ -1,3 +1,4 @@
+using BRIRONO.DormeRo.Client.Platform.Client;
 using static BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
 using System;
 using System.Reflection;

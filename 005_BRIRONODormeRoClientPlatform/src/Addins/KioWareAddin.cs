@@ -4,10 +4,10 @@ using BRIRONO.DormeRo.Client.Platform.Addins;
 namespace BRIRONO.DormeRo.Client.Platform.Addins
 {
     /// <summary>
-    /// Wraps another IKioWareAddin so the host gets null or Guid.Empty from the identity getters
+    /// Wraps another IDormeRoAddin so the host gets null or Guid.Empty from the identity getters
     /// instead of the wrapped add-in's exceptions.
     /// </summary>
-    class KioWareAddin : KioMarshalByRefObject, IKioWareAddin
+    class DormeRoAddin : KioMarshalByRefObject, IDormeRoAddin
     {
         /// <summary>
         /// Infinite lifetime keeps this object alive for as long as the host holds it.
@@ -20,13 +20,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
             }
         }
 
-        public IKioWareAddin Addin
+        public IDormeRoAddin Addin
         {
             get;
             private set;
         }
 
-        public IKioWareHost Host
+        public IDormeRoHost Host
         {
             get;
             set;
@@ -89,7 +89,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                 }
             }
         }
-        public void Load(IKioWareHost host)
+        public void Load(IDormeRoHost host)
         {
             try
             {
@@ -120,7 +120,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
         /// Must run before any other member; until then Addin is null and Load or UnLoad throw,
         /// while the getters fall back to their defaults.
         /// </summary>
-        public void Init(IKioWareAddin addin)
+        public void Init(IDormeRoAddin addin)
         {
             Addin = addin;
             AddinTypeName = addin.GetType().FullName;

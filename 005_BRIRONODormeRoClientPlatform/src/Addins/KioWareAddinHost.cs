@@ -13,7 +13,7 @@ using System.Reflection;
 
 namespace BRIRONO.DormeRo.Client.Platform.Addins
 {
-    internal class KioWareAddinHost : KioMarshalByRefObject, IKioWareHost
+    internal class DormeRoAddinHost : KioMarshalByRefObject, IDormeRoHost
     {
         #region Object lifetime
 
@@ -31,13 +31,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
         #endregion
 
-        #region IKioWareHost implementation
+        #region IDormeRoHost implementation
 
         /// <summary>
         /// The proxy, not the host-side helper, is what the add-in gets, so every call from the
         /// add-in crosses into the host domain through it.
         /// </summary>
-        public IKioWareAddin Addin { get; private set; }
+        public IDormeRoAddin Addin { get; private set; }
         public Version Version { get; private set; }
         /// <summary>
         /// Fixed revision reported to add-ins, independent of Version.
@@ -49,7 +49,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
         public IScriptManager ScriptManager { get; private set; }
         public IBrowserManager BrowserManager { get; private set; }
         public ISettingsManager SettingsManager { get; private set; }
-        public IKioWareServer KioWareServer { get; private set; }
+        public IDormeRoServer DormeRoServer { get; private set; }
         public IExitManager ExitManager { get; private set; }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
         /// proxy calls back into the helper living in the host domain. Every helper/proxy pair is
         /// cross-linked before the proxy is published on this host.
         /// </summary>
-        public void Init(IKioWareAddin addin, AppDomain addinDomain)
+        public void Init(IDormeRoAddin addin, AppDomain addinDomain)
         {
             this.Addin = addin;
             // Taken from the file version of the executing assembly, not its assembly version, so
@@ -115,11 +115,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
             var settingsManager = new SettingsManagerHelper();
             var smProxy = (SettingsManagerHelperProxy)addinDomain.CreateInstanceAndUnwrap(typeof(SettingsManagerHelperProxy).Assembly.FullName, typeof(SettingsManagerHelperProxy).FullName);
 
-            // The add-in must be a KioWareAddin here; any other implementation makes the cast
+            // The add-in must be a DormeRoAddin here; any other implementation makes the cast
             // yield null and Init throws at this line. The path is the add-in path plus the
             // suffix, e.g. "C:\Addins\Foo.dll" becomes "C:\Addins\Foo.dll.kwaddinconf". It is set
             // before Instance so the proxy is complete once published.
-            smProxy.SettingsFilePath = (addin as KioWareAddin).AddinPath + ".kwaddinconf";
+            smProxy.SettingsFilePath = (addin as DormeRoAddin).AddinPath + ".kwaddinconf";
             settingsManager.Proxy = smProxy;
             smProxy.Instance = settingsManager;
             SettingsManager = smProxy;
@@ -133,7 +133,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
             kws.Proxy = kwsp;
             kwsp.Instance = kws;
-            KioWareServer = kwsp;
+            DormeRoServer = kwsp;
 
             #endregion
 
@@ -412,7 +412,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                     return _GlobalCustomJavaScript;
                 }
                 // Only accepted while AddinManager.Loading is true, that is during
-                // IKioWareAddin.Load. Outside it the exception is caught and logged, the value
+                // IDormeRoAddin.Load. Outside it the exception is caught and logged, the value
                 // stays as it was and the caller sees no error.
                 set
                 {
@@ -420,7 +420,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                     {
                         if(!AddinManager.Loading)
                         {
-                            throw new InvalidOperationException("set_GlobalCustomJavaScript cannot be called outside of IKioWareAddin.Load.");
+                            throw new InvalidOperationException("set_GlobalCustomJavaScript cannot be called outside of IDormeRoAddin.Load.");
                         }
 
 
@@ -447,7 +447,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                     {
                         if (!AddinManager.Loading)
                         {
-                            throw new InvalidOperationException("set_GlobalCustomInlineJavaScript cannot be called outside of IKioWareAddin.Load.");
+                            throw new InvalidOperationException("set_GlobalCustomInlineJavaScript cannot be called outside of IDormeRoAddin.Load.");
                         }
 
                         _GlobalCustomInlineJavaScript = value;
@@ -473,7 +473,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                     {
                         if (!AddinManager.Loading)
                         {
-                            throw new InvalidOperationException("set_GlobalExecutedJavaScript cannot be called outside of IKioWareAddin.Load.");
+                            throw new InvalidOperationException("set_GlobalExecutedJavaScript cannot be called outside of IDormeRoAddin.Load.");
                         }
 
                         _GlobalExecutedJavaScript = value;
@@ -514,7 +514,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                 {
                     if (!AddinManager.Loading)
                     {
-                        throw new InvalidOperationException("RegisterJavaScriptInterface cannot be called outside of IKioWareAddin.Load.");
+                        throw new InvalidOperationException("RegisterJavaScriptInterface cannot be called outside of IDormeRoAddin.Load.");
                     }
 
                     if(proxy == null)
@@ -1413,7 +1413,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
         #region KioWareServerHelper inner class
 
-        public class KioWareServerHelper : KioMarshalByRefObject, IKioWareServer
+        public class KioWareServerHelper : KioMarshalByRefObject, IDormeRoServer
         {
             #region Object lifetime
 
@@ -1433,7 +1433,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
             #endregion
 
-            #region IKioWareServer Implementation
+            #region IDormeRoServer Implementation
 
             /// <summary>
             /// Runs on the main thread. A null group or message is stored as "". The session id is
@@ -1510,7 +1510,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
         #region KioWareServerHelperProxy inner class
 
-        public class KioWareServerHelperProxy : KioMarshalByRefObject, IKioWareServer
+        public class KioWareServerHelperProxy : KioMarshalByRefObject, IDormeRoServer
         {
             #region Object lifetime
 
@@ -1530,7 +1530,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
             #endregion
 
-            #region IKioWareServer Implementation
+            #region IDormeRoServer Implementation
 
             /// <summary>
             /// Errors crossing into the host are logged and turned into null, the same result as a
@@ -1595,7 +1595,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
             /// Posts the exit message and returns; the exit itself happens later when that message
             /// is handled.
             /// </summary>
-            public void ExitKioWare()
+            public void ExitDormeRo()
             {
                 Client.KioApp.PostExitMsg();
             }
@@ -1620,7 +1620,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
             /// starts. RestartAfterExit is set before Exit so the exit path already sees the
             /// restart request.
             /// </summary>
-            public void RestartKioWare(bool waitForSessionEnd = false)
+            public void RestartDormeRo(bool waitForSessionEnd = false)
             {
                 EventInvoker.RaiseAsync<bool>((wfse) =>
                 {
@@ -1809,9 +1809,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
             /// Each of these passes straight through to the host-side helper; any exception from
             /// the helper reaches the add-in unchanged.
             /// </summary>
-            public void ExitKioWare()
+            public void ExitDormeRo()
             {
-                Instance.ExitKioWare();
+                Instance.ExitDormeRo();
             }
 
             public bool ProcessPassword(string password = null)
@@ -1819,9 +1819,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                 return Instance.ProcessPassword(password);
             }
 
-            public void RestartKioWare(bool waitForSessionEnd = false)
+            public void RestartDormeRo(bool waitForSessionEnd = false)
             {
-                Instance.RestartKioWare(waitForSessionEnd);
+                Instance.RestartDormeRo(waitForSessionEnd);
             }
             #endregion
         }
