@@ -8,7 +8,7 @@ using System.Windows.Forms.VisualStyles;
 using Newtonsoft.Json;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using VGUClientLogic.Vidyo32;
+using static VGUClientLogic.Vidyo32;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client
 {

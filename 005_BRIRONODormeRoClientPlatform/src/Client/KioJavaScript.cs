@@ -2749,62 +2749,62 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void AnswerCall()
             {
-                KioJavaScript.KioVidyo.AnswerCall();
+                Client.KioVidyo.AnswerCall();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void DeclineCall()
             {
-                KioJavaScript.KioVidyo.DeclineCall();
+                Client.KioVidyo.DeclineCall();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void Leave()
             {
-                KioJavaScript.KioVidyo.Leave();
+                Client.KioVidyo.Leave();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetSpeakerVolume(double perc)
             {
-                KioJavaScript.KioVidyo.SetSpeakerVolume(perc);
+                Client.KioVidyo.SetSpeakerVolume(perc);
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static double GetSpeakerVolume()
             {
-                return KioJavaScript.KioVidyo.GetSpeakerVolume();
+                return Client.KioVidyo.GetSpeakerVolume();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetMicVolume(double perc)
             {
-                KioJavaScript.KioVidyo.SetMicVolume(perc);
+                Client.KioVidyo.SetMicVolume(perc);
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static double GetMicVolume()
             {
-                return KioJavaScript.KioVidyo.GetMicVolume();
+                return Client.KioVidyo.GetMicVolume();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void MuteSpeaker(bool mute)
             {
-                KioJavaScript.KioVidyo.MuteSpeaker(mute);
+                Client.KioVidyo.MuteSpeaker(mute);
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static bool IsSpeakerMuted()
             {
-                return KioJavaScript.KioVidyo.IsSpeakerMuted();
+                return Client.KioVidyo.IsSpeakerMuted();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void MuteMic(bool mute)
             {
-                KioJavaScript.KioVidyo.MuteMic(mute);
+                Client.KioVidyo.MuteMic(mute);
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static bool IsMicMuted()
             {
-                return KioJavaScript.KioVidyo.IsMicMuted();
+                return Client.KioVidyo.IsMicMuted();
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void SetPreviewMode(Client.KioVidyo.PreviewMode v)
             {
-                KioJavaScript.KioVidyo.SetPreviewMode(v);
+                Client.KioVidyo.SetPreviewMode(v);
             }
 
             [MethodSecurityAttribute(MethodSecurity.Medium)]

@@ -89,6 +89,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 {
                     throw new Exception("Error starting Vidyo client: " + resultStart);
                 }
+                InitPortalService();
             }
             catch (Exception e)
             {
@@ -123,6 +124,27 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         /// </summary>
         static VidyoClientOutEventCallback vidyoMsgDelegate = OnVidyoMessage;
         static VidyoPortalWithAuthentication _portalService;
+
+        static void OnVidyoMessage(VidyoClientOutEvent e, IntPtr param, uint paramSize, IntPtr data)
+        {
+            switch (e)
+            {
+                case VidyoClientOutEvent.VIDYO_CLIENT_OUT_EVENT_CONFERENCE_ACTIVE:
+                    _callActive = true;
+                    break;
+                case VidyoClientOutEvent.VIDYO_CLIENT_OUT_EVENT_CONFERENCE_ENDED:
+                    _callActive = false;
+                    KioVidyo.MainWnd?.BeginInvoke(new Action(() => KioVidyo.MainWnd.Hide()));
+                    break;
+                case VidyoClientOutEvent.VIDYO_CLIENT_OUT_EVENT_PORTAL_SERVICE:
+                    var res = (Vidyo.VidyoClientOutEventPortalService)Marshal.PtrToStructure(param, typeof(Vidyo.VidyoClientOutEventPortalService));
+                    if (res.directCall.error != VidyoClientError.VIDYO_CLIENT_ERROR_OK)
+                    {
+                        Log.Err("Portal service request " + res.directCall.requestId + " failed: " + res.directCall.error + ", HTTP " + res.directCall.httpStatusCode);
+                    }
+                    break;
+            }
+        }
 
         unsafe static uint SetConfig()
         {
@@ -232,12 +254,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             Vidyo.SendRequest(inOut, r, Marshal.SizeOf(data));
         }
 
-        public static double GetSpeakerVolume(VidyoClientRequest req)
+        public static double GetSpeakerVolume()
         {
             return GetVolume(VidyoClientRequest.VIDYO_CLIENT_REQUEST_GET_VOLUME_AUDIO_OUT);
         }
 
-        public static double GetMicVolume(VidyoClientRequest req)
+        public static double GetMicVolume()
         {
             return GetVolume(VidyoClientRequest.VIDYO_CLIENT_REQUEST_GET_VOLUME_AUDIO_IN);
         }

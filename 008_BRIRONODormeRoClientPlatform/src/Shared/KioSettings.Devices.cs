@@ -41,6 +41,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 				{
 					type = MonitoredDeviceTypes.SystemBattery;
 				}
+
+				private bool _observeMinWhileCharging;
+				public bool observeMinWhileCharging { get { return _observeMinWhileCharging; } set { _observeMinWhileCharging = value; OnPropertyChanged("observeMinWhileCharging"); } }
+
+				private int _minBatteryThreshold;
+				public int minBatteryThreshold { get { return _minBatteryThreshold; } set { _minBatteryThreshold = value; OnPropertyChanged("minBatteryThreshold"); } }
 			}
 
 			public class WatchportT_H : MonitoredDevice
@@ -49,6 +55,33 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 				{
 					type = MonitoredDeviceTypes.WatchportTH;
 				}
+
+				public enum TempUnit
+				{
+					[Description("Celsius")] Celsius = 0,
+					[Description("Fahrenheit")] Fahrenheit
+				}
+
+				private TempUnit _tempUnit;
+				public TempUnit tempUnit { get { return _tempUnit; } set { _tempUnit = value; OnPropertyChanged("tempUnit"); } }
+
+				private double _minTemp;
+				public double minTemp { get { return _minTemp; } set { _minTemp = value; OnPropertyChanged("minTemp"); } }
+
+				private double _maxTemp;
+				public double maxTemp { get { return _maxTemp; } set { _maxTemp = value; OnPropertyChanged("maxTemp"); } }
+
+				private int _minHumid;
+				public int minHumid { get { return _minHumid; } set { _minHumid = value; OnPropertyChanged("minHumid"); } }
+
+				private int _maxHumid;
+				public int maxHumid { get { return _maxHumid; } set { _maxHumid = value; OnPropertyChanged("maxHumid"); } }
+
+				private int _slewRate;
+				public int slewRate { get { return _slewRate; } set { _slewRate = value; OnPropertyChanged("slewRate"); } }
+
+				private System.TimeSpan _readTimeout;
+				public System.TimeSpan readTimeout { get { return _readTimeout; } set { _readTimeout = value; OnPropertyChanged("readTimeout"); } }
 			}
 		}
 	}

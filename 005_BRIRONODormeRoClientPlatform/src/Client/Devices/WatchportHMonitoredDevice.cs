@@ -26,8 +26,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         /// Poll errors go through this throttle, so a sensor that keeps failing does not log on
         /// every 30-second poll.
         /// </summary>
-        readonly Log.IThrottle pollErrLogThrottle = 
-            new Log.SimpleThrottle(
+        readonly Shared.Logging.Log.IThrottle pollErrLogThrottle = 
+            new Shared.Logging.Log.SimpleThrottle(
                 120, 
                 LogType.KioError | LogType.ConsoleError | LogType.File
             );
@@ -69,11 +69,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             // -40..85 C. Any other unit stops construction.
             switch (this.tempUnit)
             {
-                case WatchportT_H.TempUnit.FAHRENHEIT:
+                case WatchportT_H.TempUnit.Fahrenheit:
                     this.minTemp = Math.Max(-40, Math.Min(185, devSetts.minTemp));
                     this.maxTemp = Math.Max(-40, Math.Min(185, devSetts.maxTemp));
                     break;
-                case WatchportT_H.TempUnit.CELSIUS:
+                case WatchportT_H.TempUnit.Celsius:
                     this.minTemp = Math.Max(-40, Math.Min(85, devSetts.minTemp));
                     this.maxTemp = Math.Max(-40, Math.Min(85, devSetts.maxTemp));
                     break;
@@ -216,7 +216,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
 
                 // The temperature command comes first, so res[0] is always the temperature and
                 // res[1] the humidity.
-                commands.Add((this.tempUnit == WatchportT_H.TempUnit.CELSIUS) ? "TC" : "TF");
+                commands.Add((this.tempUnit == WatchportT_H.TempUnit.Celsius) ? "TC" : "TF");
 
                 if (this.supportsHumidity)
                 {
@@ -259,7 +259,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                 Status.Details.Add(
                     "Temperature",
                     Math.Round(temp, 2).ToString() + 
-                        ((this.tempUnit == WatchportT_H.TempUnit.CELSIUS) 
+                        ((this.tempUnit == WatchportT_H.TempUnit.Celsius) 
                             ? " C" : " F")
                 );
 
