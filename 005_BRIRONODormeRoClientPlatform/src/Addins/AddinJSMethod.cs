@@ -29,7 +29,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 			// When no MethodSecurityAttribute is present, the method only needs the Load action.
 			var mseca = meth.GetCustomAttributes(typeof(MethodSecurityAttribute), false).FirstOrDefault() as MethodSecurityAttribute;
 			if (mseca == null)
-				Security = AclActions.Load;
+				Security = AclActions.Read;
 			else
 				Security = mseca.ACLAction;
 

@@ -5,6 +5,7 @@ using BRIRONO.DormeRo.Client.Platform.Client;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
+using Log = BRIRONO.DormeRo.Client.Platform.Client.Log;
 using BRIRONO.Shared.UtilityLib.ExtensionMethods;
 using System;
 using System.Collections.Generic;
@@ -1049,10 +1050,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                 // null, is what the caller receives.
                 destPath = e.DestinationPath;
 
-                // Map DownloadRuleAction.ShowPickDialog to DownloadRuleAction.Nothing and either true or false to showPickLocation
-                if (e.Action == DownloadRuleAction.ShowPickDialog)
+                // Map DownloadRuleAction.DownloadToUserLocation to DownloadRuleAction.Download and either true or false to showPickLocation
+                if (e.Action == DownloadRuleAction.DownloadToUserLocation)
                 {
-                    e.Action = DownloadRuleAction.Nothing;
+                    e.Action = DownloadRuleAction.Download;
                     showPickLocation = true;
                 }
                 else

@@ -53,7 +53,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                     //---------------------------
                     // Poll
                     //--------------------
-                    case (int)KioApp.KioMsg.DialogPoll :
+                    case (int)KioApp.KioMsg.PollDialogBlocking :
                         Poll();
                         break;
 
@@ -181,7 +181,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
 
                 // Any rule beyond LogOnly, or a print setting, turns on checking; with no such
                 // rule CheckWindow and Poll return at once.
-                if (dlg.action != _sec.HandledDialog.HandledDialogActions.LogOnly)
+                if (dlg.action != _sec.HandledDialog.HandledDialogActions.DoNothing)
                     hasBlockRules = true;
             } // foreach (handledDialogs..
 
@@ -429,7 +429,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                 // close (cancel) dialog
                 var succ = -1;
                 // Close button: well known Window ids
-                if (dlg.action == _sec.HandledDialog.HandledDialogActions.Close) {
+                if (dlg.action == _sec.HandledDialog.HandledDialogActions.UseWMCLOSE) {
                     // A Close rule needs a nonzero closeId and that button must be present in the
                     // dialog, otherwise the window is left alone and reported unhandled.
                     if (dlg.closeId == 0)
@@ -443,7 +443,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                         return 0;
                     succ = 1;
                 // Cancel
-                } else if (dlg.action == _sec.HandledDialog.HandledDialogActions.Cancel) {
+                } else if (dlg.action == _sec.HandledDialog.HandledDialogActions.UseCloseID) {
                     if (PostMessage(h, 0x0010 /*WM_CLOSE*/, IntPtr.Zero, IntPtr.Zero) == true)
                         succ = 1;
                 // Minimize
@@ -463,7 +463,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
 
                 // Logging and end-user notices happen only when the action actually took effect
                 // and the public log level is not None.
-                if (succ == 1 && Globals.Settings.userInterface.publicLogLevel != _UI.PublicLogLevel.None) {
+                if (succ == 1 && Globals.Settings.userInterface.publicLogLevel != _UI.PublicLogLevel.Off) {
                     if (dlg.showHandledMsg || Globals.Settings.security.logHandledDialogs) {
                         if (Globals.Settings.security.logHandledDialogs)
                             Log.Warn($"Handled Dialog:\nAction: {dlg.action}\nClass: {dlg.className}\nTitle: {dlg.titleRegex}" +
@@ -474,7 +474,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                             // When the event is already logged and the public level shows only
                             // errors, the on-screen notice is suppressed to avoid showing it
                             // twice.
-                            if (!Globals.Settings.security.logHandledDialogs || Globals.Settings.userInterface.publicLogLevel != _UI.PublicLogLevel.Errors)
+                            if (!Globals.Settings.security.logHandledDialogs || Globals.Settings.userInterface.publicLogLevel != _UI.PublicLogLevel.Normal)
                                 Globals.MainBrowserWnd.MessageControl.Invoke(new Action(() => {
                                     Globals.MainBrowserWnd.MessageControl.AddMessage(dlg.handledMsg);
                                 }));
@@ -490,7 +490,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
             // TWAIN dialog blocking
             if (TwainDevice._s_oneInstanceExists && KioApp.Ready && windowText != "DormeRo_Client_TwainApp") {
                 foreach (KioDevice dev in Globals.Devices) {
-                    if (dev.Setts.cat == _dev.DeviceCategories.IO && dev.SettsAsInputDev.type == _dev.InputDevice.InputDeviceTypes.Twain) {
+                    if (dev.Setts.cat == _dev.DeviceCategories.Input && dev.SettsAsInputDev.type == _dev.InputDevice.InputDeviceTypes.Twain) {
                         uint pid = 0;
                         GetWindowThreadProcessId(h, out pid);
                         // Only windows owned by the scanner helper process id are closed; a pid of

@@ -116,7 +116,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			catch (Exception ex)
 			{
 				Log.Err($"Error while processing remote settings file from:\n{Globals.Settings.general.remoteSettingsUrl}\n\n{ex.ToString()}");
-				KioMessageControl.ShowMessage("Failed to process remote settings file.", KioSettings.UserInterface.PublicLogLevel.Warnings, LogType.Error);
+				KioMessageControl.ShowMessage("Failed to process remote settings file.", KioSettings.UserInterface.PublicLogLevel.Normal, LogType.Err);
 			}
 			finally
 			{
@@ -138,7 +138,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 		#region Scheduled Tasks
 
-		private static readonly BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle _processScheduledTaskThrottle = new BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle(60, LogType.Error | LogType.Warning | LogType.Notify | LogType.Info);
+		private static readonly BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle _processScheduledTaskThrottle = new BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle(60, LogType.Err | LogType.Warn | LogType.Notify | LogType.Info);
 
 		private static void PollScheduledTasks()
 		{
@@ -159,18 +159,18 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 				switch (currentState)
 				{
-					case ScheduledTask.ScheduleState.Activated:
+					case ScheduledTask.ScheduleState.Never:
 						oneOffSchedules.Add(st);
 						break;
-					case ScheduledTask.ScheduleState.Begin:
-					case ScheduledTask.ScheduleState.Ended:
+					case ScheduledTask.ScheduleState.Start:
+					case ScheduledTask.ScheduleState.Active:
 					{
-						if (st.Task == Tasks.DisableDisplayTimeout) shouldResetScreenWake = false;
-						else if (st.Task == Tasks.Suspend) shouldResetTaskWake = false;
+						if (st.Task == Tasks.AllowScreenSleep) shouldResetScreenWake = false;
+						else if (st.Task == Tasks.AllowKioskSleep) shouldResetTaskWake = false;
 						if (!ProcessScheduledTask(st, occurrence, currentState)) return;
 					}
 					break;
-					case ScheduledTask.ScheduleState.Idle:
+					case ScheduledTask.ScheduleState.None:
 						break;
 				}
 			}
@@ -178,7 +178,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			if (shouldResetScreenWake || shouldResetTaskWake)
 			{
 				bool allowScreenSleep = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.ScreenSleep);
-				bool allowTaskWake = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.TaskWake);
+				bool allowTaskWake = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.MachineSleep);
 				if (KioApp.SetThreadExecutionState(shouldResetScreenWake ? allowScreenSleep : (bool?)null, shouldResetTaskWake ? allowTaskWake : (bool?)null))
 				{
 					if (shouldResetScreenWake)
@@ -197,7 +197,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 		private static bool ProcessScheduledTask(ScheduledTask st, ScheduleOccurrence occurrence, ScheduledTask.ScheduleState currentState)
 		{
-			if (st == null || currentState == ScheduledTask.ScheduleState.Idle || currentState == ScheduledTask.ScheduleState.Activated)
+			if (st == null || currentState == ScheduledTask.ScheduleState.None || currentState == ScheduledTask.ScheduleState.Never)
 			{
 				return true;
 			}
@@ -206,10 +206,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			{
 				switch (st.Task)
 				{
-					case Tasks.None:
+					case Tasks.NoOp:
 						return true;
 
-					case Tasks.DisableDisplayTimeout:
+					case Tasks.AllowScreenSleep:
 						KioApp.SetThreadExecutionState(false);
 
 						if (Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.ScreenSleep))
@@ -217,7 +217,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 							return true;
 						}
 
-						if (currentState == ScheduledTask.ScheduleState.Begin)
+						if (currentState == ScheduledTask.ScheduleState.Start)
 						{
 							UserSession.QueueSessionEndTask((Action<Object>)((o) =>
 								{
@@ -232,15 +232,15 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 						return true;
 
-					case Tasks.Suspend:
+					case Tasks.AllowKioskSleep:
 						KioApp.SetThreadExecutionState(taskWake: false);
 
-						if (Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.TaskWake))
+						if (Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.MachineSleep))
 						{
 							return true;
 						}
 
-						if (currentState == ScheduledTask.ScheduleState.Begin)
+						if (currentState == ScheduledTask.ScheduleState.Start)
 						{
 							var kioskWakeTimer = new WaitableTimer()
 							{
@@ -264,59 +264,59 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 						return true;
 
-					case Tasks.PerformContentUpdate:
+					case Tasks.ContentUpdate:
 						// Cannot do anything in single instance mode
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Client)
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Lite)
 						{
 							Log.Info("Performing content update for scheduled action.");
 							new Thread(KWServer.DoContentUpdate) { IsBackground = true }.Start();
 						}
 						return true;
 
-					case Tasks.PerformStatsUpload:
+					case Tasks.StatsUpload:
 						// Cannot do anything in single instance mode
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Client)
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Lite)
 						{
 							Log.Info("Performing stats upload for scheduled action.");
 							new Thread(KWServer.DoStatsUpload) { IsBackground = true }.Start();
 						}
 						return true;
 
-					case Tasks.PerformAppLogUpload:
+					case Tasks.AppLogUpload:
 						// Cannot do anything in single instance mode
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Client)
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Lite)
 						{
 							Log.Info("Performing app log upload for scheduled action.");
 							new Thread(KWServer.DoAppLogUpload) { IsBackground = true }.Start();
 						}
 						return true;
 
-					case Tasks.RestartKioskMode:
+					case Tasks.RestartKioWare:
 						Log.Warn($"Restarting KioWare for scheduled task '{st.Description}'.");
 						KioApp.RestartAfterExit = true;
 						KioApp.Exit();
 						return false;
 
-					case Tasks.RebootKioskPc:
+					case Tasks.RestartKiosk:
 						Log.Warn($"Rebooting kiosk for scheduled task '{st.Description}'.");
 						OS_Win.RebootWindows(true);
 						KioApp.PostExitMsg();
 						return false;
 
-					case Tasks.ShutdownKioskPc:
+					case Tasks.ShutdownKiosk:
 						Log.Warn($"Shutting down kiosk for scheduled task '{st.Description}'.");
 						OS_Win.ShutDownWindows(true);
 						KioApp.PostExitMsg();
 						return false;
 
 					default:
-						Log.DiagWarn($"Unknown scheduled task type '{st.Task}' for schedule '{st.Description}'.", _processScheduledTaskThrottle);
+						Shared.Logging.Log.DiagWarn($"Unknown scheduled task type '{st.Task}' for schedule '{st.Description}'.", _processScheduledTaskThrottle);
 						return true;
 				}
 			}
 			catch (Exception ex)
 			{
-				Log.DiagWarn($"Error occurred for task type '{st.Task}' for schedule '{st.Description}':\r\n\r\n{ex.ToString()}", _processScheduledTaskThrottle);
+				Shared.Logging.Log.DiagWarn($"Error occurred for task type '{st.Task}' for schedule '{st.Description}':\r\n\r\n{ex.ToString()}", _processScheduledTaskThrottle);
 				return true;
 			}
 		}

@@ -10,6 +10,21 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 {
     internal static class Globals
     {
+        // The members below are Shared.Globals', which this class hides from the client's code.
+        internal static string DefaultAssetsDirectory { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultAssetsDirectory; } }
+        internal static string DefaultDataDirectory { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultDataDirectory; } }
+        internal static string DefaultSessionTempDataDirectory { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultSessionTempDataDirectory; } }
+        internal static string DefaultSystemUserDataDirectory { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultSystemUserDataDirectory; } }
+        internal static string DefaultSettingsFilename { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultSettingsFilename; } set { BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultSettingsFilename = value; } }
+        internal static string DefaultSettingsPath { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultSettingsPath; } set { BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultSettingsPath = value; } }
+        internal static string DefaultUserDataDirectory { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultUserDataDirectory; } set { BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultUserDataDirectory = value; } }
+        internal static object MainThreadSyncObject { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.MainThreadSyncObject; } set { BRIRONO.DormeRo.Client.Platform.Shared.Globals.MainThreadSyncObject = value; } }
+        internal static Func<TimeSpan?> GetTotalRuntime { get { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.GetTotalRuntime; } set { BRIRONO.DormeRo.Client.Platform.Shared.Globals.GetTotalRuntime = value; } }
+        internal static string GetAssetFilePath(string f) { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.GetAssetFilePath(f); }
+        internal static TimeSpan GetProcUptime() { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.GetProcUptime(); }
+        internal static long GetProcUptimeMs() { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.GetProcUptimeMs(); }
+        internal static long GetProcUptimeTicks() { return BRIRONO.DormeRo.Client.Platform.Shared.Globals.GetProcUptimeTicks(); }
+
         internal static KioBrowserEngine BrowserEngine {
             get { return Program._brEngine; }
             set { Program._brEngine = value; }

@@ -33,7 +33,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 		{
 			// Only server-licensed installs lease; for other types no waiter or schedule is
 			// registered.
-			if (LicenseInfo.licenseType != LicenseInfo.KWLicenseTypes.KWInternetServer)
+			if (LicenseInfo.licenseType != LicenseInfo.KWLicenseTypes.LicenseServer)
 				return;
 
 			_iswShutdownWaitHelper = new StaticShutdownWaitHelper(ISW_Description, ISW_IsRunning, ISW_Shutdown, ISW_MinWaitTime, ISW_Kill);
@@ -169,7 +169,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			catch (ThreadAbortException) { }
 			catch (Exception exc)
 			{
-				LogError(KwlsFunction.Return, exc);
+				LogError(KwlsFunction.Release, exc);
 			}
 			finally
 			{
@@ -192,7 +192,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			{
 				// On this result code all further lease scheduling stops and the shutdown waiter
 				// is withdrawn, so no retry is scheduled.
-				case RESULTCODES.RC_KWLS_RELEASEQUOTA:
+				case RESULTCODES.BANNED:
 					{
 						lock (_nextActionLock)
 							_nextAction = null;

@@ -46,7 +46,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         private static ServerTaskRunner<SendScreenshotTask, bool> _strScreenShot = null;
 
-        private static Log.SlidingThrottle _urgentEventMonitorThrottle = new Log.SlidingThrottle((byte)5, (ushort)2 * 60, LogType.Developer_Debugging);
+        private static Log.SlidingThrottle _urgentEventMonitorThrottle = new Log.SlidingThrottle((byte)5, (ushort)2 * 60, LogType.Diag);
         private static long _urgentEventPumpCounter = (long)0;
         private static readonly Shared.Logging.Log.IThrottle _urgentEventPumpThrottle = new Shared.Logging.Log.ManualThrottle(1, (LogType)Utils.GetHighestTotalEnumValue<LogType>());
         private static EventLogWatcher _elwUrgentEventMonitor = null;
@@ -63,7 +63,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             Interlocked.Increment(ref _isRunning);
             try
             {
-                if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Client_Plus)
+                if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Basic)
                 {
                     return;
                 }
@@ -278,7 +278,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         public static void OnSessionEnd()
         {
-            if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Client_Plus)
+            if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Basic)
             {
                 return;
             }
@@ -571,7 +571,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 catch (Exception ex)
                 {
-                    Log.Err("Heartbeat failed:\r\n\r\n" + ex.ToString(), LogCategory.Daemon_Health);
+                    Log.Err("Heartbeat failed:\r\n\r\n" + ex.ToString());
                 }
                 finally
                 {
@@ -624,7 +624,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 entryTypes = new List<string>(3);
                 if (!elm.entryTypes.Bool || elm.entryTypes.Value.error) { entryTypes.Add(@"Level=" + (byte)StandardEventLevel.Error); }
                 if (!elm.entryTypes.Bool || elm.entryTypes.Value.warning) { entryTypes.Add(@"Level=" + (byte)StandardEventLevel.Warning); }
-                if (!elm.entryTypes.Bool || elm.entryTypes.Value.information) { entryTypes.Add(@"Level=" + (byte)StandardEventLevel.Information); }
+                if (!elm.entryTypes.Bool || elm.entryTypes.Value.information) { entryTypes.Add(@"Level=" + (byte)StandardEventLevel.Informational); }
                 if (entryTypes.Count < 1)
                 {
                     continue;
@@ -764,12 +764,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             _urgentEventPumpThrottle.Reset();
                             if (oldFails > 0)
                             {
-                                Log.Info("Urgent event uploading succeeded after " + oldFails + " unlogged failures.", LogCategory.Daemon_Health, _urgentEventPumpThrottle);
+                                Log.Info("Urgent event uploading succeeded after " + oldFails + " unlogged failures.", _urgentEventPumpThrottle);
                             }
                         }
                         catch (Exception ex)
                         {
-                            Log.Err("Urgent event log upload failed:\r\n\r\n" + ex.ToString(), LogCategory.Daemon_Health, _urgentEventPumpThrottle);
+                            Log.Err("Urgent event log upload failed:\r\n\r\n" + ex.ToString(), _urgentEventPumpThrottle);
 
                             ++entry.SendAttempts;
                             if (entry.SendAttempts < 10)
@@ -855,7 +855,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         }
                         catch (Exception ex)
                         {
-                            Log.Err("Event log upload failed:\r\n\r\n" + ex.ToString(), LogCategory.Daemon_Health);
+                            Log.Err("Event log upload failed:\r\n\r\n" + ex.ToString());
                             break;
                         }
                         finally
@@ -942,7 +942,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
                 switch (cmd)
                 {
-                    case ServerCommands.SEND_HEARTBEAT:
+                    case ServerCommands.SendHeartbeat:
                         Log.Info("Sending heartbeat to KioWare Server for server command.");
                         Thread thd;
                         thd = new Thread(DoHeartbeat);
@@ -950,7 +950,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         thd.Start();
                         break;
 
-                    case ServerCommands.SCREENSHOT_KIOSK:
+                    case ServerCommands.ScreenCapture:
                         if (_strScreenShot != null)
                         {
                             Log.Info("Sending kiosk screenshot to KioWare Server.");
@@ -958,7 +958,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         }
                         break;
 
-                    case ServerCommands.CONTENT_UPDATE:
+                    case ServerCommands.PerformUpdate:
                         Log.Info("Performing content update for server command.");
                         Thread thd2;
                         thd2 = new Thread(DoContentUpdate);
@@ -966,8 +966,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         thd2.Start();
                         break;
 
-                    case ServerCommands.RESTART_KIOWARE:
-                    case ServerCommands.RESTART_KIOWARE_SHOW_LAST:
+                    case ServerCommands.KioWareRestart:
+                    case ServerCommands.KioWareHardRestart:
                         ActionScheduler.DoOnce(delegate()
                         {
                             Log.Warn("Restarting KioWare for server command.");
@@ -976,18 +976,18 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         }, TimeSpan.Zero, Shared.Globals.MainThreadSyncObject);
                         break;
 
-                    case ServerCommands.KILL_KIOWARE:
+                    case ServerCommands.KillKioWare:
                         Log.Warn("Killing KioWare for server command.");
                         OS_Win.TerminateProcessTree(Process.GetCurrentProcess(), 1);
                         break;
 
-                    case ServerCommands.FORCE_REBOOT:
+                    case ServerCommands.RebootKiosk:
                         Log.Warn("Rebooting kiosks for server command.");
                         OS_Win.RebootWindows(true);
                         KioApp.PostExitMsg();
                         break;
 
-                    case ServerCommands.KILL_KIOWARE_AND_FORCE_REBOOT:
+                    case ServerCommands.KillAndReboot:
                         Log.Warn("Killing KioWare and rebooting kiosk for server command.");
                         OS_Win.RebootWindows(true);
                         try
@@ -1141,26 +1141,24 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
                         switch (file.Command)
                         {
-                            case UpdateCommands.ADD_FILE:
+                            case UpdateCommands.Copy:
                                 break;
-                            case UpdateCommands.UPDATE_FILE:
-                                break;
-                            case UpdateCommands.UPDATE_AND_MERGE_REGISTRY_FILE:
+                            case UpdateCommands.Merge:
                                 ++ContentUpdateStatus.FilesToMerge;
                                 break;
-                            case UpdateCommands.UPDATE_AND_REGISTER_FILE:
+                            case UpdateCommands.Register:
                                 ++ContentUpdateStatus.FilesToRegister;
                                 break;
-                            case UpdateCommands.UPDATE_AND_EXECUTE_FILE:
+                            case UpdateCommands.Execute:
                                 ++ContentUpdateStatus.FilesToExecute;
                                 break;
-                            case UpdateCommands.UPDATE_AND_SERVICE_EXECUTE_FILE:
+                            case UpdateCommands.ServiceExecute:
                                 ++ContentUpdateStatus.FilesToSvcExecute;
                                 break;
-                            case UpdateCommands.DELETE_FILE:
+                            case UpdateCommands.Delete:
                                 ++ContentUpdateStatus.FilesToDelete;
                                 break;
-                            case UpdateCommands.ADD_ARCHIVE:
+                            case UpdateCommands.Unzip:
                                 break;
                         }//switch
                     }//foreach
@@ -1188,7 +1186,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                 ++ContentUpdateStatus.FilesDownloaded;
                                 if (file.CopySucceeded == false)
                                 {
-                                    if (file.Command == UpdateCommands.ADD_ARCHIVE)
+                                    if (file.Command == UpdateCommands.Unzip)
                                     {
                                         using (ZipArchive archive = new ZipArchive(new FileStream(file.TempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read), ZipArchiveMode.Read, false))
                                         {
@@ -1259,7 +1257,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             {
                                 sb.Append("\r\n\r\n(and " + (missingFiles.Count - 10) + " more)...");
                             }
-                            Log.Err(sb.ToString(), LogCategory.Daemon_Health);
+                            Log.Err(sb.ToString());
                             return;
                         }
                     }
@@ -1308,7 +1306,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                     if (fInfo.Length != (long)file.Size)
                                     {
                                         file.DeleteSucceeded = true;
-                                        Log.Err(string.Format("Deleting file '{0}' failed:\r\n\r\n{1}", file.DestinationPath, "File length check mismatch."), LogCategory.Daemon_Health);
+                                        Log.Err(string.Format("Deleting file '{0}' failed:\r\n\r\n{1}", file.DestinationPath, "File length check mismatch."));
                                         continue;
                                     }
                                 }
@@ -1317,7 +1315,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                     if (string.Compare(file.Hash, GetMD5OfFile(fInfo.FullName), true) != 0)
                                     {
                                         file.DeleteSucceeded = true;
-                                        Log.Err(string.Format("Deleting file '{0}' failed:\r\n\r\n{1}", file.DestinationPath, "File hash check mismatch."), LogCategory.Daemon_Health);
+                                        Log.Err(string.Format("Deleting file '{0}' failed:\r\n\r\n{1}", file.DestinationPath, "File hash check mismatch."));
                                         continue;
                                     }
                                 }
@@ -1373,7 +1371,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             {
                                 sb.Append("\r\n\r\n(and " + (missingFiles.Count - 10) + " more)...");
                             }
-                            Log.Err(sb.ToString(), LogCategory.Daemon_Health);
+                            Log.Err(sb.ToString());
                         }
                     }
 
@@ -1397,7 +1395,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             int curFilesCopied = 0;
                             try
                             {
-                                if (file.Command == UpdateCommands.ADD_ARCHIVE)
+                                if (file.Command == UpdateCommands.Unzip)
                                 {
                                     using (ZipArchive archive = new ZipArchive(new FileStream(file.TempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read), ZipArchiveMode.Read, false))
                                     {
@@ -1509,7 +1507,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             {
                                 sb.Append("\r\n\r\n(and " + (missingFiles.Count - 10) + " more)...");
                             }
-                            Log.Err(sb.ToString(), LogCategory.Daemon_Health);
+                            Log.Err(sb.ToString());
                             return;
                         }
                     }
@@ -1518,7 +1516,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     {
                         IEnumerable<UpdateFile> files = fileList.Where(delegate(UpdateFile file)
                         {
-                            return (file.Command == UpdateCommands.UPDATE_AND_MERGE_REGISTRY_FILE);
+                            return (file.Command == UpdateCommands.Merge);
                         });
                         while (true)
                         {
@@ -1535,7 +1533,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                     command = Path.Combine(Environment.SystemDirectory, "cmd.exe") + @" /d /q /c ""{0}""";
                                     switch (file.Command)
                                     {
-                                        case UpdateCommands.UPDATE_AND_MERGE_REGISTRY_FILE:
+                                        case UpdateCommands.Merge:
                                             command = string.Format(command, Path.Combine(Environment.SystemDirectory, "reg.exe")) + @" import """ + file.TempFilePath + @"""";
                                             curDir = Environment.SystemDirectory;
                                             asService = false;
@@ -1546,7 +1544,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                                          };
                                             break;
 
-                                        case UpdateCommands.UPDATE_AND_REGISTER_FILE:
+                                        case UpdateCommands.Register:
                                             command = string.Format(command, Path.Combine(Environment.SystemDirectory, "regsvr32.exe")) + @" /s """ + file.DestinationPath + @"""";
                                             curDir = Environment.SystemDirectory;
                                             asService = true;
@@ -1557,7 +1555,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                                          };
                                             break;
 
-                                        case UpdateCommands.UPDATE_AND_EXECUTE_FILE:
+                                        case UpdateCommands.Execute:
                                             command = string.Format(command, file.DestinationPath);
                                             curDir = Path.GetDirectoryName(file.DestinationPath);
                                             asService = false;
@@ -1568,7 +1566,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                                          };
                                             break;
 
-                                        case UpdateCommands.UPDATE_AND_SERVICE_EXECUTE_FILE:
+                                        case UpdateCommands.ServiceExecute:
                                             command = string.Format(command, file.DestinationPath);
                                             curDir = Path.GetDirectoryName(file.DestinationPath);
                                             asService = true;
@@ -1594,7 +1592,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                         {
                                             if (client.ExitCode != 0)
                                             {
-                                                Log.Warn(string.Format("Executing command '{0}' returned exit code '{1}' during content update.", command, client.ExitCode), LogCategory.Daemon_Health);
+                                                Log.Warn(string.Format("Executing command '{0}' returned exit code '{1}' during content update.", command, client.ExitCode));
                                             }
                                         }
                                     }
@@ -1605,7 +1603,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                 }
                                 catch (Exception ex)
                                 {
-                                    Log.Warn(string.Format("Executing command for file '{0}' failed during content update:\r\n\r\n{1}", command ?? file.DestinationPath, ex), LogCategory.Daemon_Health);
+                                    Log.Warn(string.Format("Executing command for file '{0}' failed during content update:\r\n\r\n{1}", command ?? file.DestinationPath, ex));
                                 }
                                 finally
                                 {
@@ -1624,21 +1622,21 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                     ContentUpdateStatus.State = ContentUpdateStates.RegisterFiles;
                                     files = fileList.Where(delegate(UpdateFile file)
                                     {
-                                        return (file.Command == UpdateCommands.UPDATE_AND_REGISTER_FILE);
+                                        return (file.Command == UpdateCommands.Register);
                                     });
                                     continue;
                                 case ContentUpdateStates.RegisterFiles:
                                     ContentUpdateStatus.State = ContentUpdateStates.ExecuteFiles;
                                     files = fileList.Where(delegate(UpdateFile file)
                                     {
-                                        return (file.Command == UpdateCommands.UPDATE_AND_EXECUTE_FILE);
+                                        return (file.Command == UpdateCommands.Execute);
                                     });
                                     continue;
                                 case ContentUpdateStates.ExecuteFiles:
                                     ContentUpdateStatus.State = ContentUpdateStates.ServiceExecuteFiles;
                                     files = fileList.Where(delegate(UpdateFile file)
                                     {
-                                        return (file.Command == UpdateCommands.UPDATE_AND_SERVICE_EXECUTE_FILE);
+                                        return (file.Command == UpdateCommands.ServiceExecute);
                                     });
                                     continue;
                             }
@@ -1663,7 +1661,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     {
                         if (--retryCount < 1)
                         {
-                            Log.Warn("Notifying server of content update complete has failed with the following error:\r\n\r\n" + (errMsg ?? "[UNKNOWN]"), LogCategory.Daemon_Health);
+                            Log.Warn("Notifying server of content update complete has failed with the following error:\r\n\r\n" + (errMsg ?? "[UNKNOWN]"));
                             break;
                         }
                         long endTicks = Shared.Globals.GetProcUptimeMs() + (30 * 1000);
@@ -1683,7 +1681,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 catch (Exception ex)
                 {
-                    Log.Err("Content update failed:\r\n\r\n" + ex.ToString(), LogCategory.Daemon_Health);
+                    Log.Err("Content update failed:\r\n\r\n" + ex.ToString());
                 }
                 finally
                 {

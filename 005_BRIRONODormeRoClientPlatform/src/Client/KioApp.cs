@@ -381,7 +381,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     // password accepted, action ExitKiosk.
                     String hash = "";
                     bool passwordOk = true;
-                    KioSettings.Security.ExitHandler.ExitActions action = KioSettings.Security.ExitHandler.ExitActions.ExitKiosk;
+                    KioSettings.Security.ExitHandler.ExitActions action = KioSettings.Security.ExitHandler.ExitActions.Exit;
                     bool usePasswordGet = true;
                     string url = null;
                     BRIRONO.DormeRo.Client.Platform.Addins.AddinManager.OnExitDialogResult(ref hash, ref passwordOk, ref action, ref usePasswordGet, ref url, true, true);
@@ -702,7 +702,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         /// <summary>
         /// First reminder comes 180 s after start on a lease license and 60 s otherwise.
         /// </summary>
-        private static long _nextNagProcUptime = Globals.GetProcUptimeTicks() + ((Int64)TimeSpan.TicksPerSecond * (MachineSettings.Current.licenseInfo.licenseType == MachineSettings.LicenseInfo.KWLicenseTypes.LicenseServer_Lease ? 180 : 60));
+        private static long _nextNagProcUptime = Globals.GetProcUptimeTicks() + ((Int64)TimeSpan.TicksPerSecond * (MachineSettings.Current.licenseInfo.licenseType == MachineSettings.LicenseInfo.KWLicenseTypes.LicenseServer ? 180 : 60));
         internal static void Poll()
         {
             TotalRuntime.Poll();
@@ -995,10 +995,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             var licInfo = MachineSettings.Current.licenseInfo;
             switch (licInfo.licenseType)
             {
-                case MachineSettings.LicenseInfo.KWLicenseTypes.Local_ProductKey:
+                case MachineSettings.LicenseInfo.KWLicenseTypes.Short:
                     // A local product key counts only in the first instance.
                     return IsFirstInstance && licInfo.IsValid;
-                case MachineSettings.LicenseInfo.KWLicenseTypes.LicenseServer_Lease:
+                case MachineSettings.LicenseInfo.KWLicenseTypes.LicenseServer:
                     return Shared.LicenseServer.LicenseServerHelper.HasValidLease();
             }
             // Any other license type never counts as valid.

@@ -155,7 +155,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 		{
 			// For VidyoCF the call state comes from KioVidyo. Otherwise a visible call window
 			// counts as an active call.
-			if (EngineType == BrironoCF.EngineType.VidyoCF) { return KioVidyo.IsCallActive(); }
+			if (EngineType == BrironoCF.EngineType.Vidyo) { return KioVidyo.IsCallActive(); }
 			return MainWnd != null && MainWnd.Visible;
 		}
 
@@ -281,7 +281,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 				Globals.MainBrowserWnd.Invoke(new Action(() => OnError(msg)));
 				return;
 			}
-			KioMessageControl.ShowMessage("BrironoCF error: " + msg, LogType.Error);
+			KioMessageControl.ShowMessage("BrironoCF error: " + msg, LogType.Err);
 			if (IsCallActive()) { MainWnd.Close(); }
 		}
 		private static void OnMsg(string msg)
@@ -314,7 +314,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 				Globals.MainBrowserWnd.Invoke(new Action(() => OnAgoraStats(users, callSec, rxBytes, txBytes, lastmileQuality)));
 				return;
 			}
-			KioMessageControl.ShowMessage("Call Stats: users:" + users + " callSec:" + callSec + " rxBytes:" + rxBytes + " txBytes:" + txBytes + " lastmileQuality:" + lastmileQuality, PublicLogLevel.Verbose);
+			KioMessageControl.ShowMessage("Call Stats: users:" + users + " callSec:" + callSec + " rxBytes:" + rxBytes + " txBytes:" + txBytes + " lastmileQuality:" + lastmileQuality, PublicLogLevel.Full);
 		}
 	}
 }

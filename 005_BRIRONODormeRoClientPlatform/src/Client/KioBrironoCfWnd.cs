@@ -113,7 +113,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     cancelBtn.ForeColor = s.buttonTextColor;
                     cancelBtn.Font = s.buttonFont;
                     cancelBtn.Click += cancelBtn_Click;
-                    cancelBtn.Text = StringTable.Get(StringTable.Strings.cancel);
+                    cancelBtn.Text = StringTable.Get(StringTable.Strings.Cancel);
                     cancelBtn.AutoSize = true;
                 }
             }
@@ -166,7 +166,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
             // Surface
             _renderSurface.Size = cs;
-            if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.vidyo)
+            if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.Vidyo)
             {
                 VidyoClientInEventResize wr = new VidyoClientInEventResize();
                 VidyoClientInEventResize* wrp = &wr;
@@ -458,15 +458,15 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             switch ((KioSettings.Communication.BrironoCF.ControlType)btn.Tag)
             {
                 case KioSettings.Communication.BrironoCF.ControlType.mic:
-                    if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.vidyo)
+                    if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.Vidyo)
                         KioVidyo.MuteMic(btn.BackgroundImage == _imMicOn);
                     else
                         KioBrironoCF.MuteMic(btn.BackgroundImage == _imMicOn);
                     break;
 
                 case KioSettings.Communication.BrironoCF.ControlType.preview:
-                    if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.vidyo)
-                        KioVidyo.SetPreviewMode(btn.BackgroundImage == _imPreviewOn ? KioVidyo.PreviewMode.off : KioVidyo.PreviewMode.on);
+                    if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.Vidyo)
+                        KioVidyo.SetPreviewMode(btn.BackgroundImage == _imPreviewOn ? KioVidyo.PreviewMode.None : KioVidyo.PreviewMode.PictureInPicture);
                     else
                         KioBrironoCF.SetPreview(btn.BackgroundImage == _imPreviewOff);
                     break;
@@ -483,7 +483,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         {
             var sd = (TrackBar) sender;
 
-            if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.vidyo)
+            if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.Vidyo)
                 KioVidyo.SetSpeakerVolume(sd.Value);
             else
                 KioBrironoCF.SetSpeakerVolume(sd.Value);
@@ -540,9 +540,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.skype)
+            if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.Agora)
                 KioBrironoCF.Leave();
-            else if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.vidyo)
+            else if (KioBrironoCF.EngineType == KioSettings.Communication.BrironoCF.EngineType.Vidyo)
                 KioVidyo.Leave();
 
             Hide();

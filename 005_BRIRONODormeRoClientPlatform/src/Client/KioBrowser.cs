@@ -453,7 +453,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                   if (!IsToolbar)
                      Reload(true);
                }
-               else if (mods == KeyMod.Alt || mods == KeyMod.RAlt)
+               else if (mods == KeyMod.AltL || mods == KeyMod.AltR)
                {
                   if ((Globals.Settings.userInput.keyBlock.ToBase() & KeyBlock.BrowserNav.ToBase()) == 0)
                   {
@@ -534,7 +534,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             return false;
          }
 
-         if (!fr.IsMainFrame() && !Globals.Settings.security.includeFramesAclMask.HasFlag(KioSettings.Security.UrlAclTypes.BrowsingACL))
+         if (!fr.IsMainFrame() && !Globals.Settings.security.includeFramesAclMask.HasFlag(KioSettings.Security.UrlAclTypes.Browsing))
             return false;
 
          if (IsDockedBrowser && ParentDockedBrowser._blockNavs)
@@ -556,12 +556,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             return true;
 
          var action = Globals.Settings.security.browsingACL.GetActions(url);
-         bool block = (action & KioBrowsingACLBase.AclActions.BlockUrl) != 0;
+         bool block = (action & KioBrowsingACLBase.AclActions.Block) != 0;
          if (block)
          {
             block = HandleBlockOptions(Globals.Settings.security.browsingACL, url, null, null);
 
-            Globals.RuntimeStats.blockedPageCount++;
+            Shared.Globals.RuntimeStats.blockedPageCount++;
          }
          else if (fr.IsMainFrame() && !isSubRes)
          {
@@ -600,20 +600,20 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
          if (blocked)
          {
             var opt = Globals.Settings.security.protocolACL.options;
-            blocked = (opt & KioSettings.Security.ProtocolACL.AclOptions.Silent) == 0;
-            if ((opt & (KioSettings.Security.ProtocolACL.AclOptions.VerboseLog |
-               KioSettings.Security.ProtocolACL.AclOptions.VerboseGui)) != 0)
+            blocked = (opt & KioSettings.Security.ProtocolACL.AclOptions.NoBlock) == 0;
+            if ((opt & (KioSettings.Security.ProtocolACL.AclOptions.LogBlocked |
+               KioSettings.Security.ProtocolACL.AclOptions.ShowBlockMsg)) != 0)
             {
-               if ((opt & KioSettings.Security.ProtocolACL.AclOptions.VerboseLog) != 0)
+               if ((opt & KioSettings.Security.ProtocolACL.AclOptions.LogBlocked) != 0)
                {
                   var msg = Globals.Settings.security.protocolACL.blockMsg + ": " + url;
                   Log.Warn(msg, _aclThrottle);
                }
 
-               if ((opt & KioSettings.Security.ProtocolACL.AclOptions.VerboseGui) != 0)
+               if ((opt & KioSettings.Security.ProtocolACL.AclOptions.ShowBlockMsg) != 0)
                {
                   var msg = Globals.Settings.security.protocolACL.blockMsg;
-                  if ((opt & KioSettings.Security.ProtocolACL.AclOptions.VerboseGuiIncludeUrl) != 0)
+                  if ((opt & KioSettings.Security.ProtocolACL.AclOptions.ShowUrlInBlockMsg) != 0)
                      msg += ": " + url;
                   KioMessageControl.ShowMessage(msg, Color.FromArgb(120, 120, 000));
                }
@@ -680,7 +680,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
       private void BE_BeforePopup(IntPtr pParFr, string name, string url, int x, int y, int w, int h, KioPopupFlags flags, ref IntPtr pRetNativeWnd)
       {
-         if (Globals.Settings.browser.popupMode == KioSettings.Browser.PopupModes.Off ||
+         if (Globals.Settings.browser.popupMode == KioSettings.Browser.PopupModes.Disabled ||
             !UserSession.Active)
             return;
 
@@ -691,13 +691,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
          if (!Globals.Settings.security._alwaysAllowedAclUrlsRegex.IsMatch(url))
          {
-            var popupAction = KioPopupUrlACL.AclActions.AllowPopup;
+            var popupAction = KioPopupUrlACL.AclActions.Allow;
 
             string from = null;
             if (url.Length > 0)
             {
                var action = Globals.Settings.security.browsingACL.GetActions(url);
-               bool block = (action & KioBrowsingACLBase.AclActions.BlockUrl) != 0;
+               bool block = (action & KioBrowsingACLBase.AclActions.Block) != 0;
                if (block && HandleBlockOptions(Globals.Settings.security.browsingACL, url, null, null))
                   return;
 
@@ -709,7 +709,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                switch (popupAction)
                {
 
-               case KioPopupUrlACL.AclActions.BlockPopup:
+               case KioPopupUrlACL.AclActions.Deny:
                   if (HandleBlockOptions(Globals.Settings.userInterface.popupACL, url, "ParentURL", from))
                      return;
                   break;
@@ -745,8 +745,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             x = y = -1;
             w = h = 0;
          }
-         if (Globals.Settings.browser.popupMode == KioSettings.Browser.PopupModes.ForcePopup ||
-            ((x != -1 || y != -1 || (w + h != 0)) && Globals.Settings.browser.popupMode != KioSettings.Browser.PopupModes.ForceTab))
+         if (Globals.Settings.browser.popupMode == KioSettings.Browser.PopupModes.ForcePopups ||
+            ((x != -1 || y != -1 || (w + h != 0)) && Globals.Settings.browser.popupMode != KioSettings.Browser.PopupModes.ForceTabs))
          {
             flags &= ~KioPopupFlags.Fullscreen;
             pRetNativeWnd = ParentWnd.ShowPopup(
@@ -781,7 +781,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
       internal void BE_ScriptError(KioBrowserFrame fr, string msg, int line, int col, string file)
       {
-         Globals.RuntimeStats.scriptErrorCount++;
+         Shared.Globals.RuntimeStats.scriptErrorCount++;
          if (Globals.Settings.browser.logScriptErrors)
          {
             Log.Warn(string.Concat("Browser Script Error: ", msg, " on line ", line, ", column ", col,
@@ -894,7 +894,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                CallDockedToolbars("try{OnLoadEnd('" + HttpUtility.JavaScriptStringEncode(url) + "')}catch(e){}");
 
             if (UserSession.Active && !IsDockedBrowser && !ParentWnd.IsSecondary)
-               Globals.RuntimeStats.SetLastPage(url);
+               Shared.Globals.RuntimeStats.SetLastPage(url);
          }
          fr.Dispose();
       }
@@ -926,7 +926,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                         "'," + errCode + ")}catch(e){}");
                }
 
-               Globals.RuntimeStats.SetLastErrorPage(url);
+               Shared.Globals.RuntimeStats.SetLastErrorPage(url);
 
                if (!Globals.Settings.browser.disableErrorRedirection)
                {
@@ -980,11 +980,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
          // ACL
          // only enforce if we're not a toolbar and not always allowed
-         var action = KioScriptingUrlACL.AclActions.AllowCallDefaultAndNonDefaultHandlers;
+         var action = KioScriptingUrlACL.AclActions.Allow;
          if (!Globals.Settings.security._alwaysAllowedAclUrlsRegex.IsMatch(url) && !IsToolbar &&
              name != "_DocReady")
          {
-            if (fr.IsMainFrame() || Globals.Settings.security.includeFramesAclMask.HasFlag(KioSettings.Security.UrlAclTypes.ScriptingACL))
+            if (fr.IsMainFrame() || Globals.Settings.security.includeFramesAclMask.HasFlag(KioSettings.Security.UrlAclTypes.Scripting))
                action = Globals.Settings.security.scriptingACL.GetActions(url);
          }
 
@@ -1024,7 +1024,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         {
                            _lastFocusedNodeId = (int)uidNode;
                            _lastFocusedNodeFrame = fr;
-                           UserInterface.StartKeyboard(ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.PagePhysical, null,
+                           UserInterface.StartKeyboard(ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.Default, null,
                               tagName, id, name, type.ToLower(), false);
                         }
 
@@ -1065,7 +1065,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
       private bool BE_GeoLocationRequest(IntPtr pFr, string url)
       {
-         return Globals.Settings.browser.geolocation.mode != KioSettings.Browser.GeoLocation.GeoLocationMode.Blocked;
+         return Globals.Settings.browser.geolocation.mode != KioSettings.Browser.GeoLocation.GeoLocationMode.Disabled;
       }
 
       private bool BE_JSDialog(IntPtr pBr, string url, string lang, int type, string msg, string promptDlgText, IntPtr callback)
@@ -1080,7 +1080,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
          {
          case ES_JSDIALOGTYPE_ALERT:
             success = (MsgBox.Show(msg ?? "", "",
-                                   MsgBox.Buttons.OK, MsgBox.Icons.Information) == DialogResult.OK);
+                                   MsgBox.Buttons.OK, MsgBox.Icons.Info) == DialogResult.OK);
             break;
          case ES_JSDIALOGTYPE_CONFIRM:
             success = (MsgBox.Show(msg ?? "", "",
@@ -1179,7 +1179,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                if (act == KioSettings.Browser.DownloadManager.DownloadRule.Action.Block)
                {
                   KioMessageControl.ShowMessage("Download blocked (" + mimeType + "): " + originalUrl,
-                     KioSettings.UserInterface.PublicLogLevel.Info, Logging.LogType.Local);
+                     KioSettings.UserInterface.PublicLogLevel.Extra, Logging.LogType.Local);
                   return false;
                }
 
@@ -1188,11 +1188,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                rule.action = act;
                rule.showPickLocation = dlPickLoc;
 
-               bool showPLUI = rule.showPickLocation && act == KioSettings.Browser.DownloadManager.DownloadRule.Action.Save;
+               bool showPLUI = rule.showPickLocation && act == KioSettings.Browser.DownloadManager.DownloadRule.Action.Download;
                if (showPLUI && UserInterface._driveBrowserBrowserWnd != null)
                {
                   KioMessageControl.ShowMessage("Preventing download of file because the file picker is showing.  File: " + name,
-                     KioSettings.UserInterface.PublicLogLevel.Info, Logging.LogType.Public);
+                     KioSettings.UserInterface.PublicLogLevel.Extra, Logging.LogType.Public);
                   return false;
                }
 
@@ -1263,7 +1263,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             else if (state == 3)
             {
                ret = UserInterface.DownloadMgrWnd.UpdateDownload(name, state, nComplete, nTotal, progressCallback);
-               if (!rule.showPickLocation || act != KioSettings.Browser.DownloadManager.DownloadRule.Action.Save)
+               if (!rule.showPickLocation || act != KioSettings.Browser.DownloadManager.DownloadRule.Action.Download)
                {
                   switch (act)
                   {
@@ -1275,16 +1275,16 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                      catch (Exception e)
                      {
                         KioMessageControl.ShowMessage("Could not open downloaded file: " + name + '\n' + e.Message,
-                                                      KioSettings.UserInterface.PublicLogLevel.Info,
+                                                      KioSettings.UserInterface.PublicLogLevel.Extra,
                                                       Logging.LogType.Local);
                      }
                      break;
-                  case KioSettings.Browser.DownloadManager.DownloadRule.Action.OpenInBrowser:
+                  case KioSettings.Browser.DownloadManager.DownloadRule.Action.KioWareBrowserOpen:
                      MainFrame.LoadUrl(new Uri(path).AbsoluteUri);
                      break;
-                  case KioSettings.Browser.DownloadManager.DownloadRule.Action.Save:
+                  case KioSettings.Browser.DownloadManager.DownloadRule.Action.Download:
                      KioMessageControl.ShowMessage("Download complete: " + name,
-                        KioSettings.UserInterface.PublicLogLevel.Info,
+                        KioSettings.UserInterface.PublicLogLevel.Extra,
                         Logging.LogType.Public);
                      break;
                   }
@@ -1339,7 +1339,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
          {
             if (r.IsMimeTypeMatch(mimeType))
             {
-               if (r.action == KioSettings.Browser.DownloadManager.DownloadRule.Action.Autodetect)
+               if (r.action == KioSettings.Browser.DownloadManager.DownloadRule.Action.MimeTypeFromName)
                {
                   if (obeyMimeTypeFromNameAction)
                   {
@@ -1464,13 +1464,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
                   switch (entry.mode)
                   {
-                  case KioSettings.Security.BasicAuthEntry.BasicAuthModes.DenyAll:
+                  case KioSettings.Security.BasicAuthEntry.BasicAuthModes.None:
                      authFrame.AuthCredentialsResult(false, null, null, authCallback);
                      return;
-                  case KioSettings.Security.BasicAuthEntry.BasicAuthModes.UseProvidedCreds:
+                  case KioSettings.Security.BasicAuthEntry.BasicAuthModes.Fixed:
                      authFrame.AuthCredentialsResult(true, entry.userName ?? "", entry.password ?? "", authCallback);
                      return;
-                  case KioSettings.Security.BasicAuthEntry.BasicAuthModes.AskUser:
+                  case KioSettings.Security.BasicAuthEntry.BasicAuthModes.Prompt:
                      string username, password;
                      var result =
                         UserPassDialog.Show(

@@ -465,11 +465,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			//
 			// Check if it can be created in this window
 			// Main form needs location bit one
-			if( IsMainWnd && (set.showLocation & DockedUIElement.ShowLocations.Main)==0 ) {
+			if( IsMainWnd && (set.showLocation & DockedUIElement.ShowLocation.Main)==0 ) {
 				return false;
 			}
 			// Popup form needs location bit two
-			if( IsPopup && (set.showLocation & DockedUIElement.ShowLocations.Popup)==0 ) {
+			if( IsPopup && (set.showLocation & DockedUIElement.ShowLocation.Popups)==0 ) {
 				return false;
 			}
 
@@ -640,7 +640,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 					double vkw	= Globals.Settings.userInterface.virtualKeyboardWidth;
 					// Percent width example: 50 on a 1200 px client gives 600, centred at x 300.
 					// Any value is capped at the client width.
-					if( Globals.Settings.userInterface.vkWidthUnitMeasureType==Utils.SizeUnit.UnitType.Percent ) {
+					if( Globals.Settings.userInterface.vkWidthUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ) {
 						vkw		= client.Width * vkw / 100.0;
 					}
 					if( vkw>client.Width )
@@ -744,14 +744,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						}
 					}
 					//
-					if( h!=-1 && set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percent ) {
+					if( h!=-1 && set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ) {
 						h			= Math.Floor(Utils.GetPercentOf(client.Height, h));
 					}
 					//
 					if( set.w.Bool ) {
 						//
 						// This accounts for the percent / pixels values
-						width		= Math.Floor(set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percent ? Utils.GetPercentOf(client.Width, w) : w);
+						width		= Math.Floor(set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ? Utils.GetPercentOf(client.Width, w) : w);
 						//
 						// This computes the width remaining to the right edge of the screen
 						topRemainderWidth = Math.Floor(clientWidth - (left + width));
@@ -822,14 +822,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						}
 					}
 					//
-					if( h!=-1 && set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percent ) {
+					if( h!=-1 && set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ) {
 						h			= Math.Floor(Utils.GetPercentOf(client.Height, h));
 					}
 					//
 					if( set.w.Bool ) {
 						//
 						// This accounts for the percent / pixels values
-						width		= Math.Floor(set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percent ? Utils.GetPercentOf(client.Width, w) : w);
+						width		= Math.Floor(set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ? Utils.GetPercentOf(client.Width, w) : w);
 						//
 						// This computes the width remaining to the right edge of the screen
 						bottomRemainderWidth	= Math.Floor(clientWidth - (left + width));
@@ -900,14 +900,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						}
 					}
 					//
-					if( w!=-1 && set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percent ) {
+					if( w!=-1 && set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ) {
 						w			= Math.Floor(Utils.GetPercentOf(client.Width, w));
 					}
 					//
 					if( set.h.Bool ) {
 						//
 						// This accounts for the percent / pixels values
-						height		= Math.Floor(set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percent ? Utils.GetPercentOf(client.Height, h) : h);
+						height		= Math.Floor(set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ? Utils.GetPercentOf(client.Height, h) : h);
 						//
 						// This computes the height remaining to the bottom edge of the screen
 						bottomHeightUsed = Math.Floor(clientHeight - (top + height));
@@ -976,14 +976,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						}
 					}
 					//
-					if( w!=-1 && set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percent ) {
+					if( w!=-1 && set.wUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ) {
 						w			= Math.Floor(Utils.GetPercentOf(client.Width, w));
 					}
 					//
 					if( set.h.Bool ) {
 						//
 						// This accounts for the percent / pixels values
-						height		= Math.Floor(set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percent ? Utils.GetPercentOf(client.Height, h) : h);
+						height		= Math.Floor(set.hUnitMeasureType==Utils.SizeUnit.UnitType.Percentage ? Utils.GetPercentOf(client.Height, h) : h);
 						//
 						// This computes the height remaining to the bottom edge of the screen
 						leftRemainderHeight = Math.Floor(clientHeight - (top + height));

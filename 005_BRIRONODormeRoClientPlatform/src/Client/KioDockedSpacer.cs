@@ -35,7 +35,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
       ImageControl.BackColor = spacer.backgroundColor;
 
       // Any other stretch mode leaves the PictureBox default size mode.
-      if(spacer.imageStretchMode == DockedUISpacer.ImageStretchMode.Stretch)
+      if(spacer.imageStretchMode == DockedUISpacer.ImageStretchMode.Fill)
         ImageControl.SizeMode = PictureBoxSizeMode.StretchImage;
       
       try

@@ -101,7 +101,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             info.rule = rule;
             // WhenCanceledOrPaused uses long.MaxValue so the uptime check in Poll and below can
             // never pass on its own, and the window only appears through some other path.
-            info.showGuiTimeMs = rule.showGuiTiming == DownloadRule.ShowGuiTiming.WhenCanceledOrPaused ? 
+            info.showGuiTimeMs = rule.showGuiTiming == DownloadRule.ShowGuiTiming.Never ? 
                                  long.MaxValue : Globals.GetProcUptimeMs();
             if (rule.showGuiTiming == DownloadRule.ShowGuiTiming.Immediately)
             {
@@ -199,7 +199,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         catch (Exception ex) // report error trying to move the file
                         {
                             KioMessageControl.ShowMessage("Download copy failed: " + name + " -> " + info.copyDir + ".  " + ex.Message,
-                                                          PublicLogLevel.Normal, LogType.Error);
+                                                          PublicLogLevel.Normal, LogType.Err);
                         }
                     }
                     // The list is cleared and the form closed only when every entry is at "100%"

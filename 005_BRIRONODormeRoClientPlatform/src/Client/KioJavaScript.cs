@@ -849,7 +849,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     {
                         if (Globals.Settings.userSession.maxPrintCustomMessageText.Bool)
                         {
-                            KioMessageControl.ShowMessage(Globals.Settings.userSession.maxPrintCustomMessageText.Value, LogType.Alert);
+                            KioMessageControl.ShowMessage(Globals.Settings.userSession.maxPrintCustomMessageText.Value, LogType.Warn);
                         }
                         return;
                     }
@@ -966,7 +966,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         }
                         Client.KioBrowser._lastFocusedNodeId = nodeId;
                         Client.KioBrowser._lastFocusedNodeFrame = _fr;
-                        UserInterface.StartKeyboard(_br.ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.SystemKB, null, tagName, id, name, type.ToLower());
+                        UserInterface.StartKeyboard(_br.ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.Default, null, tagName, id, name, type.ToLower());
                     }
                 }
             }
@@ -2441,7 +2441,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void StartKeyboard()
             {
-                UserInterface.StartKeyboard(_currentBrowser.ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.SystemKB, "", "", "", "", "", false);
+                UserInterface.StartKeyboard(_currentBrowser.ParentWnd, KioSettings.UserInterface.VirtualKeyboardType.Default, "", "", "", "", "", false);
             }
             [MethodSecurityAttribute(MethodSecurity.Medium)]
             public static void CloseKeyboard()
@@ -2629,11 +2629,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     ub.Fragment = "";
                     if (segments.Length >= 4)
                     {
-                        UserInterface.StartKeyboard(UserInterface._lastVkOwnerWnd, KioSettings.UserInterface.VirtualKeyboardType.HtmlKB, ub.Uri.AbsoluteUri, segments[1], segments[2], segments[3], segments[0], true);
+                        UserInterface.StartKeyboard(UserInterface._lastVkOwnerWnd, KioSettings.UserInterface.VirtualKeyboardType.HTML, ub.Uri.AbsoluteUri, segments[1], segments[2], segments[3], segments[0], true);
                     }
                     else
                     {
-                        UserInterface.StartKeyboard(UserInterface._lastVkOwnerWnd, KioSettings.UserInterface.VirtualKeyboardType.HtmlKB, ub.Uri.AbsoluteUri, "", "", "", "", true);
+                        UserInterface.StartKeyboard(UserInterface._lastVkOwnerWnd, KioSettings.UserInterface.VirtualKeyboardType.HTML, ub.Uri.AbsoluteUri, "", "", "", "", true);
                     }
                 }
             }

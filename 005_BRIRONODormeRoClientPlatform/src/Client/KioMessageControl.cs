@@ -37,21 +37,21 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         /// </summary>
         public static void ShowMessage(string m)
         {
-            ShowMessage(m, KioSettings.UserInterface.PublicLogLevel.info);
+            ShowMessage(m, KioSettings.UserInterface.PublicLogLevel.Extra);
         }
         /// <summary>
         /// Show a public log message from any thread.
         /// </summary>
         public static void ShowMessage(string m, LogType logType)
         {
-            ShowMessage(m, KioSettings.UserInterface.PublicLogLevel.info, logType);
+            ShowMessage(m, KioSettings.UserInterface.PublicLogLevel.Extra, logType);
         }
         /// <summary>
         /// Show a public log message from any thread.
         /// </summary>
         public static void ShowMessage(string m, KioSettings.UserInterface.PublicLogLevel logLevel)
         {
-            ShowMessage(m, logLevel, LogType.Normal);
+            ShowMessage(m, logLevel, LogType.Info);
         }
         /// <summary>
         /// Show a public log message from any thread.
@@ -67,12 +67,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             Color color;
             switch (logType)
             {
-                case LogType.Normal:
-                case LogType.Keyboard: color = Color.Black; break;
-                case LogType.SlowOps: color = Color.FromArgb(120, 120, 0); break;
-                case LogType.Error: color = Color.Red; break;
-                case LogType.Touch: color = Color.Black; break;
-                case LogType.TouchEvents: color = Color.Purple; break;
+                case LogType.Info:
+                color = Color.Black; break;
+                case LogType.Warn: color = Color.FromArgb(120, 120, 0); break;
+                case LogType.Err: color = Color.Red; break;
+                case LogType.Diag: color = Color.Purple; break;
                 default: color = Color.Black; break;
             }
 

@@ -68,7 +68,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
 				// level All shows messages on screen. Helper processes and startup before settings
 				// load write only to the shared log.
 				if (KioApp.GetSubProcType() == 0 && Globals.Settings != null && Globals.Settings.userInterface.publicLogLevel ==
-					(KioSettings.UserInterface.PublicLogLevel)Shared.KioSettings.UserInterface.PublicLogLevel.All) {
+					(KioSettings.UserInterface.PublicLogLevel)Shared.KioSettings.UserInterface.PublicLogLevel.Full) {
 					KioMessageControl.ShowMessage(t + ": " + m, color);
 				}
 			}catch(Exception) {

@@ -72,7 +72,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 				try
 				{
-					Log.DiagErr($"Attempting to kill IShutdownWait task '{wait.Description}'.");
+					Shared.Logging.Log.DiagErr($"Attempting to kill IShutdownWait task '{wait.Description}'.");
 				}
 				catch (Exception) { }
 

@@ -19,7 +19,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         private static CrossProcessLock _accessLock;
         private static CrossProcessLock _masterLock;
         private static long _lastWriteTimeTicks = 0;
-        private static Log.SlidingThrottle _logThrottle = new Log.SlidingThrottle(1, 300, LogType.Critical | LogType.Error | LogType.Warning | LogType.Notice);
+        private static Log.SlidingThrottle _logThrottle = new Log.SlidingThrottle(1, 300, LogType.Err | LogType.Warn | LogType.Info);
         private static long? _lastKnownValue = null;
 
         [MethodImpl(MethodImplOptions.Synchronized)]

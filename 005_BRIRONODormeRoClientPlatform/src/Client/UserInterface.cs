@@ -112,7 +112,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             {
                 // Only the configured communication engine is initialised; other values initialise
                 // none.
-                case KioSettings.Communication.BrironoCF.EngineType.Kiowake:
+                case KioSettings.Communication.BrironoCF.EngineType.Agora:
                     KioBrironoCF.Init();
                     break;
 
@@ -400,14 +400,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     double vkWidth = Globals.Settings.userInterface.virtualKeyboardWidth;
                     double vkHeight = Globals.Settings.userInterface.virtualKeyboardHeight;
 
-                    if (Globals.Settings.userInterface.vkWidthUnitMeasureType == Utils.SizeUnit.UnitType.PERCENTAGE)
+                    if (Globals.Settings.userInterface.vkWidthUnitMeasureType == Utils.SizeUnit.UnitType.Percentage)
                     {
                         // Percentage sizes are taken from the work area. Example: a 1920x1040 work
                         // area with 100% width and 40% height gives 1920x416, placed with its
                         // bottom at the work-area bottom.
                         vkWidth = (wndBounds.Width * vkWidth) / 100;
                     }
-                    if (Globals.Settings.userInterface.vkHeightUnitMeasureType == Utils.SizeUnit.UnitType.PERCENTAGE)
+                    if (Globals.Settings.userInterface.vkHeightUnitMeasureType == Utils.SizeUnit.UnitType.Percentage)
                     {
                         vkHeight = (wndBounds.Height * vkHeight) / 100;
                     }

@@ -23,7 +23,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         private static bool _postedExitMsg;
 
         private static Queue<SessionEndAction> _sessionEndTasks = new Queue<SessionEndAction>();
-        private static Log.SlidingThrottle _resetVolumeLogThrottle = new Log.SlidingThrottle(1, Int32.MaxValue, LogType.EXTENDED);
+        private static Log.SlidingThrottle _resetVolumeLogThrottle = new Log.SlidingThrottle(1, Int32.MaxValue, LogType.Diag);
 
         public class SessionEndAction
         {
@@ -108,7 +108,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             if (!settings.maxPrintCustomMessageText.Bool)
             {
                 settings.maxPrintCustomMessageText.Bool = true;
-                settings.maxPrintCustomMessageText.Value = StringTable.Get(StringTable.Strings.USERSESSION_SETTING_MAXPRINT_CUSTOM_MESSAGE);
+                settings.maxPrintCustomMessageText.Value = StringTable.Get(StringTable.Strings.MaxSessionPrintCount);
             }
 
             if (settings.maxPrintCustomMessageText.Bool && String.IsNullOrWhiteSpace(settings.maxPrintCustomMessageText.Value))
@@ -116,12 +116,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 settings.maxPrintCustomMessageText.Bool = false;
             }
 
-            if (settings.inactivityMode != KioSettings.UserSession.InactivityModes.TIMER)
+            if (settings.inactivityMode != KioSettings.UserSession.InactivityModes.UseTimer)
             {
                 settings.inactivityTimerSec = 0;
             }
 
-            if (settings.inactivityMode != KioSettings.UserSession.InactivityModes.TIMER || !settings.inactivityWarning.enabled)
+            if (settings.inactivityMode != KioSettings.UserSession.InactivityModes.UseTimer || !settings.inactivityWarning.enabled)
             {
                 settings.inactivityWarning.duration = TimeSpan.Zero;
             }
@@ -134,7 +134,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             if (settings.attractDisplays.Count == 0)
             {
                 settings.attractDisplays.Add(
-                    new KioSettings.UserSession.AttractDisplay() {attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.BLANK});
+                    new KioSettings.UserSession.AttractDisplay() {attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled});
             }
 
             for (int i = 0; i < settings.attractDisplays.Count; i++)
@@ -148,7 +148,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
                 // Only URL mode keeps a configured screen list. The other modes get a single
                 // generated screen.
-                if (setting.attractMode != KioSettings.UserSession.AttractDisplay.AttractModes.URL)
+                if (setting.attractMode != KioSettings.UserSession.AttractDisplay.AttractModes.AttractList)
                 {
                     setting.attractScreens.Clear();
                 }
@@ -157,16 +157,16 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 {
                     var attractScreen = new KioSettings.UserSession.AttractDisplay.AttractScreen()
                           {
-                              url = setting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.ATTRACTLOOPER_SERVICE ? 
+                              url = setting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.SimpleLooper ? 
                                         Globals.DefaultDataDirectory + @"AttractLooper\index.html" : setting.startPage,
-                              exitAction = KioSettings.UserSession.AttractDisplay.AttractScreen.ExitActions.ADAPTIVE
+                              exitAction = KioSettings.UserSession.AttractDisplay.AttractScreen.ExitActions.ReturnToStartPage
                           };
                     setting.attractScreens.Add(attractScreen);
 
                     // A URL display with an empty list falls back to BLANK, using its start page.
-                    if (setting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.URL)
+                    if (setting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.AttractList)
                     {
-                        setting.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.BLANK;
+                        setting.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled;
                     }
                 }
             }
@@ -304,7 +304,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
                 //  If attract screen says don't set active, just return.
                 //  Attract will return session to active if needed.
-                if (mainDisplayAttractScreen.exitAction == KioSettings.UserSession.AttractDisplay.AttractScreen.ExitActions.IGNORE)
+                if (mainDisplayAttractScreen.exitAction == KioSettings.UserSession.AttractDisplay.AttractScreen.ExitActions.Ignore)
                 {
                     return;
                 }
@@ -312,7 +312,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
             _active = true;
             SessionPageCounter = 0;
-            Globals.RuntimeStats.OnSessionBegin(_sessionBeginTime);
+            Shared.Globals.RuntimeStats.OnSessionBegin(_sessionBeginTime);
 
             StatsSession = new Platform.Shared.KioWareServer.ClientStatsSession();
             Shared.KioWareServer.ClientStatsHelper.InsertSession(StatsSession);
@@ -382,7 +382,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             w.ActiveBrowser.MainFrame.LoadUrl(w.ActiveBrowser.GetDefaultPage());
                         }
                     }
-                    else if (mainDisplayAttractScreen != null && sDisplay.attractMode != KioSettings.UserSession.AttractDisplay.AttractModes.BLANK)
+                    else if (mainDisplayAttractScreen != null && sDisplay.attractMode != KioSettings.UserSession.AttractDisplay.AttractModes.Disabled)
                     {
                         // A secondary window without a current attract screen keeps its page. The
                         // main window always gets a fresh tab once the attract mode is not BLANK.
@@ -399,7 +399,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             // page. Any other exit action continues on the attract screen's own
                             // URL.
                             string url = (screen == null || screen.exitAction ==
-                                          KioSettings.UserSession.AttractDisplay.AttractScreen.ExitActions.ADAPTIVE) ?
+                                          KioSettings.UserSession.AttractDisplay.AttractScreen.ExitActions.ReturnToStartPage) ?
                                             browser.GetDefaultPage() : screen.url;
 
                             // The new tab is added and selected before the old browser closes, so
@@ -492,7 +492,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             SessionPrintCounter = SessionPageCounter = 0;
 
             Utils.DelDirContents(Globals.DefaultSessionTempDataDirectory);
-            Globals.RuntimeStats.OnSessionEnd();
+            Shared.Globals.RuntimeStats.OnSessionEnd();
             AddinManager.OnSessionEnd(StatsSession.SessionId);
             
             if (StatsSession != null)
@@ -603,7 +603,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     // In BLANK mode no attract page replaces the session tab, so a fresh
                     // default-page tab with a new cache is opened instead.
                     if (mainAttractDisplaySetting != null &&
-                        mainAttractDisplaySetting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.BLANK &&
+                        mainAttractDisplaySetting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.Disabled &&
                         (attractDisplay != null || w.IsMainWnd))
                     {
                         if (!rotateCache)
@@ -672,7 +672,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
             long t = Globals.GetProcUptimeMs();
 
-            if (Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.TIMER && _active)
+            if (Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.UseTimer && _active)
             {
                 if (_timeoutMs > 0)
                 {
@@ -687,7 +687,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         KioApp.MainWnd.BeginInvoke(new Action(() =>
                             {
                                 bool showButtons = Globals.Settings.userSession.inactivityWarning.showButtons;
-                                MsgBox.Buttons buttons = showButtons ? MsgBox.Buttons.YESNO : MsgBox.Buttons.OK;
+                                MsgBox.Buttons buttons = showButtons ? MsgBox.Buttons.YesNo : MsgBox.Buttons.OK;
                                 string identifier = showButtons ? null : "{KioSettings.UserSession.InactivityWarning}";
                                 // The buttonless prompt uses no time limit of its own. It is
                                 // closed by activity in Begin, or by End through CloseAll, when
@@ -697,7 +697,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                                 // session. Retry restarts the session timer.
                                 DialogResult defaultResult = showButtons ? DialogResult.Abort : DialogResult.Cancel;
                                 
-                                DialogResult res = MsgBox.Show(Globals.Settings.userSession.inactivityWarning.message, "", buttons, MsgBox.Icons.Warn, identifier, duration, defaultResult); 
+                                DialogResult res = MsgBox.Show(Globals.Settings.userSession.inactivityWarning.message, "", buttons, MsgBox.Icons.Warning, identifier, duration, defaultResult); 
                                 _warningDialogShowing = false;
                                 if (res == DialogResult.Abort)
                                 {
@@ -741,7 +741,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         public static bool? IsActiveByDevice()
         {
-            if (Globals.SecurityDevice != null && Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.SECURITY_DEVICE)
+            if (Globals.SecurityDevice != null && Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.UseDevice)
             {
                 return Globals.SecurityDevice.IsUserPresent();
             }
@@ -847,7 +847,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 return;
             }
 
-            if (Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.NONE || !Active)
+            if (Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.Disabled || !Active)
             {
                 action.InvokeAsync();
             }

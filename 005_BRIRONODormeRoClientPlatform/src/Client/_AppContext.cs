@@ -32,9 +32,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
             // Below the SharedPC licence model, the screen saver inactivity mode, more than one
             // attract display and configured devices are not allowed, so they are reduced to the
             // nearest allowed setting.
-            if (MachineSettings.Current.licenseInfo.model < MachineSettings.LicenseInfo.LicenseModel.SharedPC) {
-                if (Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.ScreenSaver) {
-                    Globals.Settings.userSession.inactivityMode = KioSettings.UserSession.InactivityModes.InactivityTimeout;
+            if (MachineSettings.Current.licenseInfo.model < MachineSettings.LicenseInfo.Model.Full) {
+                if (Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.UseDevice) {
+                    Globals.Settings.userSession.inactivityMode = KioSettings.UserSession.InactivityModes.UseTimer;
                 }
                 if (Globals.Settings.userSession.attractDisplays.Count > 1) {
                     var newAttractDisplays = new KWObservableCollection<KioSettings.UserSession.AttractDisplay>();
@@ -140,8 +140,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
 
             // A power option that the settings allow is not held off; a flag that is missing keeps
             // the system, or the display, awake.
-            bool systemEnabled = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.AsleepOrHibernate);
-            bool displayRequired = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.DisplayedOn);
+            bool systemEnabled = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.MachineSleep);
+            bool displayRequired = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.ScreenSleep);
             KioApp.SetThreadExecutionState(systemEnabled, displayRequired);
 
             OS_Win.SystemParametersInfo(OS_Win.SystemParametersInfoConstants.SPI_GETSCREENSAVEACTIVE, 0, ref _bScreenSaverActive, 0);
@@ -162,14 +162,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
             // Alt+F4 and click exit cannot both be blocked, since that would leave no way to exit;
             // click exit wins.
             if ((userInput.keyBlock.ToBase() & (ulong)KeyBlock.AltF4) != 0
-                    && (userInput.mouseBlock & MouseBlock.Click) != 0) {
-                userInput.mouseBlock &= ~MouseBlock.Click;
+                    && (userInput.mouseBlock & MouseBlock.DisableClickExit) != 0) {
+                userInput.mouseBlock &= ~MouseBlock.DisableClickExit;
                 Log.Warn("Alt+F4 and click exit cannot be disabled at the same time; enabling click exit.");
             }
             // Ctrl+Alt+Del blocking is dropped when running in a Remote Desktop session that is
             // not the console session.
             if ((userInput.keyBlock.ToBase() & (ulong)KeyBlock.CtrlAltDel) != 0
-                    && OSVersionInfo.TerminalServicesMode == OSVersionInfo.TerminalServicesModes.RemoteDesktopServices
+                    && OSVersionInfo.TerminalServicesMode == OSVersionInfo.TerminalServicesModes.RemoteApp
                     && !OS_Win.GetIsCurrentSessionConsoleSession()) {
                 userInput.keyBlock = FauxEnum<ulong>.FromBase<KeyBlock>(userInput.keyBlock.ToBase() & ~(ulong)KeyBlock.CtrlAltDel);
             }
@@ -178,10 +178,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
             // A reset-activity message is posted only for screen saver mode with a magnetic
             // security device.
             var kwMsgToPost
-                = (uint)(Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.ScreenSaver
-                        && Globals.Settings.userSession.SecurityDevice.type == KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.Magnetic
-                            ? KioApp.KioMsg.ResetActivity
-                            : KioApp.KioMsg.None);
+                = (uint)(Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.UseDevice
+                        && Globals.Settings.userSession.SecurityDevice.type == KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.LarcoMatUSBKeyboard
+                            ? KioApp.KioMsg.KbdSecurityDevice
+                            : (KioApp.KioMsg)0);
             KioBrowserEngine.InstallWindowsHooks(Program._mainWnd.Handle,
                     KioApp.KioMsg.PointsExit, (KioApp.KioMsg)kwMsgToPost, userInput.keyBlock.ToBase(),
                     (IntPtr)customKeyBlock.v, customKeyBlock.len, (uint)userInput.mouseBlock, userInput.dumpKeys, userInput.allowUnsafeAltGr);

@@ -89,7 +89,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 					{
 						Log.Err($"Downloaded remote settings file is invalid from:\n" +
 							remoteFileUrl);
-						KioMessageControl.ShowMessage("Remote settings file is invalid.", KioSettings.UserInterface.PublicLogLevel.Warnings, BRIRONO.DormeRo.Client.Platform.Shared.Logging.LogType.Error);
+						KioMessageControl.ShowMessage("Remote settings file is invalid.", KioSettings.UserInterface.PublicLogLevel.Normal, BRIRONO.DormeRo.Client.Platform.Shared.Logging.LogType.Err);
 						return null;
 					}
 				}
@@ -98,7 +98,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 			{
 				Log.Err($"Could not download remote settings from:\n" +
 					remoteFileUrl + "\n\n" + ex.Message);
-					KioMessageControl.ShowMessage("Failed to download remote settings file.", KioSettings.UserInterface.PublicLogLevel.Warnings, BRIRONO.DormeRo.Client.Platform.Shared.Logging.LogType.Error);
+					KioMessageControl.ShowMessage("Failed to download remote settings file.", KioSettings.UserInterface.PublicLogLevel.Normal, BRIRONO.DormeRo.Client.Platform.Shared.Logging.LogType.Err);
 					return null;
 			}
 

@@ -29,7 +29,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             [Description("Toolbar")]
             Toolbar,
             [Description("Spacer")]
-            Spacer
+            Spacer,
+            [Description("PDF Viewer")]
+            DockedPdfViewer
         }
         public enum DockedStates
         {

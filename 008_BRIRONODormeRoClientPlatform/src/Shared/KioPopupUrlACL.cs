@@ -11,6 +11,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         {
             Allow = 0,
             Deny,
+            BlockPopupButNavigate,
         }
 
         [JsonIgnore]

@@ -653,6 +653,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 					[Description("[Disabled]")] None = 0,
 					[Description("WatchPort D")] WatchPortD,
 					[Description("Larco Mat")] LarcoMatSerial,
+					[Description("Larco Mat (USB keyboard)")] LarcoMatUSBKeyboard,
 				};
 				#endregion Device Type Enums
 

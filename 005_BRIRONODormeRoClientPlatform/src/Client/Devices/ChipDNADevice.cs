@@ -205,7 +205,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         {
             if (CurrentCommand != ChipDNACmds.None || InTransaction == true)
             {
-                return new KioDeviceStatus(StatusFlags.DEVBUSY);
+                return new KioDeviceStatus(StatusFlags.Busy);
             }
             else
                 return base.GetStatus();

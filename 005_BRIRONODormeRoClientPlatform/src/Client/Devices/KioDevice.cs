@@ -44,7 +44,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
       }
 
       // Security device
-      if(Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.LockAccess
+      if(Globals.Settings.userSession.inactivityMode == KioSettings.UserSession.InactivityModes.UseDevice
         && Globals.Settings.userSession.SecurityDevice.type != KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.None)
       {
         // The security device is only created when locking on inactivity is enabled. A failed
@@ -186,11 +186,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             switch(((KioSettings.Devices.InputDevice)(devSetts)).type)
             {
               case KioSettings.Devices.InputDevice.InputDeviceTypes.None            : return null;
-              case KioSettings.Devices.InputDevice.InputDeviceTypes.MagtekHid       : return new MagtekHidDevice(devSetts);
+              case KioSettings.Devices.InputDevice.InputDeviceTypes.MagtekHID       : return new MagtekHidDevice(devSetts);
               case KioSettings.Devices.InputDevice.InputDeviceTypes.ChipDNA          : return new ChipDNADevice(devSetts);
               case KioSettings.Devices.InputDevice.InputDeviceTypes.CodeCorpSerial  : return new CodeCorpSerialDevice(devSetts);
               case KioSettings.Devices.InputDevice.InputDeviceTypes.Twain           : return new TwainDevice(devSetts);
-              case KioSettings.Devices.InputDevice.InputDeviceTypes.RFIdeas         : return new RFIdeasDevice(devSetts);
+              case KioSettings.Devices.InputDevice.InputDeviceTypes.RfIdeas         : return new RFIdeasDevice(devSetts);
               default:
 								throw new Exception("Invalid device type: " + ((KioSettings.Devices.InputDevice)(devSetts)).type);
             }
@@ -198,7 +198,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             switch(((KioSettings.Devices.OutputDevice)(devSetts)).type)
             {
               case KioSettings.Devices.OutputDevice.OutputDeviceTypes.None          : return null;
-              case KioSettings.Devices.OutputDevice.OutputDeviceTypes.SankyoSHT610  : return new SankyoSHT610Dispenser(devSetts);
+              case KioSettings.Devices.OutputDevice.OutputDeviceTypes.SHT610  : return new SankyoSHT610Dispenser(devSetts);
               default:
 								throw new Exception("Invalid device type: " + ((KioSettings.Devices.OutputDevice)(devSetts)).type);
             }
@@ -206,7 +206,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             switch(((KioSettings.Devices.SecurityDevice)(devSetts)).type)
             {
               case KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.None                  : return null;
-              case KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.MatWatchPortDSerial   : return new WatchPortDSecurityDevice(devSetts);
+              case KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.WatchPortD   : return new WatchPortDSecurityDevice(devSetts);
               case KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.LarcoMatSerial        : return new LarcoMatSerialSecurityDevice(devSetts);
               case KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.LarcoMatUSBKeyboard   : return new LarcoMatUSBKeyboardSecurityDevice(devSetts);
               default: throw new Exception("Invalid device type: " + ((KioSettings.Devices.SecurityDevice)(devSetts)).type);
@@ -215,8 +215,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             switch(((KioSettings.Devices.MonitoredDevice)(devSetts)).type)
             {
               case KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.None                  : return null;
-              case KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.SystemBatteryMonitor  : return new SystemBatteryMonitoredDevice(devSetts as KioSettings.Devices.SystemBatteryMonitor);
-              case KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.WatchportT_H          : return new WatchportHMonitoredDevice(devSetts as KioSettings.Devices.WatchportT_H);
+              case KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.SystemBattery  : return new SystemBatteryMonitoredDevice(devSetts as KioSettings.Devices.SystemBatteryMonitor);
+              case KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.WatchportTH          : return new WatchportHMonitoredDevice(devSetts as KioSettings.Devices.WatchportT_H);
               default: throw new Exception("Invalid monitored device type: " + ((KioSettings.Devices.MonitoredDevice)(devSetts)).type);
             }
           default:
@@ -444,7 +444,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         if(heartbeattask != null)
           return; //already queued
 
-        if(MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Platinum)
+        if(MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Full)
           return; //DormeRo doesn't heartbeat for < platinum
 
         if(!Globals.Settings.kwServer.heartbeats.heartbeatInterval.Bool ||

@@ -109,13 +109,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
     {
       switch (SettsAsInputDev.sendDataMethod)
       {
-        case InputDevice.SendDataMethodTypes.dontSend:
+        case InputDevice.SendDataMethodTypes.DoNothing:
           return;
-        case InputDevice.SendDataMethodTypes.sendJavaScript:
+        case InputDevice.SendDataMethodTypes.Javascript:
           // With a null address the overload raises the page script event instead of navigating.
           DataNav(null, null);   //  '(null, null)' signifies a JavaScript navigate.
           break;
-        case InputDevice.SendDataMethodTypes.sendUrlNav:
+        case InputDevice.SendDataMethodTypes.Navigate:
           // No configured address means there is nowhere to navigate, so the read is dropped
           // silently.
           if (String.IsNullOrEmpty(SettsAsInputDev.navUrl) || CheckACLBlock())
@@ -132,7 +132,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
           }
           DataNav(uri.AbsoluteUri, SettsAsInputDev.navTarget);
           break;
-        case InputDevice.SendDataMethodTypes.sendFormFill:
+        case InputDevice.SendDataMethodTypes.HtmlFormFill:
           if (CheckACLBlock())
             return;
 
@@ -168,45 +168,45 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
 
       switch (item.fillType)
       {
-        case InputDevice.FormFillItem.FormFillFieldTypes.CardNumber:
+        case InputDevice.FormFillItem.FormFillFieldTypes.CardAccountNum:
           dataVal = cci.CardNumber;
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.NameOnCard:
+        case InputDevice.FormFillItem.FormFillFieldTypes.CardholderFullName:
           dataVal = cci.FullNameOnCard;
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.CardTypeVisa:
-        case InputDevice.FormFillItem.FormFillFieldTypes.CardTypeMasterCard:
-        case InputDevice.FormFillItem.FormFillFieldTypes.CardTypeAmex:
+        case InputDevice.FormFillItem.FormFillFieldTypes.CardType_MC_VISA_AMEX_DISC:
+        case InputDevice.FormFillItem.FormFillFieldTypes.CardType_MC_VI_AM_DI_DC:
+        case InputDevice.FormFillItem.FormFillFieldTypes.CardType_FullWord:
           dataVal = item.GetCardTypeString(cci.CardType);
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationMonth:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_M:
           dataVal = cci.ExpirationDate.Month.ToString();
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationMonthPadded:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_MM:
           dataVal = cci.ExpirationDate.Month.ToString("D2");
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationYear4Digit:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_YYYY:
           dataVal = cci.ExpirationDate.Year.ToString();
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationYear2Digit:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_YY:
           // Assumes a four-digit year: 2027 gives "27".
           dataVal = cci.ExpirationDate.Year.ToString().Substring(2);
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationYear2DigitUnpadded:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_YCommaYYY:
           dataVal = cci.ExpirationDate.Year.ToString("N0", CultureInfo.InvariantCulture);
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationMonthSlashYear2Digit:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_MMSlashYY:
           // Example for March 2027: "03/27"; the next case gives "03/2027", the two after give
           // "0327" and "032027".
           dataVal = cci.ExpirationDate.Month.ToString("D2") + '/' + cci.ExpirationDate.Year.ToString().Substring(2);
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationMonthSlashYear4Digit:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_MMSlashYYYY:
           dataVal = cci.ExpirationDate.Month.ToString("D2") + '/' + cci.ExpirationDate.Year.ToString();
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationMonthYear2Digit:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_MMYY:
           dataVal = cci.ExpirationDate.Month.ToString("D2") + cci.ExpirationDate.Year.ToString().Substring(2);
           break;
-        case InputDevice.FormFillItem.FormFillFieldTypes.ExpirationMonthYear4Digit:
+        case InputDevice.FormFillItem.FormFillFieldTypes.ExpDate_MMYYYY:
           dataVal = cci.ExpirationDate.Month.ToString("D2") + cci.ExpirationDate.Year.ToString();
           break;
       }
@@ -323,7 +323,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
     {
       // Status reports only whether the interface is open, not whether the scanner answers.
       lock (Status)
-        return new BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.KioDeviceStatus(Interface.IsOpen ? BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.StatusFlags.Ok : BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.StatusFlags.Offline);
+        return new BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.KioDeviceStatus(Interface.IsOpen ? BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.StatusFlags.Ok : BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.StatusFlags.OffLine);
     }
   }
 

@@ -89,24 +89,24 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             Shared.DeviceSupport.StatusFlags mydStatus = (Shared.DeviceSupport.StatusFlags)0;
 
             if (_CommandWaiting)
-                mydStatus |= BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.StatusFlags.DEVBUSY;
+                mydStatus |= BRIRONO.DormeRo.Client.Platform.Shared.DeviceSupport.StatusFlags.Busy;
 
             /// LESS.1.4 and LESS.2.4 are Lower byte "1" bits 4 and 5 respectively
   
             if ((LastSensorRead & ((Byte)SankyoSHT610API.SankyoSHTActiveBits.ACTV_LESSZ_W1_4)) == 0)
             {
-                mydStatus |= Shared.DeviceSupport.StatusFlags.DEVOFFLINE;
+                mydStatus |= Shared.DeviceSupport.StatusFlags.OffLine;
             }
             /// Less.1.2 and Less.2.2 are upper byte "1" bits 4 and 5. Both normally would never be set, but
             /// equipment failure isn't going to be detectable in normal operation here
             if ((LastSensorRead & ((Byte)SankyoSHT610API.SankyoSHTActiveBits.ACTV_LESSZ_W1_2)) > 0)
             {
-                mydStatus |= Shared.DeviceSupport.StatusFlags.DEVLOWPAPER;
+                mydStatus |= Shared.DeviceSupport.StatusFlags.LowPaper;
             }
 
             if ((LastSensorRead & ((Byte)SankyoSHT610API.SankyoSHTActiveBits.ACTV_SENS_JMECERR)) > 0)
             {
-                mydStatus |= Shared.DeviceSupport.StatusFlags.DEVJAMMED;
+                mydStatus |= Shared.DeviceSupport.StatusFlags.PaperJam;
             }
 
             mydStatus |= Status.Status;

@@ -16,7 +16,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         /// <summary>
         /// Limits repeated poll error logs to one per throttle window of 120.
         /// </summary>
-        readonly SystemLog.IThrottle pollErrLogThrottle = new SystemLog.SimpleThrottle(120, LogType.ERR | LogType.CLIENTSEND);
+        readonly SystemLog.IThrottle pollErrLogThrottle = new SystemLog.SimpleThrottle(120, LogType.Err);
 
         public SystemBatteryMonitoredDevice(SystemBatteryMonitor devSetts) : base(devSetts)
         {
@@ -45,7 +45,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                     if (pwrStatus.BatteryChargeStatus.HasFlag(BatteryChargeStatus.NoSystemBattery))
                     {
                         this.Status.Details.Add("Battery State", "Not Present");
-                        this.Status.Status = StatusFlags.NONE;
+                        this.Status.Status = StatusFlags.Ok;
                         return;
                     }
 
@@ -61,7 +61,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                     if(isCharging && !this.observeMinWhileCharging || this.minBatteryThreshold <= 0 || batPct > this.minBatteryThreshold)
                         this.Status.Status = (StatusFlags)0;
                     else
-                        this.Status.Status = StatusFlags.LOWBATTERY;
+                        this.Status.Status = StatusFlags.MonitorOutOfRange;
 
                     this.Status.Details.Add("Battery State", isCharging ? "Charging" : "Discharging");
                     this.Status.Details.Add("Battery Life Percent", batPct.ToString() + "%");
@@ -73,7 +73,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                     SystemLog.Err("Error while polling a System Battery Monitored Device.\r\n\r\n" + ex.ToString(), pollErrLogThrottle);
                     this.Status.Details.Clear();
                     this.Status.Details.Add("Battery State", "[ERROR]");
-                    this.Status.Status = StatusFlags.DEVERROR;
+                    this.Status.Status = StatusFlags.NoRecoverError;
                     return;
                 }
                 finally

@@ -29,7 +29,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         readonly Shared.Logging.Log.IThrottle pollErrLogThrottle = 
             new Shared.Logging.Log.SimpleThrottle(
                 120, 
-                LogType.KioError | LogType.ConsoleError | LogType.File
+                LogType.Err
             );
 
         private WatchportT_H.TempUnit tempUnit { get; set; }
@@ -267,7 +267,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                 // other code resets Status.Status.
                 if ((temp < this.minTemp) || (temp > this.maxTemp))
                 {
-                    Status.Status |= StatusFlags.InputError;
+                    Status.Status |= StatusFlags.MonitorOutOfRange;
                 }
 
                 
@@ -297,7 +297,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
 
                     if ((humid < this.minHumid) || (humid > this.maxHumid))
                     {
-                        Status.Status |= StatusFlags.InputError;
+                        Status.Status |= StatusFlags.MonitorOutOfRange;
                     }
                     
                 }
@@ -321,7 +321,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                     Status.Details.Add("Humidity", "[ERROR]");
                 }
 
-                Status.Status = StatusFlags.HardwareError;
+                Status.Status = StatusFlags.NoRecoverError;
 
                 return;
             }

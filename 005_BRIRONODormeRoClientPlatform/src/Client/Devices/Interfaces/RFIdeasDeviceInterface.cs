@@ -52,7 +52,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
             // The library returns 1 on a successful connect.
             if (connErr != 1)
             {
-                Device._StatusFlags |= Shared.DeviceSupport.StatusFlags.HardwareError;
+                Device._StatusFlags |= Shared.DeviceSupport.StatusFlags.NoRecoverError;
                 throw new Exception("Error " + RFIDeas_pcProxAPI.pcProxDLLAPI.GetLastLibErr());
             }
 
