@@ -16,7 +16,9 @@ static class Program
         var standIn = AssemblyNameReference.Parse(AssemblyDefinition.ReadAssembly(args[1]).Name.FullName);
 
         byte[] image = File.ReadAllBytes(target);
-        using (var module = ModuleDefinition.ReadModule(new MemoryStream(image), new ReaderParameters { ReadSymbols = false }))
+        var resolver = new DefaultAssemblyResolver();
+        resolver.AddSearchDirectory(Path.GetDirectoryName(Path.GetFullPath(target)));
+        using (var module = ModuleDefinition.ReadModule(new MemoryStream(image), new ReaderParameters { ReadSymbols = false, AssemblyResolver = resolver }))
         {
             var moved = module.GetTypeReferences()
                 .Where(t => t.Namespace == Namespace && t.Scope is AssemblyNameReference scope && scope.Name == "System.Core")
@@ -33,7 +35,9 @@ static class Program
             foreach (var type in moved)
                 type.Scope = reference;
 
-            module.Write(target);
+            var written = new MemoryStream();
+            module.Write(written);
+            File.WriteAllBytes(target, written.ToArray());
             Console.WriteLine("RetargetEventing: " + moved.Count + " type references of " + Path.GetFileName(target) + " now point at " + standIn.Name);
         }
         return 0;

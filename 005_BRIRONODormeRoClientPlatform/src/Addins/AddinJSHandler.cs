@@ -3,7 +3,7 @@ using BRIRONO.DormeRo.Client.Platform.Client;
 using static BRIRONO.DormeRo.Client.Platform.Client.KioBrowserControl;
 using static BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using Log = BRIRONO.DormeRo.Client.Platform.Client.Log;
+using Log = BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -237,7 +237,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 
 			// If the block options for the scripting ACL allow it, the call goes ahead anyway even
 			// though the actions did not match.
-			if (!KioBrowser.HandleBlockOptions(Globals.Settings.security.scriptingACL, url, "Call", Name + '.' + methodName))
+			if (!Client.KioBrowser.HandleBlockOptions(Globals.Settings.security.scriptingACL, url, "Call", Name + '.' + methodName))
 				return true;
 
 			SetScriptError(ref vRet, "Call denied by scripting ACL: " + Name + '.' + methodName);

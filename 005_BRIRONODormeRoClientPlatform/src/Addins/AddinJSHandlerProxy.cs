@@ -3,7 +3,7 @@ using BRIRONO.DormeRo.Client.Platform.Client;
 using static BRIRONO.DormeRo.Client.Platform.Client.KioBrowserControl;
 using static BRIRONO.DormeRo.Client.Platform.Client.KioJavaScript;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
-using Log = BRIRONO.DormeRo.Client.Platform.Client.Log;
+using Log = BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -407,7 +407,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                         Silent = silent,
                         PasswordValue = passValue,
                         PasswordValid = passValid,
-                        ActionType = actionType,
+                        ActionType = (ExitActions)actionType,
                         DismissDialog = dismissDialog,
                         ActionData = string.IsNullOrEmpty(actionData) ? new System.Collections.Generic.List<string>() : new System.Collections.Generic.List<string>(new[] { actionData }),
                     };
@@ -416,7 +416,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
                     if (forced) continue;
                     passValue = args.PasswordValue;
                     passValid = args.PasswordValid;
-                    actionType = args.ActionType;
+                    actionType = (ExitHandler.ExitActions)args.ActionType;
                     dismissDialog = args.DismissDialog;
                     actionData = args.ActionData.Count > 0 ? args.ActionData[0] : "";
                 }

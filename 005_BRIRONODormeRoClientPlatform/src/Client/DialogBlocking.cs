@@ -500,10 +500,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                             if (dev.Setts.debug) Log.Warn("Closed a Twain process dialog with title: " + windowText);
                             return 1;
                         }
-                        // A busy scanner during an active session restarts the user session
-                        // without error dialogs.
+                        // A busy scanner during an active session restarts the user session.
                         if (dev.IsBusy() && UserSession.Active) {
-                            UserSession.Begin(allowErrDlgs: false);
+                            UserSession.Begin(false);
                         }
                     }
                 }

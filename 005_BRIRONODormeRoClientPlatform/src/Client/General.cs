@@ -138,7 +138,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 		#region Scheduled Tasks
 
-		private static readonly BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle _processScheduledTaskThrottle = new BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle(60, LogType.Err | LogType.Warn | LogType.Notify | LogType.Info);
+		private static readonly BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle _processScheduledTaskThrottle = new BRIRONO.DormeRo.Client.Platform.Shared.Logging.Log.SimpleThrottle(60, LogType.Err | LogType.Warn | LogType.Info);
 
 		private static void PollScheduledTasks()
 		{

@@ -1,4 +1,5 @@
 using System;
+using BRIRONO.Shared.UtilityLib;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
@@ -319,7 +320,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             // UI and session teardown, popups and secondary windows close before the main window,
             // and runtime is saved last.
             CloseNagScreens();
-            BRIRONO.DormeRo.Client.Platform.Shared.DialogBlocking.Stop();
+            DialogBlocking.Stop();
             UserSession.End();
             UserInterface.OnExit();
             UserSession.OnExit();
@@ -944,8 +945,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         /// </summary>
         private static OS_Win.ExecutionState _cExecutionState = OS_Win.ExecutionState.Continuous;
         public static bool SetThreadExecutionState(
-            bool? displayRequired,
-            bool? systemRequired)
+            bool? displayRequired = null,
+            bool? taskWake = null)
         {
             OS_Win.ExecutionState newFlag = _cExecutionState;
             if (displayRequired != null)
@@ -959,9 +960,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     newFlag &= ~OS_Win.ExecutionState.DisplayRequired;
                 }
             }
-            if (systemRequired != null)
+            if (taskWake != null)
             {
-                if (systemRequired.Value)
+                if (taskWake.Value)
                 {
                     newFlag |= OS_Win.ExecutionState.SystemRequired;
                 }

@@ -85,8 +85,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
       /// </summary>
       private MemoryCache authRetryCache;
 
-      private Log.SlidingThrottle _scriptErrThrottle = new Log.SlidingThrottle(10, 60, Logging.LogType.AllUser);
-      private static Log.SlidingThrottle _aclThrottle = new Log.SlidingThrottle(30, 60, Logging.LogType.AllUser);
+      private Log.SlidingThrottle _scriptErrThrottle = new Log.SlidingThrottle(10, 60, LogType.All);
+      private static Log.SlidingThrottle _aclThrottle = new Log.SlidingThrottle(30, 60, LogType.All);
 
       internal static class CAPI
       {
@@ -1179,7 +1179,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                if (act == KioSettings.Browser.DownloadManager.DownloadRule.Action.Block)
                {
                   KioMessageControl.ShowMessage("Download blocked (" + mimeType + "): " + originalUrl,
-                     KioSettings.UserInterface.PublicLogLevel.Extra, Logging.LogType.Local);
+                     KioSettings.UserInterface.PublicLogLevel.Extra, LogType.Info);
                   return false;
                }
 
@@ -1192,7 +1192,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                if (showPLUI && UserInterface._driveBrowserBrowserWnd != null)
                {
                   KioMessageControl.ShowMessage("Preventing download of file because the file picker is showing.  File: " + name,
-                     KioSettings.UserInterface.PublicLogLevel.Extra, Logging.LogType.Public);
+                     KioSettings.UserInterface.PublicLogLevel.Extra, LogType.Info);
                   return false;
                }
 
@@ -1276,7 +1276,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                      {
                         KioMessageControl.ShowMessage("Could not open downloaded file: " + name + '\n' + e.Message,
                                                       KioSettings.UserInterface.PublicLogLevel.Extra,
-                                                      Logging.LogType.Local);
+                                                      LogType.Info);
                      }
                      break;
                   case KioSettings.Browser.DownloadManager.DownloadRule.Action.KioWareBrowserOpen:
@@ -1285,7 +1285,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                   case KioSettings.Browser.DownloadManager.DownloadRule.Action.Download:
                      KioMessageControl.ShowMessage("Download complete: " + name,
                         KioSettings.UserInterface.PublicLogLevel.Extra,
-                        Logging.LogType.Public);
+                        LogType.Info);
                      break;
                   }
                }

@@ -239,7 +239,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             if (!s.isGradient || s.color1 == s.color2)
                 return new SolidBrush(s.color1);
             else
-                return new LinearGradientBrush(r, s.color1, s.color2, s.gradientAngle);
+                return new LinearGradientBrush(r, s.color1, s.color2, (float)s.gradientAngle);
         }
 
         private Font FontFromTabStyle(StyleBase s)

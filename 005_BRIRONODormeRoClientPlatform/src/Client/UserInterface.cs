@@ -1035,7 +1035,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             rc.r = size.Width;
             rc.b = size.Height;
 
-            bool r = OS_Win.SystemParametersInfo(SPI_SETWORKAREA, 0, (IntPtr)(&rc), 0);
+            bool r = OS_Win.SystemParametersInfo((OS_Win.SystemParametersInfoConstants)SPI_SETWORKAREA, 0, (IntPtr)(&rc), 0);
 
             if (!r)
                 Log.Err("SystemParametersInfo to set working area failed, err " + Marshal.GetLastWin32Error());

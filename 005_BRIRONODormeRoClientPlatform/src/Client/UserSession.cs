@@ -290,7 +290,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
             var settings = Globals.Settings.userSession;
 
-            AttractDisplay.AttractScreen screen = null, mainDisplayAttractScreen = null;
+            KioSettings.UserSession.AttractDisplay.AttractScreen screen = null, mainDisplayAttractScreen = null;
             AttractDisplay mainAttractDisplay = _attractDisplays[0];
 
             // curInd is -1 when the main display is not on an attract screen. A value of 0 or more

@@ -13,7 +13,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 {
     static class RemoteSettingsDownloadHelper
     {
-		private static bool CancelDownload { get { return General.ShouldShutdown; } }
+		private static bool CancelDownload { get { return Client.General.ShouldShutdown; } }
 
 		public static FileInfo DownloadRemoteSettings(string remoteFileUrl, string curSaveId, out string tmpFilePathOut, out bool? isKwConfigFile)
 		{
@@ -85,7 +85,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 				// Validate, if has not been done so
 				if (isKwConfigFile == null || isKwConfigFile.Value == false)
 				{
-					if (!KioSettings.KioSettings.ValidatePackage(tmpFilePath))
+					if (!KioSettings.ValidatePackage(tmpFilePath))
 					{
 						Log.Err($"Downloaded remote settings file is invalid from:\n" +
 							remoteFileUrl);

@@ -74,6 +74,47 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 				private VidyoEngine _vidyoEngine = new VidyoEngine();
 				public VidyoEngine vidyoEngine { get { return _vidyoEngine; } set { _vidyoEngine = value; OnPropertyChanged("vidyoEngine"); } }
 
+				private AgoraEngine _agoraEngine = new AgoraEngine();
+				public AgoraEngine agoraEngine { get { return _agoraEngine; } set { _agoraEngine = value; OnPropertyChanged("agoraEngine"); } }
+
+				/// <summary>
+				/// Patterns picking the camera, speaker and microphone among the engine's devices, by
+				/// name or (match...ById) by id; empty keeps the engine's choice.
+				/// </summary>
+				private string _videoDevice, _speakerDevice, _micDevice;
+				public string videoDevice { get { return _videoDevice; } set { _videoDevice = value; OnPropertyChanged("videoDevice"); } }
+				public string speakerDevice { get { return _speakerDevice; } set { _speakerDevice = value; OnPropertyChanged("speakerDevice"); } }
+				public string micDevice { get { return _micDevice; } set { _micDevice = value; OnPropertyChanged("micDevice"); } }
+
+				private bool _matchVideoDeviceById, _matchSpeakerDeviceById, _matchMicDeviceById;
+				public bool matchVideoDeviceById { get { return _matchVideoDeviceById; } set { _matchVideoDeviceById = value; OnPropertyChanged("matchVideoDeviceById"); } }
+				public bool matchSpeakerDeviceById { get { return _matchSpeakerDeviceById; } set { _matchSpeakerDeviceById = value; OnPropertyChanged("matchSpeakerDeviceById"); } }
+				public bool matchMicDeviceById { get { return _matchMicDeviceById; } set { _matchMicDeviceById = value; OnPropertyChanged("matchMicDeviceById"); } }
+
+				internal System.Text.RegularExpressions.Regex _videoDeviceRegexObj, _speakerDeviceRegexObj, _micDeviceRegexObj;
+
+				/// <summary>Compiles the device patterns (case-insensitive).</summary>
+				public void Init()
+				{
+					_videoDeviceRegexObj = ToRegex(videoDevice);
+					_speakerDeviceRegexObj = ToRegex(speakerDevice);
+					_micDeviceRegexObj = ToRegex(micDevice);
+				}
+
+				private static System.Text.RegularExpressions.Regex ToRegex(string pattern)
+				{
+					return string.IsNullOrEmpty(pattern) ? null : new System.Text.RegularExpressions.Regex(pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+				}
+
+				public class AgoraEngine : PropertyNotifyBase
+				{
+					private string _svcApiKey;
+					public string svcApiKey { get { return _svcApiKey; } set { _svcApiKey = value; OnPropertyChanged("svcApiKey"); } }
+
+					private Utils.SizeUnit _previewMaxSize = new Utils.SizeUnit(25, 25, Utils.SizeUnit.UnitType.Percentage, Utils.SizeUnit.UnitType.Percentage);
+					public Utils.SizeUnit previewMaxSize { get { return _previewMaxSize; } set { _previewMaxSize = value; OnPropertyChanged("previewMaxSize"); } }
+				}
+
 				public class VidyoEngine : PropertyNotifyBase
 				{
 					public enum IncomingCallHandling

@@ -700,5 +700,115 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         public static bool LogOffWindows(bool force) { return ExitWindows(EWX_LOGOFF, force); }
 
         #endregion
+        #region Windows and messages used by the client's dialog blocking and devices
+
+        public static bool TerminateProcess(Process process, int exitCode) { return TerminateProcess(process.Handle, exitCode); }
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetDlgItem(IntPtr hDlg, int id);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetWindow(IntPtr hWnd, uint cmd);
+
+        [DllImport("user32.dll")]
+        public static extern bool IsWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern bool IsWindowVisible(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern bool IsIconic(IntPtr hWnd);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
+
+        [DllImport("user32.dll")]
+        public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
+
+        [DllImport("user32.dll")]
+        public static extern bool RegisterShellHookWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern bool DeregisterShellHookWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern bool SetTaskmanWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern uint RegisterWindowMessage(string message);
+
+        /// <summary>The shell hook message, once RegisterWindowMessage("SHELLHOOK") has named it.</summary>
+        public static uint WM_SHELLHOOKMESSAGE;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MSG
+        {
+            public IntPtr hwnd;
+            public uint message;
+            public IntPtr wParam;
+            public IntPtr lParam;
+            public uint time;
+            public int ptX, ptY;
+        }
+
+        [DllImport("user32.dll")]
+        public static extern bool GetMessage(out MSG msg, IntPtr hWnd, uint filterMin, uint filterMax);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr DispatchMessage(ref MSG msg);
+
+        public enum DeviceNotification
+        {
+            DBT_DEVTYP_DEVICEINTERFACE = 0x5,
+        }
+
+        public enum DeviceType
+        {
+            DBT_DEVTYP_DEVICEINTERFACE = 0x5,
+        }
+
+        public enum DeviceChange
+        {
+            DBT_DEVICEARRIVAL = 0x8000,
+            DBT_DEVICEREMOVECOMPLETE = 0x8004,
+        }
+
+        [Flags]
+        public enum RegisterDeviceNotificationFlags : uint
+        {
+            DEVICE_NOTIFY_WINDOW_HANDLE = 0x0,
+            DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 0x4,
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct DEV_BROADCAST_HDR
+        {
+            public int dbch_size;
+            public int dbch_devicetype;
+            public int dbch_reserved;
+
+            public DEV_BROADCAST_HDR(DeviceNotification type)
+            {
+                dbch_size = Marshal.SizeOf(typeof(DEV_BROADCAST_HDR));
+                dbch_devicetype = (int)type;
+                dbch_reserved = 0;
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct DEV_BROADCAST_DEVICEINTERFACE
+        {
+            public int dbcc_size;
+            public int dbcc_devicetype;
+            public int dbcc_reserved;
+            public Guid dbcc_classguid;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255)]
+            public string dbcc_name;
+        }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern IntPtr RegisterDeviceNotification(IntPtr recipient, ref DEV_BROADCAST_HDR filter, uint flags);
+
+        #endregion
     }
 }

@@ -438,7 +438,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         /// ind must lie in 0..Length-1, and an empty src fails on the negative size. For length 5
         /// and ind 2, elements 0-1 are copied, then 3-4 go into slots 2-3.
         /// </summary>
-        public static T[] RemoveFromArrayAt<T>(T[] src, int ind)
+        public static T[] RemoveFromArrayAt<T>(this T[] src, int ind)
         {
             var rv = new T[src.Length - 1];
 
@@ -458,7 +458,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         /// <summary>
         /// Allocates a new array on every call; src is not changed.
         /// </summary>
-        public static T[] AddToArray<T>(T[] src, T v)
+        public static T[] AddToArray<T>(this T[] src, T v)
         {
             var rv = new T[src.Length + 1];
             Array.Copy(src, rv, src.Length);
@@ -826,7 +826,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             }
         }
 
-        public static string EnsureValidProtocol(string url)
+        public static string EnsureValidProtocol(this string url)
         {
             var old_url = url;
 

@@ -5,7 +5,7 @@ namespace BRIRONO.Shared.UtilityLib
     /// <summary>
     /// Keeps the last MaxSize items added; index 0 is the oldest of them.
     /// </summary>
-    public class CircularBuffer<T>
+    public class CircularBuffer<T> : IEnumerable<T>
     {
         private readonly Queue<T> _items;
 
@@ -32,5 +32,9 @@ namespace BRIRONO.Shared.UtilityLib
         {
             _items.Clear();
         }
+
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -96,8 +96,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
       else
         return false;
 
-      KioBrowsingACLBase.AclActions act = SettsAsInputDev.accessList.GetActions(aclCheckUrl);
-      return act == KioBrowsingACLBase.AclActions.Block && KioBrowser.HandleBlockOptions(SettsAsInputDev.accessList, aclCheckUrl);
+      KioDeviceUrlACL.AclActions act = SettsAsInputDev.accessList.GetActions(aclCheckUrl);
+      return act == KioDeviceUrlACL.AclActions.Block && KioBrowser.HandleBlockOptions(SettsAsInputDev.accessList, aclCheckUrl);
     }
 
     public override void OnDataRead(byte[] data, int len)
