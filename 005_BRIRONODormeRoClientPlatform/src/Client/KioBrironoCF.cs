@@ -153,7 +153,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 		public static bool IsCallActive()
 		{
-			// For VidyoCF the call state comes from KioVidyo. Otherwise a visible call window
+			// For Vidyo the call state comes from KioVidyo. Otherwise a visible call window
 			// counts as an active call.
 			if (EngineType == BrironoCF.EngineType.Vidyo) { return KioVidyo.IsCallActive(); }
 			return MainWnd != null && MainWnd.Visible;

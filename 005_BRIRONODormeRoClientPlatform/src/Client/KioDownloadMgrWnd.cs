@@ -99,7 +99,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             DownloadInfo info = new DownloadInfo();
             info.id = id;
             info.rule = rule;
-            // WhenCanceledOrPaused uses long.MaxValue so the uptime check in Poll and below can
+            // Never uses long.MaxValue so the uptime check in Poll and below can
             // never pass on its own, and the window only appears through some other path.
             info.showGuiTimeMs = rule.showGuiTiming == DownloadRule.ShowGuiTiming.Never ? 
                                  long.MaxValue : Globals.GetProcUptimeMs();

@@ -92,7 +92,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         public static int SessionPrintCounter { get; set; }
 
         /// <summary>
-        /// Load normalises the settings: timer and warning are zeroed outside TIMER mode, at least
+        /// Load normalises the settings: timer and warning are zeroed outside UseTimer mode, at least
         /// one attract display exists, and every display has at least one attract screen.
         /// </summary>
         public static void Load()
@@ -146,7 +146,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     setting.attractScreens = new KWObservableCollection<KioSettings.UserSession.AttractDisplay.AttractScreen>();
                 }
 
-                // Only URL mode keeps a configured screen list. The other modes get a single
+                // Only AttractList mode keeps a configured screen list. The other modes get a single
                 // generated screen.
                 if (setting.attractMode != KioSettings.UserSession.AttractDisplay.AttractModes.AttractList)
                 {
@@ -163,7 +163,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                           };
                     setting.attractScreens.Add(attractScreen);
 
-                    // A URL display with an empty list falls back to BLANK, using its start page.
+                    // An AttractList display with an empty list falls back to Disabled, using its start page.
                     if (setting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.AttractList)
                     {
                         setting.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled;
@@ -385,7 +385,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     else if (mainDisplayAttractScreen != null && sDisplay.attractMode != KioSettings.UserSession.AttractDisplay.AttractModes.Disabled)
                     {
                         // A secondary window without a current attract screen keeps its page. The
-                        // main window always gets a fresh tab once the attract mode is not BLANK.
+                        // main window always gets a fresh tab once the attract mode is not Disabled.
                         if (screen != null || w.IsMainWnd)
                         {
                             if (!rotateCache)
@@ -395,7 +395,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             }
 
                             KioBrowser browser = w.ActiveBrowser;
-                            // ADAPTIVE, or no screen, starts the session on the display's default
+                            // ReturnToStartPage, or no screen, starts the session on the display's default
                             // page. Any other exit action continues on the attract screen's own
                             // URL.
                             string url = (screen == null || screen.exitAction ==
@@ -600,7 +600,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         attractDisplay.pageEndTime = Int64.MinValue;
                     }
 
-                    // In BLANK mode no attract page replaces the session tab, so a fresh
+                    // In Disabled mode no attract page replaces the session tab, so a fresh
                     // default-page tab with a new cache is opened instead.
                     if (mainAttractDisplaySetting != null &&
                         mainAttractDisplaySetting.attractMode == KioSettings.UserSession.AttractDisplay.AttractModes.Disabled &&

@@ -776,7 +776,6 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         [Flags]
         public enum RegisterDeviceNotificationFlags : uint
         {
-            DEVICE_NOTIFY_WINDOW_HANDLE = 0x0,
             DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 0x4,
         }
 
