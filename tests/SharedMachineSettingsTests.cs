@@ -99,7 +99,7 @@ namespace DormeRo.Tests
         }
 
         /// <summary>The licensing service and licence server stand-ins, on a free local port.</summary>
-        sealed class LicenceServers : IDisposable
+        internal sealed class LicenceServers : IDisposable
         {
             readonly Process _process;
             public readonly string Url;

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using BRIRONO.DormeRo.Client.Platform.Shared.Utils;
+using static BRIRONO.DormeRo.Client.Platform.Shared.Utils;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     public class AltControlDeleteStatusToStringConverter : IValueConverter {
@@ -14,18 +14,18 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
 
             var message = "Control+Alt+Delete and Windows+L cannot be blocked because ";
             // NotApplicable means nothing is blocked, so no message is shown.
-            if (code == AltControlDelStatusTypes.NotApplicable)
+            if (code == AltControlDelStatusTypes.InstallOK)
                 return String.Empty;
 
             // Both combines the terminal server reason and the missing keyboard filter reason in
             // one message.
-            if (code == AltControlDelStatusTypes.Both)
+            if (code == (AltControlDelStatusTypes.IsMultiUserTerminalServer | AltControlDelStatusTypes.NoDriverFoundInRegistry))
                 return message + "your machine is currently set up as a Terminal Server and the KioWare Keyboard Filter was not installed when the KioWare installer was run.";
 
-            if (code == AltControlDelStatusTypes.TermServ)
+            if (code == AltControlDelStatusTypes.IsMultiUserTerminalServer)
                 return message + "your machine is currently set up as a Terminal Server.";
 
-            if (code == AltControlDelStatusTypes.NoKeyboardFilter)
+            if (code == AltControlDelStatusTypes.NoDriverFoundInRegistry)
                 return message + "the KioWare Keyboard Filter was not installed when the KioWare installer was run.";
 
             // Values with no matching status throw rather than showing blank text.

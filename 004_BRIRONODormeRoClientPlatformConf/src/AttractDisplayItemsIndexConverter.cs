@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Data;
 
-using BRIRONO.DormeRo.Client.Platform.Shared.KioBrowsingACLBase;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioBrowsingACLBase;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     public abstract partial class BrowsingAclPageActionConverterBase<T> : IValueConverter {
@@ -14,12 +14,16 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
         }
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
-            // A value that is not an AclActions counts as White. A null value throws here because
+            // A value that is not an AclActions counts as Allow. A null value throws here because
             // GetType is called on it.
             if (value.GetType() != typeof(AclActions)) return True;
             var status = (AclActions)value;
-            // Only White maps to True, and every other action maps to False.
-            return status == AclActions.White ? True : False;
+            // Only Allow maps to True, and every other action maps to False.
+            return status == AclActions.Allow ? True : False;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
+            return Equals(value, True) ? AclActions.Allow : AclActions.Block;
         }
     }
 }

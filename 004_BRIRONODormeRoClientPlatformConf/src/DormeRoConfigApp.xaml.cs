@@ -9,14 +9,6 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
     using System.Windows.Media;
     using System.Windows.Interop;
     using BRIRONO.DormeRo.Client.Platform.Shared;
-    using BRIRONO.DormeRo.Client.Platform.Shared.Localization;
-
-    /// <summary>
-    /// An extension of the definition of the WPF Application object.  See "DormeRoConfigApp.xaml".
-    /// </summary>
-    public partial class App : Application
-    {
-    }
 
     /// <summary>
     /// Set of flags for special kws ssl ignore options used by the managed mini-service
@@ -123,7 +115,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         /// <param name="szDefaultExt">Default extension</param>
         /// <param name="szInitialDir">Initial Directroy</param>
         /// <returns>True on success, else False</returns>
-        bool GetPathViaOpenDialog(out string filePath, string szFilter, string szDefaultExt, string szInitialDir);
+        bool GetPathViaOpenDialog(out string filePath, string szFilter, string szDefaultExt, string szInitialDir = "");
 
         /// <summary>
         /// Callback to receive a folder path

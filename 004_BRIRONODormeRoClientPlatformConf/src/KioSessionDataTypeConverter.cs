@@ -4,7 +4,7 @@ using System.Windows.Data;
 using System.Windows;
 using System.Globalization;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {

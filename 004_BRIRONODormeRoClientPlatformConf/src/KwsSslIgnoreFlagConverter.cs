@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Data;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.EventLoggingExtensions;
 
 
 
@@ -22,6 +21,13 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
             KwsSslIgnoreFlags flag = (KwsSslIgnoreFlags)parameter;
             target = (KwsSslIgnoreFlags)value;
             return (flag & target) != 0;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            KwsSslIgnoreFlags flag = (KwsSslIgnoreFlags)parameter;
+            target = (bool)value ? target | flag : target & ~flag;
+            return target;
         }
     }
 }

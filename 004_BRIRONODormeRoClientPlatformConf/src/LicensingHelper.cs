@@ -4,7 +4,7 @@ using System.IO;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using System.ComponentModel;
-using BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {

@@ -12,26 +12,18 @@ using  System.Collections.Generic;
 using  System.Web;
 
 using  BRIRONO.DormeRo.Client.Platform.Shared;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
-using  BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Experimental;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer.Heartbeats;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServerSettings;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
-using  BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo;
-using  BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.KWS;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Scanner;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Printing;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.RFIDHIDReader;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.SystemMessages;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer.Heartbeats;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserInterface;
 using  BRIRONO.DormeRo.Client.Platform.Addins.ConfigUI;
 using  BRIRONO.DormeRo.Client.Platform.Shared.WindowsSettings;
-using  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF;
-using  BRIRONO.DormeRo.Client.Platform.ConfigTool.Controls;
+using static  BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF;
 using  Newtonsoft.Json;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
@@ -82,11 +74,11 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         {
             // The flag is read through selectedExportPackageOptions, which returns the stored
             // options, so that property is refreshed alongside this one.
-            get { return selectedExportPackageOptions.HasFlag(Shared.KioSettings.PackageOptions.Assets); }
+            get { return selectedExportPackageOptions.HasFlag(Shared.KioSettings.PackageOptions.IncludeAssets); }
             set {
                 // Sets or clears only the Assets bit and leaves the other package options
                 // untouched.
-                if (value) ConfigSettings.LastExportOptions |= Shared.KioSettings.PackageOptions.Assets; else ConfigSettings.LastExportOptions &= ~Shared.KioSettings.PackageOptions.Assets;
+                if (value) ConfigSettings.LastExportOptions |= Shared.KioSettings.PackageOptions.IncludeAssets; else ConfigSettings.LastExportOptions &= ~Shared.KioSettings.PackageOptions.IncludeAssets;
                 OnPropertyChanged(nameof(exportPackageIncludeAssets));
                 OnPropertyChanged(nameof(selectedExportPackageOptions));
             }
@@ -96,12 +88,12 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         {
             // This property is exposed as the text "True"/"False" rather than a bool, and the
             // setter parses it back with Convert.ToBoolean.
-            get { return selectedExportPackageOptions.HasFlag(Shared.KioSettings.PackageOptions.Merge).ToString(); }
+            get { return selectedExportPackageOptions.HasFlag(Shared.KioSettings.PackageOptions.MergePackage).ToString(); }
             set
             {
                 bool on = Convert.ToBoolean(value);
                 // Sets or clears only the Merge bit. Assets and any other flags are kept.
-                if (on) ConfigSettings.LastExportOptions |= Shared.KioSettings.PackageOptions.Merge; else ConfigSettings.LastExportOptions &= ~Shared.KioSettings.PackageOptions.Merge;
+                if (on) ConfigSettings.LastExportOptions |= Shared.KioSettings.PackageOptions.MergePackage; else ConfigSettings.LastExportOptions &= ~Shared.KioSettings.PackageOptions.MergePackage;
                 OnPropertyChanged(nameof(exportPackageIsMerge));
                 OnPropertyChanged(nameof(selectedExportPackageOptions));
             }
@@ -144,7 +136,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                     // be rewritten in the new unit below or it will be read in the wrong unit.
                     Settings.userInterface.vkWidthUnitMeasureType = value;
                     // Convert from one to the other
-                    if (value == Utils.SizeUnit.UnitType.Percent)
+                    if (value == Utils.SizeUnit.UnitType.Percentage)
                     {
                         // Skips the conversion when the screen width is not positive, because the
                         // division would not give a usable percentage. The unit still changes in
@@ -188,7 +180,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                     // is rewritten in the new unit.
                     Settings.userInterface.vkHeightUnitMeasureType = value;
                     // Convert from one to the other
-                    if (value == Utils.SizeUnit.UnitType.Percent)
+                    if (value == Utils.SizeUnit.UnitType.Percentage)
                     {
                         if (SystemParameters.PrimaryScreenHeight > 0)
                         {
@@ -267,7 +259,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
             get {
                 MonitoredDevice monitoredDevice = SelectedDevice as MonitoredDevice;
                 // TEST is what the getter reports when the selection is not a monitored device.
-                if (monitoredDevice == null) return MonitoredDevice.MonitoredDeviceTypes.TEST;
+                if (monitoredDevice == null) return MonitoredDevice.MonitoredDeviceTypes.None;
                 return monitoredDevice.type;
             }
             set
@@ -308,7 +300,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 WatchportT_H tempHumidityDev = SelectedDevice as Shared.KioSettings.Devices.WatchportT_H;
                 // Celsius is what the getter reports when the selection is not a
                 // temperature/humidity device.
-                if (tempHumidityDev == null) return WatchportT_H.TempUnit.C;
+                if (tempHumidityDev == null) return WatchportT_H.TempUnit.Celsius;
                 return tempHumidityDev.tempUnit;
             }
             set
@@ -321,14 +313,14 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 {
                     tempHumidityDev.tempUnit = value;
                     // convert the current values to the appropriate unit
-                    if (value == WatchportT_H.TempUnit.C)
+                    if (value == WatchportT_H.TempUnit.Celsius)
                     {
                         // The stored limits are converted together with the unit, so each limit
                         // keeps the same physical meaning. Example: 68 °F becomes 20 °C.
                         tempHumidityDev.minTemp = Utils.ConvertFahrenheitToCelsius(tempHumidityDev.minTemp);
                         tempHumidityDev.maxTemp = Utils.ConvertFahrenheitToCelsius(tempHumidityDev.maxTemp);
                     }
-                    else if (value == WatchportT_H.TempUnit.F)
+                    else if (value == WatchportT_H.TempUnit.Fahrenheit)
                     {
                         tempHumidityDev.minTemp = Utils.ConvertCelsiusToFahrenheit(tempHumidityDev.minTemp);
                         tempHumidityDev.maxTemp = Utils.ConvertCelsiusToFahrenheit(tempHumidityDev.maxTemp);
@@ -530,7 +522,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         {
             // With no machine config or license info, the getter reports CDM10. The setter assumes
             // both exist.
-            get { if ((MachineConfig == null) || (MachineConfig.licenseInfo == null)) return Model.CDM10; return MachineConfig.licenseInfo.model; }
+            get { if ((MachineConfig == null) || (MachineConfig.licenseInfo == null)) return Model.Lite; return MachineConfig.licenseInfo.model; }
             set
             {
                 MachineConfig.licenseInfo.model = value;
@@ -545,13 +537,13 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
         #region About KioWare
 
-        public  bool    IsAboutKioWareVisible
+        public  bool    IsAboutDormeRoVisible
         {
-            get { return _isAboutKioWareVisible; }
+            get { return _isAboutDormeRoVisible; }
             set
             {
-                _isAboutKioWareVisible = value;
-                OnPropertyChanged(nameof(IsAboutKioWareVisible));
+                _isAboutDormeRoVisible = value;
+                OnPropertyChanged(nameof(IsAboutDormeRoVisible));
             }
         }
 
@@ -876,14 +868,6 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         /// Order of checks in CurrentExitHandlerDialogState: handler, passcode requirement, empty
         /// passcode, mismatch, passcode already in use. Only CanClose lets the dialog close.
         /// </summary>
-        public enum     ExitHandlerPasswordState
-        {
-            CanClose                = 0,
-            PasswordEmptyButRequired = 1,
-            PasswordsMismatched     = 2,
-            PassCodeInUse           = 3,
-        }
-
         public  ExitHandlerPasswordState CurrentExitHandlerDialogState
         {
             get {

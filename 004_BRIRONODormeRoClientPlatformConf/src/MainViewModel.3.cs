@@ -1,26 +1,25 @@
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.GeoLocation;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF.FrameSensor;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF.VidyoEngine;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.InputDevice;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.OutputDevice;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.SecurityDevice;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.WatchportT_H;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer.Heartbeats.EventLogMonitor;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security.HandledDialog;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession.AttractDisplay;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession.AttractDisplay.AttractScreen;
-using BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
-using BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo;
-using BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.ProxyInfo;
-using BRIRONO.DormeRo.Client.Platform.Shared.Utils;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.DownloadManager;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Browser.GeoLocation;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Communication.BrironoCF.VidyoEngine;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.InputDevice;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.OutputDevice;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.SecurityDevice;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.WatchportT_H;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.KioWareServer.Heartbeats.EventLogMonitor;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security.HandledDialog;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession.AttractDisplay;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession.AttractDisplay.AttractScreen;
+using static BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo;
+using static BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.ProxyInfo;
+using static BRIRONO.DormeRo.Client.Platform.Shared.Utils;
 using BRIRONO.Shared.UtilityLib;
 using GongSolutions.Wpf.DragDrop;
 using System;
@@ -86,7 +85,6 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 			}
 		}
 
-		public enum UserSessionClearDataTypes { Everything, CookiesOnly, None };
 		public UserSessionClearDataTypes SelectedClearDataType
 		{
 			get
@@ -340,60 +338,60 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
 		public System.Windows.Media.Color SelectedVKTextColor
 		{
-			get { return Utils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.TextColor); }
+			get { return ConfigToolUtils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.TextColor); }
 			set
 			{
-				this.Settings.userInterface.HtmlVirtKBSettings.TextColor = Utils.ToDrawingColor(value);
+				this.Settings.userInterface.HtmlVirtKBSettings.TextColor = ConfigToolUtils.ToDrawingColor(value);
 				OnPropertyChanged("SelectedVKTextColor");
 			}
 		}
 
 		public System.Windows.Media.Color SelectedVKBackgroundColor
 		{
-			get { return Utils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.BackgroundColor); }
+			get { return ConfigToolUtils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.BackgroundColor); }
 			set
 			{
-				this.Settings.userInterface.HtmlVirtKBSettings.BackgroundColor = Utils.ToDrawingColor(value);
+				this.Settings.userInterface.HtmlVirtKBSettings.BackgroundColor = ConfigToolUtils.ToDrawingColor(value);
 				OnPropertyChanged("SelectedVKBackgroundColor");
 			}
 		}
 		
 		public System.Windows.Media.Color SelectedVKThemeTextColor
 		{
-			get { return Utils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.ThemeTextColor); }
+			get { return ConfigToolUtils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.ThemeTextColor); }
 			set
 			{
-				this.Settings.userInterface.HtmlVirtKBSettings.ThemeTextColor = Utils.ToDrawingColor(value);
+				this.Settings.userInterface.HtmlVirtKBSettings.ThemeTextColor = ConfigToolUtils.ToDrawingColor(value);
 				OnPropertyChanged("SelectedVKThemeTextColor");
 			}
 		}
 		
 		public System.Windows.Media.Color SelectedVKThemeColor
 		{
-			get { return Utils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.ThemeColor); }
+			get { return ConfigToolUtils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.ThemeColor); }
 			set
 			{
-				this.Settings.userInterface.HtmlVirtKBSettings.ThemeColor = Utils.ToDrawingColor(value);
+				this.Settings.userInterface.HtmlVirtKBSettings.ThemeColor = ConfigToolUtils.ToDrawingColor(value);
 				OnPropertyChanged("SelectedVKThemeColor");
 			}
 		}
 
 		public System.Windows.Media.Color SelectedVKActionTextColor
 		{
-			get { return Utils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.ActionTextColor); }
+			get { return ConfigToolUtils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.ActionTextColor); }
 			set
 			{
-				this.Settings.userInterface.HtmlVirtKBSettings.ActionTextColor = Utils.ToDrawingColor(value);
+				this.Settings.userInterface.HtmlVirtKBSettings.ActionTextColor = ConfigToolUtils.ToDrawingColor(value);
 				OnPropertyChanged("SelectedVKActionTextColor");
 			}
 		}
 		
 		public System.Windows.Media.Color SelectedVKSpacebarColor
 		{
-			get { return Utils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.SpacebarColor); }
+			get { return ConfigToolUtils.ToMediaColor(this.Settings.userInterface.HtmlVirtKBSettings.SpacebarColor); }
 			set
 			{
-				this.Settings.userInterface.HtmlVirtKBSettings.SpacebarColor = Utils.ToDrawingColor(value);
+				this.Settings.userInterface.HtmlVirtKBSettings.SpacebarColor = ConfigToolUtils.ToDrawingColor(value);
 				OnPropertyChanged("SelectedVKSpacebarColor");
 			}
 		}
@@ -448,10 +446,10 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 				return Utils.GetValuesAndDescriptions(typeof(InactivityModes), false, (desc, val, parDesc, parVal) =>
 				{
 					InactivityModes mode = (InactivityModes)val;
-					// Screensaver is offered only when the licensed model is Model.Value or
+					// UseDevice is offered only when the licensed model is Model.Basic or
 					// higher. All other modes are always listed. The list is rebuilt on each read,
 					// so it follows changes to the licence model.
-					return (mode != InactivityModes.Screensaver || MachineConfig.licenseInfo.model >= Model.Value) ? true : false;
+					return (mode != InactivityModes.UseDevice || MachineConfig.licenseInfo.model >= Model.Basic) ? true : false;
 				});
 			}
 		}

@@ -16,12 +16,6 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
   /// </summary>
   internal partial class MainViewModel : PropertyNotifyBase, IDragSource, IDropTarget
   {
-    /// <summary>
-    /// A single AddinManager serves the view model for its whole life. ResetSettingsCommand relies
-    /// on this instance to tell add-ins about a reset.
-    /// </summary>
-    public AddinManager addinManager = new AddinManager();
-
     #region Window Level Modals
 
     #region ACLRestrictions
@@ -1285,7 +1279,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
               // The arguments 1 and false are passed as they stand. The query acts as a round trip
               // to the management server, and only its completion outcome is used here.
-              var t = new BRIRONO.DormeRo.Client.Platform.Shared.DormeRoServer.EventQueryTask(1, false); 
+              var t = new BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer.EventQueryTask(1, false); 
               // The outcome is read in order: a non-null Result means success; otherwise the
               // Exception message is shown; if both are null, a generic failure is reported.
               t.TaskComplete += (s,a) => 

@@ -24,21 +24,21 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
             int intVal = Convert.ToInt32(currentItem);
             Shared.KioSettings.Devices.DeviceCategories cat = (Shared.KioSettings.Devices.DeviceCategories)intVal;
             switch (cat) {
-                case Shared.KioSettings.Devices.DeviceCategories.INPUT:
+                case Shared.KioSettings.Devices.DeviceCategories.Input:
                     newDevice = new Shared.KioSettings.Devices.InputDevice();
-                    ((Shared.KioSettings.Devices.InputDevice)newDevice).type = Shared.KioSettings.Devices.InputDevice.InputDeviceTypes.BARCODE_SCANNER;
+                    ((Shared.KioSettings.Devices.InputDevice)newDevice).type = Shared.KioSettings.Devices.InputDevice.InputDeviceTypes.CodeCorpSerial;
                     break;
-                case Shared.KioSettings.Devices.DeviceCategories.OUTPUT:
+                case Shared.KioSettings.Devices.DeviceCategories.Output:
                     newDevice = new Shared.KioSettings.Devices.OutputDevice();
                     ((Shared.KioSettings.Devices.OutputDevice)newDevice).type = Shared.KioSettings.Devices.OutputDevice.OutputDeviceTypes.BARCODE_PRINTER;
                     break;
-                case Shared.KioSettings.Devices.DeviceCategories.SECURITY:
+                case Shared.KioSettings.Devices.DeviceCategories.Security:
                     newDevice = new Shared.KioSettings.Devices.SecurityDevice();
                     ((Shared.KioSettings.Devices.SecurityDevice)newDevice).type = Shared.KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.UL;
                     break;
-                case Shared.KioSettings.Devices.DeviceCategories.MONITORED:
+                case Shared.KioSettings.Devices.DeviceCategories.Monitored:
                     newDevice = new Shared.KioSettings.Devices.MonitoredDevice();
-                    ((Shared.KioSettings.Devices.MonitoredDevice)newDevice).type = Shared.KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.BatteryServer;
+                    ((Shared.KioSettings.Devices.MonitoredDevice)newDevice).type = Shared.KioSettings.Devices.MonitoredDevice.MonitoredDeviceTypes.SystemBattery;
                     break;
             }
             Settings.devices.deviceList.Add(newDevice);
@@ -116,7 +116,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
                 case WindowsShellTypes.Explorer:
                     CurrentUserSettings.Shell = string.Empty;
                     break;
-                case WindowsShellTypes.KioWare:
+                case WindowsShellTypes.DormeRo:
                     CurrentUserSettings.Shell = szKwShell;
                     break;
                 case WindowsShellTypes.Custom:
@@ -182,7 +182,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
                     UserSpecificSettingsCustomShellPath = "";
                 } else {
                     if (string.Compare(CurrentUserSettings.Shell, szKwShell, true) == 0) {
-                        WindowsShellType = WindowsShellTypes.KioWare;
+                        WindowsShellType = WindowsShellTypes.DormeRo;
                         UserSpecificSettingsCustomShellPath = szKwShell;
                     } else {
                         WindowsShellType = WindowsShellTypes.Custom;
@@ -359,22 +359,22 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
             if (mode == typeof(Shared.ToolbarControlTypes)) {
                 Shared.ToolbarControlTypes newctlmode = (Shared.ToolbarControlTypes)parms[0];
                 switch (newctlmode) {
-                    case Shared.ToolbarControlTypes.PICTURE:
+                    case Shared.ToolbarControlTypes.Picture:
                         newElement = new Shared.PictureToolbarControl();
                         break;
-                    case Shared.ToolbarControlTypes.TEXT:
+                    case Shared.ToolbarControlTypes.Text:
                         newElement = new Shared.TextToolbarControl();
                         break;
-                    case Shared.ToolbarControlTypes.ADDRESSBAR:
+                    case Shared.ToolbarControlTypes.AddressBar:
                         newElement = new Shared.AddressBarToolbarControl();
                         break;
-                    case Shared.ToolbarControlTypes.INDICATOR:
+                    case Shared.ToolbarControlTypes.Indicator:
                     // Indicator and button controls are not built from this enum. They come from
                     // the MultiStateIndicatorType and ToolbarAction branches below, so these
                     // return without adding anything.
-                    case Shared.ToolbarControlTypes.BUTTON:
+                    case Shared.ToolbarControlTypes.Button:
                         return;
-                    case Shared.ToolbarControlTypes.BATTERY:
+                    case Shared.ToolbarControlTypes.BatteryState:
                         newElement = new Shared.BatteryStateControl();
                         break;
                 }
@@ -397,29 +397,29 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
                 Shared.ToolbarAction offAction, onAction;
                 Shared.MultiStateIndicatorType indValue = (Shared.MultiStateIndicatorType)parms[0];
                 switch (indValue) {
-                    case Shared.MultiStateIndicatorType.KWAppHealth:
-                        type = Shared.IndicatorType.BINARY;
+                    case Shared.MultiStateIndicatorType.BusyIndicator:
+                        type = Shared.IndicatorType.Loading;
                         // App health uses the same action for both states, so only the images tell
                         // the states apart.
-                        onAction = offAction = Shared.ToolbarAction.CheckAppHealth;
+                        onAction = offAction = Shared.ToolbarAction.None;
                         break;
                     case Shared.MultiStateIndicatorType.KWNetworkState:
-                        type = Shared.IndicatorType.BINARY;
+                        type = Shared.IndicatorType.Loading;
                         offAction = Shared.ToolbarAction.NetworkOff;
                         onAction = Shared.ToolbarAction.NetworkOn;
                         break;
-                    case Shared.MultiStateIndicatorType.KWPage:
-                        type = Shared.IndicatorType.TRIPLE;
-                        onAction = Shared.ToolbarAction.RefreshPage;
-                        offAction = Shared.ToolbarAction.StopPage;
+                    case Shared.MultiStateIndicatorType.RefreshStop:
+                        type = Shared.IndicatorType.Loading;
+                        onAction = Shared.ToolbarAction.Refresh;
+                        offAction = Shared.ToolbarAction.Stop;
                         break;
                     case Shared.MultiStateIndicatorType.KWBrowser:
-                        type = Shared.IndicatorType.QUAD;
+                        type = Shared.IndicatorType.Loading;
                         onAction = Shared.ToolbarAction.Back;
                         offAction = Shared.ToolbarAction.Forward;
                         break;
                     case Shared.MultiStateIndicatorType.Popup:
-                        type = Shared.IndicatorType.POPUP;
+                        type = Shared.IndicatorType.Loading;
                         onAction = Shared.ToolbarAction.CloseAllPopups;
                         offAction = Shared.ToolbarAction.ClosePopup;
                         break;
@@ -433,7 +433,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
                 newCtl.ControlState_Off.clickAction = offAction;
                 newCtl.ControlState_On.clickAction = onAction;
                 // App health has no per-action default image, so fixed files are used here.
-                if (indValue == Shared.MultiStateIndicatorType.KWAppHealth) {
+                if (indValue == Shared.MultiStateIndicatorType.BusyIndicator) {
                     newCtl.ControlState_Off.image = Shared.Globals.UrlReplacement.AppDataDirectory_Old.Constant + "Toolbars/images/notloadingicon.png";
                     newCtl.ControlState_On.image = Shared.Globals.UrlReplacement.AppDataDirectory_Old.Constant + "Toolbars/images/loadingicon.gif";
                 } else {
@@ -461,11 +461,11 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
             // Direct cast, so parms[0] must be a boxed ElementTypes value or this throws.
             Shared.DockedUIElement.ElementTypes newElementType = (Shared.DockedUIElement.ElementTypes)parms[0];
             Shared.DockedUIElement newElement = null;
-            if (newElementType == Shared.DockedUIElement.ElementTypes.SPACER) {
+            if (newElementType == Shared.DockedUIElement.ElementTypes.Spacer) {
                 newElement = new Shared.DockedUISpacer();
-            } else if (newElementType == Shared.DockedUIElement.ElementTypes.BROWSER) {
+            } else if (newElementType == Shared.DockedUIElement.ElementTypes.Browser) {
                 newElement = new Shared.DockedUIBrowser();
-            } else if (newElementType == Shared.DockedUIElement.ElementTypes.TOOLBAR) {
+            } else if (newElementType == Shared.DockedUIElement.ElementTypes.Toolbar) {
                 if (IsNewToolbarPromptVisible) {
                     IsNewToolbarPromptVisible = false;
                     // Are we creating an empty toolbar or a copy of the default one?

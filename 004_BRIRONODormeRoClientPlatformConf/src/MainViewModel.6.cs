@@ -262,7 +262,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 					case "kwpkg":
 						BusyState.InitByPercent(0, "Exporting Package...");
 
-						KioSettings.KioSettingsPackageStatus pkgstatus = new KioSettings.KioSettingsPackageStatus();
+						KioSettingsPackageStatus pkgstatus = new KioSettingsPackageStatus();
 						ActionScheduler.ScheduledAction sa = null;
 						// Polls the package status every 100 ms on the main thread sync object, so
 						// progress and message boxes touch the UI from that thread. The handle is
@@ -398,7 +398,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
 			BusyState.InitByPercent(0, "Importing Package...");
 
-			KioSettings.KioSettingsPackageStatus pkgstatus = new KioSettings.KioSettingsPackageStatus();
+			KioSettingsPackageStatus pkgstatus = new KioSettingsPackageStatus();
 			ActionScheduler.ScheduledAction sa = null;
 			// Runs on the main thread sync object. When the import finishes, the settings are
 			// reloaded from the default settings path, which the import is expected to have

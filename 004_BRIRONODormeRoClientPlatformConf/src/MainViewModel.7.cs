@@ -1,7 +1,7 @@
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
-using BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Security;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
 using GongSolutions.Wpf.DragDrop;
 using System;
 using System.Collections.Generic;
@@ -109,7 +109,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 // The new page takes the opposite of the domain's default: bit 0 clear gives
                 // Allow, set gives Deny, so a page added under an allowing domain starts as an
                 // exception only if the default has bit 0 set.
-                newPageEntry.actions = ((int)(domainEntry.defaultActions) & 0x01) == 0 ? Shared.KioBrowsingACLBase.AclActions.Allow : Shared.KioBrowsingACLBase.AclActions.Deny;
+                newPageEntry.actions = ((int)(domainEntry.defaultActions) & 0x01) == 0 ? Shared.KioBrowsingACLBase.AclActions.Allow : Shared.KioBrowsingACLBase.AclActions.Block;
                 domainEntry.pageList.Add(newPageEntry);
 
                 return;
@@ -123,7 +123,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 newPageEntry.page = "index.html";
                 newPageEntry.isRegex = false;
                 // Unlike the browsing and popup branches, the domain's default is not consulted.
-                newPageEntry.actions = defaultActions == 0 ? Shared.KioScriptingUrlACL.AclActions.Allow_execute : Shared.KioScriptingUrlACL.AclActions.Deny;
+                newPageEntry.actions = defaultActions == 0 ? Shared.KioScriptingUrlACL.AclActions.Execute : Shared.KioScriptingUrlACL.AclActions.Deny;
                 domainEntry.pageList.Add(newPageEntry);
 
                 return;
@@ -261,9 +261,9 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         #region Event Log Filters Add / Remove
         private void AddEventLogFilter(Object currentItem)
         {
-            var newEventLogWatcher = new Shared.KioSettings.DormeRoServer.Heartbeats.EventLogMonitor();
+            var newEventLogWatcher = new Shared.KioSettings.KioWareServer.Heartbeats.EventLogMonitor();
             newEventLogWatcher.logName = "KW Platform";
-            newEventLogWatcher.matchAction = Shared.KioSettings.DormeRoServer.Heartbeats.EventLogMonitor.EventLogFilterAction.AllowMatching;
+            newEventLogWatcher.matchAction = Shared.KioSettings.KioWareServer.Heartbeats.EventLogMonitor.EventLogFilterAction.AllowMatching;
             Settings.kwServer.heartbeats.eventLogMonitors.Add(newEventLogWatcher);
 
             // Show Editor for this item
@@ -272,7 +272,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
         private void RemoveEventLogFilter(Object currentItem)
         {
-            var eventLogWatcher = currentItem as Shared.KioSettings.DormeRoServer.Heartbeats.EventLogMonitor;
+            var eventLogWatcher = currentItem as Shared.KioSettings.KioWareServer.Heartbeats.EventLogMonitor;
             if (eventLogWatcher == null) return;
 
             // Confirm removal of Event Log
@@ -298,7 +298,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
             // the item type.
             IsEventLogMonitorEditorVisible = !IsEventLogMonitorEditorVisible;
 
-            var eventLogWatcher = currentItem as Shared.KioSettings.DormeRoServer.Heartbeats.EventLogMonitor;
+            var eventLogWatcher = currentItem as Shared.KioSettings.KioWareServer.Heartbeats.EventLogMonitor;
             if (eventLogWatcher == null) return;
 
             SelectedEventLogMonitor = eventLogWatcher;
@@ -310,7 +310,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         private void AddAttractDisplay(Object currentItem)
         {
             var newAttractScreen = new AttractDisplay();
-            newAttractScreen.attractMode = AttractDisplay.AttractModes.Redirect;
+            newAttractScreen.attractMode = AttractDisplay.AttractModes.AttractList;
             Settings.userSession.attractDisplays.Add(newAttractScreen);
         }
 
@@ -351,7 +351,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
             // A zero override together with an empty url is the starting state the editor expects
             // the user to fill in.
             newAttractScreen.overrideSec = 0;
-            newAttractScreen.exitAction = AttractDisplay.AttractScreen.ExitActions.Reload;
+            newAttractScreen.exitAction = AttractDisplay.AttractScreen.ExitActions.ReturnToStartPage;
             attractDisplay.attractScreens.Add(newAttractScreen);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using Xceed.Wpf.Toolkit;
-using BRIRONO.DormeRo.Client.Platform.ConfigTool.Views;
 using BRIRONO.Shared.UtilityLib;
 using GongSolutions.Wpf.DragDrop;
 using System.Threading;
@@ -16,7 +15,7 @@ using System.Collections.Generic;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {
-	internal partial class MainViewModel : PropertyNotifyBase, IDragSource, IDropTarget
+	internal partial class MainViewModel : PropertyNotifyBase, IDragSource, GongSolutions.Wpf.DragDrop.IDropTarget
 	{
 		#region Commands
 		#region System data directory
@@ -586,7 +585,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 			foreach (var page in currentDomain.pageList)
 			{
 				page.actions = ((currentDomain.defaultActions & KioBrowsingACLBase.AclActions.Allow) == KioBrowsingACLBase.AclActions.Allow)
-					? KioBrowsingACLBase.AclActions.Deny
+					? KioBrowsingACLBase.AclActions.Block
 					: KioBrowsingACLBase.AclActions.Allow;
 			}
 		}

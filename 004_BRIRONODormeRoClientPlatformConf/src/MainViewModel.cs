@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using BRIRONO.DormeRo.Client.Platform.Addins.ConfigUI;
-using BRIRONO.DormeRo.Client.Platform.ConfigTool.Properties;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 using BRIRONO.DormeRo.Client.Platform.Shared.Scheduling;
@@ -435,7 +434,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
 		private KioSettings.UserSession.AttractDisplay _selectedAttractDisplay;
 
-		private KioSettings.DormeRoServer.Heartbeats.EventLogMonitor _selectedEventLogMonitor;
+		private KioSettings.KioWareServer.Heartbeats.EventLogMonitor _selectedEventLogMonitor;
 
 		private bool _IsEventLogMonitorEditorVisible;
 
@@ -500,87 +499,6 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 		private RelayCommand _openDebuggerPortCommand;
 		private RelayCommand<CancelEventArgs> _windowClosing;
 		private RelayCommand<EventArgs> _windowDeactivated;
-		private RelayCommand _toggleACLRestrictionModalVisibleCommand;
-		private RelayCommand _toggleAddinConfigVisibleCommand;
-		private RelayCommand _toggleTabStylesVisibleCommand;
-		private RelayCommand _toggleDownloadRulesVisibleCommand;
-		private RelayCommand _toggleDownloadRuleEditorVisibleCommand;
-		private RelayCommand _addDownloadRuleCommand;
-		private RelayCommand _removeDownloadRuleCommand;
-		private RelayCommand _toggleMediaCaptureOptionsVisibleCommand;
-		private RelayCommand _toggleDriveBrowserVisibleCommand;
-		private RelayCommand _addDriveBrowsePathCommand;
-		private RelayCommand _removeDriveBrowseRootPathCommand;
-		private RelayCommand _toggleDriveBrowserRootPathEditorVisibleCommand;
-		private RelayCommand _selectDriveBrowsePathCommand;
-		private RelayCommand _selectVideoConfControlCommand;
-		private RelayCommand _addVideoConfControlCommand;
-		private RelayCommand _removeVideoConfControlCommand;
-		private RelayCommand _selectVKLanguagesCommand;
-		private RelayCommand _addVKLanguageCommand;
-		private RelayCommand _removeVKLanguageCommand;
-		private RelayCommand _toggleBasicAuthListVisibleCommand;
-		private RelayCommand _addBasicAuthEntryCommand;
-		private RelayCommand _removeBasicAuthEntryCommand;
-		private RelayCommand _toggleBasicAuthDetailsVisibleCommand;
-		private RelayCommand _toggleAutoStartDetailsVisibleCommand;
-		private RelayCommand _addAutoStartAppCommand;
-		private RelayCommand _selectExeFileForAutoStartAppCommand;
-		private RelayCommand _removeAutoStartAppCommand;
-		private RelayCommand _toggleHelpBrowserVisibleCommand;
-		private RelayCommand _toggleAboutPopupVisibleCommand;
-		private RelayCommand _toggleExitHandlerEditorVisibleCommand;
-		private RelayCommand _cancelExitHandlerAddCommand;
-		private RelayCommand _ToggleLicServClientCertVisibleCommand;
-		private RelayCommand _ToggleKWSAdvSettingsVisibleCommand;
-		private RelayCommand _SelectClientCertCommand;
-		private RelayCommand _toggleMessageDialogStyleEditorVisibleCommand;
-		private RelayCommand _addEventLogFilterCommand;
-		private RelayCommand _removeEventLogFilterCommand;
-		private RelayCommand _toggleEventLogEditorVisibleCommand;
-		private RelayCommand _toggleEditAdditionalDisplayCommand;
-		private RelayCommand _removeAdditionalDisplayCommand;
-		private RelayCommand _addDeviceCommand;
-		private RelayCommand _addFormFillItemCommand;
-		private RelayCommand _removeFormFillItemCommand;
-		private RelayCommand _toggleDeviceEditorVisibleCommand;
-		private RelayCommand _removeDeviceCommand;
-		private RelayCommand _testAutoLogonCommand;
-		private RelayCommand _closeUserSpecificSettingsCommand;
-		private RelayCommand _changeUserSpecificSettingsCommand;
-		private RelayCommand _toggleWindowBusyCommand;
-		private RelayCommand _electronicallyLicenseCommand;
-		private RelayCommand _addToolbarControlStyleCommand;
-		private RelayCommand _editToolbarCommand;
-		private RelayCommand _toggleToolbarBodyStylesEditorVisibleCommand;
-		public RelayCommand _editToolbarControlCommand;
-		private RelayCommand _removeToolbarControlCommand;
-		private RelayCommand _addToolbarControlCommand;
-		private RelayCommand _removeToolbarControlStyleEntryCommand;
-		private RelayCommand _removeToolbarCommand;
-		private RelayCommand _addToolbarCommand;
-		private RelayCommand _toggleAddToolbarVisibleCommand;
-		private RelayCommand _deleteManagedDialogChildCommand;
-		private RelayCommand _addMDChildItemCommand;
-		private RelayCommand _deleteManagedDialogCommand;
-		private RelayCommand _editManagedDialogCommand;
-		private RelayCommand _addNewScheduledTaskCommand;
-		private RelayCommand _removeScheduledTaskCommand;
-		private RelayCommand _toggleScheduledTaskEditorVisibleCommand;
-		private RelayCommand _addNewManagedDialogCommand;
-		private RelayCommand _enableAllKeyboardItemsCommand;
-		private RelayCommand _disableAllKeyboardItemsCommand;
-		private RelayCommand _defaultKeyboardItemsCommand;
-		private RelayCommand _openImageFileCommand;
-		private RelayCommand _toggleExportDialogVisibleCommand;
-		private RelayCommand<string> _exportSettingsCommand;
-		private RelayCommand<string> _selectExportFileCommand;
-		private RelayCommand<string> _importSettingsCommand;
-		private RelayCommand<KioSettings.UserInterface.TabStyle.StyleBase> _showFontPickerCommand;
-		private RelayCommand _messageDialogSettingsFontPickerCommand;
-		private RelayCommand _resetSettingsCommand;
-		private RelayCommand _testProgressCommand;
-		private RelayCommand _testServerCommCommand;
 		private RelayCommand _openUserDataCommand;
 		private RelayCommand _addExitHandlerCommand;
 		private RelayCommand _removeExitHandlerCommand;
@@ -620,7 +538,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
 			ViewCallbacks = mainViewCallbacks;
 
-			ChromeInstallPath = Utils.GetChromeInstallPath();
+			ChromeInstallPath = ConfigToolUtils.GetChromeInstallPath();
 
             var settingsPath = Globals.DefaultSettingsPath;
 

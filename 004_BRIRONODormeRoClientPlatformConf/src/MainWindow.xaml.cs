@@ -11,7 +11,7 @@ using System.Windows.Media;
 using xceedinput = Xceed.Wpf.Toolkit;
 
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings;
 using System.Windows.Media.Animation;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 
@@ -391,10 +391,10 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 long lStartupUptimeTicks = Globals.GetProcUptimeTicks();
 
                 // The following TextBox's have DateTimeUpDown parent TextBoxes, and do not need to use TextBoxBinding
-                var listDateTimeUpDowns = Utils.FindDescendants<xceedinput.DateTimeUpDown>(this, true);
+                var listDateTimeUpDowns = ConfigToolUtils.FindDescendants<xceedinput.DateTimeUpDown>(this, true);
 
                 // Search for all TextBox controls with bad bindings
-                var listTextBoxes = Utils.FindDescendants<TextBox>(this, true);
+                var listTextBoxes = ConfigToolUtils.FindDescendants<TextBox>(this, true);
                 int iBadBindings = 0;
 
                 foreach(var txt in listTextBoxes)

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Data;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.InputDevice;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.InputDevice;
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {
     /// <summary>

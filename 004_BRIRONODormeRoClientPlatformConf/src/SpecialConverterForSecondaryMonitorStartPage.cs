@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.UserSession;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     /*
@@ -13,16 +13,16 @@ do not use ConverterParameter as you can not pass a form of Binding or like Mark
             // Missing or non-bool inputs fall back to false, KioWareScreenSaver and 0 monitors.
             var showAttractScreen = values[0] as bool? ?? false;
             // A cast rather than "as", so a non-null value of another type throws.
-            var attractModeType = (AttractDisplay.AttractModes?)values[1] ?? AttractDisplay.AttractModes.KioWareScreenSaver;
+            var attractModeType = (AttractDisplay.AttractModes?)values[1] ?? AttractDisplay.AttractModes.SimpleLooper;
             var additionalMonitorsActive = values[2] as int? ?? 0;
 
             // Shown when the attract screen is on, when the screen saver mode is used, or when web
             // page mode runs without extra monitors.
             if (showAttractScreen) {
                 return Visibility.Visible;
-            } else if (attractModeType == AttractDisplay.AttractModes.KioWareScreenSaver) {
+            } else if (attractModeType == AttractDisplay.AttractModes.SimpleLooper) {
                 return Visibility.Visible;
-            } else if (attractModeType == AttractDisplay.AttractModes.WebPage && additionalMonitorsActive == 0) {
+            } else if (attractModeType == AttractDisplay.AttractModes.AttractList && additionalMonitorsActive == 0) {
                 return Visibility.Visible;
             }
             return Visibility.Collapsed;

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.WatchportT_H;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings.Devices.WatchportT_H;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     /// <summary>

@@ -6,7 +6,7 @@ using System.Windows.Media.Media3D;
 
 namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {
-    static class Utils
+    static class ConfigToolUtils
     {
         /// <summary>
         /// Copies alpha and all three 8-bit channels, so a round trip keeps the value but not any

@@ -1,6 +1,6 @@
 using System;
 using BRIRONO.DormeRo.Client.Platform.Shared;
-using BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
+using static BRIRONO.DormeRo.Client.Platform.Shared.KioSettings;
 using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;

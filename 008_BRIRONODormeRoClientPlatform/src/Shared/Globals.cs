@@ -315,7 +315,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared {
 					case UrlReplacementMode.UriUnescaped: return urlrep.UrlValue;
 					// EscapeUriString escapes only characters that are never allowed in a URI, so
 					// reserved characters such as '?' and '#' stay as they are.
-					case UrlReplacementMode.UriEscaped: return Uri.EscapeUriString(urlrep.UrlValue);
+					case UrlReplacementMode.UriEscaped: return Uri.EscapeUriString(urlrep.UrlValue ?? "");
 				}
 
 				// This is reached only for an enum value outside the three named modes. The text

@@ -32,7 +32,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         [Description("Num Lock State")]
         NumLock,
         [Description("Scroll Lock State")]
-        ScrollLock
+        ScrollLock,
+        [Description("Network State")]
+        KWNetworkState,
+        [Description("Browser Back/Forward")]
+        KWBrowser,
+        [Description("Popups")]
+        Popup
 
     }
 }

@@ -607,7 +607,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 				public enum OutputDeviceTypes
 				{
 					[Description("[Disabled]")] None = 0,
-					[Description("Sankyo SHT610 Card Dispenser")] SHT610
+					[Description("Sankyo SHT610 Card Dispenser")] SHT610,
+					[Description("Barcode Printer")] BARCODE_PRINTER
 				};
 				#endregion Device Type Enums
 
@@ -654,6 +655,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 					[Description("WatchPort D")] WatchPortD,
 					[Description("Larco Mat")] LarcoMatSerial,
 					[Description("Larco Mat (USB keyboard)")] LarcoMatUSBKeyboard,
+					[Description("UL")] UL,
 				};
 				#endregion Device Type Enums
 

@@ -35,17 +35,25 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             return JsonConvert.DeserializeObject<KioSettingsPackageMetaData>(Encoding.UTF8.GetString(stream.ToArray()), Utils.GetJSONSerializerSettings());
         }
 
-        /// <summary>Reads the metadata from a package's first tar entry, which must be METADATA.</summary>
+        /// <summary>Reads the metadata from a package's first tar entry, which must be METADATA; the stream keeps its position.</summary>
         public static KioSettingsPackageMetaData FromTarFileStream(Stream stream)
         {
-            stream.Seek(0, SeekOrigin.Begin);
-            var reader = new TarCS.TarReader(stream);
-            if (!reader.MoveNext(false) || reader.FileInfo.FileName != "METADATA")
-                throw new InvalidDataException("METADATA is not the first entry.");
-            using (var mstr = new MemoryStream((int)reader.FileInfo.SizeInBytes))
+            long position = stream.Position;
+            try
             {
-                reader.Read(mstr);
-                return FromMemoryStream(mstr);
+                stream.Seek(0, SeekOrigin.Begin);
+                var reader = new TarCS.TarReader(stream);
+                if (!reader.MoveNext(false) || reader.FileInfo.FileName != "METADATA")
+                    throw new InvalidDataException("METADATA is not the first entry.");
+                using (var mstr = new MemoryStream((int)reader.FileInfo.SizeInBytes))
+                {
+                    reader.Read(mstr);
+                    return FromMemoryStream(mstr);
+                }
+            }
+            finally
+            {
+                stream.Position = position;
             }
         }
     }

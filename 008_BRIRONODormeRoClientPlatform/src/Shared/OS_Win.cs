@@ -270,6 +270,25 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             }
         }
 
+        /// <summary>
+        /// The enabled local accounts as "machine\user", with or without the user running this
+        /// process.
+        /// </summary>
+        public static KWObservableCollection<string> GetWindowsUserList(bool includeCurrentUser)
+        {
+            var users = new KWObservableCollection<string>();
+            using (var searcher = new System.Management.ManagementObjectSearcher("SELECT Domain, Name FROM Win32_UserAccount WHERE LocalAccount = True AND Disabled = False"))
+            {
+                foreach (var account in searcher.Get())
+                {
+                    string name = account["Domain"] + "\\" + account["Name"];
+                    if (includeCurrentUser || string.Compare(name, Environment.UserDomainName + "\\" + Environment.UserName, true) != 0)
+                        users.Add(name);
+                }
+            }
+            return users;
+        }
+
         #endregion
 
         #region Processes

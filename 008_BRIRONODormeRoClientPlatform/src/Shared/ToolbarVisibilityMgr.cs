@@ -73,7 +73,15 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         [DefaultToolbarImage("scrolllockoff.png"), ToolbarActionControl(Indicator = true), System.ComponentModel.Description("Scroll Lock On")]
         EnableScrollLock, // 25 - enable the scroll lock key
         [DefaultToolbarImage("scrolllockon.png"), ToolbarActionControl(Indicator = true), System.ComponentModel.Description("Scroll Lock Off")]
-        DisableScrollLock // 26  disable the scroll lock key
+        DisableScrollLock, // 26  disable the scroll lock key
+        [ToolbarActionControl(Indicator = true), System.ComponentModel.Description("Network On")]
+        NetworkOn,
+        [ToolbarActionControl(Indicator = true), System.ComponentModel.Description("Network Off")]
+        NetworkOff,
+        [ToolbarActionControl(Indicator = true), System.ComponentModel.Description("Close Popup")]
+        ClosePopup,
+        [ToolbarActionControl(Indicator = true), System.ComponentModel.Description("Close All Popups")]
+        CloseAllPopups
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace BRIRONO.Shared.UtilityLib
     /// </summary>
     public static class ActionScheduler
     {
-        public static ScheduledAction DoOnce(Action action, TimeSpan delay, object syncObject = null)
+        public static ScheduledAction DoOnce(Action action, TimeSpan delay = default(TimeSpan), object syncObject = null)
         {
             return new ScheduledAction(action, delay, Timeout.InfiniteTimeSpan, 1, syncObject);
         }

@@ -8,11 +8,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
         {
             Success = result.Success;
             Result = result.Result;
+            Exception = result.Exception;
             NextWork = result.NextWork;
         }
 
         public bool Success { get; private set; }
         public T Result { get; private set; }
+        public Exception Exception { get; private set; }
         public TimeSpan? NextWork { get; set; }
     }
 }

@@ -26,6 +26,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.Scheduling
         [Description("Stats Upload")]
         StatsUpload,
         [Description("App Log Upload")]
-        AppLogUpload
+        AppLogUpload,
+        [Description("Upload User File")]
+        UploadUserFile
     }
 }

@@ -13,7 +13,7 @@ namespace BRIRONO.Shared.UtilityLib.Scheduling
     public class Schedule : INotifyPropertyChanged, ISerializable
     {
         private ScheduleModes _mode;
-        private int _interval = 1;
+        private short _interval = 1;
         private int _dayOfMonth = 1;
         private TimeSpan _startTime;
         private TimeSpan _duration;
@@ -28,7 +28,7 @@ namespace BRIRONO.Shared.UtilityLib.Scheduling
         protected Schedule(SerializationInfo info, StreamingContext context)
         {
             _mode = (ScheduleModes)info.GetInt32("Mode");
-            _interval = info.GetInt32("Interval");
+            _interval = info.GetInt16("Interval");
             _dayOfMonth = info.GetInt32("DayOfMonth");
             _startTime = (TimeSpan)info.GetValue("StartTime", typeof(TimeSpan));
             _duration = (TimeSpan)info.GetValue("Duration", typeof(TimeSpan));
@@ -55,7 +55,7 @@ namespace BRIRONO.Shared.UtilityLib.Scheduling
         }
 
         public ScheduleModes Mode { get { return _mode; } set { _mode = value; NotifyPropertyChanged("Mode"); } }
-        public int Interval { get { return _interval; } set { _interval = value; NotifyPropertyChanged("Interval"); } }
+        public short Interval { get { return _interval; } set { _interval = value; NotifyPropertyChanged("Interval"); } }
         public int DayOfMonth { get { return _dayOfMonth; } set { _dayOfMonth = value; NotifyPropertyChanged("DayOfMonth"); } }
         public TimeSpan StartTime { get { return _startTime; } set { _startTime = value; NotifyPropertyChanged("StartTime"); } }
         public TimeSpan Duration { get { return _duration; } set { _duration = value; NotifyPropertyChanged("Duration"); } }
@@ -96,7 +96,7 @@ namespace BRIRONO.Shared.UtilityLib.Scheduling
         /// <summary>The start of every run, in order, up to the end date.</summary>
         private IEnumerable<DateTime> Starts()
         {
-            int interval = Math.Max(1, Interval);
+            int interval = Math.Max(1, (int)Interval);
             DateTime first = ActiveStartDate.Date + StartTime;
             foreach (DateTime start in CandidateStarts(first, interval))
             {

@@ -40,7 +40,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             tmpFilePath = null;
             try
             {
-                remoteFileUrl = Globals.UrlReplacement.DoUrlSubsitution(remoteFileUrl, Globals.UrlReplacementMode.Immediate);
+                remoteFileUrl = Globals.UrlReplacement.DoUrlSubsitution(remoteFileUrl, Globals.UrlReplacementMode.UriEscaped);
 
                 Uri remoteUri = new Uri(remoteFileUrl);
 
@@ -154,10 +154,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                 // must be a package file
                 isKwConfigFile = null;
 
-                KioSettings.KioSettingsPackageMetaData newPkgMd;
+                KioSettingsPackageMetaData newPkgMd;
                 try
                 {
-                    newPkgMd = KioSettings.KioSettingsPackageMetaData.FromTarFileStream(settFileStream);
+                    newPkgMd = KioSettingsPackageMetaData.FromTarFileStream(settFileStream);
                 }
                 catch (Exception e)
                 {
