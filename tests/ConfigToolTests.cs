@@ -104,13 +104,23 @@ namespace DormeRo.Tests
         public void AddinManager_LoadsTheConfigToolAddinsOfTheAddinFolder_AndAsksThemToLoadTheirSettings()
         {
             string dir = Path.Combine(Globals.DefaultAddinDirectory, "TestAddin");
+            string loose = Path.Combine(Globals.DefaultAddinDirectory, "Loose.addin.dll");
             Directory.CreateDirectory(dir);
             File.Copy(Path.Combine(ProgramRunner.RootDir, "tests", "TestAddin", "bin", "Debug", "TestAddin.addin.dll"), Path.Combine(dir, "TestAddin.addin.dll"), true);
-            File.WriteAllText(Path.Combine(Globals.DefaultAddinDirectory, "Loose.addin.dll"), "not looked at");
+            File.WriteAllText(loose, "not looked at");
 
             var manager = new AddinManager(null);
-            manager.Load();
-            manager.RaiseLoadSettings();
+            try
+            {
+                manager.Load();
+                manager.RaiseLoadSettings();
+            }
+            finally
+            {
+                // The data folder is exported with settings packages by other tests.
+                Directory.Delete(dir, true);
+                File.Delete(loose);
+            }
 
             var addin = (ConfigUIAddin)Assert.Single(manager.LoadedAddins);
             Assert.Equal("Test Config UI", addin.Name);
