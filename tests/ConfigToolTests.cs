@@ -104,10 +104,9 @@ namespace DormeRo.Tests
         public void AddinManager_LoadsTheConfigToolAddinsOfTheAddinFolder_AndAsksThemToLoadTheirSettings()
         {
             string dir = Path.Combine(Globals.DefaultAddinDirectory, "TestAddin");
-            string loose = Path.Combine(Globals.DefaultAddinDirectory, "Loose.addin.dll");
             Directory.CreateDirectory(dir);
             File.Copy(Path.Combine(ProgramRunner.RootDir, "tests", "TestAddin", "bin", "Debug", "TestAddin.addin.dll"), Path.Combine(dir, "TestAddin.addin.dll"), true);
-            File.WriteAllText(loose, "not looked at");
+            File.WriteAllText(Path.Combine(Globals.DefaultAddinDirectory, "Loose.addin.dll"), "not looked at");
 
             var manager = new AddinManager(null);
             try
@@ -117,9 +116,8 @@ namespace DormeRo.Tests
             }
             finally
             {
-                // The data folder is exported with settings packages by other tests.
-                Directory.Delete(dir, true);
-                File.Delete(loose);
+                // The add-in folder goes into settings packages, which other tests count.
+                Directory.Delete(Globals.DefaultAddinDirectory, true);
             }
 
             var addin = (ConfigUIAddin)Assert.Single(manager.LoadedAddins);
