@@ -10,42 +10,43 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
     /// </summary>
     internal class ConfigUIAddin : IConfigUIAddin
     {
+        private readonly IConfigUIAddin addin;
+        private readonly IHostUICallbacks hostCallbacks;
+
         public ConfigUIAddin(IConfigUIAddin addin, IHostUICallbacks hostCallbacks, Assembly assembly)
         {
-            Addin = addin;
-            HostCallbacks = hostCallbacks;
+            this.addin = addin;
+            this.hostCallbacks = hostCallbacks;
             Assembly = assembly;
         }
 
-        public IConfigUIAddin Addin { get; private set; }
-        public IHostUICallbacks HostCallbacks { get; private set; }
         public Assembly Assembly { get; private set; }
 
-        public string Name { get { return Addin.Name; } }
-        public string Description { get { return Addin.Description; } }
-        public Guid UniqueId { get { return Addin.UniqueId; } }
-        public Version Version { get { return Addin.Version; } }
-        public object Image { get { return Addin.Image; } }
-        public PresentionModes PresentationMode { get { return Addin.PresentationMode; } }
+        public string Name { get { return addin.Name; } }
+        public string Description { get { return addin.Description; } }
+        public Guid UniqueId { get { return addin.UniqueId; } }
+        public Version Version { get { return addin.Version; } }
+        public object Image { get { return addin.Image; } }
+        public PresentionModes PresentationMode { get { return addin.PresentationMode; } }
 
         public object CreateView(IConfigUIHost host)
         {
-            return Addin.CreateView(host);
+            return addin.CreateView(host);
         }
 
         public void LoadSettings()
         {
-            Addin.LoadSettings();
+            addin.LoadSettings();
         }
 
         public void SaveSettings()
         {
-            Addin.SaveSettings();
+            addin.SaveSettings();
         }
 
         public void ResetSettings()
         {
-            Addin.ResetSettings();
+            addin.ResetSettings();
         }
     }
 }

@@ -20,7 +20,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.WindowsSettings
 
             public string DefaultDomainName { get { return Get("DefaultDomainName"); } set { Registry.SetValue(WinlogonKey, "DefaultDomainName", value ?? ""); } }
             public string DefaultUserName { get { return Get("DefaultUserName"); } set { Registry.SetValue(WinlogonKey, "DefaultUserName", value ?? ""); } }
-            public string DefaultPassword { get { return Get("DefaultPassword"); } set { Registry.SetValue(WinlogonKey, "DefaultPassword", value ?? ""); } }
+            public string DefaultPassword { get { return Get("DefaultPassword"); } }
 
             private static string Get(string name)
             {
