@@ -150,10 +150,7 @@ namespace DormeRo.Tests
 
         static HttpListener ServeOnce(byte[] body, out string url)
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            url = "http://127.0.0.1:" + ProgramRunner.FreePort() + "/";
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();

@@ -25,18 +25,27 @@ namespace DormeRo.Tests
             return dir;
         }
 
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         public static (int ExitCode, string Output) Run(string exe, string arguments, IDictionary<string, string> environment = null, int timeoutMs = 60000)
         {
             using (var process = Process.Start(StartInfo(Path.Combine(ProgramDir, exe), arguments, environment)))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(timeoutMs))
                 {
                     process.Kill();
                     throw new TimeoutException(exe + " did not end");
                 }
-                return (process.ExitCode, output + error.Result);
+                return (process.ExitCode, output.Result + error.Result);
             }
         }
 

@@ -25,7 +25,12 @@ namespace DormeRo.Tests
         /// <summary>A shell command that writes its process id to the file, then waits.</summary>
         static string Waiter(string pidFile)
         {
-            return "/bin/sh -c \"echo $$ > '" + pidFile + "'; exec sleep 60\"";
+            return "/bin/sh " + WaiterArguments(pidFile);
+        }
+
+        static string WaiterArguments(string pidFile)
+        {
+            return "-c \"echo $$ > '" + pidFile + "'; exec sleep 60\"";
         }
 
         static int WaitForPid(string pidFile, int notPid = 0)
@@ -47,7 +52,7 @@ namespace DormeRo.Tests
 
         static Process StartWaiter(string pidFile)
         {
-            var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"echo $$ > '" + pidFile + "'; exec sleep 60\"") { UseShellExecute = false });
+            var process = Process.Start(new ProcessStartInfo("/bin/sh", WaiterArguments(pidFile)) { UseShellExecute = false });
             WaitForPid(pidFile);
             return process;
         }
@@ -195,8 +200,10 @@ namespace DormeRo.Tests
         [Fact]
         public void SessionAppComm_RefusesUnsignedCallers()
         {
-            Assert.Throws<InvalidOperationException>(() => Validate.VC());
-            Assert.Equal(0, SessionAppComm.Execute("/bin/true"));
+            // The channel to the helper is opened only after Validate.VC lets the caller on.
+            var open = typeof(SessionAppComm).GetMethod("_Open", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var refused = Assert.Throws<System.Reflection.TargetInvocationException>(() => open.Invoke(null, null));
+            Assert.IsType<InvalidOperationException>(refused.InnerException);
         }
     }
 }

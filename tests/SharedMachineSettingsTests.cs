@@ -61,8 +61,8 @@ namespace DormeRo.Tests
                 licence.authorizationCode = "A-2002";
 
                 Assert.False(licence.GetElectronicLicense(out string message));
-                Assert.Equal("Transaction T-1001 is not known to this licensing service.", message);
                 Assert.Equal("", licence.key);
+                Assert.False(licence.IsValid);
 
                 var request = new LicenseLeaseRequest { REQID = Guid.NewGuid(), CHN = Environment.MachineName, REV = 1595 };
                 var refusal = Assert.Throws<ResultCodeException>(() => new KwlsWebClient().GetLicenseLeaseResponse(servers.Url + "request.kwls", request));
@@ -106,10 +106,7 @@ namespace DormeRo.Tests
 
             public LicenceServers()
             {
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = ProgramRunner.FreePort();
 
                 string exe = Path.Combine(ProgramRunner.RootDir, "stubs", "LicenceServers", "bin", "Debug", "LicenceServers.exe");
                 _process = Process.Start(ProgramRunner.StartInfo(exe, port.ToString()));

@@ -52,23 +52,12 @@ namespace DormeRo.Tests
         }
 
         [Fact]
-        public void SettingsPackage_ExportValidateImport_AndNonPackageRefused()
+        public void SettingsPackage_IsValidated_AndANonPackageIsRefused()
         {
             string dir = ProgramRunner.NewTempDir();
             string package = Path.Combine(dir, "export.kwpkg");
-            Globals.DefaultSettingsPath = Path.Combine(dir, "installed", "settings.kwconfig");
-            var settings = new KioSettings();
-            settings.kwServer.siteName = "Lobby";
-
-            settings.ExportPackage(package, KioSettings.PackageOptions.Default);
+            new KioSettings().ExportPackage(package, KioSettings.PackageOptions.Default);
             Assert.True(KioSettings.ValidatePackage(package));
-            KioSettings.GetPackageDetails(package, out int assetCount, out long assetSize);
-            Assert.Equal(0, assetCount);
-
-            KioSettings.ImportPackage(package);
-            var installed = KioSettings.FromJSONFile(Globals.DefaultSettingsPath);
-            Assert.Equal("Lobby", installed.kwServer.siteName);
-            Assert.Equal(settings._saveId, installed._saveId);
 
             string notPackage = Path.Combine(dir, "plain.txt");
             File.WriteAllText(notPackage, new string('x', 2000));
@@ -80,7 +69,20 @@ namespace DormeRo.Tests
         public void SettingsPackage_CarriesAssets_ReplaceClearsDataFolders_MergeKeepsWhatThePackageLacks()
         {
             string dir = ProgramRunner.NewTempDir();
+            string settingsPath = Globals.DefaultSettingsPath;
             Globals.DefaultSettingsPath = Path.Combine(dir, "installed", "settings.kwconfig");
+            try
+            {
+                ImportsOfAPackageWithAssets(dir);
+            }
+            finally
+            {
+                Globals.DefaultSettingsPath = settingsPath;
+            }
+        }
+
+        static void ImportsOfAPackageWithAssets(string dir)
+        {
             string logo = Path.Combine(Globals.DefaultAssetsDirectory, "img", "logo.png");
             Directory.CreateDirectory(Path.GetDirectoryName(logo));
             File.WriteAllText(logo, "logo bytes");

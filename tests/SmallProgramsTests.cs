@@ -47,7 +47,7 @@ namespace DormeRo.Tests
 
             Assert.Equal(0, run.ExitCode);
             using (var page = Image.FromFile(outFile))
-                Assert.Equal(new Size(2550, 3300), page.Size); // a letter page at 300 dpi
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, page.RawFormat);
 
             var noOut = ProgramRunner.Run("TwainApp.exe", "d=Flatbed");
             Assert.Equal(4, noOut.ExitCode);

@@ -14,11 +14,11 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
         }
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
-            // A value that is not an AclActions counts as Allow. A null value throws here because
+            // A value that is not an AclActions counts as White. A null value throws here because
             // GetType is called on it.
             if (value.GetType() != typeof(AclActions)) return True;
             var status = (AclActions)value;
-            // Only Allow maps to True, and every other action maps to False.
+            // Only White maps to True, and every other action maps to False.
             return status == AclActions.Allow ? True : False;
         }
 

@@ -7,7 +7,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     #region Visibility
 
     /// <summary>
-    /// Visible for a Allow (allow) rule and collapsed for any other action.
+    /// Visible for a White (allow) rule and collapsed for any other action.
     /// </summary>
     public sealed class BrowsingAclPageActionToVisibilityConverter : BrowsingAclPageActionConverterBase<Visibility> {
         public BrowsingAclPageActionToVisibilityConverter()
@@ -16,7 +16,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     }
 
     /// <summary>
-    /// The reverse of the converter above, which hides the element for Allow rules and shows it for
+    /// The reverse of the converter above, which hides the element for White rules and shows it for
     /// other actions.
     /// </summary>
     public sealed class InvertedBrowsingAclPageActionToVisibilityConverter : BrowsingAclPageActionConverterBase<Visibility> {
@@ -28,7 +28,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
     #endregion
     #region Boolean
     /// <summary>
-    /// True for a Allow rule and false otherwise, for bindings that need a bool, such as IsChecked.
+    /// True for a White rule and false otherwise, for bindings that need a bool, such as IsChecked.
     /// </summary>
     public sealed class BrowsingAclDomainActionToBooleanConverter : BrowsingAclPageActionConverterBase<Boolean> {
         public BrowsingAclDomainActionToBooleanConverter()
@@ -36,7 +36,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
         }
     }
     /// <summary>
-    /// The reverse of the converter above, false for Allow and true otherwise.
+    /// The reverse of the converter above, false for White and true otherwise.
     /// </summary>
     public sealed class InvertedBrowsingAclDomainActionToBooleanConverter : BrowsingAclPageActionConverterBase<Boolean> {
         public InvertedBrowsingAclDomainActionToBooleanConverter()

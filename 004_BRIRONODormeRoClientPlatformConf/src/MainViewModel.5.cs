@@ -404,22 +404,22 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool {
                         onAction = offAction = Shared.ToolbarAction.None;
                         break;
                     case Shared.MultiStateIndicatorType.KWNetworkState:
-                        type = Shared.IndicatorType.Loading;
+                        type = Shared.IndicatorType.BINARY;
                         offAction = Shared.ToolbarAction.NetworkOff;
                         onAction = Shared.ToolbarAction.NetworkOn;
                         break;
                     case Shared.MultiStateIndicatorType.RefreshStop:
-                        type = Shared.IndicatorType.Loading;
+                        type = Shared.IndicatorType.TRIPLE;
                         onAction = Shared.ToolbarAction.Refresh;
                         offAction = Shared.ToolbarAction.Stop;
                         break;
                     case Shared.MultiStateIndicatorType.KWBrowser:
-                        type = Shared.IndicatorType.Loading;
+                        type = Shared.IndicatorType.QUAD;
                         onAction = Shared.ToolbarAction.Back;
                         offAction = Shared.ToolbarAction.Forward;
                         break;
                     case Shared.MultiStateIndicatorType.Popup:
-                        type = Shared.IndicatorType.Loading;
+                        type = Shared.IndicatorType.POPUP;
                         onAction = Shared.ToolbarAction.CloseAllPopups;
                         offAction = Shared.ToolbarAction.ClosePopup;
                         break;

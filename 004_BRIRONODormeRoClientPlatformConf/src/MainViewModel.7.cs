@@ -123,7 +123,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 newPageEntry.page = "index.html";
                 newPageEntry.isRegex = false;
                 // Unlike the browsing and popup branches, the domain's default is not consulted.
-                newPageEntry.actions = defaultActions == 0 ? Shared.KioScriptingUrlACL.AclActions.Execute : Shared.KioScriptingUrlACL.AclActions.Deny;
+                newPageEntry.actions = defaultActions == 0 ? Shared.KioScriptingUrlACL.AclActions.Allow : Shared.KioScriptingUrlACL.AclActions.Deny;
                 domainEntry.pageList.Add(newPageEntry);
 
                 return;

@@ -429,7 +429,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                 // close (cancel) dialog
                 var succ = -1;
                 // Close button: well known Window ids
-                if (dlg.action == _sec.HandledDialog.HandledDialogActions.UseWMCLOSE) {
+                if (dlg.action == _sec.HandledDialog.HandledDialogActions.UseCloseID) {
                     // A Close rule needs a nonzero closeId and that button must be present in the
                     // dialog, otherwise the window is left alone and reported unhandled.
                     if (dlg.closeId == 0)
@@ -443,7 +443,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                         return 0;
                     succ = 1;
                 // Cancel
-                } else if (dlg.action == _sec.HandledDialog.HandledDialogActions.UseCloseID) {
+                } else if (dlg.action == _sec.HandledDialog.HandledDialogActions.UseWMCLOSE) {
                     if (PostMessage(h, 0x0010 /*WM_CLOSE*/, IntPtr.Zero, IntPtr.Zero) == true)
                         succ = 1;
                 // Minimize

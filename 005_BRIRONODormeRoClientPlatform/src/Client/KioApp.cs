@@ -150,7 +150,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 userAgentStr = "|(KioWare Client Platform r" + 1595;
                 if (string.IsNullOrWhiteSpace(settings.browser.userAgentInsert) == false)
                 {
-                    userAgentStr += "; " + Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.UriUnescaped);
+                    userAgentStr += "; " + Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.UriEscaped);
                 }
                 userAgentStr += ')';
 
@@ -160,7 +160,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             {
                 // With overwrite on, the substituted insert text becomes the whole user agent,
                 // with no product tag or Chrome version added.
-                userAgentStr = Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.UriUnescaped);
+                userAgentStr = Shared.Globals.UrlReplacement.DoUrlSubsitution(settings.browser.userAgentInsert, Shared.Globals.UrlReplacementMode.UriEscaped);
             }
 
             pUserAgentProductJs.Set(userAgentStr);
@@ -670,7 +670,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     Process p = Process.GetProcessById(_rendererPids[i]);
                     // A pid counts as stale if it cannot be found, has exited, or now belongs to
                     // another program; each of these throws into the catch, which removes it.
-                    if (p.ProcessName != "KioWare Client" || p.HasExited)
+                    if (p.ProcessName != "DormeRo Client" || p.HasExited)
                     {
                         throw new Exception();
                     }

@@ -13,13 +13,20 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
       /// </summary>
       internal static bool HandleBlockOptions<T>(KioUrlACLBase<T> acl, string url, string paramName = null, string paramValue = null)
       {
-         var opt = acl.options;
          string detail = url + (paramName != null ? " (" + paramName + ": " + paramValue + ")" : "");
-         if ((opt & KioUrlACLBase<T>.AclOptions.LogBlocked) != 0)
-            Log.Warn(acl.blockMsg + ": " + detail, _aclThrottle);
-         if ((opt & KioUrlACLBase<T>.AclOptions.ShowBlockMsg) != 0)
-            KioMessageControl.ShowMessage((opt & KioUrlACLBase<T>.AclOptions.ShowUrlInBlockMsg) != 0 ? acl.blockMsg + ": " + detail : acl.blockMsg, Color.FromArgb(120, 120, 000));
-         return (opt & KioUrlACLBase<T>.AclOptions.NoBlock) == 0;
+         return HandleBlockOptions((KioSettings.Security.ProtocolACL.AclOptions)acl.options, acl.blockMsg, detail);
+      }
+
+      /// <summary>
+      /// The same for the protocol list, whose options have the same bits as the URL lists'.
+      /// </summary>
+      internal static bool HandleBlockOptions(KioSettings.Security.ProtocolACL.AclOptions opt, string blockMsg, string detail)
+      {
+         if ((opt & KioSettings.Security.ProtocolACL.AclOptions.LogBlocked) != 0)
+            Log.Warn(blockMsg + ": " + detail, _aclThrottle);
+         if ((opt & KioSettings.Security.ProtocolACL.AclOptions.ShowBlockMsg) != 0)
+            KioMessageControl.ShowMessage((opt & KioSettings.Security.ProtocolACL.AclOptions.ShowUrlInBlockMsg) != 0 ? blockMsg + ": " + detail : blockMsg, Color.FromArgb(120, 120, 000));
+         return (opt & KioSettings.Security.ProtocolACL.AclOptions.NoBlock) == 0;
       }
    }
 }

@@ -599,25 +599,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
          var blocked = IsProtocolBlocked(url);
          if (blocked)
          {
-            var opt = Globals.Settings.security.protocolACL.options;
-            blocked = (opt & KioSettings.Security.ProtocolACL.AclOptions.NoBlock) == 0;
-            if ((opt & (KioSettings.Security.ProtocolACL.AclOptions.LogBlocked |
-               KioSettings.Security.ProtocolACL.AclOptions.ShowBlockMsg)) != 0)
-            {
-               if ((opt & KioSettings.Security.ProtocolACL.AclOptions.LogBlocked) != 0)
-               {
-                  var msg = Globals.Settings.security.protocolACL.blockMsg + ": " + url;
-                  Log.Warn(msg, _aclThrottle);
-               }
-
-               if ((opt & KioSettings.Security.ProtocolACL.AclOptions.ShowBlockMsg) != 0)
-               {
-                  var msg = Globals.Settings.security.protocolACL.blockMsg;
-                  if ((opt & KioSettings.Security.ProtocolACL.AclOptions.ShowUrlInBlockMsg) != 0)
-                     msg += ": " + url;
-                  KioMessageControl.ShowMessage(msg, Color.FromArgb(120, 120, 000));
-               }
-            }
+            var acl = Globals.Settings.security.protocolACL;
+            blocked = HandleBlockOptions(acl.options, acl.blockMsg, url);
          }
          return blocked;
       }

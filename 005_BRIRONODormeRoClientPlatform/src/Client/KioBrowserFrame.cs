@@ -66,7 +66,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 		{
 		    // Only LoadUrl, and so LoadBlank, goes through URL substitution. LoadString and
 		    // InjectJavaScript pass fakeUrl unchanged.
-		    url = Shared.Globals.UrlReplacement.DoUrlSubsitution(url, Shared.Globals.UrlReplacementMode.UriUnescaped);
+		    url = Shared.Globals.UrlReplacement.DoUrlSubsitution(url, Shared.Globals.UrlReplacementMode.UriEscaped);
 
 			CAPI.LoadUrl_KioBrowserFrame(_p, url);
 		}

@@ -28,7 +28,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 		public static KioDockedElement CreateFromSetting(DockedUIElement set)
 		{
-			if (set.elementType == DockedUIElement.ElementTypes.Spacer)
+			if (!(set is DockedUIBrowser))
 				return new KioDockedSpacer(set);
 			return new KioDockedBrowser(set);
 		}

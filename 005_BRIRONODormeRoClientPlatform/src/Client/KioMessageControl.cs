@@ -67,8 +67,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             Color color;
             switch (logType)
             {
-                case LogType.Info:
-                color = Color.Black; break;
+                case LogType.Info: color = Color.Black; break;
                 case LogType.Warn: color = Color.FromArgb(120, 120, 0); break;
                 case LogType.Err: color = Color.Red; break;
                 case LogType.Diag: color = Color.Purple; break;

@@ -142,7 +142,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
             // the system, or the display, awake.
             bool systemEnabled = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.MachineSleep);
             bool displayRequired = !Globals.Settings.general.allowedPowerOptions.HasFlag(KioSettings.General.WindowsPowerOptions.ScreenSleep);
-            KioApp.SetThreadExecutionState(systemEnabled, displayRequired);
+            KioApp.SetThreadExecutionState(taskWake: systemEnabled, displayRequired: displayRequired);
 
             OS_Win.SystemParametersInfo(OS_Win.SystemParametersInfoConstants.SPI_GETSCREENSAVEACTIVE, 0, ref _bScreenSaverActive, 0);
             // If the screen saver cannot be disabled, the flag is cleared so exit does not switch
@@ -276,7 +276,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                     var proc = Process.GetProcessById(pid);
                     // Only processes whose name still matches the client are touched, so a
                     // recorded pid reused by an unrelated program is left alone.
-                    if (proc.ProcessName == "KioWare Client") {
+                    if (proc.ProcessName == "DormeRo Client") {
                         long now = Globals.GetProcUptimeMs();
                         // A zero timeout only polls, so a renderer still running after the shared
                         // deadline is terminated at once.

@@ -33,6 +33,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 				_AddRef_KioRefObject(_p);
 		}
 
+		~_KioRefObject()
+		{
+			Dispose(false);
+		}
+
 		public void Dispose()
 		{
 			Dispose(true);

@@ -130,6 +130,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                         return "Num Lock Off";
                     case IndicatorType.ScrollLock:
                         return "Scroll Lock Off";
+                    case IndicatorType.BINARY:
+                    case IndicatorType.TRIPLE:
+                    case IndicatorType.QUAD:
+                    case IndicatorType.POPUP:
+                        return "Off State";
                     default:
                         throw new Exception("Unsupported indicator type.");
                 }
@@ -150,6 +155,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                         return "Num Lock On";
                     case IndicatorType.ScrollLock:
                         return "Scroll Lock On";
+                    case IndicatorType.BINARY:
+                    case IndicatorType.TRIPLE:
+                    case IndicatorType.QUAD:
+                    case IndicatorType.POPUP:
+                        return "On State";
                     default:
                         throw new Exception("Unsupported indicator type.");
                 }
@@ -173,11 +183,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         }
 
         /// <summary>
-        /// Tops the list up to two states and leaves any extra states in place.
+        /// Tops the list up to two states (three and four for the TRIPLE and QUAD types) and leaves
+        /// any extra states in place.
         /// </summary>
         public void GenerateStates()
         {
-            while(states.Count < 2)
+            while(states.Count < (indicatorType == IndicatorType.QUAD ? 4 : indicatorType == IndicatorType.TRIPLE ? 3 : 2))
             {
                 var state = new ButtonControlState();
                 state.PropertyChanged += State_PropertyChanged;

@@ -14,7 +14,15 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         [Description("Num Lock")]
         NumLock,
         [Description("Scroll Lock")]
-        ScrollLock
+        ScrollLock,
+        [Description("Two States")]
+        BINARY,
+        [Description("Three States")]
+        TRIPLE,
+        [Description("Four States")]
+        QUAD,
+        [Description("Popups")]
+        POPUP
     }
 
 

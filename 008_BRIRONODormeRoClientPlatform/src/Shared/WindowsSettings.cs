@@ -54,7 +54,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.WindowsSettings
             if (!LoadUserProfile(token, ref profile))
             {
                 var error = new Win32Exception();
-                CloseHandle(token);
+                OS_Win.CloseHandle(token);
                 throw error;
             }
 
@@ -99,7 +99,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.WindowsSettings
             if (token == IntPtr.Zero)
                 return;
             UnloadUserProfile(token, profile.hProfile);
-            CloseHandle(token);
+            OS_Win.CloseHandle(token);
             token = IntPtr.Zero;
         }
 
@@ -124,8 +124,5 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.WindowsSettings
 
         [DllImport("userenv.dll", SetLastError = true)]
         private static extern bool UnloadUserProfile(IntPtr hToken, IntPtr hProfile);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr hObject);
     }
 }

@@ -5,7 +5,7 @@ using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
 
 namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
 {
-    internal abstract class ImagingDeviceInterface : KioDeviceInterface
+    internal abstract class ImagingDeviceInterface : SimpleDeviceInterface
     {
         private static int _deviceCreateInd = 0;
 

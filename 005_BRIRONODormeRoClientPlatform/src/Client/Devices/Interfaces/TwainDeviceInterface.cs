@@ -13,22 +13,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
     internal class TwainDeviceInterface : ImagingDeviceInterface
     {
         internal uint _twainProcPid;
-        bool _isOpen;
-        readonly WaitHandle _IOWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
 
         public TwainDeviceInterface(KioDevice d) : base(d)
         {
         }
-
-        public override bool IsOpen { get { return _isOpen; } }
-
-        public override WaitHandle IOWaitHandle { get { return _IOWaitHandle; } }
-
-        public override bool Open() { return _isOpen = true; }
-
-        public override void Close() { _isOpen = false; }
-
-        public override bool ReadAsync() { return true; }
 
         /// <summary>False when a scan is already running.</summary>
         public override bool Acquire()

@@ -72,30 +72,34 @@ namespace BRIRONO.DormeRo.Licensing
                 return md5.ComputeHash(data);
         }
 
-        // Layout before masking: pad length (1 byte), the pad, the data, the checksum.
+        // Layout before masking: pad length (2 bytes), the pad, data length (8 bytes), the data, the
+        // checksum; 8 bytes of data with 20 of pad and an MD5 make the 54-byte run-time record.
+        // Bytes after the checksum are not part of the value.
         private static byte[] Pad(byte[] data, int minPad, int maxPad, byte[] check)
         {
             var random = new Random();
-            int padLength = Math.Min(255, random.Next(minPad, maxPad + 1));
+            int padLength = random.Next(minPad, maxPad + 1);
             byte[] pad = new byte[padLength];
             random.NextBytes(pad);
-            byte[] result = new[] { (byte)padLength }.Concat(pad).Concat(data).Concat(check).ToArray();
+            byte[] result = BitConverter.GetBytes((ushort)padLength).Concat(pad).Concat(BitConverter.GetBytes((long)data.Length)).Concat(data).Concat(check).ToArray();
             E(ref result);
             return result;
         }
 
         private static byte[] Unpad(byte[] data, int checkLength, Func<byte[], byte[]> check)
         {
-            if (data == null || data.Length < 1 + checkLength)
+            if (data == null || data.Length < 10 + checkLength)
                 return null;
             byte[] plain = (byte[])data.Clone();
             D(ref plain);
-            int start = 1 + plain[0];
-            int length = plain.Length - start - checkLength;
-            if (length < 0)
+            int start = 2 + BitConverter.ToUInt16(plain, 0) + 8;
+            if (start > plain.Length - checkLength)
                 return null;
-            byte[] payload = plain.Skip(start).Take(length).ToArray();
-            return check(payload).SequenceEqual(plain.Skip(start + length)) ? payload : null;
+            long length = BitConverter.ToInt64(plain, start - 8);
+            if (length < 0 || length > plain.Length - start - checkLength)
+                return null;
+            byte[] payload = plain.Skip(start).Take((int)length).ToArray();
+            return check(payload).SequenceEqual(plain.Skip(start + (int)length).Take(checkLength)) ? payload : null;
         }
     }
 }
