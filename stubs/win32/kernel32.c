@@ -366,3 +366,30 @@ BOOL CloseHandle(void *handle)
     free(s);
     return 1;
 }
+
+/* The error mode and the thread's execution state are kept; Linux shows no error boxes and the
+ * stand-in holds no power requests. */
+static uint32_t error_mode;
+uint32_t SetErrorMode(uint32_t mode)
+{
+    uint32_t previous = error_mode;
+    error_mode = mode;
+    return previous;
+}
+
+static uint32_t execution_state = 0x80000000u; /* ES_CONTINUOUS */
+uint32_t SetThreadExecutionState(uint32_t flags)
+{
+    uint32_t previous = execution_state;
+    execution_state = flags;
+    return previous;
+}
+
+/* Waitable timers would have to be Mono wait handles, which a native library cannot make: none
+ * is created (ERROR_NOT_SUPPORTED). */
+void *CreateWaitableTimer(void *attributes, BOOL manualReset, const WCHAR *name) { errno = 50; return NULL; }
+BOOL SetWaitableTimer(void *timer, int64_t *dueTime, int period, void *routine, void *arg, BOOL resume) { errno = 6; return 0; }
+BOOL CancelWaitableTimer(void *timer) { errno = 6; return 0; }
+
+/* Memory that the other stand-ins hand out with malloc. */
+void *LocalFree(void *memory) { free(memory); return NULL; }

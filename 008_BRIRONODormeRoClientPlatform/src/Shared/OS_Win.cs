@@ -662,6 +662,17 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             }
         }
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool GetTokenInformation(IntPtr token, int infoClass, IntPtr info, int length, out int returnLength);
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool ConvertSidToStringSid(IntPtr sid, out IntPtr sidString);
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr LocalFree(IntPtr memory);
+
+        private const int TokenUser = 1;
+
         /// <summary>The string form of the SID of the user that the process runs as.</summary>
         public static string GetProcSid(IntPtr processHandle)
         {
@@ -670,8 +681,29 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                 throw new Win32Exception();
             try
             {
-                using (var identity = new WindowsIdentity(token))
-                    return identity.User.Value;
+                // TOKEN_USER starts with the pointer to the SID, which lies in the same buffer.
+                int length;
+                GetTokenInformation(token, TokenUser, IntPtr.Zero, 0, out length);
+                IntPtr tokenUser = Marshal.AllocHGlobal(length);
+                try
+                {
+                    IntPtr sidString;
+                    if (!GetTokenInformation(token, TokenUser, tokenUser, length, out length)
+                        || !ConvertSidToStringSid(Marshal.ReadIntPtr(tokenUser), out sidString))
+                        throw new Win32Exception();
+                    try
+                    {
+                        return Marshal.PtrToStringUni(sidString);
+                    }
+                    finally
+                    {
+                        LocalFree(sidString);
+                    }
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(tokenUser);
+                }
             }
             finally
             {
