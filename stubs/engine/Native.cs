@@ -3,7 +3,8 @@
 // their main frames and history, and calls the client's browser callbacks on the client's UI
 // thread in the order a navigation gives them. It reads file: and http(s): documents itself, for
 // their title; it renders nothing and runs no JavaScript. What it does is printed on standard
-// output, one line each ("navigate", "title", "loaded", "load error", "cancelled").
+// output, one line each ("navigate", "title", "loaded", "load error", "cancelled"); what a page
+// does comes on standard input (Renderer.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -137,7 +138,7 @@ namespace StandIn
 			_engine = new Engine { Callbacks = ReadPointers(callbacks, len), LogCallbacks = ReadPointers(logCallbacks, 4) };
 
 			var settings = new object[5];
-			Call<SettingsFn>(_engine.Callbacks[3], settings);
+			_revision = (int)Call<SettingsFn>(_engine.Callbacks[3], settings);
 			_engine.UserAgent = Marshal.PtrToStringUni((IntPtr)settings[0]).TrimStart('|');
 			Marshal.FreeHGlobal((IntPtr)settings[0]);
 			Marshal.FreeHGlobal((IntPtr)settings[3]);
@@ -175,6 +176,7 @@ namespace StandIn
 			{
 				idle.Tick += (s, e) => Call<VoidFn>(_engine.Callbacks[1]);
 				idle.Start();
+				new Thread(ReadPageActions) { IsBackground = true }.Start();
 				_engine.Running = true;
 				Application.Run();
 				_engine.Running = false;
@@ -185,6 +187,8 @@ namespace StandIn
 		{
 			var browser = new Browser { Id = Interlocked.Increment(ref _lastBrowserId), HostWnd = hostWnd };
 			browser.Main = new Frame { Browser = browser };
+			if (_popupOpener != null)
+				_popup = browser;
 			lock (_browsers)
 				_browsers.Add(browser);
 			string start = Marshal.PtrToStringAuto(url);

@@ -53,6 +53,10 @@ void InjectJavaScript_KioBrowserFrame(void *p, const WCHAR *script, const WCHAR 
 {
     CALL("InjectJavaScript_KioBrowserFrame", &p, &script, &url);
 }
+void AuthCredentialsResult_KioBrowserFrame(void *p, BOOL success, const WCHAR *user, const WCHAR *password, void *callback)
+{
+    CALL("AuthCredentialsResult_KioBrowserFrame", &p, &success, &user, &password, &callback);
+}
 
 BOOL _SetAppPtrs_KioBrowser(void *p, void **callbacks, int len) { return R_BOOL("_SetAppPtrs_KioBrowser", &p, &callbacks, &len); }
 void *GetMainFrame_KioBrowser(void *p) { return R_PTR("GetMainFrame_KioBrowser", &p); }
@@ -74,6 +78,12 @@ double GetOpticZoom_KioBrowser(void *p) { return R_DBL("GetOpticZoom_KioBrowser"
 void SetOpticZoom_KioBrowser(void *p, double zoom) { CALL("SetOpticZoom_KioBrowser", &p, &zoom); }
 void Print_KioBrowser(void *p) { CALL("Print_KioBrowser", &p); }
 void Focus_KioBrowser(void *p) { CALL("Focus_KioBrowser", &p); }
+void JSDialogResult_KioBrowser(void *p, int type, BOOL success, const char *input, void *callback)
+{
+    CALL("JSDialogResult_KioBrowser", &p, &type, &success, &input, &callback);
+}
+void FileOpenDialogResult_KioBrowser(void *p, const char *path, void *callback) { CALL("FileOpenDialogResult_KioBrowser", &p, &path, &callback); }
+void FileDownloadResult_KioBrowser(void *p, void *callback, int result) { CALL("FileDownloadResult_KioBrowser", &p, &callback, &result); }
 
 /* DormeRo::IsProcRunning(int): DormeRo.Shared's DLL map gives its C++ name this one, which an
  * ELF symbol cannot take. */

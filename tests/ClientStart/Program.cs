@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -10,9 +11,12 @@ using Globals = BRIRONO.DormeRo.Client.Platform.Client.Globals;
 namespace DormeRo.Tests.ClientStart
 {
     /// <summary>
-    /// Runs the client's Main with the data folder given as the argument, and prints what it saw:
-    /// the start page's title and URL once loaded, "exit dialog" when Alt+F4 opened it, and
-    /// "exited" when the default passcode ended the client.
+    /// Runs the client's Main with the data folder given as the first argument (its user data
+    /// under it too), as a person at the kiosk: it prints "page &lt;title&gt; &lt;url&gt;" once the start page
+    /// is loaded, presses Alt+F4 on the main window when the second argument is "altf4", answers
+    /// OK to the client's message boxes ("answered &lt;text&gt;") and the default passcode to its exit
+    /// dialog ("exit dialog"), and prints "exited" when Main has returned through KioApp.Exit.
+    /// The page's actions come on standard input, to the engine stand-in.
     /// </summary>
     static class Program
     {
@@ -20,6 +24,7 @@ namespace DormeRo.Tests.ClientStart
         static int Main(string[] args)
         {
             BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultDataDirectory = args[0];
+            BRIRONO.DormeRo.Client.Platform.Shared.Globals.DefaultUserDataDirectory = args[0] + "UserData/";
             var main = new Thread(() => typeof(KioApp).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
@@ -27,19 +32,41 @@ namespace DormeRo.Tests.ClientStart
             KioBrowser browser = null;
             Until(() => (browser = KioApp.MainWnd?.ActiveBrowser)?.MainFrame != null && browser.ParentTab.GetTitle() != "LOADING");
             Console.WriteLine("page " + browser.ParentTab.GetTitle() + " " + browser.MainFrame.GetUrl());
+            if (args.Length > 1 && args[1] == "altf4")
+                OS_Win.PostMessage(KioApp.MainWndHwnd, 0x104 /*WM_SYSKEYDOWN*/, (IntPtr)Keys.F4, IntPtr.Zero);
 
-            OS_Win.PostMessage(KioApp.MainWndHwnd, 0x104 /*WM_SYSKEYDOWN*/, (IntPtr)Keys.F4, IntPtr.Zero);
-            Until(() => Globals.ExitDialogShowing != null);
-            var dialog = Globals.ExitDialogShowing;
-            Console.WriteLine(dialog == null ? "no exit dialog" : "exit dialog");
-            dialog?.Invoke(new Action(() =>
+            var answered = new HashSet<Form>();
+            while (!main.Join(100))
             {
-                dialog.Controls.OfType<TextBox>().Single().Text = "3523";
-                ((Button)dialog.AcceptButton).PerformClick();
-            }));
-            if (main.Join(30000) && KioApp.Exiting)
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Visible && answered.Add(f)))
+                {
+                    if (form is KioExitDialog)
+                    {
+                        Console.WriteLine("exit dialog");
+                        form.BeginInvoke(new Action(() =>
+                        {
+                            form.Controls.OfType<TextBox>().Single().Text = "3523";
+                            ((Button)form.AcceptButton).PerformClick();
+                        }));
+                    }
+                    else if (form is MsgBox)
+                    {
+                        Button ok = Descendants(form).OfType<Button>().First(b => b.Text == "OK");
+                        Console.WriteLine("answered " + string.Join(" ", Descendants(form).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
+                        form.BeginInvoke(new Action(ok.PerformClick));
+                    }
+                    else
+                        answered.Remove(form);
+                }
+            }
+            if (KioApp.Exiting)
                 Console.WriteLine("exited");
             return 0;
+        }
+
+        static IEnumerable<Control> Descendants(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
         }
 
         /// <summary>Polls the client's state from this thread; a window still being built is "not yet".</summary>
