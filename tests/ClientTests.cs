@@ -3,8 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using BRIRONO.DormeRo.Client.Platform.Client;
 using BRIRONO.DormeRo.Client.Platform.Shared;
+using BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer;
+using BRIRONO.Shared.UtilityLib;
 using BRIRONO.DormeRo.Licensing;
 using Xunit;
 using Globals = BRIRONO.DormeRo.Client.Platform.Shared.Globals;
@@ -122,6 +125,169 @@ namespace DormeRo.Tests
         }
 
         /// <summary>
+        /// The server jobs of a client whose licence model is the one KWServer sets the server up
+        /// for, against the management server and portal stand-in: a portal call from a page, and
+        /// the commands the stand-in answers the poll with: a heartbeat, a screenshot, and a
+        /// content update, which installs the listed file in the update root and restarts (here:
+        /// ends) the client.
+        /// </summary>
+        [Fact]
+        public void ServerJobs_PortalCall_HeartbeatScreenshotAndContentUpdateCommands()
+        {
+            string content = ProgramRunner.NewTempDir();
+            Directory.CreateDirectory(Path.Combine(content, "menu"));
+            File.WriteAllText(Path.Combine(content, "menu", "today.html"), "<title>Today</title>");
+            string directory = Path.Combine(ProgramRunner.NewTempDir(), "directory.txt");
+            File.WriteAllLines(directory, new[] { "member 17 2001 ann@example.com Ann Example", "room 42 4200 Lobby room" });
+            using (var server = new ServerProcess("content=" + content, "directory=" + directory, "delta=1"))
+            {
+                var settings = new KioSettings();
+                settings.kwServer.serverUrl = server.Url;
+                settings.kwServer.siteName = "Lobby";
+                settings.kwServer.serverCommands.enabled = true;
+                settings.kwServer.contentUpdating.enabled = true;
+                settings.kwServer.contentUpdating.updateRoot = ProgramRunner.NewTempDir();
+                settings.communication.brironoCF.engineType = KioSettings.Communication.BrironoCF.EngineType.Vidyo;
+                settings.communication.brironoCF.vidyoEngine.serviceUrl = server.Url.TrimEnd('/');
+                settings.communication.brironoCF.vidyoEngine.userName = "kiosk";
+                settings.communication.brironoCF.vidyoEngine.password = "s3cret";
+                using (var client = new ClientProcess(settings, "", MachineSettings.LicenseInfo.Model.Basic))
+                {
+                    client.Expect("page DormeRo Client");
+                    client.Send("2 call KioVidyo.CallUserByEmail(\"ann@example.com\")");
+                    Assert.Equal("Portal SearchByEmailRequest user=kiosk emailAddress=ann@example.com", server.Expect("Portal"));
+
+                    server.Send("6");
+                    Assert.Contains("site=Lobby", server.Expect("Func 1 "));
+                    server.Send("4");
+                    Assert.Matches("SS=[1-9][0-9]* bytes", server.Expect("Func 22 "));
+                    server.Send("5");
+                    server.Expect("Func 14 ");
+                    server.Expect("GET /content/menu/today.html");
+                    server.Expect("Func 17 ");
+                    client.Expect("exited");
+                    Assert.Equal("<title>Today</title>", File.ReadAllText(Path.Combine(settings.kwServer.contentUpdating.updateRoot, "menu", "today.html")));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stats upload as KWServer.Init sets it up (in this process): an ended session is sent and
+        /// its row deleted; one the server answers BADDATA for (it ends before it begins) is
+        /// dropped, not sent again.
+        /// </summary>
+        [Fact]
+        public void StatsUpload_SessionSentAndDeleted_BadDataDropped()
+        {
+            SharedDataFolder.Ensure();
+            var licence = MachineSettings.Current.licenseInfo;
+            var model = licence.model;
+            using (var server = new ServerProcess())
+            {
+                Globals.Settings = new KioSettings();
+                Globals.Settings.kwServer.serverUrl = server.Url;
+                Globals.Settings.kwServer.statsLogging.enabled = true;
+                Globals.Settings.kwServer.heartbeats.heartbeatInterval = new Boolable<TimeSpan>(false, TimeSpan.FromMinutes(5));
+                licence.model = MachineSettings.LicenseInfo.Model.Basic;
+                try
+                {
+                    KWServer.Init();
+                    var ended = new ClientStatsSession();
+                    ClientStatsHelper.InsertSession(ended);
+                    ClientStatsHelper.EndSession(ended.SessionId, DateTime.UtcNow.AddMinutes(1));
+                    var backwards = new ClientStatsSession();
+                    ClientStatsHelper.InsertSession(backwards);
+                    ClientStatsHelper.EndSession(backwards.SessionId, DateTime.UtcNow.AddHours(-1));
+
+                    KWServer.DoStatsUpload();
+
+                    Assert.EndsWith("-> OK", server.Expect("Func 30 "));
+                    Assert.EndsWith("-> BADDATA", server.Expect("Func 30 "));
+                    Assert.Empty(ClientStatsHelper.GetAllStatsSessions());
+                }
+                finally
+                {
+                    licence.model = model;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The remote settings file the server serves is left alone while its save id is the
+        /// installed one, and imported (the client then restarts: here, ends) once it differs.
+        /// </summary>
+        [Fact]
+        public void RemoteSettings_LeftAloneWithTheSameSaveId_ImportedWhenItDiffers()
+        {
+            string served = Path.Combine(ProgramRunner.NewTempDir(), "remote.kwconfig");
+            using (var server = new ServerProcess("settings=" + served))
+            {
+                var settings = new KioSettings();
+                settings.kwServer.siteName = "Lobby";
+                settings.general.remoteSettingsEnabled = true;
+                settings.general.remoteSettingsUrl = server.Url + "settings";
+                settings.general.remoteSettingsPollTs = TimeSpan.FromSeconds(1);
+                settings.ToJSONFile(served);
+                // The client is given the same settings, save id included.
+                using (var client = new ClientProcess(settings))
+                {
+                    client.Expect("page DormeRo Client");
+                    server.Expect("GET /settings");
+                    server.Expect("GET /settings");
+                    Assert.Equal("Lobby", KioSettings.FromJSONFile(client.Data + Globals.DefaultSettingsFilename).kwServer.siteName);
+
+                    var changed = KioSettings.FromJSONFile(served);
+                    changed.kwServer.siteName = "Front Desk";
+                    changed._saveId = Guid.NewGuid().ToString();
+                    changed.ToJSONFile(served);
+                    client.Expect("exited");
+                    Assert.Equal("Front Desk", KioSettings.FromJSONFile(client.Data + Globals.DefaultSettingsFilename).kwServer.siteName);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The management server and portal stand-in (stubs/ManagementServer) on a free local
+        /// port, with its log read line by line.
+        /// </summary>
+        sealed class ServerProcess : IDisposable
+        {
+            readonly Process _process;
+            readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+            public readonly string Url;
+
+            public ServerProcess(params string[] options)
+            {
+                int port = ProgramRunner.FreePort();
+                Url = "http://127.0.0.1:" + port + "/";
+                _process = Process.Start(ProgramRunner.StartInfo(Path.Combine(ProgramRunner.RootDir, "stubs", "ManagementServer", "bin", "Debug", "ManagementServer.exe"),
+                    port + " " + string.Join(" ", options.Select(o => "\"" + o + "\""))));
+                _process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
+                _process.BeginOutputReadLine();
+                Expect("Listening on");
+            }
+
+            public void Send(string line)
+            {
+                _process.StandardInput.WriteLine(line);
+                _process.StandardInput.Flush();
+            }
+
+            public string Expect(string start)
+            {
+                return ClientProcess.Next(_lines, start, new List<string>(), 60);
+            }
+
+            public void Dispose()
+            {
+                _process.StandardInput.Close();
+                if (!_process.WaitForExit(5000))
+                    _process.Kill();
+                _process.Dispose();
+            }
+        }
+
+        /// <summary>
         /// The client started by tests/ClientStart with a new data folder holding out/Data and the
         /// given settings (its user and session data beneath it); lines go to its standard input,
         /// and its output is read line by line.
@@ -134,7 +300,7 @@ namespace DormeRo.Tests
             public readonly string Data = ProgramRunner.NewTempDir() + Path.DirectorySeparatorChar;
             public string StartPage { get { return new Uri(Data + "Assets/DefaultStart.html").AbsoluteUri; } }
 
-            public ClientProcess(KioSettings settings, string flags = "")
+            public ClientProcess(KioSettings settings, string flags = "", MachineSettings.LicenseInfo.Model model = MachineSettings.LicenseInfo.Model.Full)
             {
                 string install = Path.Combine(ProgramRunner.ProgramDir, "Data");
                 foreach (string file in Directory.GetFiles(install, "*", SearchOption.AllDirectories))
@@ -143,7 +309,8 @@ namespace DormeRo.Tests
                     File.Copy(file, Data + file.Substring(install.Length + 1));
                 }
                 Directory.CreateDirectory(Data + "UserData");
-                settings.ToJSONFile(Data + Globals.DefaultSettingsFilename);
+                settings.ToJSONFile(Data + Globals.DefaultSettingsFilename, false);
+                File.WriteAllText(Data + "MachineConfig.json", "{ \"licenseInfo\": { \"model\": " + (int)model + " } }");
                 var start = ProgramRunner.StartInfo(Path.Combine(ProgramRunner.RootDir, "tests", "ClientStart", "bin", "Debug", "ClientStart.exe"),
                     "\"" + Data + "\" " + flags, new Dictionary<string, string> { { "XDG_DATA_HOME", Data + "UserData" } });
                 _process = Process.Start(start);
@@ -159,17 +326,22 @@ namespace DormeRo.Tests
                 _process.StandardInput.Flush();
             }
 
-            /// <summary>The next line that starts with the text; fails after 30 s with what was read.</summary>
             public string Expect(string start)
             {
+                return Next(_lines, start, _seen, 30);
+            }
+
+            /// <summary>The next line that starts with the text; fails after the time given with what was read.</summary>
+            internal static string Next(BlockingCollection<string> lines, string start, List<string> seen, int seconds)
+            {
                 var clock = Stopwatch.StartNew();
-                while (_lines.TryTake(out string line, TimeSpan.FromSeconds(30) - clock.Elapsed))
+                while (clock.Elapsed < TimeSpan.FromSeconds(seconds) && lines.TryTake(out string line, TimeSpan.FromSeconds(seconds) - clock.Elapsed))
                 {
-                    _seen.Add(line);
+                    seen.Add(line);
                     if (line.StartsWith(start))
                         return line;
                 }
-                throw new Xunit.Sdk.XunitException("No line \"" + start + "\" in:\n" + string.Join("\n", _seen));
+                throw new Xunit.Sdk.XunitException("No line \"" + start + "\" in:\n" + string.Join("\n", seen));
             }
 
             public int End()

@@ -273,8 +273,8 @@ namespace StandIn
 
 		/// <summary>
 		/// Asks the client first (BeforeBrowserClose), unless forced; a browser the client lets go
-		/// is no longer valid and is destroyed. A forced close comes from a window that is closing:
-		/// once its browser is gone, the window is sent WM_CLOSE again, so that its close goes on.
+		/// is no longer valid and is destroyed. When it was the last browser of its window, the
+		/// window is sent WM_CLOSE, so that a window waiting for its browsers closes.
 		/// </summary>
 		public static void Close_KioBrowser(IntPtr p, int force)
 		{
@@ -293,7 +293,10 @@ namespace StandIn
 				Call<VoidFn>(browser.Callbacks[BrowserDestroy]);
 				browser.Main.Release();
 				browser.Release();
-				if (force != 0)
+				bool last;
+				lock (_browsers)
+					last = !_browsers.Any(b => b.Valid && Control.FromHandle(b.HostWnd)?.FindForm()?.Handle == window);
+				if (last)
 					PostMessage(window, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 			});
 		}

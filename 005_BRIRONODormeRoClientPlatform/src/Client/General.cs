@@ -265,8 +265,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						return true;
 
 					case Tasks.ContentUpdate:
-						// Cannot do anything in single instance mode
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Lite)
+						// Only the model for which KWServer.Init sets up the server has one to talk to
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Basic)
 						{
 							Log.Info("Performing content update for scheduled action.");
 							new Thread(KWServer.DoContentUpdate) { IsBackground = true }.Start();
@@ -274,8 +274,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						return true;
 
 					case Tasks.StatsUpload:
-						// Cannot do anything in single instance mode
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Lite)
+						// Only the model for which KWServer.Init sets up the server has one to talk to
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Basic)
 						{
 							Log.Info("Performing stats upload for scheduled action.");
 							new Thread(KWServer.DoStatsUpload) { IsBackground = true }.Start();
@@ -283,8 +283,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 						return true;
 
 					case Tasks.AppLogUpload:
-						// Cannot do anything in single instance mode
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Lite)
+						// Only the model for which KWServer.Init sets up the server has one to talk to
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Basic)
 						{
 							Log.Info("Performing app log upload for scheduled action.");
 							new Thread(KWServer.DoAppLogUpload) { IsBackground = true }.Start();

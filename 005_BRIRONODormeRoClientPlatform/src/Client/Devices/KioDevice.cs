@@ -444,8 +444,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         if(heartbeattask != null)
           return; //already queued
 
-        if(MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Full)
-          return; //DormeRo doesn't heartbeat for < platinum
+        if(MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Basic)
+          return; //only the model for which KWServer.Init sets up the server heartbeats
 
         if(!Globals.Settings.kwServer.heartbeats.heartbeatInterval.Bool ||
             Globals.Settings.kwServer.heartbeats.heartbeatInterval.Value.TotalMilliseconds < 1)

@@ -11,7 +11,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
     internal abstract class ServerTaskBase<T> : IShutdownWait, IDisposable
     {
         private readonly ManualResetEvent _done = new ManualResetEvent(false);
-        private volatile bool _isRunning;
+        private volatile bool _isRunning, _shutDown, _killed;
 
         public event EventHandler<ServerTaskCompleteEventArgs<T>> TaskComplete;
 
@@ -23,6 +23,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
 
         public void ExecuteAsync()
         {
+            if (_shutDown)
+                return;
             _isRunning = true;
             Task.Run(() =>
             {
@@ -39,7 +41,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
                     _isRunning = false;
                     _done.Set();
                 }
-                TaskComplete?.Invoke(this, new ServerTaskCompleteEventArgs<T>(TaskResult));
+                if (!_killed)
+                    TaskComplete?.Invoke(this, new ServerTaskCompleteEventArgs<T>(TaskResult));
             });
         }
 
@@ -50,9 +53,18 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
         public bool IsRunning => _isRunning;
 
         /// <summary>The request in progress is let finish; nothing new is started.</summary>
-        public void Shutdown() { }
+        public void Shutdown()
+        {
+            _shutDown = true;
+        }
 
-        public void Kill() { }
+        /// <summary>Nothing new is started, and the request in progress is abandoned: its result is not handed on.</summary>
+        public void Kill()
+        {
+            _shutDown = _killed = true;
+            _isRunning = false;
+            _done.Set();
+        }
 
         public void Dispose()
         {
