@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Threading;
 using BRIRONO.DormeRo.Client.Platform.Addins.Configuration;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using BRIRONO.DormeRo.Client.Platform.Shared.Logging;
+using BRIRONO.Shared.UtilityLib;
 using BRIRONO.Shared.UtilityLib.Scheduling;
 using Xunit;
 
@@ -89,6 +91,35 @@ namespace DormeRo.Tests
                 Assert.Equal("hello", again["greeting"].Value);
                 Assert.Equal(3, Convert.ToInt32(again["count"].Value));
             }
+        }
+
+        /// <summary>
+        /// With a WinForms control as the sync object the action runs on the control's thread, and
+        /// a due time already past runs at once.
+        /// </summary>
+        [Fact]
+        public void ActionScheduler_RunsOnTheSyncObjectsThread_AndAPastDueTimeAtOnce()
+        {
+            System.Windows.Forms.Control control = null;
+            var ready = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                control = new System.Windows.Forms.Control();
+                control.CreateControl();
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.Wait();
+
+            Thread ranOn = null;
+            var ran = new ManualResetEventSlim();
+            ActionScheduler.DoOnce(() => { ranOn = Thread.CurrentThread; ran.Set(); }, TimeSpan.FromMilliseconds(-300), control);
+
+            Assert.True(ran.Wait(2000));
+            Assert.Same(ui, ranOn);
+            control.Invoke(new Action(System.Windows.Forms.Application.ExitThread));
         }
     }
 }

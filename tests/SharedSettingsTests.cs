@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using BRIRONO.DormeRo.Client.Platform.Shared;
 using Newtonsoft.Json;
 using Xunit;
@@ -115,6 +116,52 @@ namespace DormeRo.Tests
             Assert.Null(KioSettings.FromJSONFile(Globals.DefaultSettingsPath).kwServer.serverUrl);
             Assert.False(File.Exists(stray));
             Assert.Equal("logo bytes", File.ReadAllText(logo));
+        }
+
+        /// <summary>
+        /// The config tool polls the package status until Finished: an export, and the import of
+        /// a package without assets (its own default), must reach it.
+        /// </summary>
+        [Fact]
+        public void SettingsPackage_ExportAndImportWithoutAssets_Finish()
+        {
+            string dir = ProgramRunner.NewTempDir();
+            string package = Path.Combine(dir, "export.kwpkg");
+            string settingsPath = Globals.DefaultSettingsPath;
+            Globals.DefaultSettingsPath = Path.Combine(dir, "installed", "settings.kwconfig");
+            try
+            {
+                var exported = new KioSettingsPackageStatus();
+                new KioSettings().ExportPackageAsync(package, exported, KioSettings.PackageOptions.Default);
+                Assert.True(SpinWait.SpinUntil(() => exported.Finished, 10000));
+
+                var imported = new KioSettingsPackageStatus();
+                KioSettings.ImportPackageAsync(package, imported);
+                Assert.True(SpinWait.SpinUntil(() => imported.Finished, 10000));
+            }
+            finally
+            {
+                Globals.DefaultSettingsPath = settingsPath;
+            }
+        }
+
+        /// <summary>Loaded settings are clean; an edit or a new list entry anywhere below the root makes them dirty.</summary>
+        [Fact]
+        public void Settings_CleanWhenLoaded_DirtyAfterAnEditBelowTheRoot()
+        {
+            string path = Path.Combine(ProgramRunner.NewTempDir(), "settings.kwconfig");
+            new KioSettings().ToJSONFile(path);
+
+            var edited = KioSettings.FromJSONFile(path);
+            Assert.False(edited.Dirty);
+            edited.kwServer.contentUpdating.updateRoot = "/srv/content";
+            Assert.True(edited.Dirty);
+
+            var listed = KioSettings.FromJSONFile(path);
+            listed.security.browsingACL.domainList.Add(new KioUrlACLBase<KioBrowsingACLBase.AclActions>.DomainEntry { domain = "kiosk.example" });
+            Assert.True(listed.Dirty);
+            listed.Dirty = false;
+            Assert.False(listed.Dirty);
         }
     }
 }

@@ -37,7 +37,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 				return PopupACLPageTemplate;
 			}
 
-			KioUrlACLBase<KioBrowsingACLBase.AclActions>.PageEntry deviceEntry = item as KioUrlACLBase<KioBrowsingACLBase.AclActions>.PageEntry;
+			KioUrlACLBase<KioDeviceUrlACL.AclActions>.PageEntry deviceEntry = item as KioUrlACLBase<KioDeviceUrlACL.AclActions>.PageEntry;
 			if (deviceEntry != null)
 			{
 				return DeviceACLPageTemplate;

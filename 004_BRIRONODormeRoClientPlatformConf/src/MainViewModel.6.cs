@@ -349,6 +349,10 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 					Settings.ToJSONFile(Globals.DefaultSettingsPath, false);
 					Settings.Dirty = false;
 					AddRecentPackageToJumpList(szFilePath);
+					if (doAddinInit)
+					{
+						initAddinManager();
+					}
 					// An empty property name tells WPF bindings that every property has changed,
 					// which refreshes the whole view after Settings is replaced.
 					OnPropertyChanged("");

@@ -66,7 +66,8 @@ namespace Microsoft.Shell
         }
 
         /// <summary>
-        /// Runs in the first instance: hands the arguments to the application on its UI thread.
+        /// Runs in the first instance: hands the arguments to the application on its UI thread and
+        /// brings its window to the front when the application asks for it.
         /// </summary>
         private class RemoteService : MarshalByRefObject
         {
@@ -75,7 +76,16 @@ namespace Microsoft.Shell
                 var app = Application.Current as TApplication;
                 if (app != null)
                 {
-                    app.Dispatcher.BeginInvoke(new Func<IList<string>, bool>(app.SignalExternalCommandLineArgs), args);
+                    app.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        // True asks for the first instance's window to be brought to the front.
+                        if (app.SignalExternalCommandLineArgs(args) && app.MainWindow != null)
+                        {
+                            if (app.MainWindow.WindowState == WindowState.Minimized)
+                                app.MainWindow.WindowState = WindowState.Normal;
+                            app.MainWindow.Activate();
+                        }
+                    }));
                 }
             }
 

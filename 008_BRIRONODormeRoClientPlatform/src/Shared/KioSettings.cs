@@ -160,6 +160,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                  
                     ks = jspro.ToObject<KioSettings>(serializer);
                     ks.OnLoadComplete(jspro);
+                    ks.Dirty = false;
             
               
 
@@ -376,6 +377,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                     // rename the tmp file as the actual file
                     if (File.Exists(filePath)) File.Delete(filePath);
                     File.Move(tmpFilePath, filePath);
+                    if (status != null) status.Finished = true;
                 }
             }
         }
@@ -671,7 +673,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                     }
 
                     // extract file configured in this method
-                    if (!reader.MoveNext(false)) return;
+                    // A package without assets ends after the settings.
+                    if (!reader.MoveNext(false)) { status.Finished = true; return; }
                     if (reader.FileInfo.FileName != "ASSETS.ZIP") throw new Exception("Invalid package file: ASSETS.ZIP not third entry.");
 
                     // The tar reader leaves the stream at the start of the ASSETS.ZIP data, so the

@@ -1030,6 +1030,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 					var serializer = Utils.GetJSONSerializer();
 					msret = serializer.Deserialize<MachineSettings>(reader);
 				}
+				msret.Dirty = false;
 
 				return msret;
 			}

@@ -5,7 +5,9 @@ namespace BRIRONO.Shared.UtilityLib
 {
     /// <summary>
     /// Runs an action on a thread-pool timer once, a number of times, or until ended. With a sync
-    /// object, each run holds its lock.
+    /// object, each run goes to that object's thread (a WinForms control, a WPF application or
+    /// other dispatcher object) or, for any other object, holds its lock. A delay already past
+    /// runs at once.
     /// </summary>
     public static class ActionScheduler
     {
@@ -56,7 +58,7 @@ namespace BRIRONO.Shared.UtilityLib
                 _syncObject = syncObject;
                 IsRunning = maxRuns != 0;
                 if (IsRunning)
-                    _timer = new Timer(OnTimer, null, delay, Timeout.InfiniteTimeSpan);
+                    _timer = new Timer(OnTimer, null, delay < TimeSpan.Zero ? TimeSpan.Zero : delay, Timeout.InfiniteTimeSpan);
             }
 
             private void OnTimer(object state)
@@ -68,7 +70,11 @@ namespace BRIRONO.Shared.UtilityLib
                 }
                 try
                 {
-                    if (_syncObject != null)
+                    if (_syncObject is System.ComponentModel.ISynchronizeInvoke control && control.InvokeRequired)
+                        control.Invoke(_action, null);
+                    else if (_syncObject is System.Windows.Threading.DispatcherObject dispatched)
+                        RunOn(dispatched);
+                    else if (_syncObject != null && !(_syncObject is System.ComponentModel.ISynchronizeInvoke))
                         lock (_syncObject) _action();
                     else
                         _action();
@@ -85,6 +91,12 @@ namespace BRIRONO.Shared.UtilityLib
                     }
                     if (!more) Finish();
                 }
+            }
+
+            // Apart, so that OnTimer compiles where WPF's dispatcher is not all there (Mono).
+            private void RunOn(System.Windows.Threading.DispatcherObject dispatched)
+            {
+                dispatched.Dispatcher.Invoke(_action);
             }
 
             /// <summary>Stops further runs; a run in progress is let finish first.</summary>
