@@ -157,8 +157,6 @@ namespace StandIn
 
 		public static int GetEngineVersion_KioBrowserEngine(IntPtr p) { return Get<Engine>(p) == null ? 0 : 49; }
 
-		public static int Start_KioBrowserEngine(IntPtr p) { return 1; }
-
 		public static int Stop_KioBrowserEngine(IntPtr p)
 		{
 			if (_engine.Running)
@@ -203,18 +201,6 @@ namespace StandIn
 			return browser.Handle;
 		}
 
-		public static IntPtr GetBrowser_KioBrowserEngine(IntPtr p, int index)
-		{
-			lock (_browsers)
-				return index >= 0 && index < _browsers.Count ? _browsers[index].Handle : IntPtr.Zero;
-		}
-
-		public static int GetBrowserCount_KioBrowserEngine(IntPtr p)
-		{
-			lock (_browsers)
-				return _browsers.Count;
-		}
-
 		public static IntPtr FindBrowserById_KioBrowserEngine(IntPtr p, IntPtr id)
 		{
 			lock (_browsers)
@@ -253,8 +239,6 @@ namespace StandIn
 		}
 
 		public static IntPtr GetMainFrame_KioBrowser(IntPtr p) { return Get<Browser>(p)?.Main.Handle ?? IntPtr.Zero; }
-
-		public static IntPtr GetActiveFrame_KioBrowser(IntPtr p) { return GetMainFrame_KioBrowser(p); }
 
 		public static IntPtr FindFrameById_KioBrowser(IntPtr p, long id)
 		{
@@ -357,9 +341,6 @@ namespace StandIn
 			if (browser != null)
 				browser.Zoom = zoom;
 		}
-
-		/// <summary>There is no page image to print.</summary>
-		public static void Print_KioBrowser(IntPtr p) { }
 
 		public static void Focus_KioBrowser(IntPtr p)
 		{

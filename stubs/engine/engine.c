@@ -18,23 +18,18 @@ void InstallWindowsHooks(void *msgWnd, uint32_t pointsExitMsg, uint32_t kbdSecur
         &mouseBlock, &dumpKeys, &allowUnsafeAltGr);
 }
 void UninstallWindowsHooks(BOOL disableKbdFlt) { CALL("UninstallWindowsHooks", &disableKbdFlt); }
-/* Windows' edge swipes have no counterpart here. */
-void DisableExplorerEdgeGestures(void *wnd) { }
 
 void *Create_KioBrowserEngine(void **logCallbacks, const char *engineLibPath, void **callbacks, int len)
 {
     return R_PTR("Create_KioBrowserEngine", &logCallbacks, &engineLibPath, &callbacks, &len);
 }
 int GetEngineVersion_KioBrowserEngine(void *p) { return R_INT("GetEngineVersion_KioBrowserEngine", &p); }
-int Start_KioBrowserEngine(void *p) { return R_INT("Start_KioBrowserEngine", &p); }
 int Stop_KioBrowserEngine(void *p) { return R_INT("Stop_KioBrowserEngine", &p); }
 void *CreateBrowser_KioBrowserEngine(void *p, void *hostWnd, const char *url, BOOL transparent, BOOL isPopup,
     BOOL isKeyboard, const char *cacheDirName)
 {
     return R_PTR("CreateBrowser_KioBrowserEngine", &p, &hostWnd, &url, &transparent, &isPopup, &isKeyboard, &cacheDirName);
 }
-void *GetBrowser_KioBrowserEngine(void *p, int index) { return R_PTR("GetBrowser_KioBrowserEngine", &p, &index); }
-int GetBrowserCount_KioBrowserEngine(void *p) { return R_INT("GetBrowserCount_KioBrowserEngine", &p); }
 void *FindBrowserById_KioBrowserEngine(void *p, void *id) { return R_PTR("FindBrowserById_KioBrowserEngine", &p, &id); }
 void RunMessageLoop_KioBrowserEngine(void *p) { CALL("RunMessageLoop_KioBrowserEngine", &p); }
 void ClearSessionData_KioBrowserEngine(void *p, uint32_t types) { CALL("ClearSessionData_KioBrowserEngine", &p, &types); }
@@ -65,7 +60,6 @@ void Close_KioBrowser(void *p, BOOL force) { CALL("Close_KioBrowser", &p, &force
 BOOL IsValid_KioBrowser(void *p) { return R_BOOL("IsValid_KioBrowser", &p); }
 void SetSize_KioBrowser(void *p, int w, int h) { CALL("SetSize_KioBrowser", &p, &w, &h); }
 void *GetMainFrameWnd_KioBrowser(void *p) { return R_PTR("GetMainFrameWnd_KioBrowser", &p); }
-void *GetActiveFrame_KioBrowser(void *p) { return R_PTR("GetActiveFrame_KioBrowser", &p); }
 /* An array from AllocHGlobal (malloc), which the caller frees with MemFree. */
 void **GetAllFrames_KioBrowser(void *p, int *len) { return R_PTR("GetAllFrames_KioBrowser", &p, &len); }
 void Reload_KioBrowser(void *p, BOOL ignoreCache) { CALL("Reload_KioBrowser", &p, &ignoreCache); }
@@ -76,7 +70,6 @@ BOOL CanGoBack_KioBrowser(void *p) { return R_BOOL("CanGoBack_KioBrowser", &p); 
 BOOL CanGoForward_KioBrowser(void *p) { return R_BOOL("CanGoForward_KioBrowser", &p); }
 double GetOpticZoom_KioBrowser(void *p) { return R_DBL("GetOpticZoom_KioBrowser", &p); }
 void SetOpticZoom_KioBrowser(void *p, double zoom) { CALL("SetOpticZoom_KioBrowser", &p, &zoom); }
-void Print_KioBrowser(void *p) { CALL("Print_KioBrowser", &p); }
 void Focus_KioBrowser(void *p) { CALL("Focus_KioBrowser", &p); }
 void JSDialogResult_KioBrowser(void *p, int type, BOOL success, const char *input, void *callback)
 {
