@@ -101,7 +101,7 @@ namespace DormeRo.Tests
         }
 
         [Fact]
-        public void AddinManager_LoadsTheConfigToolAddinsOfTheAddinFolder_AndAsksThemToLoadTheirSettings()
+        public void AddinManager_LoadsTheConfigToolAddinsOfTheAddinFolder_AndAsksThemToLoadTheirSettings_AndForTheirViewWithTheToolAsHost()
         {
             string dir = Path.Combine(Globals.DefaultAddinDirectory, "TestAddin");
             Directory.CreateDirectory(dir);
@@ -123,6 +123,14 @@ namespace DormeRo.Tests
             var addin = (ConfigUIAddin)Assert.Single(manager.LoadedAddins);
             Assert.Equal("Test Config UI", addin.Name);
             Assert.Equal(1, addin.Assembly.GetType("DormeRo.Tests.Addin.TestConfigUIAddin").GetField("Loads").GetValue(null));
+            Assert.Equal("Test Config UI in DormeRo 1595", addin.View);
+        }
+
+        [Fact]
+        public void Views_BindOnlyPathsThatResolve_AndEveryCommandOfTheViewModelIsBound()
+        {
+            Assert.Empty(ConfigToolViewsCheck.Problems(Path.Combine(ProgramRunner.RootDir, "004_BRIRONODormeRoClientPlatformConf", "src"),
+                ProgramRunner.ProgramDir, Path.Combine(ProgramRunner.FrameworkRootDir, ".NETFramework", "v4.8")));
         }
 
         [Fact]

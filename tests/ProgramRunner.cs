@@ -12,6 +12,7 @@ namespace DormeRo.Tests
     {
         public static readonly string ProgramDir = Metadata("ProgramDir");
         public static readonly string RootDir = Metadata("RootDir");
+        public static readonly string FrameworkRootDir = Metadata("FrameworkRootDir");
 
         static string Metadata(string key)
         {

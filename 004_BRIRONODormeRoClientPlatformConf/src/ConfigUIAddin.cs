@@ -6,7 +6,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 {
     /// <summary>
     /// A loaded add-in as the tool lists it: the add-in's own instance, the host callbacks it is
-    /// given and the assembly it came from.
+    /// given and the assembly it came from, and the view it makes for the add-in page.
     /// </summary>
     internal class ConfigUIAddin : IConfigUIAddin
     {
@@ -32,6 +32,17 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         public object CreateView(IConfigUIHost host)
         {
             return addin.CreateView(host);
+        }
+
+        private object view;
+
+        /// <summary>
+        /// The add-in's view for the add-in page, created on first use with the tool as its host;
+        /// its settings file is the one the client gives it, beside its assembly.
+        /// </summary>
+        public object View
+        {
+            get { return view ?? (view = CreateView(new CTConfigUIHost(hostCallbacks, Assembly.Location + ".kwaddinconf"))); }
         }
 
         public void LoadSettings()

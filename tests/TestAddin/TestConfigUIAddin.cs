@@ -3,7 +3,7 @@ using BRIRONO.DormeRo.Client.Platform.Addins.ConfigUI;
 
 namespace DormeRo.Tests.Addin
 {
-    /// <summary>The config tool's part of the test add-in: it counts the settings loads it is asked for.</summary>
+    /// <summary>The config tool's part of the test add-in: it counts the settings loads it is asked for; its view is a line of text.</summary>
     public class TestConfigUIAddin : IConfigUIAddin
     {
         public static int Loads;
@@ -14,7 +14,7 @@ namespace DormeRo.Tests.Addin
         public Version Version { get { return new Version(1, 0); } }
         public object Image { get { return null; } }
         public PresentionModes PresentationMode { get { return PresentionModes.PropertyPage; } }
-        public object CreateView(IConfigUIHost host) { return null; }
+        public object CreateView(IConfigUIHost host) { return Name + " in DormeRo " + host.HostRevision; }
         public void LoadSettings() { Loads++; }
         public void SaveSettings() { }
         public void ResetSettings() { }
