@@ -143,6 +143,19 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
                 return;
             }
+            else if (currentItem.GetType() == typeof(Shared.KioUrlACLBase<Shared.KioDeviceUrlACL.AclActions>.DomainEntry))
+            {
+                var domainEntry = currentItem as Shared.KioUrlACLBase<Shared.KioDeviceUrlACL.AclActions>.DomainEntry;
+                if (domainEntry == null) return;
+
+                var newPageEntry = new Shared.KioUrlACLBase<Shared.KioDeviceUrlACL.AclActions>.PageEntry();
+                newPageEntry.page = "index.html";
+                newPageEntry.isRegex = false;
+                newPageEntry.actions = ((int)(domainEntry.defaultActions) & 0x01) == 0 ? Shared.KioDeviceUrlACL.AclActions.Allow : Shared.KioDeviceUrlACL.AclActions.Block;
+                domainEntry.pageList.Add(newPageEntry);
+
+                return;
+            }
         }
 
         private void DeletePage(Object currentItem)
@@ -215,6 +228,17 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 var newDomainEntry = new Shared.KioUrlACLBase<Shared.KioPopupUrlACL.AclActions>.DomainEntry();
                 newDomainEntry.domain = "example.com";
                 newDomainEntry.defaultActions = Shared.KioPopupUrlACL.AclActions.Allow;
+
+                domainEntries.Add(newDomainEntry);
+
+                return;
+            }
+            else if (currentItem.GetType() == typeof(KWObservableCollection<Shared.KioUrlACLBase<Shared.KioDeviceUrlACL.AclActions>.DomainEntry>))
+            {
+                var domainEntries = currentItem as KWObservableCollection<Shared.KioUrlACLBase<Shared.KioDeviceUrlACL.AclActions>.DomainEntry>;
+
+                var newDomainEntry = new Shared.KioUrlACLBase<Shared.KioDeviceUrlACL.AclActions>.DomainEntry();
+                newDomainEntry.domain = "example.com";
 
                 domainEntries.Add(newDomainEntry);
 
