@@ -22,6 +22,10 @@ namespace DormeRo.Tests
     {
         static readonly XNamespace Design = "http://schemas.microsoft.com/expression/blend/2008";
 
+        /// <summary>The properties the views use that bind both ways by default, so their source must be settable.</summary>
+        static readonly string[] TwoWay = { "TextBox.Text", "CheckBox.IsChecked", "RadioButton.IsChecked", "ComboBox.SelectedValue", "ComboBox.SelectedItem",
+            "ComboBox.SelectedIndex", "ListBox.SelectedItem", "IntegerUpDown.Value", "DateTimeUpDown.Value" };
+
         /// <summary>What does not resolve, and the view model's commands no view binds.</summary>
         public static string[] Problems(string srcDir, string programDir, string frameworkDir)
         {
@@ -85,7 +89,7 @@ namespace DormeRo.Tests
                 context = DesignType(element) ?? context;
 
                 foreach (XAttribute attribute in element.Attributes().Where(a => a.Name.Namespace == XNamespace.None && a != dataContext))
-                    Resolve(element, attribute.Value, context);
+                    Resolve(element, attribute.Value, context, true, TwoWay.Contains(name + "." + attribute.Name.LocalName));
                 if (name == "Binding")
                     Resolve(element, element, context);
 
@@ -127,7 +131,7 @@ namespace DormeRo.Tests
             /// Follows a {Binding} or {local:TextBoxBinding} value (or a Binding element) from the
             /// context; returns the type it ends on, Unknown where that is unknown.
             /// </summary>
-            Type Resolve(XElement element, object binding, Type context, bool report = true)
+            Type Resolve(XElement element, object binding, Type context, bool report = true, bool twoWay = false)
             {
                 var parts = new Dictionary<string, string>();
                 if (binding is XElement)
@@ -183,6 +187,10 @@ namespace DormeRo.Tests
                         return Unknown;
                     }
                     type = property.PropertyType;
+                    string mode;
+                    if (twoWay && segment == path.Split('.').Last() && (property.SetMethod == null || !property.SetMethod.IsPublic)
+                        && !(parts.TryGetValue("Mode", out mode) && mode.StartsWith("One")))
+                        Problems.Add(File + ": " + element.Name.LocalName + " binds '" + path + "' both ways, but " + segment + " cannot be set");
                     if (IsCommand(type) && property.DeclaringType == ViewModel)
                         BoundCommands.Add(segment);
                 }
