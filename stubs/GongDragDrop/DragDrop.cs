@@ -134,14 +134,15 @@ namespace GongSolutions.Wpf.DragDrop
                 control.ClearValue(PressedProperty);
                 var dragInfo = new DragInfo { Data = pressed.Item1, SourceCollection = control.ItemsSource ?? control.Items };
                 IDragSource handler = GetDragHandler(control);
-                if (handler != null && !handler.CanStartDrag(dragInfo))
+                if (!handler.CanStartDrag(dragInfo))
                     return;
-                if (handler != null) handler.StartDrag(dragInfo); else new DefaultDragHandler().StartDrag(dragInfo);
+                handler.StartDrag(dragInfo);
                 if (dragInfo.Effects == DragDropEffects.None)
                     return;
-                DragDropEffects result = System.Windows.DragDrop.DoDragDrop(control, new DataObject(Format, dragInfo), dragInfo.Effects);
-                if (handler != null && result == DragDropEffects.None) handler.DragCancelled();
-                else if (handler != null) handler.Dropped(dragInfo.DropInfo);
+                if (System.Windows.DragDrop.DoDragDrop(control, new DataObject(Format, dragInfo), dragInfo.Effects) == DragDropEffects.None)
+                    handler.DragCancelled();
+                else
+                    handler.Dropped(dragInfo.DropInfo);
             };
         }
 
@@ -155,8 +156,7 @@ namespace GongSolutions.Wpf.DragDrop
                 DropInfo dropInfo = Over(control, a);
                 if (dropInfo.DragInfo == null || dropInfo.Effects == DragDropEffects.None)
                     return;
-                IDropTarget handler = GetDropHandler(control);
-                if (handler != null) handler.Drop(dropInfo); else new DefaultDropHandler().Drop(dropInfo);
+                GetDropHandler(control).Drop(dropInfo);
                 ((DragInfo)dropInfo.DragInfo).DropInfo = dropInfo;
                 a.Handled = true;
             };
@@ -171,10 +171,7 @@ namespace GongSolutions.Wpf.DragDrop
                 index++;
             var dropInfo = new DropInfo(dragInfo, control.ItemsSource ?? control.Items, index);
             if (dragInfo != null)
-            {
-                IDropTarget handler = GetDropHandler(control);
-                if (handler != null) handler.DragOver(dropInfo); else new DefaultDropHandler().DragOver(dropInfo);
-            }
+                GetDropHandler(control).DragOver(dropInfo);
             return dropInfo;
         }
 
