@@ -101,7 +101,8 @@ namespace DormeRo.Tests
         {
             var settings = new KioSettings();
             settings.browser.popupMode = KioSettings.Browser.PopupModes.ForceTabs;
-            settings.browser.downloadManager.rules.Add(new KioSettings.Browser.DownloadManager.DownloadRule { name = "Text", mimeType = "text/plain", action = KioSettings.Browser.DownloadManager.DownloadRule.Action.Download });
+            settings.browser.downloadManager.rules.Add(new KioSettings.Browser.DownloadManager.DownloadRule { name = "Text", mimeType = "text/plain", action = KioSettings.Browser.DownloadManager.DownloadRule.Action.Download, showGuiTiming = KioSettings.Browser.DownloadManager.DownloadRule.ShowGuiTiming.Never });
+            settings.browser.downloadManager.rules.Add(new KioSettings.Browser.DownloadManager.DownloadRule { name = "Page", mimeType = "text/html", action = KioSettings.Browser.DownloadManager.DownloadRule.Action.Download });
             using (var client = new ClientProcess(settings))
             {
                 string file = Path.Combine(ProgramRunner.NewTempDir(), "report.txt");
@@ -121,6 +122,119 @@ namespace DormeRo.Tests
                 string written = client.Expect("download 2").Split(new[] { ' ' }, 3)[2];
                 Assert.StartsWith(client.Data + "UserData/DormeRo_Client_Platform/SystemSessions/0/SessionTempData/Downloads\\report.txt ", written);
                 Assert.Equal("quarterly figures", File.ReadAllText(written.Substring(0, written.LastIndexOf(' ')).Replace('\\', '/')));
+                // The downloads window of the first was never shown (Never); the next one shows it.
+                File.WriteAllText(Path.ChangeExtension(file, "htm"), "q1,q2");
+                client.Send("2 download " + new Uri(Path.ChangeExtension(file, "htm")).AbsoluteUri);
+                Assert.EndsWith("report.htm 5", client.Expect("download 2"));
+            }
+        }
+
+        /// <summary>
+        /// A closed tab goes in one step and no longer counts against maxOpenBrowsers; a second
+        /// file window (the drive browser after media capture) is answered by its own page; the
+        /// drive browser's settings are read with no roots set.
+        /// </summary>
+        [Fact]
+        public void Browser_TabClosedInOneStep_SecondFileWindowAnsweredByItsPage()
+        {
+            var settings = new KioSettings();
+            settings.browser.popupMode = KioSettings.Browser.PopupModes.ForceTabs;
+            settings.browser.maxOpenBrowsers = 1;
+            settings.userInterface.driveBrowserSettings.enabled = true;
+            using (var client = new ClientProcess(settings))
+            {
+                client.Expect("page DormeRo Client");
+                client.Send("2 popup " + client.StartPage);
+                Assert.Equal("popup 2 4 tab " + client.StartPage, client.Expect("popup 2"));
+                client.Expect("loaded 4 ");
+                client.Send("4 close");
+                client.Expect("closed 4");
+                client.Send("2 popup " + client.StartPage);
+                Assert.Equal("popup 2 5 tab " + client.StartPage, client.Expect("popup 2"));
+
+                client.Send("2 file image/kiocapture");
+                Assert.EndsWith("MediaCapture.html", client.Expect("loaded 6 "));
+                client.Send("2 file text/plain");
+                Assert.EndsWith("DriveBrowser.html?pickDirMode=0", client.Expect("loaded 7 "));
+                client.Send("7 call KioApp.DoFileOpenDialogResult(\"/tmp/picked.txt\")");
+                Assert.Equal("file 2 /tmp/picked.txt", client.Expect("file 2"));
+
+                client.Send("2 call KioApp.GetDriveBrowserSettings()");
+                Assert.StartsWith("result 2 \"{", client.Expect("result 2"));
+            }
+        }
+
+        /// <summary>
+        /// Appending text in a BOM encoding writes no second BOM; an add-in method that fails
+        /// reaches the page as a script error; after a session end the new tab opens the start
+        /// page its $$ token names.
+        /// </summary>
+        [Fact]
+        public void PageCalls_AppendWithoutSecondBom_AddinErrorReachesThePage_TokenStartPageAfterSessionEnd()
+        {
+            var settings = new KioSettings();
+            settings.userSession.MainDisplay.startPage = "$$KIO_PROGDATA$$Assets/DefaultStart.html";
+            settings.userSession.MainDisplay.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled;
+            string addin = Path.Combine(ProgramRunner.RootDir, "tests", "TestAddin", "bin", "Debug", "TestAddin.addin.dll");
+            using (var client = new ClientProcess(settings, prepare: data =>
+            {
+                Directory.CreateDirectory(data + "Addins/TestAddin");
+                File.Copy(addin, data + "Addins/TestAddin/TestAddin.addin.dll");
+            }))
+            {
+                client.Expect("page DormeRo Client");
+                string text = Path.Combine(ProgramRunner.NewTempDir(), "notes.txt");
+                File.WriteAllText(text, "");
+                client.Send("2 call KioFileIO.WriteFileText(\"" + text + "\", \"one\", false, \"utf-8\")");
+                client.Expect("result 2");
+                client.Send("2 call KioFileIO.WriteFileText(\"" + text + "\", \"two\", true, \"utf-8\")");
+                client.Expect("result 2");
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }.Concat(System.Text.Encoding.ASCII.GetBytes("onetwo")), File.ReadAllBytes(text));
+
+                client.Send("2 call TestGreeter.Hello(1, 2)");
+                client.Expect("script error 2 ");
+
+                client.Send("2 call KioApp.BeginSession()");
+                client.Expect("result 2");
+                client.Send("2 call KioApp.EndSession()");
+                Assert.Matches("^loaded [3-9] " + client.StartPage + "$", client.Expect("loaded "));
+            }
+        }
+
+        /// <summary>
+        /// A MagTek HID report read from the device's path and a TWAIN scan each navigate the
+        /// page to the device's address, and the page reads what they gave.
+        /// </summary>
+        [Fact]
+        public void Devices_MagTekReportAndScanReachThePage()
+        {
+            string reader = Path.Combine(ProgramRunner.NewTempDir(), "hidraw");
+            byte[] report = new byte[337];
+            report[4] = 4;
+            System.Text.Encoding.ASCII.GetBytes(";12=").CopyTo(report, 117);
+            File.WriteAllBytes(reader, report);
+            var settings = new KioSettings();
+            using (var client = new ClientProcess(settings, prepare: data =>
+            {
+                foreach (var device in new[] { new KioSettings.Devices.InputDevice { name = "Swipe", type = KioSettings.Devices.InputDevice.InputDeviceTypes.MagtekHID, openMatch = reader },
+                    new KioSettings.Devices.InputDevice { name = "Scan", type = KioSettings.Devices.InputDevice.InputDeviceTypes.Twain } })
+                {
+                    device.sendDataMethod = KioSettings.Devices.InputDevice.SendDataMethodTypes.Navigate;
+                    device.navUrl = new Uri(data + "Assets/DefaultStart.html").AbsoluteUri;
+                    settings.devices.deviceList.Add(device);
+                }
+                settings.ToJSONFile(data + Globals.DefaultSettingsFilename, false);
+            }))
+            {
+                client.Expect("navigate 2 " + client.StartPage + "?DeviceName=Swipe");
+                client.Send("2 call KioDevice.GetData(\"Swipe\")");
+                Assert.Equal(";12=", System.Text.Encoding.ASCII.GetString((byte[])DeviceData(client.Expect("result 2"))["Track2"]));
+
+                client.Send("2 call KioImagingDevice.Acquire(\"Scan\")");
+                client.Expect("navigate 2 " + client.StartPage + "?DeviceName=Scan");
+                client.Send("2 call KioDevice.GetData(\"Scan\")");
+                string path = (string)DeviceData(client.Expect("result 2"))["ImagePath"];
+                Assert.True(File.Exists(path), path);
             }
         }
 
@@ -156,6 +270,9 @@ namespace DormeRo.Tests
                     client.Expect("page DormeRo Client");
                     client.Send("2 call KioVidyo.CallUserByEmail(\"ann@example.com\")");
                     Assert.Equal("Portal SearchByEmailRequest user=kiosk emailAddress=ann@example.com", server.Expect("Portal"));
+                    client.Send("2 call KioVidyo.CallRoomById(\"42\")");
+                    server.Expect("Portal JoinConferenceRequest");
+                    Assert.Equal("result 2 \"{\\\"errCode\\\":0,\\\"msg\\\":null}\"", client.Expect("result 2"));
 
                     server.Send("6");
                     Assert.Contains("site=Lobby", server.Expect("Func 1 "));
@@ -246,6 +363,13 @@ namespace DormeRo.Tests
             }
         }
 
+        /// <summary>The first entry of a device's data, as the page reads it (a JSON string).</summary>
+        static Newtonsoft.Json.Linq.JToken DeviceData(string result)
+        {
+            string json = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(result.Substring("result 2 ".Length));
+            return Newtonsoft.Json.Linq.JObject.Parse(json)["DataList"][0];
+        }
+
         /// <summary>
         /// The management server and portal stand-in (stubs/ManagementServer) on a free local
         /// port, with its log read line by line.
@@ -300,7 +424,7 @@ namespace DormeRo.Tests
             public readonly string Data = ProgramRunner.NewTempDir() + Path.DirectorySeparatorChar;
             public string StartPage { get { return new Uri(Data + "Assets/DefaultStart.html").AbsoluteUri; } }
 
-            public ClientProcess(KioSettings settings, string flags = "", MachineSettings.LicenseInfo.Model model = MachineSettings.LicenseInfo.Model.Full)
+            public ClientProcess(KioSettings settings, string flags = "", MachineSettings.LicenseInfo.Model model = MachineSettings.LicenseInfo.Model.Full, Action<string> prepare = null)
             {
                 string install = Path.Combine(ProgramRunner.ProgramDir, "Data");
                 foreach (string file in Directory.GetFiles(install, "*", SearchOption.AllDirectories))
@@ -309,6 +433,7 @@ namespace DormeRo.Tests
                     File.Copy(file, Data + file.Substring(install.Length + 1));
                 }
                 Directory.CreateDirectory(Data + "UserData");
+                prepare?.Invoke(Data);
                 settings.ToJSONFile(Data + Globals.DefaultSettingsFilename, false);
                 File.WriteAllText(Data + "MachineConfig.json", "{ \"licenseInfo\": { \"model\": " + (int)model + " } }");
                 var start = ProgramRunner.StartInfo(Path.Combine(ProgramRunner.RootDir, "tests", "ClientStart", "bin", "Debug", "ClientStart.exe"),

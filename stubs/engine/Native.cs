@@ -282,6 +282,7 @@ namespace StandIn
 					last = !_browsers.Any(b => b.Valid && Control.FromHandle(b.HostWnd)?.FindForm()?.Handle == window);
 				if (last)
 					PostMessage(window, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+				Print("closed " + browser.Id);
 			});
 		}
 

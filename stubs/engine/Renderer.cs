@@ -12,6 +12,7 @@
 //   download <url>                        FileDownload, the file fetched to where the client says
 //   focus <tag> <type>                    request 6
 //   error <line> <message>                request 4
+//   close                                 window.close: the browser's close, asking the client first
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -138,6 +139,9 @@ namespace StandIn
 				case "error":
 					Request(4, browser.Id, (long)browser.Id, int.Parse(words[0]), 0, browser.Main.Url, words.Length > 1 ? rest.Substring(words[0].Length + 1) : "");
 					Print("error reported " + browser.Id);
+					break;
+				case "close":
+					Close_KioBrowser(browser.Handle, 0);
 					break;
 				default:
 					Print("unknown action " + action);

@@ -217,13 +217,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Addins
 			// then the message. Script side code is expected to recognise this shape, so keep the
 			// order and values.
 			KioJsVal[] vErr = new KioJsVal[3];
-			KioJsVal vU = vErr[0] = new KioJsVal();
-			KioJsVal vA = vErr[1] = new KioJsVal();
-			KioJsVal vB = vErr[2] = new KioJsVal();
+			vErr[0] = new KioJsVal();
+			vErr[1] = new KioJsVal();
+			vErr[2] = new KioJsVal();
 
-			vU.Set(36928576239414L);
-			vA.Set("!KioScriptError!");
-			vB.Set(msg);
+			vErr[0].Set(36928576239414L);
+			vErr[1].Set("!KioScriptError!");
+			vErr[2].Set(msg);
 
 			v.Set(ref vErr);
 		}

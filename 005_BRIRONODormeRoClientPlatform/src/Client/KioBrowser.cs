@@ -508,7 +508,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
          if (UserInterface._fileOpenDialogBrowser != null)
          {
-            if (ParentWnd.IsMediaCaptureWindow || ParentWnd.IsDriveBrowserWindow)
+            // Only the request this window was opened for: a newer file window has its own.
+            if (ParentWnd == UserInterface._mediaCaptureBrowserWnd || ParentWnd == UserInterface._driveBrowserBrowserWnd)
                UserInterface.DoFileOpenDialogResult(null);
          }
 

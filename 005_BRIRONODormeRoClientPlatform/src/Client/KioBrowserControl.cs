@@ -41,8 +41,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			if (Globals.Settings.userSession.privateBrowsingMode && UserSession._currCacheName == null)
 				UserSession._currCacheName = "KioSession" + @"\" + 1;
 
+			// The initial URL gets the substitution LoadUrl gives ($$ tokens).
 			var wnd = ParentWnd;
-			Browser = Globals.BrowserEngine.CreateBrowser(this, _initialUrl, _transparent,
+			Browser = Globals.BrowserEngine.CreateBrowser(this,
+				Shared.Globals.UrlReplacement.DoUrlSubsitution(_initialUrl, Shared.Globals.UrlReplacementMode.UriEscaped), _transparent,
 				wnd != null && wnd.IsPopup, wnd != null && wnd.IsKeyboard, UserSession._currCacheName);
 			Browser.Name = _initialName;
 		}
@@ -58,6 +60,25 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 		{
 			base.OnResize(e);
 			_SetBrowserSize();
+		}
+
+		/// <summary>
+		/// The browser's close path posts WM_CLOSE here once the engine lets the browser go: its
+		/// tab goes with it, and a popup window whose last tab this was closes.
+		/// </summary>
+		protected override void WndProc(ref Message m)
+		{
+			var tab = ParentTab;
+			if (m.Msg == Shared.OS_Win.WM_CLOSE && tab != null)
+			{
+				var wnd = ParentWnd;
+				var tabs = tab.ParentTabControl;
+				tab.Close(true);
+				if (tabs.TabCount == 0 && !(wnd.IsMainWnd || wnd.IsSecondary))
+					wnd.Close();
+				return;
+			}
+			base.WndProc(ref m);
 		}
 
 		protected override void OnPaint(PaintEventArgs e)

@@ -209,6 +209,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     {
                         CancelAllDownloads(0);
                         Close();   //...and remove the gui form
+                        if (IsDisposed)   // a window never shown is disposed by Close, without OnFormClosing
+                            UserInterface.DownloadMgrWnd = null;
                     }
                     return false;
                 }

@@ -2323,7 +2323,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     }
                 }
 
-                using (System.IO.FileStream rs = append ? System.IO.File.OpenWrite(filepath) : System.IO.File.Create(filepath))
+                // Opened at its end when appending, so the writer sees a stream past its start and writes no second preamble.
+                using (System.IO.FileStream rs = append ? System.IO.File.Open(filepath, System.IO.FileMode.Append) : System.IO.File.Create(filepath))
                 using (var sw = new System.IO.StreamWriter(rs, enc, 1024, true))
                 {
                     if (append)

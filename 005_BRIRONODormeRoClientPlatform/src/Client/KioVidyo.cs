@@ -35,6 +35,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             {
                 Globals.Settings.communication.brironoCF.vidyoEngine.serviceUrl = Shared.Utils.EnsureValidProtocol(Globals.Settings.communication.brironoCF.vidyoEngine.serviceUrl);
                 KioVidyo.MainWnd = new KioBrironoCfWnd();
+                // Its own handle as well as the render surface's: Invoke and BeginInvoke need it
+                // before the window is first shown.
+                IntPtr wndHandle = MainWnd.Handle;
                 // The render surface handle doubles as the "already initialized" flag checked
                 // above, so it is set before anything else can fail. After a failed start it stays
                 // non-zero, and a second Init still throws.

@@ -168,10 +168,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 				private RootPath _defaultRootPath = new RootPath();
 				public RootPath defaultRoot { get { return _defaultRootPath; } set { _defaultRootPath = value; OnPropertyChanged("defaultRoot"); } }
 
-				/// <summary>
-				/// Stays null until it is assigned; there is no empty default like defaultRoot has.
-				/// </summary>
-				private KWObservableCollection<RootPath> _rootPaths;
+				private KWObservableCollection<RootPath> _rootPaths = new KWObservableCollection<RootPath>();
 				public KWObservableCollection<RootPath> roots { get { return _rootPaths; } set { _rootPaths = value; OnPropertyChanged("roots"); } }
 				/// <summary>
 				/// This is a pattern string in the style used by script date libraries, not a .NET

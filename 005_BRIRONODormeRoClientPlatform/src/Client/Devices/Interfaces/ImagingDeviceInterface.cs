@@ -64,7 +64,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
         {
             // Each interface gets its own numbered folder, starting at 0 and counting up as
             // interfaces are created. The counter is not thread-safe.
-            _defaultImagePath = Globals.DefaultSessionTempDataDirectory + @"Devices\Imaging\"+_deviceCreateInd+@"\im.png";
+            _defaultImagePath = Globals.DefaultSessionTempDataDirectory + System.IO.Path.Combine("Devices", "Imaging", _deviceCreateInd.ToString(), "im.png");
             _deviceCreateInd++;
         }
     }

@@ -121,7 +121,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
 
             if (bytesRead > 0)
             {
-                Device.OnDataRead(_readBuf, _readBuf.Length - _lenReadBufLeft);
+                Device.OnDataRead(_readBuf, bytesRead);
             }
         }
 
