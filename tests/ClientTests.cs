@@ -58,6 +58,67 @@ namespace DormeRo.Tests
         }
 
         /// <summary>
+        /// A page's passcode leaves no dialog behind: the exit prompt opens the exit dialog, its
+        /// Cancel closes it, and the next prompt opens it again.
+        /// </summary>
+        [Fact]
+        public void Exit_PagePasscodeLeavesNoDialog_CancelClosesTheExitDialog()
+        {
+            using (var client = new ClientProcess(new KioSettings(), "cancel"))
+            {
+                client.Expect("page DormeRo Client");
+                client.Send("2 call KioApp.ExitActionHandler(\"1111\")");
+                Assert.Equal("result 2 0", client.Expect("result 2"));
+                client.Send("2 call KioApp.ExitPrompt()");
+                client.Expect("exit dialog cancelled");
+                client.Send("2 call KioApp.ExitPrompt()");
+                client.Expect("exit dialog");
+                client.Expect("exited");
+            }
+        }
+
+        /// <summary>
+        /// Unlicensed, the nag shows 60 s after the start for 15 s, and comes again after the wait
+        /// that the run time gives (75 s from a run time of 500 hours).
+        /// </summary>
+        [Fact]
+        public void LicenceNag_ComesAgain()
+        {
+            using (var client = new ClientProcess(new KioSettings(), prepare: data =>
+            {
+                byte[] file = File.ReadAllBytes(data + "sqlite3.dll");
+                LicenseServerLib.E2PdMd5(BitConverter.GetBytes(TimeSpan.FromHours(500).Ticks), 20, 20).CopyTo(file, 327000);
+                File.WriteAllBytes(data + "sqlite3.dll", file);
+            }))
+            {
+                client.Expect("page DormeRo Client");
+                client.Expect("nag", 70);
+                client.Expect("nag", 100);
+            }
+        }
+
+        /// <summary>
+        /// With a second screen whose display may not be used, the client still exits: the
+        /// disabled secondary window is closed too.
+        /// </summary>
+        [Fact]
+        public void Exit_WithANonInteractiveSecondaryDisplay()
+        {
+            using (var display = new TwoScreenDisplay())
+            {
+                var settings = new KioSettings();
+                settings.userSession.attractDisplays.Add(new KioSettings.UserSession.AttractDisplay { startPage = "about:blank" });
+                using (var client = new ClientProcess(settings, "altf4", display: display.Name))
+                {
+                    client.Expect("navigate 4 about:blank");
+                    client.Expect("exit dialog");
+                    client.Expect("exited");
+                    Assert.Equal(0, client.End());
+                }
+            }
+        }
+
+        /// <summary>
         /// What a page does, as the engine stand-in takes it from its input: script calls that the
         /// scripting list lets through or refuses, links that the browsing list blocks or lets go,
         /// and the exit prompt of the JavaScript API.
@@ -126,6 +187,51 @@ namespace DormeRo.Tests
                 File.WriteAllText(Path.ChangeExtension(file, "htm"), "q1,q2");
                 client.Send("2 download " + new Uri(Path.ChangeExtension(file, "htm")).AbsoluteUri);
                 Assert.EndsWith("report.htm 5", client.Expect("download 2"));
+            }
+        }
+
+        /// <summary>
+        /// What the engine and Windows stand-ins give the page's jobs: F5 reloads the tab (through
+        /// the browser window's own procedure), the HTML keyboard opens on focus in a text input, a
+        /// download over http is written, WriteFileData writes the bytes given, and the master
+        /// volume that is set reads back.
+        /// </summary>
+        [Fact]
+        public void Stand_ins_F5Reloads_KeyboardOnFocus_HttpDownload_FileBytes_Volume()
+        {
+            string content = ProgramRunner.NewTempDir();
+            File.WriteAllText(Path.Combine(content, "notes.txt"), "minutes");
+            using (var server = new ServerProcess("content=" + content))
+            {
+                var settings = new KioSettings();
+                settings.userInterface.enableVirtualKeyboard = KioSettings.UserInterface.VirtualKeyboardType.HTML;
+                settings.userInterface.autoShowVirtualKeyboard = true;
+                settings.browser.downloadManager.rules.Add(new KioSettings.Browser.DownloadManager.DownloadRule { name = "Text", mimeType = "text/plain", action = KioSettings.Browser.DownloadManager.DownloadRule.Action.Download });
+                using (var client = new ClientProcess(settings))
+                {
+                    client.Expect("page DormeRo Client");
+                    client.Send("2 key 116");
+                    client.Expect("navigate 2 " + client.StartPage);
+
+                    client.Send("2 call KioApp.BeginSession()");
+                    client.Expect("result 2");
+                    client.Send("2 focus INPUT text");
+                    Assert.Equal("focus 2 1", client.Expect("focus 2"));
+
+                    client.Send("2 download " + server.Url + "content/notes.txt");
+                    Assert.EndsWith("notes.txt 7", client.Expect("download 2"));
+
+                    string data = Path.Combine(ProgramRunner.NewTempDir(), "data.bin");
+                    File.WriteAllText(data, "");
+                    client.Send("2 call KioFileIO.WriteFileData(\"" + data + "\", [104, 105], false)");
+                    client.Expect("result 2");
+                    Assert.Equal("hi", File.ReadAllText(data));
+
+                    client.Send("2 call KioUtils.SetMasterVolume(25)");
+                    client.Expect("result 2");
+                    client.Send("2 call KioUtils.GetMasterVolume()");
+                    Assert.Equal("result 2 25", client.Expect("result 2"));
+                }
             }
         }
 
@@ -265,7 +371,9 @@ namespace DormeRo.Tests
                 settings.communication.brironoCF.vidyoEngine.serviceUrl = server.Url.TrimEnd('/');
                 settings.communication.brironoCF.vidyoEngine.userName = "kiosk";
                 settings.communication.brironoCF.vidyoEngine.password = "s3cret";
-                using (var client = new ClientProcess(settings, "", MachineSettings.LicenseInfo.Model.Basic))
+                settings.userSession.MainDisplay.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled;
+                settings.devices.deviceList.Add(new KioSettings.Devices.InputDevice { name = "Swipe", type = KioSettings.Devices.InputDevice.InputDeviceTypes.MagtekHID, openMatch = "/nonexistent/hidraw" });
+                using (var client = new ClientProcess(settings))
                 {
                     client.Expect("page DormeRo Client");
                     client.Send("2 call KioVidyo.CallUserByEmail(\"ann@example.com\")");
@@ -274,6 +382,8 @@ namespace DormeRo.Tests
                     server.Expect("Portal JoinConferenceRequest");
                     Assert.Equal("result 2 \"{\\\"errCode\\\":0,\\\"msg\\\":null}\"", client.Expect("result 2"));
 
+                    // The device's status change is reported by a heartbeat of its own.
+                    Assert.Contains("Swipe", server.Expect("Func 1 "));
                     server.Send("6");
                     Assert.Contains("site=Lobby", server.Expect("Func 1 "));
                     server.Send("4");
@@ -284,6 +394,39 @@ namespace DormeRo.Tests
                     server.Expect("Func 17 ");
                     client.Expect("exited");
                     Assert.Equal("<title>Today</title>", File.ReadAllText(Path.Combine(settings.kwServer.contentUpdating.updateRoot, "menu", "today.html")));
+                }
+            }
+        }
+
+        /// <summary>
+        /// With the public log level Full every log line is a message on screen: the client shows
+        /// three and goes on answering; an event-log monitor uploads the logged warnings (Mono's
+        /// event log, one a request) to the management server stand-in.
+        /// </summary>
+        [Fact]
+        public void EventLog_LoggedWarningsShownAndUploadedByTheMonitor()
+        {
+            using (var server = new ServerProcess())
+            {
+                var settings = new KioSettings();
+                settings.kwServer.serverUrl = server.Url;
+                settings.userInterface.publicLogLevel = KioSettings.UserInterface.PublicLogLevel.Full;
+                settings.kwServer.heartbeats.eventLogMonitors.Add(new KioSettings.KioWareServer.Heartbeats.EventLogMonitor { logName = "Application",
+                    entryTypes = new Boolable<KioSettings.KioWareServer.Heartbeats.EventLogMonitor.EntryTypes>(true, new KioSettings.KioWareServer.Heartbeats.EventLogMonitor.EntryTypes { warning = true }) });
+                using (var client = new ClientProcess(settings))
+                {
+                    client.Expect("page DormeRo Client");
+                    foreach (string message in new[] { "stove on fire", "door open", "paper low" })
+                    {
+                        client.Send("2 call KioApp.LogWarn(\"" + message + "\")");
+                        client.Expect("result 2 null");
+                    }
+                    client.Send("2 call KioApp.GetProperty(\"StartPage\")");
+                    Assert.Equal("result 2 \"" + client.StartPage + "\"", client.Expect("result 2"));
+
+                    while (!server.Expect("Func 3 ").Contains("stove on fire"))
+                    {
+                    }
                 }
             }
         }
@@ -305,7 +448,7 @@ namespace DormeRo.Tests
                 Globals.Settings.kwServer.serverUrl = server.Url;
                 Globals.Settings.kwServer.statsLogging.enabled = true;
                 Globals.Settings.kwServer.heartbeats.heartbeatInterval = new Boolable<TimeSpan>(false, TimeSpan.FromMinutes(5));
-                licence.model = MachineSettings.LicenseInfo.Model.Basic;
+                licence.model = MachineSettings.LicenseInfo.Model.Full;
                 try
                 {
                     KWServer.Init();
@@ -370,6 +513,29 @@ namespace DormeRo.Tests
             return Newtonsoft.Json.Linq.JObject.Parse(json)["DataList"][0];
         }
 
+        /// <summary>An X server of two screens side by side (Xvfb with Xinerama) for one client.</summary>
+        sealed class TwoScreenDisplay : IDisposable
+        {
+            readonly Process _server;
+            public readonly string Name;
+
+            public TwoScreenDisplay()
+            {
+                int number = Enumerable.Range(50, 50).First(n => !File.Exists("/tmp/.X11-unix/X" + n) && !File.Exists("/tmp/.X" + n + "-lock"));
+                Name = ":" + number;
+                _server = Process.Start(new ProcessStartInfo("Xvfb", Name + " -screen 0 800x600x24 -screen 1 800x600x24 +xinerama") { UseShellExecute = false });
+                var clock = Stopwatch.StartNew();
+                while (!File.Exists("/tmp/.X11-unix/X" + number) && clock.ElapsedMilliseconds < 10000)
+                    System.Threading.Thread.Sleep(100);
+            }
+
+            public void Dispose()
+            {
+                _server.Kill();
+                _server.Dispose();
+            }
+        }
+
         /// <summary>
         /// The management server and portal stand-in (stubs/ManagementServer) on a free local
         /// port, with its log read line by line.
@@ -424,7 +590,7 @@ namespace DormeRo.Tests
             public readonly string Data = ProgramRunner.NewTempDir() + Path.DirectorySeparatorChar;
             public string StartPage { get { return new Uri(Data + "Assets/DefaultStart.html").AbsoluteUri; } }
 
-            public ClientProcess(KioSettings settings, string flags = "", MachineSettings.LicenseInfo.Model model = MachineSettings.LicenseInfo.Model.Full, Action<string> prepare = null)
+            public ClientProcess(KioSettings settings, string flags = "", MachineSettings.LicenseInfo.Model model = MachineSettings.LicenseInfo.Model.Full, Action<string> prepare = null, string display = null)
             {
                 string install = Path.Combine(ProgramRunner.ProgramDir, "Data");
                 foreach (string file in Directory.GetFiles(install, "*", SearchOption.AllDirectories))
@@ -438,6 +604,9 @@ namespace DormeRo.Tests
                 File.WriteAllText(Data + "MachineConfig.json", "{ \"licenseInfo\": { \"model\": " + (int)model + " } }");
                 var start = ProgramRunner.StartInfo(Path.Combine(ProgramRunner.RootDir, "tests", "ClientStart", "bin", "Debug", "ClientStart.exe"),
                     "\"" + Data + "\" " + flags, new Dictionary<string, string> { { "XDG_DATA_HOME", Data + "UserData" } });
+                start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Data + "EventLog";
+                if (display != null)
+                    start.EnvironmentVariables["DISPLAY"] = display;
                 _process = Process.Start(start);
                 _process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
                 _process.ErrorDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
@@ -451,9 +620,9 @@ namespace DormeRo.Tests
                 _process.StandardInput.Flush();
             }
 
-            public string Expect(string start)
+            public string Expect(string start, int seconds = 30)
             {
-                return Next(_lines, start, _seen, 30);
+                return Next(_lines, start, _seen, seconds);
             }
 
             /// <summary>The next line that starts with the text; fails after the time given with what was read.</summary>

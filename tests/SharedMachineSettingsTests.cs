@@ -64,8 +64,9 @@ namespace DormeRo.Tests
                 Assert.Equal("", licence.key);
                 Assert.False(licence.IsValid);
 
-                var request = new LicenseLeaseRequest { REQID = Guid.NewGuid(), CHN = Environment.MachineName, REV = 1595 };
-                var refusal = Assert.Throws<ResultCodeException>(() => new KwlsWebClient().GetLicenseLeaseResponse(servers.Url + "request.kwls", request));
+                // The lease request names the machine by its SID (the WinNT directory provider).
+                licence.KWLSUrl = servers.Url;
+                var refusal = Assert.Throws<ResultCodeException>(() => LicenseServerHelper.RequestLease());
                 Assert.Equal(RESULTCODES.UNAUTHORIZED, refusal.ResultCode);
             }
         }

@@ -170,6 +170,7 @@ static class ManagementServer
         Console.WriteLine("Portal " + request.Name.LocalName + " user=" + user + " " + string.Concat(request.Descendants().Where(e => !e.HasElements).Select(e => e.Name.LocalName + "=" + e.Value + " ")).Trim());
         var entries = Options.ContainsKey("directory") ? File.ReadAllLines(Options["directory"]).Select(l => l.Split(new[] { ' ' }, 5)).ToList() : new List<string[]>();
         XElement answer;
+        context.Response.ContentType = "text/xml; charset=utf-8";   // the answer and a fault alike
         switch (request.Name.LocalName)
         {
             case "SearchRequest":
@@ -194,7 +195,6 @@ static class ManagementServer
             default:
                 throw new InvalidOperationException("Not a portal operation: " + request.Name.LocalName);
         }
-        context.Response.ContentType = "text/xml; charset=utf-8";
         return new XDocument(new XElement(Soap + "Envelope", new XElement(Soap + "Body", answer))).ToString();
     }
 

@@ -135,6 +135,7 @@ namespace StandIn
 		public static IntPtr Create_KioBrowserEngine(IntPtr logCallbacks, IntPtr engineLibPath, IntPtr callbacks, int len)
 		{
 			_ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
+			_uiThread = Thread.CurrentThread;
 			_engine = new Engine { Callbacks = ReadPointers(callbacks, len), LogCallbacks = ReadPointers(logCallbacks, 4) };
 
 			var settings = new object[5];
@@ -405,7 +406,7 @@ namespace StandIn
 					return;
 				}
 				string scheme = url.Contains(':') ? url.Substring(0, url.IndexOf(':')).ToLowerInvariant() : "";
-				if (html == null && scheme != "file" && scheme != "http" && scheme != "https" && !BuiltIn(url))
+				if (html == null && scheme != "file" && scheme != "http" && scheme != "https" && !BuiltIn(url) && !Path.IsPathRooted(url))
 				{
 					Call<UrlFn>(browser.Callbacks[BeforeProtExec], frame, url);
 					Fail(browser, url, ErrUnknownUrlScheme, "ERR_UNKNOWN_URL_SCHEME");

@@ -13,6 +13,7 @@
 //   focus <tag> <type>                    request 6
 //   error <line> <message>                request 4
 //   close                                 window.close: the browser's close, asking the client first
+//   key <virtual key>                     a key pressed in the page (down and up to the browser's window)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +44,7 @@ namespace StandIn
 		const int BeforePopup = 4, JSDialog = 18, FileOpenDialog = 20, FileDownload = 21, GetAuthCredentials = 22;
 		const long ScriptErrorMark = 36928576239414;
 		static readonly string[] DialogTypes = { "alert", "confirm", "prompt", "beforeunload" };
+		static readonly string[] TextInputTypes = { "", "text", "password", "email", "search", "tel", "url", "number" };
 
 		static Dictionary<string, HashSet<string>> _handlers;
 		static int _revision, _lastDownload, _lastCallback;
@@ -134,11 +136,20 @@ namespace StandIn
 					Download(browser, rest);
 					break;
 				case "focus":
-					Print("focus " + browser.Id + " " + Json.Serialize(Request(6, browser.Id, (long)browser.Id, 0, (long)browser.Id, words[0], "", "", words.Length > 1 ? words[1] : "")));
+					// Node flags: 2 editable, with 4 for a text input or 8 for a textarea.
+					string type = words.Length > 1 ? words[1] : "";
+					int flags = words[0].ToUpperInvariant() == "TEXTAREA" ? 2 | 8
+						: words[0].ToUpperInvariant() == "INPUT" && TextInputTypes.Contains(type.ToLowerInvariant()) ? 2 | 4 : 0;
+					Print("focus " + browser.Id + " " + Json.Serialize(Request(6, browser.Id, (long)browser.Id, flags, (long)browser.Id, words[0], "", "", type)));
 					break;
 				case "error":
 					Request(4, browser.Id, (long)browser.Id, int.Parse(words[0]), 0, browser.Main.Url, words.Length > 1 ? rest.Substring(words[0].Length + 1) : "");
 					Print("error reported " + browser.Id);
+					break;
+				case "key":
+					// A key pressed in the page reaches the browser's window.
+					PostMessage(browser.HostWnd, WM_KEYDOWN, (IntPtr)int.Parse(rest), IntPtr.Zero);
+					PostMessage(browser.HostWnd, WM_KEYUP, (IntPtr)int.Parse(rest), IntPtr.Zero);
 					break;
 				case "close":
 					Close_KioBrowser(browser.Handle, 0);
@@ -157,7 +168,7 @@ namespace StandIn
 		{
 			int open = call.IndexOf('(');
 			string[] name = call.Substring(0, open).Split('.');
-			object[] args = (object[])Json.DeserializeObject("[" + call.Substring(open + 1, call.LastIndexOf(')') - open - 1) + "]");
+			object[] args = ((object[])Json.DeserializeObject("[" + call.Substring(open + 1, call.LastIndexOf(')') - open - 1) + "]")).Select(Typed).ToArray();
 			if (_handlers == null)
 				StartRenderer();
 			if (name.Length != 2 || !_handlers.TryGetValue(name[0], out HashSet<string> methods) || !methods.Contains(name[1]))
@@ -180,10 +191,22 @@ namespace StandIn
 				Print("result " + browser.Id + " " + Json.Serialize(reply));
 		}
 
-		/// <summary>Request 3: this process is the renderer; the reply lists the handlers and their methods.</summary>
+		/// <summary>A JSON array of numbers is the typed array the client's KioJsVal reads for it.</summary>
+		static object Typed(object value)
+		{
+			var items = value as object[];
+			if (items == null || items.Length == 0 || !items.All(i => i is int || i is long || i is decimal))
+				return value;
+			return items.All(i => i is int) ? (object)items.Cast<int>().ToArray() : items.Select(Convert.ToDouble).ToArray();
+		}
+
+		/// <summary>
+		/// Request 3: the renderer starts; the reply lists the handlers and their methods. It runs
+		/// in the client's process, so it has no process of its own to give: 0.
+		/// </summary>
 		static void StartRenderer()
 		{
-			var reply = (object[])Request(3, System.Diagnostics.Process.GetCurrentProcess().Id);
+			var reply = (object[])Request(3, 0);
 			_handlers = new Dictionary<string, HashSet<string>>();
 			foreach (object[] handler in ((object[])reply[0]).Cast<object[]>())
 				_handlers[(string)handler[0]] = new HashSet<string>(handler.Skip(1).SelectMany(m => m as string[] ?? new[] { m as string }).Where(m => m != null));
@@ -195,7 +218,8 @@ namespace StandIn
 			int id = Interlocked.Increment(ref _lastDownload);
 			IntPtr progress = (IntPtr)Interlocked.Increment(ref _lastCallback);
 			var request = WebRequest.Create(url);
-			request.Headers.Add("User-Agent", _engine.UserAgent);
+			if (request is HttpWebRequest http)
+				http.UserAgent = _engine.UserAgent;
 			byte[] body;
 			string mime, disposition;
 			using (var response = request.GetResponse())
@@ -203,7 +227,8 @@ namespace StandIn
 			{
 				response.GetResponseStream().CopyTo(stream);
 				body = stream.ToArray();
-				mime = response.ContentType;
+				// Without a Content-Type the engine takes the type the name gives.
+				mime = string.IsNullOrEmpty(response.ContentType) ? System.Web.MimeMapping.GetMimeMapping(response.ResponseUri.AbsolutePath) : response.ContentType;
 				disposition = response.Headers["Content-Disposition"] ?? "";
 			}
 			var args = new object[] { id, url, url, mime, disposition, 0, 0L, (long)body.Length, IntPtr.Zero, progress };
@@ -302,6 +327,18 @@ namespace StandIn
 				case decimal d: writer.Write(3); writer.Write(0); writer.Write((double)d); break;
 				case double d: writer.Write(3); writer.Write(0); writer.Write(d); break;
 				case string s: writer.Write(4); writer.Write(s.Length); writer.Write(s.ToCharArray()); break;
+				case int[] ints:
+					writer.Write(5);
+					writer.Write(ints.Length);
+					foreach (int i in ints)
+						writer.Write(i);
+					break;
+				case double[] doubles:
+					writer.Write(7);
+					writer.Write(doubles.Length);
+					foreach (double d in doubles)
+						writer.Write(d);
+					break;
 				case object[] items:
 					writer.Write(9);
 					writer.Write(items.Length);

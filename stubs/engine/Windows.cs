@@ -1,11 +1,13 @@
 // Stand-in for Windows itself (user32.dll, the host), managed half: what stubs/win32/user32.c
 // forwards here reaches Mono's WinForms, where the client's windows live. Messages go through
 // WinForms' own queues (XplatUI), so a posted message arrives in the window's WndProc on the
-// window's thread. Windows are the WinForms windows of this process. The keyboard and mouse hooks
+// window's thread; a thread that waits in GetMessage has a queue of its own here, as only the UI
+// thread pumps Mono's X11 connection. Windows are the WinForms windows of this process. The keyboard and mouse hooks
 // of the engine's library (InstallWindowsHooks) are a WinForms message filter: blocked keys and
 // buttons do not reach the windows, and an Alt+F4 that is not blocked closes the focused form.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -55,7 +57,39 @@ namespace StandIn
 
 		public static bool PostMessage(IntPtr wnd, uint msg, IntPtr wParam, IntPtr lParam)
 		{
+			BlockingCollection<IntPtr[]> queue = QueueOf(wnd);
+			if (queue != null)
+			{
+				queue.Add(new[] { wnd, (IntPtr)msg, wParam, lParam });
+				return true;
+			}
 			return IsWindowHandle(wnd) && (bool)X("PostMessage", wnd, Enum.ToObject(MsgType, msg), wParam, lParam);
+		}
+
+		/// <summary>
+		/// The queues of the threads other than the UI thread (which runs WinForms' own loop), whose
+		/// windows' messages are taken with GetMessage: what is posted to their windows waits here,
+		/// as Mono's X11 connection is the UI thread's to pump.
+		/// </summary>
+		static readonly Dictionary<Thread, BlockingCollection<IntPtr[]>> _threadQueues = new Dictionary<Thread, BlockingCollection<IntPtr[]>>();
+		static Thread _uiThread;
+
+		static BlockingCollection<IntPtr[]> QueueOf(IntPtr wnd)
+		{
+			object hwnd = wnd == IntPtr.Zero ? null : HwndType.GetMethod("ObjectFromHandle").Invoke(null, new object[] { wnd });
+			object events = hwnd == null ? null : HwndType.GetProperty("Queue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(hwnd);
+			Thread owner = (Thread)events?.GetType().GetProperty("Thread", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(events);
+			return owner == null || owner == _uiThread ? null : ThreadQueue(owner);
+		}
+
+		static BlockingCollection<IntPtr[]> ThreadQueue(Thread thread)
+		{
+			lock (_threadQueues)
+			{
+				if (!_threadQueues.TryGetValue(thread, out BlockingCollection<IntPtr[]> queue))
+					_threadQueues[thread] = queue = new BlockingCollection<IntPtr[]>();
+				return queue;
+			}
 		}
 
 		public static IntPtr SendMessage(IntPtr wnd, uint msg, IntPtr wParam, IntPtr lParam)
@@ -63,22 +97,16 @@ namespace StandIn
 			return IsWindowHandle(wnd) ? (IntPtr)X("SendMessage", wnd, Enum.ToObject(MsgType, msg), wParam, lParam) : IntPtr.Zero;
 		}
 
-		[ThreadStatic] static object _queue;
-
-		/// <summary>Waits for the next message of this thread's windows; false for WM_QUIT.</summary>
+		/// <summary>Waits for the next message posted to this thread's windows; false for WM_QUIT.</summary>
 		public static bool GetMessage(IntPtr msg, IntPtr wnd, uint filterMin, uint filterMax)
 		{
-			if (_queue == null)
-				_queue = X("StartLoop", Thread.CurrentThread);
-			var args = new object[] { _queue, Activator.CreateInstance(MsgStruct), wnd, (int)filterMin, (int)filterMax };
-			bool more = (bool)X("GetMessage", args);
-			object m = args[1];
-			Marshal.WriteIntPtr(msg, 0, (IntPtr)Field("hwnd").GetValue(m));
-			Marshal.WriteInt32(msg, 8, Convert.ToInt32(Field("message").GetValue(m)));
-			Marshal.WriteIntPtr(msg, 16, (IntPtr)Field("wParam").GetValue(m));
-			Marshal.WriteIntPtr(msg, 24, (IntPtr)Field("lParam").GetValue(m));
-			Marshal.WriteInt32(msg, 32, (int)(uint)Field("time").GetValue(m));
-			return more;
+			IntPtr[] m = ThreadQueue(Thread.CurrentThread).Take();
+			Marshal.WriteIntPtr(msg, 0, m[0]);
+			Marshal.WriteInt32(msg, 8, (int)m[1]);
+			Marshal.WriteIntPtr(msg, 16, m[2]);
+			Marshal.WriteIntPtr(msg, 24, m[3]);
+			Marshal.WriteInt32(msg, 32, Environment.TickCount);
+			return (int)m[1] != 0x12; // WM_QUIT
 		}
 
 		public static IntPtr DispatchMessage(IntPtr msg)
@@ -227,6 +255,13 @@ namespace StandIn
 			});
 		}
 
+		/// <summary>The primary screen's bounds, as a RECT.</summary>
+		public static void ScreenBounds(IntPtr rect)
+		{
+			Rectangle r = Screen.PrimaryScreen.Bounds;
+			Marshal.Copy(new[] { r.Left, r.Top, r.Right, r.Bottom }, 0, rect, 4);
+		}
+
 		public static bool GetWindowRect(IntPtr wnd, IntPtr rect)
 		{
 			Control control = Control.FromHandle(wnd);
@@ -340,6 +375,11 @@ namespace StandIn
 			_hooks = null;
 		}
 
+		[DllImport("user32.dll", EntryPoint = "GetWindowLongPtr")]
+		static extern IntPtr WindowLongPtr(IntPtr wnd, int index);
+		[DllImport("user32.dll", EntryPoint = "CallWindowProc")]
+		static extern IntPtr CallWindowProcedure(IntPtr proc, IntPtr wnd, uint msg, IntPtr wParam, IntPtr lParam);
+
 		class HookFilter : IMessageFilter
 		{
 			public ulong KeyBlock;
@@ -396,6 +436,14 @@ namespace StandIn
 						Form form = Control.FromChildHandle(m.HWnd)?.FindForm();
 						if (form != null)
 							PostMessage(form.Handle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+						return true;
+					}
+					// A window given a procedure of its own (SetWindowLongPtr, GWL_WNDPROC) takes
+					// its keys through it, as on Windows.
+					IntPtr proc = WindowLongPtr(m.HWnd, -4);
+					if (proc != IntPtr.Zero)
+					{
+						CallWindowProcedure(proc, m.HWnd, msg, m.WParam, m.LParam);
 						return true;
 					}
 				}

@@ -49,6 +49,19 @@ typedef struct {
              ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
 } MEMORYSTATUSEX;
 
+/* This process's virtual size (VmSize of /proc/self/status), in bytes. */
+static uint64_t own_virtual_size(void)
+{
+    char line[128];
+    unsigned long long kb = 0;
+    FILE *f = fopen("/proc/self/status", "r");
+    if (!f) return 0;
+    while (fgets(line, sizeof line, f) && sscanf(line, "VmSize: %llu kB", &kb) != 1)
+        ;
+    fclose(f);
+    return (uint64_t)kb * 1024;
+}
+
 BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
 {
     struct sysinfo si;
@@ -59,7 +72,7 @@ BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
     m->ullTotalPageFile = (si.totalram + si.totalswap) * unit;
     m->ullAvailPageFile = (si.freeram + si.bufferram + si.freeswap) * unit;
     m->ullTotalVirtual = (uint64_t)1 << 47;
-    m->ullAvailVirtual = m->ullTotalVirtual;
+    m->ullAvailVirtual = m->ullTotalVirtual - own_virtual_size();
     m->ullAvailExtendedVirtual = 0;
     m->dwMemoryLoad = m->ullTotalPhys ? (uint32_t)(100 - m->ullAvailPhys * 100 / m->ullTotalPhys) : 0;
     return 1;

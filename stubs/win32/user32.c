@@ -15,11 +15,21 @@
 #define SPI_SETSCREENSAVEACTIVE 0x11
 static int screen_saver_active = 1;
 static uint8_t accessibility[0x44][64];
+#define SPI_SETWORKAREA 0x2F
+#define SPI_GETWORKAREA 0x30
+static int32_t work_area[4]; /* left, top, right, bottom; the primary screen's bounds until set */
+static int work_area_set;
 
 BOOL SystemParametersInfo(uint32_t action, uint32_t param, void *value, uint32_t winIni)
 {
     if (action == SPI_GETSCREENSAVEACTIVE) { *(BOOL *)value = screen_saver_active; return 1; }
     if (action == SPI_SETSCREENSAVEACTIVE) { screen_saver_active = param != 0; return 1; }
+    if (action == SPI_SETWORKAREA && value) { memcpy(work_area, value, sizeof work_area); work_area_set = 1; return 1; }
+    if (action == SPI_GETWORKAREA && value) {
+        if (work_area_set) memcpy(value, work_area, sizeof work_area);
+        else CALL("ScreenBounds", &value);
+        return 1;
+    }
     /* The accessibility pairs (0x32/0x33 filter keys, 0x34/0x35 toggle keys, 0x36/0x37 sticky
      * keys, 0x3A/0x3B mouse keys, 0x42/0x43 high contrast): GET is the even action, SET the next.
      * Each structure starts with its size; the HIGHCONTRAST name pointer is not kept. */

@@ -15,7 +15,8 @@ namespace DormeRo.Tests.ClientStart
     /// under it too), as a person at the kiosk: it prints "page &lt;title&gt; &lt;url&gt;" once the start page
     /// is loaded, presses Alt+F4 on the main window when the second argument is "altf4", answers
     /// OK to the client's message boxes ("answered &lt;text&gt;") and the default passcode to its exit
-    /// dialog ("exit dialog"), and prints "exited" when Main has returned through KioApp.Exit.
+    /// dialog ("exit dialog"; with "cancel", the first is cancelled: "exit dialog cancelled"),
+    /// prints "nag" for each licence reminder shown, and "exited" when Main has returned through KioApp.Exit.
     /// The page's actions come on standard input, to the engine stand-in.
     /// </summary>
     static class Program
@@ -35,12 +36,22 @@ namespace DormeRo.Tests.ClientStart
             if (args.Length > 1 && args[1] == "altf4")
                 OS_Win.PostMessage(KioApp.MainWndHwnd, 0x104 /*WM_SYSKEYDOWN*/, (IntPtr)Keys.F4, IntPtr.Zero);
 
+            bool cancelFirst = args.Length > 1 && args[1] == "cancel";
             var answered = new HashSet<Form>();
             while (!main.Join(100))
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Visible && answered.Add(f)))
                 {
-                    if (form is KioExitDialog)
+                    if (form is KioExitDialog && cancelFirst)
+                    {
+                        cancelFirst = false;
+                        form.BeginInvoke(new Action(() =>
+                        {
+                            ((Button)form.CancelButton).PerformClick();
+                            Console.WriteLine("exit dialog cancelled");
+                        }));
+                    }
+                    else if (form is KioExitDialog)
                     {
                         Console.WriteLine("exit dialog");
                         form.BeginInvoke(new Action(() =>
@@ -55,6 +66,8 @@ namespace DormeRo.Tests.ClientStart
                         Console.WriteLine("answered " + string.Join(" ", Descendants(form).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
                         form.BeginInvoke(new Action(ok.PerformClick));
                     }
+                    else if (form is KioNagScreen)
+                        Console.WriteLine("nag");
                     else
                         answered.Remove(form);
                 }

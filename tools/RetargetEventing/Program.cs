@@ -1,19 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mono.Cecil;
 
 // Usage: RetargetEventing <assembly> <stand-in assembly>
-// Every type reference of the namespace System.Diagnostics.Eventing.Reader that the assembly
-// takes from System.Core is taken from the stand-in instead. The assembly is rewritten in place.
+// Every type reference of the assembly to a type that the stand-in defines (the event-log reader
+// types of System.Core, the directory types of System.DirectoryServices) is taken from the
+// stand-in instead. The assembly is rewritten in place.
 static class Program
 {
-    const string Namespace = "System.Diagnostics.Eventing.Reader";
-
     static int Main(string[] args)
     {
         string target = args[0];
-        var standIn = AssemblyNameReference.Parse(AssemblyDefinition.ReadAssembly(args[1]).Name.FullName);
+        var standInAssembly = AssemblyDefinition.ReadAssembly(args[1]);
+        var standIn = AssemblyNameReference.Parse(standInAssembly.Name.FullName);
+        var defined = new HashSet<string>(standInAssembly.MainModule.Types.Select(t => t.FullName));
 
         byte[] image = File.ReadAllBytes(target);
         var resolver = new DefaultAssemblyResolver();
@@ -21,7 +23,7 @@ static class Program
         using (var module = ModuleDefinition.ReadModule(new MemoryStream(image), new ReaderParameters { ReadSymbols = false, AssemblyResolver = resolver }))
         {
             var moved = module.GetTypeReferences()
-                .Where(t => t.Namespace == Namespace && t.Scope is AssemblyNameReference scope && scope.Name == "System.Core")
+                .Where(t => defined.Contains(t.FullName) && t.Scope is AssemblyNameReference scope && scope.Name != standIn.Name)
                 .ToList();
             if (moved.Count == 0)
                 return 0;

@@ -266,7 +266,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 					case Tasks.ContentUpdate:
 						// Only the model for which KWServer.Init sets up the server has one to talk to
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Basic)
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Full)
 						{
 							Log.Info("Performing content update for scheduled action.");
 							new Thread(KWServer.DoContentUpdate) { IsBackground = true }.Start();
@@ -275,7 +275,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 					case Tasks.StatsUpload:
 						// Only the model for which KWServer.Init sets up the server has one to talk to
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Basic)
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Full)
 						{
 							Log.Info("Performing stats upload for scheduled action.");
 							new Thread(KWServer.DoStatsUpload) { IsBackground = true }.Start();
@@ -284,7 +284,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
 					case Tasks.AppLogUpload:
 						// Only the model for which KWServer.Init sets up the server has one to talk to
-						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Basic)
+						if (MachineSettings.Current.licenseInfo.model == BRIRONO.DormeRo.Client.Platform.Shared.MachineSettings.LicenseInfo.Model.Full)
 						{
 							Log.Info("Performing app log upload for scheduled action.");
 							new Thread(KWServer.DoAppLogUpload) { IsBackground = true }.Start();

@@ -63,7 +63,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             Interlocked.Increment(ref _isRunning);
             try
             {
-                if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Basic)
+                if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Full)
                 {
                     return;
                 }
@@ -278,7 +278,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
         public static void OnSessionEnd()
         {
-            if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Basic)
+            if (MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Full)
             {
                 return;
             }

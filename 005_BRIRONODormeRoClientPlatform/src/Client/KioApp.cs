@@ -287,6 +287,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 var browserWnd = Globals.BrowserWndList[i];
                 if (browserWnd.IsSecondary)
                 {
+                    browserWnd.Enabled = true;   // a disabled form ignores WM_CLOSE
                     browserWnd.Close();
                 }
             }
@@ -398,18 +399,19 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 }
                 else
                 {
-                    Globals.ExitDialogShowing = new KioExitDialog(p);
+                    KioExitDialog exitDialog = new KioExitDialog(p);
                     // For the root page the dialog is shown modeless, so Valid means shown, not
                     // confirmed.
                     if (isRootPage)
                     {
+                        Globals.ExitDialogShowing = exitDialog;
                         Globals.ExitDialogShowing.Show(MainWnd);
                         return ExitActionHandlerResult.Valid;
                     }
 
                     // For a named page the result comes from the dialog's DialogResult; only Yes
                     // counts as Valid.
-                    if (Globals.ExitDialogShowing.DialogResult == DialogResult.Yes)
+                    if (exitDialog.DialogResult == DialogResult.Yes)
                     {
                         return ExitActionHandlerResult.Valid;
                     }
@@ -500,8 +502,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         browserWnd.CloseNagScreen();
                         browserWnd.CloseDockedElements(true);
 
+                        // A tab the session end has just made has no frame yet: it loads the
+                        // page once it is created (KioBrowser.BE_BrowserCreated).
                         string htmlDataUrl = new Uri(Globals.GetAssetFilePath("ContentUpdateMode.html")).AbsoluteUri;
-                        browserWnd.ActiveBrowser.MainFrame.LoadUrl(htmlDataUrl);
+                        browserWnd.ActiveBrowser.MainFrame?.LoadUrl(htmlDataUrl);
                     }
                 }
 
@@ -780,9 +784,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             }
 
             nagWaitTime = nagWaitTime + 15;
-            // This adds to total runtime ticks while Poll compares against process uptime ticks,
-            // so the two are measured from different starts.
-            _nextNagProcUptime = runtimeTicks + (TimeSpan.TicksPerSecond * nagWaitTime);
+            _nextNagProcUptime = Globals.GetProcUptimeTicks() + (TimeSpan.TicksPerSecond * nagWaitTime);
         }
         #endregion
 

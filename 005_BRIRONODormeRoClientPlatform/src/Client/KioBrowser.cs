@@ -480,6 +480,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
       private void BE_BrowserCreated()
       {
          MainFrame = new KioBrowserFrame(CAPI.GetMainFrame_KioBrowser(_p));
+         if (KioApp.IsInContentUpdateMode && ParentTab != null && !(ParentWnd.IsPopup || ParentWnd.IsKeyboard))
+            MainFrame.LoadUrl(new Uri(Globals.GetAssetFilePath("ContentUpdateMode.html")).AbsoluteUri);
 
          ParentControl._SetBrowserSize();
          if (ParentTab != null && ((KioBrowserTabControl)ParentTab.Parent).SelectedTab == ParentTab && ParentTab.IsValid())

@@ -35,6 +35,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			var ok = new Button { Text = StringTable.Get(StringTable.Strings.OK), Location = new Point(152, 95) };
 			var cancel = new Button { Text = StringTable.Get(StringTable.Strings.Cancel), Location = new Point(233, 95), DialogResult = DialogResult.Cancel };
 			ok.Click += (s, e) => Submit(_passcode.Text, false);
+			cancel.Click += (s, e) => Close();   // shown modeless: DialogResult alone does not close it
 			Controls.AddRange(new Control[] { _passcode, _status, ok, cancel });
 			AcceptButton = ok;
 			CancelButton = cancel;

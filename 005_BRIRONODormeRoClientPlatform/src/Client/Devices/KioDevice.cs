@@ -444,7 +444,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         if(heartbeattask != null)
           return; //already queued
 
-        if(MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Basic)
+        if(MachineSettings.Current.licenseInfo.model != MachineSettings.LicenseInfo.Model.Full)
           return; //only the model for which KWServer.Init sets up the server heartbeats
 
         if(!Globals.Settings.kwServer.heartbeats.heartbeatInterval.Bool ||
