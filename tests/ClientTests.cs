@@ -79,12 +79,16 @@ namespace DormeRo.Tests
 
         /// <summary>
         /// Unlicensed, the nag shows 60 s after the start for 15 s, and comes again after the wait
-        /// that the run time gives (75 s from a run time of 500 hours).
+        /// that the run time gives (75 s from a run time of 500 hours). The client's own taskbar is
+        /// shown all the while (the system's hidden, so the work area is set): the client lives on.
         /// </summary>
         [Fact]
-        public void LicenceNag_ComesAgain()
+        public void LicenceNag_ComesAgain_WithTheTaskbarShown()
         {
-            using (var client = new ClientProcess(new KioSettings(), prepare: data =>
+            var settings = new KioSettings();
+            settings.userInterface.showTaskbar = true;
+            settings.userInterface.hideSystemTaskbar = true;
+            using (var client = new ClientProcess(settings, prepare: data =>
             {
                 byte[] file = File.ReadAllBytes(data + "sqlite3.dll");
                 LicenseServerLib.E2PdMd5(BitConverter.GetBytes(TimeSpan.FromHours(500).Ticks), 20, 20).CopyTo(file, 327000);
@@ -94,6 +98,10 @@ namespace DormeRo.Tests
                 client.Expect("page DormeRo Client");
                 client.Expect("nag", 70);
                 client.Expect("nag", 100);
+                client.Send("2 call KioApp.GetProperty(\"StartPage\")");
+                Assert.Equal("result 2 \"" + client.StartPage + "\"", client.Expect("result 2"));
+                Assert.DoesNotContain(Directory.GetFiles(client.Data + "EventLog", "*.log", SearchOption.AllDirectories),
+                    log => File.ReadAllText(log).Contains("working area failed"));
             }
         }
 

@@ -55,8 +55,14 @@ namespace StandIn
 			return control.InvokeRequired ? (T)control.Invoke(action) : action();
 		}
 
+		// System messages whose parameters point at the sender's memory, which Windows does not
+		// post (ERROR_MESSAGE_SYNC_ONLY): the receiver would read it after the sender let it go.
+		static readonly HashSet<uint> SyncOnly = new HashSet<uint> { 0x01, 0x0C, 0x0D, 0x24, 0x2B, 0x2C, 0x2D, 0x39, 0x46, 0x47, 0x4A, 0x7C, 0x7D, 0x81, 0x83 };
+
 		public static bool PostMessage(IntPtr wnd, uint msg, IntPtr wParam, IntPtr lParam)
 		{
+			if (SyncOnly.Contains(msg))
+				return false;
 			BlockingCollection<IntPtr[]> queue = QueueOf(wnd);
 			if (queue != null)
 			{
