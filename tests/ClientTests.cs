@@ -205,7 +205,7 @@ namespace DormeRo.Tests
         /// volume that is set reads back.
         /// </summary>
         [Fact]
-        public void Stand_ins_F5Reloads_KeyboardOnFocus_HttpDownload_FileBytes_Volume()
+        public void StandIns_F5Reloads_KeyboardOnFocus_HttpDownload_FileBytes_Volume()
         {
             string content = ProgramRunner.NewTempDir();
             File.WriteAllText(Path.Combine(content, "notes.txt"), "minutes");
