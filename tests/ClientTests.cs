@@ -311,7 +311,13 @@ namespace DormeRo.Tests
                 client.Send("2 call KioApp.BeginSession()");
                 client.Expect("result 2");
                 client.Send("2 call KioApp.EndSession()");
-                Assert.Matches("^loaded [3-9] " + client.StartPage + "$", client.Expect("loaded "));
+                // The new tab's first navigation is to the start page, its token substituted.
+                string first;
+                do
+                    first = client.Expect("");
+                while (!System.Text.RegularExpressions.Regex.IsMatch(first, "^(navigate|cancelled|load error) [3-9] "));
+                Assert.StartsWith("navigate ", first);
+                Assert.EndsWith(" " + client.StartPage, first);
             }
         }
 
