@@ -360,10 +360,11 @@ namespace DormeRo.Tests
 
         /// <summary>
         /// The server jobs of a client whose licence model is the one KWServer sets the server up
-        /// for, against the management server and portal stand-in: a portal call from a page, and
-        /// the commands the stand-in answers the poll with: a heartbeat, a screenshot, and a
-        /// content update, which installs the listed file in the update root and restarts (here:
-        /// ends) the client.
+        /// for (Full, which keeps devices), against the management server and portal stand-in: a
+        /// portal call and a room joined from a page, a device's heartbeat, and the commands the
+        /// stand-in answers the poll with: a heartbeat, a screenshot, and a content update, which
+        /// ends the session going on (attract mode Disabled: a new tab), installs the listed file
+        /// in the update root at its first try and restarts (here: ends) the client.
         /// </summary>
         [Fact]
         public void ServerJobs_PortalCall_HeartbeatScreenshotAndContentUpdateCommands()
@@ -386,6 +387,7 @@ namespace DormeRo.Tests
                 settings.communication.brironoCF.vidyoEngine.userName = "kiosk";
                 settings.communication.brironoCF.vidyoEngine.password = "s3cret";
                 settings.userSession.MainDisplay.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled;
+                settings.userSession.inactivityMode = KioSettings.UserSession.InactivityModes.Disabled;
                 settings.devices.deviceList.Add(new KioSettings.Devices.InputDevice { name = "Swipe", type = KioSettings.Devices.InputDevice.InputDeviceTypes.MagtekHID, openMatch = "/nonexistent/hidraw" });
                 using (var client = new ClientProcess(settings))
                 {
@@ -402,12 +404,17 @@ namespace DormeRo.Tests
                     Assert.Contains("site=Lobby", server.Expect("Func 1 "));
                     server.Send("4");
                     Assert.Matches("SS=[1-9][0-9]* bytes", server.Expect("Func 22 "));
+                    // The update ends the session that is going on: a new tab replaces its page.
+                    client.Send("2 call KioApp.BeginSession()");
+                    client.Expect("result 2 null");
                     server.Send("5");
                     server.Expect("Func 14 ");
                     server.Expect("GET /content/menu/today.html");
                     server.Expect("Func 17 ");
                     client.Expect("exited");
                     Assert.Equal("<title>Today</title>", File.ReadAllText(Path.Combine(settings.kwServer.contentUpdating.updateRoot, "menu", "today.html")));
+                    Assert.DoesNotContain(Directory.GetFiles(client.Data + "EventLog", "*.log", SearchOption.AllDirectories),
+                        log => File.ReadAllText(log).Contains("Content update failed"));
                 }
             }
         }
