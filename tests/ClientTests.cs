@@ -100,8 +100,7 @@ namespace DormeRo.Tests
                 client.Expect("nag", 100);
                 client.Send("2 call KioApp.GetProperty(\"StartPage\")");
                 Assert.Equal("result 2 \"" + client.StartPage + "\"", client.Expect("result 2"));
-                Assert.DoesNotContain(Directory.GetFiles(client.Data + "EventLog", "*.log", SearchOption.AllDirectories),
-                    log => File.ReadAllText(log).Contains("working area failed"));
+                Assert.False(client.Logged("working area failed"));
             }
         }
 
@@ -413,8 +412,7 @@ namespace DormeRo.Tests
                     server.Expect("Func 17 ");
                     client.Expect("exited");
                     Assert.Equal("<title>Today</title>", File.ReadAllText(Path.Combine(settings.kwServer.contentUpdating.updateRoot, "menu", "today.html")));
-                    Assert.DoesNotContain(Directory.GetFiles(client.Data + "EventLog", "*.log", SearchOption.AllDirectories),
-                        log => File.ReadAllText(log).Contains("Content update failed"));
+                    Assert.False(client.Logged("Content update failed"));
                 }
             }
         }
@@ -657,6 +655,12 @@ namespace DormeRo.Tests
                         return line;
                 }
                 throw new Xunit.Sdk.XunitException("No line \"" + start + "\" in:\n" + string.Join("\n", seen));
+            }
+
+            /// <summary>Whether the client's event log (Mono's, in its data folder) holds the text.</summary>
+            public bool Logged(string text)
+            {
+                return Directory.GetFiles(Data + "EventLog", "*.log", SearchOption.AllDirectories).Any(log => File.ReadAllText(log).Contains(text));
             }
 
             public int End()

@@ -37,15 +37,9 @@ static uint32_t Release(object *self) { return 1; }
 /* Slots before the ones the client calls. */
 static int32_t NotImplemented(object *self) { return E_NOTIMPL; }
 
-static int32_t GetChannelCount(object *self, uint32_t *count) { *count = 2; return S_OK; }
-static int32_t SetMasterVolumeLevelScalar(object *self, float value, const GUID *context)
-{
-    if (value < 0 || value > 1) return (int32_t)0x80070057; /* E_INVALIDARG */
-    level = value;
-    return S_OK;
-}
+static int32_t SetMasterVolumeLevelScalar(object *self, float value, const GUID *context) { level = value; return S_OK; }
 static int32_t GetMasterVolumeLevelScalar(object *self, float *value) { *value = level; return S_OK; }
-static void *volume_vtable[] = { QueryInterface, AddRef, Release, NotImplemented, NotImplemented, GetChannelCount,
+static void *volume_vtable[] = { QueryInterface, AddRef, Release, NotImplemented, NotImplemented, NotImplemented,
     NotImplemented, SetMasterVolumeLevelScalar, NotImplemented, GetMasterVolumeLevelScalar };
 static object volume = { volume_vtable, &IID_IAudioEndpointVolume };
 
