@@ -78,6 +78,21 @@ namespace DormeRo.Tests
         }
 
         /// <summary>
+        /// Esc closes the exit dialog, whose focused text box goes with it; Alt+F4 on the main
+        /// window then opens the dialog again.
+        /// </summary>
+        [Fact]
+        public void Exit_AltF4AfterEscClosedTheExitDialog()
+        {
+            using (var client = new ClientProcess(new KioSettings(), "escape"))
+            {
+                client.Expect("exit dialog escaped");
+                client.Expect("exit dialog");
+                client.Expect("exited");
+            }
+        }
+
+        /// <summary>
         /// Unlicensed, the nag shows 60 s after the start for 15 s, and comes again after the wait
         /// that the run time gives (75 s from a run time of 500 hours). The client's own taskbar is
         /// shown all the while (the system's hidden, so the work area is set): the client lives on.
@@ -321,6 +336,54 @@ namespace DormeRo.Tests
         }
 
         /// <summary>
+        /// Settings with a simple looper's slide load; at a session end the looper's page, loaded
+        /// from its local path, may call the client (it is under the data folder), reads its
+        /// settings, and calls a method with fewer arguments than it declares (the others take
+        /// their defaults).
+        /// </summary>
+        [Fact]
+        public void SimpleLooper_SlidesLoad_ItsPageCallsTheClient()
+        {
+            var settings = new KioSettings();
+            settings.userSession.MainDisplay.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.SimpleLooper;
+            settings.userSession.MainDisplay.simpleLooper.slides.Add(new KioSettings.UserSession.AttractDisplay.SimpleLooper.Slide.Image { url = "http://example.com/a.png" });
+            using (var client = new ClientProcess(settings))
+            {
+                client.Expect("page DormeRo Client");
+                client.Send("2 call KioApp.BeginSession()");
+                client.Expect("result 2");
+                client.Send("2 call KioApp.EndSession()");
+                client.Expect("loaded 2 " + new Uri(client.Data + "AttractLooper/index.html").AbsoluteUri);
+                client.Send("2 call KioApp.GetSimpleLooperSettings()");
+                Assert.Contains("http://example.com/a.png", client.Expect("result 2"));
+                client.Send("2 call KioApp.DoUrlSubstitution(\"$$KIO_USERDATA$$AttractLooper/\")");
+                Assert.Equal("result 2 \"" + new Uri(client.Data + "UserData/AttractLooper/").AbsoluteUri + "\"", client.Expect("result 2"));
+            }
+        }
+
+        /// <summary>
+        /// An Agora room is joined, left and joined again: the video window is hidden at the
+        /// leave and kept for the next call.
+        /// </summary>
+        [Fact]
+        public void Agora_RoomLeftAndJoinedAgain()
+        {
+            var settings = new KioSettings();
+            settings.communication.brironoCF.engineType = KioSettings.Communication.BrironoCF.EngineType.Agora;
+            settings.communication.brironoCF.agoraEngine.svcApiKey = "app-key";
+            using (var client = new ClientProcess(settings))
+            {
+                client.Expect("page DormeRo Client");
+                client.Send("2 call KioBrironoCF.JoinRoom(\"lobby\")");
+                client.Expect("video shown");
+                client.Send("2 call KioBrironoCF.Leave()");
+                client.Expect("video hidden");
+                client.Send("2 call KioBrironoCF.JoinRoom(\"lobby\")");
+                Assert.Contains("errCode\\\":0", client.Expect("result 2 \"{"));
+            }
+        }
+
+        /// <summary>
         /// A MagTek HID report read from the device's path and a TWAIN scan each navigate the
         /// page to the device's address, and the page reads what they gave.
         /// </summary>
@@ -360,9 +423,11 @@ namespace DormeRo.Tests
         /// <summary>
         /// The server jobs of a client whose licence model is the one KWServer sets the server up
         /// for (Full, which keeps devices), against the management server and portal stand-in: a
-        /// portal call and a room joined from a page, a device's heartbeat, and the commands the
+        /// portal call (the video window shows its controls during the call), a room joined and an
+        /// unknown room refused from a page, a device's heartbeat, and the commands the
         /// stand-in answers the poll with: a heartbeat, a screenshot, and a content update, which
-        /// ends the session going on (attract mode Disabled: a new tab), installs the listed file
+        /// ends the session going on (attract mode Disabled: a new tab, which shows the update's
+        /// page), installs the listed file
         /// in the update root at its first try and restarts (here: ends) the client.
         /// </summary>
         [Fact]
@@ -385,6 +450,7 @@ namespace DormeRo.Tests
                 settings.communication.brironoCF.vidyoEngine.serviceUrl = server.Url.TrimEnd('/');
                 settings.communication.brironoCF.vidyoEngine.userName = "kiosk";
                 settings.communication.brironoCF.vidyoEngine.password = "s3cret";
+                settings.communication.brironoCF.controlsPanelControls.Add(KioSettings.Communication.BrironoCF.ControlType.hangUp);
                 settings.userSession.MainDisplay.attractMode = KioSettings.UserSession.AttractDisplay.AttractModes.Disabled;
                 settings.userSession.inactivityMode = KioSettings.UserSession.InactivityModes.Disabled;
                 settings.devices.deviceList.Add(new KioSettings.Devices.InputDevice { name = "Swipe", type = KioSettings.Devices.InputDevice.InputDeviceTypes.MagtekHID, openMatch = "/nonexistent/hidraw" });
@@ -393,9 +459,12 @@ namespace DormeRo.Tests
                     client.Expect("page DormeRo Client");
                     client.Send("2 call KioVidyo.CallUserByEmail(\"ann@example.com\")");
                     Assert.Equal("Portal SearchByEmailRequest user=kiosk emailAddress=ann@example.com", server.Expect("Portal"));
+                    client.Expect("video controls");
                     client.Send("2 call KioVidyo.CallRoomById(\"42\")");
                     server.Expect("Portal JoinConferenceRequest");
                     Assert.Equal("result 2 \"{\\\"errCode\\\":0,\\\"msg\\\":null}\"", client.Expect("result 2"));
+                    client.Send("2 call KioVidyo.CallRoomById(\"99\")");
+                    Assert.Contains("No room 99", client.Expect("result 2"));
 
                     // The device's status change is reported by a heartbeat of its own.
                     Assert.Contains("Swipe", server.Expect("Func 1 "));
@@ -408,6 +477,7 @@ namespace DormeRo.Tests
                     client.Expect("result 2 null");
                     server.Send("5");
                     server.Expect("Func 14 ");
+                    Assert.EndsWith("Assets/ContentUpdateMode.html", client.Expect("loaded 4 "));
                     server.Expect("GET /content/menu/today.html");
                     server.Expect("Func 17 ");
                     client.Expect("exited");

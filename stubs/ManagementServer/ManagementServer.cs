@@ -187,7 +187,7 @@ static class ManagementServer
                 if (!entries.Any(e => e[0] == "room" && (e[1] == room || e[2] == room)))
                 {
                     context.Response.StatusCode = 500;
-                    return new XDocument(new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Soap + "Fault",
+                    return new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", new XElement(Soap + "Fault",
                         new XElement("faultcode", "soap:Client"), new XElement("faultstring", "No room " + room))))).ToString();
                 }
                 answer = new XElement(Portal + "JoinConferenceResponse", new XElement(Portal + "OK", "OK"));

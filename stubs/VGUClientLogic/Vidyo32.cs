@@ -2,7 +2,7 @@
 // engine's native DLL), which cannot be had here. Only the members the client calls. There is no
 // engine behind it: no camera, no media, no calls come in. It takes the client's events and
 // requests, keeps the volume and mute state it is given, and tells the client through its
-// callback when a conference is left.
+// callback when a direct call is connected and when a conference is left.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -135,6 +135,13 @@ namespace VGUClientLogic
                     break;
                 case VidyoClientInEvent.VIDYO_CLIENT_IN_EVENT_MUTE_AUDIO_OUT:
                     _state[VidyoClientRequest.VIDYO_CLIENT_REQUEST_GET_MUTED_AUDIO_OUT] = (uint)Marshal.ReadInt32(param);
+                    break;
+                case VidyoClientInEvent.VIDYO_CLIENT_IN_EVENT_PORTAL_SERVICE:
+                    // A direct call (typeRequest 0) is connected at once.
+                    if (Marshal.ReadInt32(param) == 0)
+                    {
+                        _callback(VidyoClientOutEvent.VIDYO_CLIENT_OUT_EVENT_CONFERENCE_ACTIVE, IntPtr.Zero, 0, IntPtr.Zero);
+                    }
                     break;
                 case VidyoClientInEvent.VIDYO_CLIENT_IN_EVENT_LEAVE:
                     _callback(VidyoClientOutEvent.VIDYO_CLIENT_OUT_EVENT_CONFERENCE_ENDED, IntPtr.Zero, 0, IntPtr.Zero);

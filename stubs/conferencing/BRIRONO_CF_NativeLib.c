@@ -6,6 +6,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <stdio.h>
+#include <pthread.h>
 
 typedef void (*OnError)(const char *msg);
 typedef void (*OnLeave)(void);
@@ -51,7 +52,14 @@ int JoinRoom_BrironoCF(const char *name, const char *info)
     return 0;
 }
 
-void Leave_BrironoCF(void) { if (initialized) ((OnLeave)callbacks[1])(); }
+/* The engine reports a left channel later, from a thread of its own. */
+static void *Left(void *onLeave) { ((OnLeave)onLeave)(); return NULL; }
+
+void Leave_BrironoCF(void)
+{
+    pthread_t thread;
+    if (initialized && pthread_create(&thread, NULL, Left, callbacks[1]) == 0) pthread_detach(thread);
+}
 
 void SetPreview_BrironoCF(int on) { }
 

@@ -195,9 +195,10 @@ namespace StandIn
 			Post(() =>
 			{
 				browser.Created = true;
-				Call<VoidFn>(browser.Callbacks[BrowserCreated]);
+				// A load that the client makes in the callback replaces the initial one.
 				if (!string.IsNullOrEmpty(start))
 					Navigate(browser, start, true, null);
+				Call<VoidFn>(browser.Callbacks[BrowserCreated]);
 			});
 			return browser.Handle;
 		}
@@ -394,6 +395,9 @@ namespace StandIn
 		/// </summary>
 		static void Navigate(Browser browser, string url, bool newEntry, string html)
 		{
+			// A local path is loaded as its file: URL.
+			if (html == null && Path.IsPathRooted(url))
+				url = new Uri(url.Replace('\\', '/')).AbsoluteUri;
 			int navigation = ++browser.Navigation;
 			Post(() =>
 			{
@@ -406,7 +410,7 @@ namespace StandIn
 					return;
 				}
 				string scheme = url.Contains(':') ? url.Substring(0, url.IndexOf(':')).ToLowerInvariant() : "";
-				if (html == null && scheme != "file" && scheme != "http" && scheme != "https" && !BuiltIn(url) && !Path.IsPathRooted(url))
+				if (html == null && scheme != "file" && scheme != "http" && scheme != "https" && !BuiltIn(url))
 				{
 					Call<UrlFn>(browser.Callbacks[BeforeProtExec], frame, url);
 					Fail(browser, url, ErrUnknownUrlScheme, "ERR_UNKNOWN_URL_SCHEME");

@@ -46,7 +46,10 @@ namespace StandIn
 		static readonly string[] DialogTypes = { "alert", "confirm", "prompt", "beforeunload" };
 		static readonly string[] TextInputTypes = { "", "text", "password", "email", "search", "tel", "url", "number" };
 
-		static Dictionary<string, HashSet<string>> _handlers;
+		// Each handler's methods with the number of parameters the client declares for them.
+		static Dictionary<string, Dictionary<string, int>> _handlers;
+		// A script function's parameter that the caller left out: undefined (KioJsValType.Invalid).
+		static readonly object Undefined = new object();
 		static int _revision, _lastDownload, _lastCallback;
 		static Browser _popupOpener, _popup;
 		static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -171,7 +174,7 @@ namespace StandIn
 			object[] args = ((object[])Json.DeserializeObject("[" + call.Substring(open + 1, call.LastIndexOf(')') - open - 1) + "]")).Select(Typed).ToArray();
 			if (_handlers == null)
 				StartRenderer();
-			if (name.Length != 2 || !_handlers.TryGetValue(name[0], out HashSet<string> methods) || !methods.Contains(name[1]))
+			if (name.Length != 2 || !_handlers.TryGetValue(name[0], out Dictionary<string, int> methods) || !methods.TryGetValue(name[1], out int declared))
 			{
 				string error = "TypeError: " + call.Substring(0, open) + " is not a function";
 				Request(4, browser.Id, (long)browser.Id, 1, 0, browser.Main.Url, error);
@@ -183,7 +186,7 @@ namespace StandIn
 				Print("result " + browser.Id + " " + _revision);
 				return;
 			}
-			object reply = Request(2, browser.Id, (long)browser.Id, name[0], name[1], args);
+			object reply = Request(2, browser.Id, (long)browser.Id, name[0], name[1], args.Concat(Enumerable.Repeat(Undefined, Math.Max(0, declared - args.Length))).ToArray());
 			var values = reply as object[];
 			if (values != null && values.Length == 3 && values[0] is long mark && mark == ScriptErrorMark)
 				Print("script error " + browser.Id + " " + values[2]);
@@ -201,15 +204,19 @@ namespace StandIn
 		}
 
 		/// <summary>
-		/// Request 3: the renderer starts; the reply lists the handlers and their methods. It runs
+		/// Request 3: the renderer starts; the reply lists the handlers, each with its methods and
+		/// their parameter names ("a,b", or none), as the function's parameters are made. It runs
 		/// in the client's process, so it has no process of its own to give: 0.
 		/// </summary>
 		static void StartRenderer()
 		{
 			var reply = (object[])Request(3, 0);
-			_handlers = new Dictionary<string, HashSet<string>>();
+			_handlers = new Dictionary<string, Dictionary<string, int>>();
 			foreach (object[] handler in ((object[])reply[0]).Cast<object[]>())
-				_handlers[(string)handler[0]] = new HashSet<string>(handler.Skip(1).SelectMany(m => m as string[] ?? new[] { m as string }).Where(m => m != null));
+			{
+				string[] pairs = handler.Skip(1).SelectMany(m => m as string[] ?? new[] { m as string }).ToArray();
+				_handlers[(string)handler[0]] = Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => pairs[2 * i], i => pairs[2 * i + 1]?.Split(',').Length ?? 0);
+			}
 			Print("renderer " + _handlers.Count + " handlers");
 		}
 
@@ -321,6 +328,7 @@ namespace StandIn
 			switch (value)
 			{
 				case null: writer.Write(4); writer.Write(-1); break; // a script's null is a null string
+				case object u when u == Undefined: writer.Write(0); writer.Write(0); break;
 				case bool b: writer.Write(1); writer.Write(0); writer.Write(b ? 1 : 0); break;
 				case int i: writer.Write(1); writer.Write(0); writer.Write(i); break;
 				case long l: writer.Write(2); writer.Write(0); writer.Write(l); break;

@@ -439,7 +439,8 @@ namespace StandIn
 						return true;
 					if (down && vk == 0x73 && (modifiers & Keys.Alt) != 0)
 					{
-						Form form = Control.FromChildHandle(m.HWnd)?.FindForm();
+						// A key whose window is gone (Mono then gives hwnd 0) closes the active form.
+						Form form = m.HWnd == IntPtr.Zero ? Form.ActiveForm : Control.FromChildHandle(m.HWnd)?.FindForm();
 						if (form != null)
 							PostMessage(form.Handle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 						return true;

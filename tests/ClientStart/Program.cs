@@ -16,7 +16,9 @@ namespace DormeRo.Tests.ClientStart
     /// is loaded, presses Alt+F4 on the main window when the second argument is "altf4", answers
     /// OK to the client's message boxes ("answered &lt;text&gt;") and the default passcode to its exit
     /// dialog ("exit dialog"; with "cancel", the first is cancelled: "exit dialog cancelled"),
-    /// prints "nag" for each licence reminder shown, and "exited" when Main has returned through KioApp.Exit.
+    /// prints "nag" for each licence reminder shown, "video hidden|shown|controls" when the video window
+    /// changes, and "exited" when Main has returned through KioApp.Exit. With "escape", Esc closes the
+    /// first exit dialog ("exit dialog escaped") and Alt+F4 follows, as keys from the X server (xdotool).
     /// The page's actions come on standard input, to the engine stand-in.
     /// </summary>
     static class Program
@@ -33,13 +35,20 @@ namespace DormeRo.Tests.ClientStart
             KioBrowser browser = null;
             Until(() => (browser = KioApp.MainWnd?.ActiveBrowser)?.MainFrame != null && browser.ParentTab.GetTitle() != "LOADING");
             Console.WriteLine("page " + browser.ParentTab.GetTitle() + " " + browser.MainFrame.GetUrl());
-            if (args.Length > 1 && args[1] == "altf4")
+            if (args.Length > 1 && (args[1] == "altf4" || args[1] == "escape"))
                 OS_Win.PostMessage(KioApp.MainWndHwnd, 0x104 /*WM_SYSKEYDOWN*/, (IntPtr)Keys.F4, IntPtr.Zero);
 
-            bool cancelFirst = args.Length > 1 && args[1] == "cancel";
+            bool cancelFirst = args.Length > 1 && args[1] == "cancel", escapeFirst = args.Length > 1 && args[1] == "escape";
             var answered = new HashSet<Form>();
+            string video = "video hidden";
             while (!main.Join(100))
             {
+                // The video window as a person sees it: hidden, shown, or shown with its controls panel.
+                KioBrironoCfWnd call = KioBrironoCF.MainWnd;
+                string seen = call == null || !call.Visible ? "video hidden"
+                    : Descendants(call).OfType<Button>().Any(b => b.Tag is KioSettings.Communication.BrironoCF.ControlType && b.Visible) ? "video controls" : "video shown";
+                if (seen != video)
+                    Console.WriteLine(video = seen);
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Visible && answered.Add(f)))
                 {
                     if (form is KioExitDialog && cancelFirst)
@@ -50,6 +59,15 @@ namespace DormeRo.Tests.ClientStart
                             ((Button)form.CancelButton).PerformClick();
                             Console.WriteLine("exit dialog cancelled");
                         }));
+                    }
+                    else if (form is KioExitDialog && escapeFirst)
+                    {
+                        // Keys as the X server gives them: Esc in the dialog's text box, then Alt+F4 on the main window.
+                        escapeFirst = false;
+                        Process.Start("xdotool", "windowfocus --sync " + form.Controls.OfType<TextBox>().Single().Handle + " key Escape").WaitForExit();
+                        Until(() => !form.Visible);
+                        Console.WriteLine("exit dialog escaped");
+                        Process.Start("xdotool", "windowfocus --sync " + KioApp.MainWndHwnd + " key alt+F4").WaitForExit();
                     }
                     else if (form is KioExitDialog)
                     {
