@@ -198,6 +198,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Service
                 {
                     if (ShouldStop) { break; }
 
+                    bool removeInstance = false;
                     lock (kwi)
                     {
                         try
@@ -226,16 +227,21 @@ namespace BRIRONO.DormeRo.Client.Platform.Service
                             // handle removing instances
                             if (kwi.InstanceState == KioWareInstanceState.Remove)
                             {
-                                lock (this.kwInstances)
-                                {
-                                    this.kwInstances.Remove(kwi);
-                                }
+                                removeInstance = true;
                             }
                         }
                         catch (Exception ex)
                         {
                             Globals.LogError(string.Format("Error while processing instance with PID '{0}' in session '{1}'.\r\n\r\n{2}",
                                 kwi.ProcessId, kwi.SessionId, ex));
+                        }
+                    }
+
+                    if (removeInstance)
+                    {
+                        lock (this.kwInstances)
+                        {
+                            this.kwInstances.Remove(kwi);
                         }
                     }
                 }
@@ -399,7 +405,11 @@ namespace BRIRONO.DormeRo.Client.Platform.Service
                 bool lockTaken = false;
                 try
                 {
-                    Monitor.Enter(this.registerLock, ref lockTaken);
+                    Monitor.TryEnter(this.registerLock, (5 * 1000), ref lockTaken);
+                    if (!lockTaken)
+                    {
+                        throw new SynchronizationLockException("Failed to aquire registration lock.");
+                    }
 
                     Directory.SetCurrentDirectory(workingdir);
                     if (hProcessToken != IntPtr.Zero)
