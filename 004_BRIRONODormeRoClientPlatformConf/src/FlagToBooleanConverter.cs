@@ -25,8 +25,11 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
         {
             int flag = System.Convert.ToInt32(parameter); 
 
-            // Toggles instead of reading the checked state; a stale cache flips the wrong way.
-            target ^= flag;
+            // Sets or clears the flag from the checked state, keeping the other cached flags.
+            if (value is bool && (bool)value)
+                target |= flag;
+            else
+                target &= ~flag;
 
             // targetType must be the enum type of the bound property.
             object result = Enum.ToObject(targetType, target);
