@@ -151,16 +151,16 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 					return _DockedUIElementControlTypeValues;
 
 				// The result is cached in a field because the filter runs on every enum member.
-				// Any later change to IsButtonAction is not seen until a new view model is
+				// Any later change to IsIndicatorAction is not seen until a new view model is
 				// created.
 				return _DockedUIElementControlTypeValues = Utils.GetValuesAndDescriptions(typeof(ToolbarControlTypes), true, (desc, val, parDesc, parVal) =>
 				{
 					if (val is ToolbarAction)
 					{
 						// A ToolbarAction whose parent value is the Indicator control type is kept
-						// only if it is a button action. Every other ToolbarAction and every
+						// only if it is an indicator action. Every other ToolbarAction and every
 						// non-action value is kept.
-						return (parVal != null && parVal is ToolbarControlTypes && (ToolbarControlTypes)parVal == ToolbarControlTypes.Indicator) ? ToolbarActionControlAttribute.IsButtonAction((ToolbarAction)val) : true;
+						return (parVal != null && parVal is ToolbarControlTypes && (ToolbarControlTypes)parVal == ToolbarControlTypes.Indicator) ? ToolbarActionControlAttribute.IsIndicatorAction((ToolbarAction)val) : true;
 					}
 					else
 						return true;
