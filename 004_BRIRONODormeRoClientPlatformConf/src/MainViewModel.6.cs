@@ -393,7 +393,19 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 						// package, in which case it falls through to the package import below.
 						if (!KioSettings.ValidatePackage(szFilePath))
 						{
-							Settings = KioSettings.FromJSONFile(szFilePath);
+							try
+							{
+								Settings = KioSettings.FromJSONFile(szFilePath);
+							}
+							catch (Exception jFail)
+							{
+								Log.Err("Failed to import settings file:\r\n\r\n" + jFail);
+								ViewCallbacks.MessageBox("Import failed: the config file is corrupt.", "Failed!", MessageBoxButton.OK, MessageBoxImage.Error);
+								return;
+							}
+
+							Settings.Dirty = false;
+							OnPropertyChanged("");
 							return;
 						}
 					}
