@@ -251,7 +251,26 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 							}));
 						};
 
-						proc.Start();
+						try
+						{
+							proc.Start();
+						}
+						catch (Exception startException)
+						{
+							proc.Dispose();
+							dispObj.Dispatcher.BeginInvoke(new Action(() =>
+							{
+								try
+								{
+									Utils.DeleteDirectory(destDir);
+								}
+								catch (Exception) { }
+
+								BusyState.IsShowing = false;
+								IsEditDeviceVisible = true;
+								ViewCallbacks.MessageBox("The installer failed to start with error:\r\n\r\n" + startException.Message, "Install Failure", MessageBoxButton.OK, MessageBoxImage.Error);
+							}));
+						}
 					});
 				});
 		}
