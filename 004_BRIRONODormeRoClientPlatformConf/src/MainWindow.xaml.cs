@@ -295,14 +295,13 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
         private bool caniTouchit(UIElement target)
         {
-            // Compares the exact runtime type, so subclasses of FrameworkElement return false and
-            // are left visible by the loops below.
-            if (target.GetType() == typeof(FrameworkElement))
+            // Any FrameworkElement, including subclasses, is checked for the tag below.
+            if (target is FrameworkElement)
             {
                 FrameworkElement element = target as FrameworkElement;
 
-                // Tag must be non-null here. The comparison ignores case by lowercasing the tag.
-                if (element.Tag.ToString().ToLower() == "canttouchthis")
+                // A null Tag counts as untagged. The comparison ignores case by lowercasing the tag.
+                if (Convert.ToString(element.Tag).ToLower() == "canttouchthis")
                 {
                     return false;
                 }
