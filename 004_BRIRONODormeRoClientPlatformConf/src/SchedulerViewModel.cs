@@ -39,6 +39,10 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 _schedule = value;
                 if (value != null)
                 {
+                    if (_schedule.Mode != ScheduleModes.Manual)
+                    {
+                        _lastMode = _schedule.Mode;
+                    }
                     // DateTime.MaxValue is the schedule's marker for no end. Since only the end
                     // date is stored, a loaded schedule comes back as either no end or ends on a
                     // date, never ends after occurrences.
