@@ -108,7 +108,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
         static extern bool SystemParametersInfo(uint action, uint param, ref FILTERKEY vparam, uint init);
         [DllImport("user32.dll", EntryPoint = "SystemParametersInfo")]
         static extern bool SystemParametersInfo(uint action, uint param, ref MOUSEKEYS vparam, uint init);
-        [DllImport("user32.dll", EntryPoint = "SystemParametersInfo")]
+        [DllImport("user32.dll", EntryPoint = "SystemParametersInfo", CharSet = CharSet.Auto)]
         static extern bool SystemParametersInfo(uint action, uint param, ref HIGHCONTRAST vparam, uint init);
 
         static SKEY StartupStickyKeys;
