@@ -227,8 +227,16 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
             if (CurrentCommand != ChipDNACmds.None)
             {
                 Thread.Sleep(300);/// Give the device a rest between commands
-                InitializeHelper();
+                try
+                {
+                    InitializeHelper();
+                }
+                catch (Exception ex)
+                {
+                    strException = ex.Message;
+                }
 
+                if (strException.Length == 0)
                 switch (CurrentCommand)
                 {
                     case ChipDNACmds.VoidTrans:
