@@ -107,7 +107,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
                 UInt32 u32Result = SankyoSHT610API.DisconnectDevice(_OpenedDeviceName);
                 if (u32Result != (UInt32)SankyoSHT610API.SankyoSHTResultCodes.SANKYO_SHT_RC_SUCCESS)
                     Log.Err("Error while closing device " + Device.Name + ": result " + u32Result);
+                _OpenedDeviceName = String.Empty;
             }
+            _IsOpen = false;
             base.Close();
         }
 
