@@ -48,9 +48,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         && Globals.Settings.userSession.SecurityDevice.type != KioSettings.Devices.SecurityDevice.SecurityDeviceTypes.None)
       {
         // The security device is only created when locking on inactivity is enabled. A failed
-        // Create adds null to the list and to Globals.SecurityDevice.
+        // Create leaves Globals.SecurityDevice null and adds nothing to the list.
         Globals.SecurityDevice = (KioSecurityDevice)Create(Globals.Settings.userSession.SecurityDevice);
-        devices.Add(Globals.SecurityDevice);
+        if(Globals.SecurityDevice != null)
+          devices.Add(Globals.SecurityDevice);
       }
 
       // Replaces the global device list in one assignment; the lookups below iterate whatever
@@ -405,7 +406,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
         if(dev == null)
           throw new Exception("No device found with name '" + DeviceName + "'");
         else if(dev is T)
-          return (T)Convert.ChangeType(dev, typeof(T));
+          return (T)(object)dev;
         else
           throw new Exception("Found device with name '" + DeviceName + "', but it does not match the requested device type.");
       }
