@@ -152,11 +152,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
 
             theResponse = ((Devices.Interfaces.SHTDispenserInterface)this.Interface).ExecuteCommand(theCommand);
 
-            // A failed status poll also ends up here. It stores its reply as LastReply and clears
-            // the waiting flag, even though no command was pending.
-            if(bStatusPoll && theResponse.replyType == (Byte)SankyoSHT610API.SankyoSHTReplyTypes.SANKYO_SHT_TYPE_POSITIVE)
+            // A failed status poll keeps the previous sensor byte and leaves LastReply and the
+            // waiting flag untouched.
+            if(bStatusPoll)
             {
-                LastSensorRead = GetSensorByte(theResponse.positiveReply);
+                if (theResponse.replyType == (Byte)SankyoSHT610API.SankyoSHTReplyTypes.SANKYO_SHT_TYPE_POSITIVE)
+                    LastSensorRead = GetSensorByte(theResponse.positiveReply);
             }
             else
             {
