@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -245,7 +246,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices
                 }
 
                 double temp;
-                if (!double.TryParse(res[0], out temp))
+                if (!double.TryParse(res[0], NumberStyles.Float | NumberStyles.AllowThousands,
+                    CultureInfo.InvariantCulture, out temp))
                 {
                     throw new InvalidOperationException(
                         string.Format(
