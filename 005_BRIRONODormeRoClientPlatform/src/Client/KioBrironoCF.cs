@@ -311,7 +311,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			// Stats are shown at Verbose level only, after being moved to the main thread.
 			if (!Globals.IsMainThread)
 			{
-				Globals.MainBrowserWnd.Invoke(new Action(() => OnAgoraStats(users, callSec, rxBytes, txBytes, lastmileQuality)));
+				if (!KioApp.Exiting) { Globals.MainBrowserWnd.Invoke(new Action(() => OnAgoraStats(users, callSec, rxBytes, txBytes, lastmileQuality))); }
 				return;
 			}
 			KioMessageControl.ShowMessage("Call Stats: users:" + users + " callSec:" + callSec + " rxBytes:" + rxBytes + " txBytes:" + txBytes + " lastmileQuality:" + lastmileQuality, PublicLogLevel.Full);
