@@ -380,7 +380,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             {
                SetOpticZoom(UserSession.Active
                   ? ParentWnd.SecondaryDisplaySettings.opticZoom
-                  : (double)ParentWnd.SecondaryDisplaySettings.attractOpticZoom);
+                  : (ParentWnd.SecondaryDisplaySettings.attractOpticZoom.Bool
+                     ? (double)ParentWnd.SecondaryDisplaySettings.attractOpticZoom
+                     : ParentWnd.SecondaryDisplaySettings.opticZoom));
             }
          }
       }
@@ -997,8 +999,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                if (ParentWnd.ActiveBrowser == this || IsDockedBrowser) // Toolbars get called even if they're not the active browser unless this wnd is restricted
                {
                   CallDockedToolbars("try{OnSelectedNodeChanged(0," + (fr.IsMainFrame() ? '1' : '0') + "," + fr.GetFrameUid() + ",'" + HttpUtility.JavaScriptStringEncode(fr.GetUrl()) +
-                                 "','" + tagName + "','" + HttpUtility.JavaScriptStringEncode(id) + "','" +
-                                 HttpUtility.JavaScriptStringEncode(name) + "','" + type + "'," + flags + "," +
+                                 "','" + HttpUtility.JavaScriptStringEncode(tagName) + "','" + HttpUtility.JavaScriptStringEncode(id) + "','" +
+                                 HttpUtility.JavaScriptStringEncode(name) + "','" + HttpUtility.JavaScriptStringEncode(type) + "'," + flags + "," +
                                  uidNode + ")}catch(e){}");
 
                   // Show virtual keyboard if enabled
@@ -1232,7 +1234,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 
             if (cancel)
             {
-               if (rule.showPickLocation)
+               if (rule != null && rule.showPickLocation)
                {
                   UserInterface.CloseDriveBrowserWindow();
                }
