@@ -344,7 +344,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			}
 			//
 			foreach( var wnd in Globals.BrowserWndList ) {
-				if( !IsMainWnd && !wnd.AreAllBrowsersReady() ) {
+				if( IsMainWnd && wnd!=this && !wnd.AreAllBrowsersReady() ) {
 					return false;
 				}
 			}
