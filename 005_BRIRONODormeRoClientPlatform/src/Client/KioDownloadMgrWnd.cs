@@ -166,7 +166,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     // The percentage is rounded to one decimal place, so 512 of 2048 bytes shows
                     // "25%" and 1 of 3 shows "33.3%". When the total size is unknown (zero), the
                     // raw byte count is shown with no percent sign instead.
-                    string percComplete = nTotal != 0 ? Math.Round((double)nComplete / (double)nTotal * 100, 1).ToString() + '%' :
+                    // Until the complete state arrives, the shown value is held below 100%.
+                    string percComplete = nTotal != 0 ? Math.Min(Math.Round((double)nComplete / (double)nTotal * 100, 1), state == 3 ? 100.0 : 99.9).ToString() + '%' :
                                                    nComplete.ToString();
                     item.SubItems[1].Text = percComplete;
                 }
