@@ -75,7 +75,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 IntPtr pClientProfileParams = Marshal.AllocCoTaskMem(Marshal.SizeOf(ClientProfileParams));
                 Marshal.StructureToPtr(ClientProfileParams, pClientProfileParams, true);
 
-                Vidyo32.VidyoClientInitialize(OnVidyoMessage, IntPtr.Zero, pLogParams);
+                Vidyo32.VidyoClientInitialize(vidyoMsgDelegate, IntPtr.Zero, pLogParams);
                 // Start receives the same log parameters as Initialize. Its return value is
                 // checked only after the unmanaged buffers are released, so they are freed whether
                 // or not the start succeeds.
@@ -165,11 +165,13 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             }
             // Zero turns each flag off: no forced proxy, no auto login, no full-screen video, no
             // entry tone and no participant name overlay.
+            config = (VidyoClientRequestConfiguration)Marshal.PtrToStructure(req, typeof(VidyoClientRequestConfiguration));
             config.enableForceProxy = 0;
             config.enableAutoLogIn = 0;
             config.enableFullScreenVideo = 0;
             config.enableEntryTone = 0;
             config.enableShowConfParticipantName = 0;
+            Marshal.StructureToPtr(config, req, false);
             result = Vidyo.SendRequest(VidyoClientRequest.VIDYO_CLIENT_REQUEST_SET_CONFIGURATION, req.ToPointer(), size);
             Marshal.DestroyStructure(req, typeof(VidyoClientRequestConfiguration));
             Marshal.FreeCoTaskMem(req);
