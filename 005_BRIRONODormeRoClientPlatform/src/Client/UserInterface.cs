@@ -226,7 +226,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             // But show maximized if noDesktopLockdown or forced
             if (Globals.Settings.security.noDesktopLockdown || Globals.Settings.userInterface.forceShowMainWindowChrome)
             {
-                ShowMaximized();
+                ShowMaximized(false, xToAdd, yToAdd, wToSub, hToSub);
                 return;
             }
 
@@ -859,10 +859,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             int w = Math.Min(Globals.Settings.userInterface.mediaCaptureSettings.windowSize.GetPixelWidth(workArea.Width), workArea.Width);
             int h = Math.Min(Globals.Settings.userInterface.mediaCaptureSettings.windowSize.GetPixelHeight(workArea.Height), workArea.Height);
 
-            // The center is relative to the work area's origin, not its X and Y, so on a display
-            // not at 0,0 the dialog lands on the primary coordinates.
-            int boundsX = (workArea.Width / 2) - (w / 2);
-            int boundsY = (workArea.Height / 2) - (h / 2);
+            // The center is relative to the work area's X and Y, so the dialog stays on the
+            // requesting window's display.
+            int boundsX = workArea.X + (workArea.Width / 2) - (w / 2);
+            int boundsY = workArea.Y + (workArea.Height / 2) - (h / 2);
 
             _mediaCaptureBrowserWnd.Bounds = new Rectangle(boundsX, boundsY, w, h);
             _mediaCaptureBrowserWnd.Show(br.ParentWnd);
@@ -906,8 +906,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
             int w = Math.Min(Globals.Settings.userInterface.driveBrowserSettings.windowSize.GetPixelWidth(workArea.Width), workArea.Width);
             int h = Math.Min(Globals.Settings.userInterface.driveBrowserSettings.windowSize.GetPixelHeight(workArea.Height), workArea.Height);
 
-            int boundsX = (workArea.Width / 2) - (w / 2);
-            int boundsY = (workArea.Height / 2) - (h / 2);
+            int boundsX = workArea.X + (workArea.Width / 2) - (w / 2);
+            int boundsY = workArea.Y + (workArea.Height / 2) - (h / 2);
 
             _driveBrowserBrowserWnd.Bounds = new Rectangle(boundsX, boundsY, w, h);
             _driveBrowserBrowserWnd.Show(br.ParentWnd);
