@@ -90,8 +90,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     fixed (byte* _text = this._roomURL)
                     {
                         var text = System.Text.Encoding.UTF8.GetBytes(value);
-                        NativeCalls.memcpy(_text, text, (IntPtr)text.Length);
-                        _text[text.Length] = 0;
+                        var length = Math.Min(text.Length, MAX_URI_LEN - 1);
+                        NativeCalls.memcpy(_text, text, (IntPtr)length);
+                        _text[length] = 0;
                     }
                 }
             }
@@ -183,8 +184,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     fixed (byte* _text = this._displayName)
                     {
                         var text = System.Text.Encoding.UTF8.GetBytes(value);
-                        NativeCalls.memcpy(_text, text, (IntPtr)text.Length);
-                        _text[text.Length] = 0;
+                        var length = Math.Min(text.Length, 128 - 1);
+                        NativeCalls.memcpy(_text, text, (IntPtr)length);
+                        _text[length] = 0;
                     }
                 }
             }
@@ -211,8 +213,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     fixed (byte* _text = this._emailAddress)
                     {
                         var text = System.Text.Encoding.UTF8.GetBytes(value);
-                        NativeCalls.memcpy(_text, text, (IntPtr)text.Length);
-                        _text[text.Length] = 0;
+                        var length = Math.Min(text.Length, VIDYO_MAX_EMAIL_ADDRESS_SIZE - 1);
+                        NativeCalls.memcpy(_text, text, (IntPtr)length);
+                        _text[length] = 0;
                     }
                 }
             }
@@ -225,8 +228,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     fixed (byte* _text = this._tenant)
                     {
                         var text = System.Text.Encoding.UTF8.GetBytes(value);
-                        NativeCalls.memcpy(_text, text, (IntPtr)text.Length);
-                        _text[text.Length] = 0;
+                        var length = Math.Min(text.Length, VIDYO_CLIENT_MAX_TENANT_ADDRESS_SIZE - 1);
+                        NativeCalls.memcpy(_text, text, (IntPtr)length);
+                        _text[length] = 0;
                     }
                 }
             }
@@ -239,8 +243,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     fixed (byte* _text = this._language)
                     {
                         var text = System.Text.Encoding.UTF8.GetBytes(value);
-                        NativeCalls.memcpy(_text, text, (IntPtr)text.Length);
-                        _text[text.Length] = 0;
+                        var length = Math.Min(text.Length, VIDYO_CLIENT_LANGUAGE_CODE_SIZE - 1);
+                        NativeCalls.memcpy(_text, text, (IntPtr)length);
+                        _text[length] = 0;
                     }
                 }
             }
@@ -370,8 +375,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     fixed (byte* _text = this._searchString)
                     {
                         var text = Encoding.UTF8.GetBytes(value);
-                        NativeCalls.memcpy(_text, text, (IntPtr)text.Length);
-                        _text[text.Length] = 0;
+                        var length = Math.Min(text.Length, 128 - 1);
+                        NativeCalls.memcpy(_text, text, (IntPtr)length);
+                        _text[length] = 0;
                     }
                 }
             }
