@@ -161,6 +161,8 @@ namespace DormeRo.Tests
                 Assert.Equal("result 2 \"" + client.StartPage + "\"", client.Expect("result 2"));
                 client.Send("2 link http://blocked.example/");
                 client.Expect("cancelled 2 http://blocked.example/");
+                client.Send("2 link http://blocked.example/?back=about:blank");
+                client.Expect("cancelled 2 http://blocked.example/?back=about:blank");
                 client.Send("2 link " + page);
                 client.Expect("loaded 2 " + page);
                 client.Send("2 call KioApp.GetProperty(\"StartPage\")");

@@ -128,7 +128,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
             // URLs under the data directory, and about:blank, always match this pattern; the data
             // directory path is escaped so its characters match literally.
             settings.security._alwaysAllowedAclUrlsRegex
-                = new Regex($@"^{Regex.Escape(new Uri(Globals.GetDataDir()).AbsoluteUri)}|{Regex.Escape("about:blank")}",
+                = new Regex($@"^(?:{Regex.Escape(new Uri(Globals.GetDataDir()).AbsoluteUri)}|{Regex.Escape("about:blank")})",
                 RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             using(var kwProc = Process.GetCurrentProcess()) {
