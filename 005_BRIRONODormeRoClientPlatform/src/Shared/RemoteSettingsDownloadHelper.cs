@@ -65,16 +65,16 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 
 								fs.Write(buffer, 0, readBytes);
 
-								if (cnt == 0)
-								{
-									if (CheckSaveId(fs, curSaveId, out isKwConfigFile))
-									{
-										KioMessageControl.ShowMessage("No changes in remote settings file.");
-										return null;
-									}
-								}
-
 								cnt++;
+							}
+
+							if (cnt > 0)
+							{
+								if (CheckSaveId(fs, curSaveId, out isKwConfigFile))
+								{
+									KioMessageControl.ShowMessage("No changes in remote settings file.");
+									return null;
+								}
 							}
 						}
 					}
