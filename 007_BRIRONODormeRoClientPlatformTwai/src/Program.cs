@@ -159,7 +159,9 @@ namespace BRIRONO.DormeRo.Client.Platform.TwainApp
             try
             {
                 // Creates any missing folders of the output path before saving.
-                Directory.CreateDirectory(Path.GetDirectoryName(outPath));
+                string outDir = Path.GetDirectoryName(outPath);
+                if (!String.IsNullOrEmpty(outDir))
+                    Directory.CreateDirectory(outDir);
                 e.Image.Save(outPath, ImageFormat.Png);
             }
             catch (Exception err)
