@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json;
 using System.Drawing;
 
@@ -84,7 +85,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.JSONConverters
             // Alpha is scaled to 0..1 and rounded to four places, so 128 is written as 0.502 and
             // reads back close to, but not always exactly at, the original byte.
             double alpha = Math.Round(((double)clr.Value.A / 255.0), 4);
-            string rtn = string.Format("rgba({0},{1},{2},{3})", clr.Value.R, clr.Value.G, clr.Value.B, alpha);
+            string rtn = string.Format(CultureInfo.InvariantCulture, "rgba({0},{1},{2},{3})", clr.Value.R, clr.Value.G, clr.Value.B, alpha);
             serializer.Serialize(writer, rtn);
         }
     }
