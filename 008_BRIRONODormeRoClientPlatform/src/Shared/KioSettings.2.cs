@@ -121,7 +121,9 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
             // off, missing texts stay null.
             if (browser.overrideDomUploadCapture)
             {
-                // userInterface is read here before the null check further down creates it.
+                // userInterface may be missing from the file, so it is created here when needed.
+                if (userInterface == null)
+                    userInterface = new UserInterface();
                 UserInterface.MediaCaptureSettings mediaCapture = userInterface.mediaCaptureSettings;
                 if (mediaCapture.initMsgText == null)
                     mediaCapture.initMsgText = StringTable.Get(StringTable.Strings.InitializingDevice);
