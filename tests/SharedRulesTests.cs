@@ -58,6 +58,8 @@ namespace DormeRo.Tests
 
             Assert.Equal(KioBrowsingACLBase.AclActions.Allow, acl.GetActions("https://kiosk.example/menu"));
             Assert.Equal(KioBrowsingACLBase.AclActions.Block, acl.GetActions("https://other.example/"));
+            Assert.Equal(KioBrowsingACLBase.AclActions.Allow, acl.GetActions("https://www.kiosk.example/"));
+            Assert.Equal(KioBrowsingACLBase.AclActions.Block, acl.GetActions("https://mykiosk.example/"));
             Assert.Equal(KioBrowsingACLBase.AclActions.Block, acl.GetActions("not a url"));
         }
 

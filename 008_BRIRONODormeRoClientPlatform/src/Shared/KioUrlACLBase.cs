@@ -339,10 +339,10 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 
         protected virtual void InitDomain(DomainEntry d)
         {
-            // A pattern that is not a regex is escaped, so it matches as a literal substring
-            // anywhere in the host: "example.com" also matches "myexample.com.evil". A null
+            // A pattern that is not a regex is escaped and matches the whole host or a subdomain
+            // of it: "example.com" matches "www.example.com" but not "myexample.com.evil". A null
             // pattern makes this throw.
-            d._regexDomain = new Regex((d.isRegex ? d.domain : Regex.Escape(d.domain)), RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+            d._regexDomain = new Regex((d.isRegex ? d.domain : "(^|\\.)" + Regex.Escape(d.domain) + "$"), RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
             if (d.pageList == null)
                 d.pageList = new KWObservableCollection<PageEntry>();
