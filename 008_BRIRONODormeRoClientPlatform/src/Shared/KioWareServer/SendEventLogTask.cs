@@ -47,7 +47,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared.KioWareServer
       eventElem.SetAttributeValue("Database", eventEntry.Database.ToString());
       eventElem.SetAttributeValue("Event_ID", eventEntry.EventId.ToString());
       eventElem.SetAttributeValue("Type", eventEntry.Type.ToString());
-      eventElem.SetAttributeValue("Time", ((ulong)DateTime.SpecifyKind(eventEntry.TimeCreated, DateTimeKind.Utc).ToFileTimeUtc()).ToString());
+      eventElem.SetAttributeValue("Time", ((ulong)eventEntry.TimeCreated.ToFileTimeUtc()).ToString());
       eventElem.SetAttributeValue("client_version", new Version(FileVersionInfo.GetVersionInfo(
         Assembly.GetEntryAssembly().Location).FileVersion).ToVersionCode().ToString());
       eventElem.SetAttributeValue("normal_flag", "1");
