@@ -8,6 +8,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
     internal class ShutdownScheduledAction : IShutdownWait
     {
         private bool _isRunning = false;
+        private int _completedRaised;
         private static long _counter;
         /// <summary>
         /// Held as a long so reads and writes can go through Interlocked; 0 is false and 1 is true.
@@ -39,20 +40,28 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         private ShutdownScheduledAction(ActionScheduler.ScheduledAction sa, Action<ShutdownScheduledAction> onCompleteCallback, object syncObject)
         {
             Action = sa;
-            Action.Completed += Action_Completed;
             OnCompleteCallback = onCompleteCallback;
             SyncObject = syncObject;
             // The shared counter is incremented atomically, so each instance gets a distinct
             // number, for example "ShutdownScheduledAction:3".
             Description = "ShutdownScheduledAction:" + Interlocked.Increment(ref _counter);
             MinWaitTime = TimeSpan.FromSeconds(5);
-            // Set last, after the completion handler is attached, so the job counts as running
+            // Set before the completion handler is attached, so the job counts as running
             // from construction until completion.
             IsRunning = true;
+            Action.Completed += Action_Completed;
+            if (!Action.IsRunning)
+            {
+                Action_Completed(Action, EventArgs.Empty);
+            }
         }
 
         private void Action_Completed(object sender, EventArgs e)
         {
+            if (Interlocked.Exchange(ref _completedRaised, 1) != 0)
+            {
+                return;
+            }
             IsRunning = false;
             if (OnCompleteCallback != null)
             {
