@@ -655,7 +655,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         {
             try
             {
-                DeleteFileSafe(fileInfo.FullName);
+                if (!DeleteFileSafe(fileInfo.FullName))
+                    return false;
             }
             catch (Exception)
             {
@@ -1797,7 +1798,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
                 byte r = byte.Parse(rgba[0].Trim());
                 byte g = byte.Parse(rgba[1].Trim());
                 byte b = byte.Parse(rgba[2].Trim());
-                byte a = (byte)Math.Max(0, Math.Min(0xff, Math.Round(0xff * double.Parse(rgba[3].Trim()), 0)));
+                byte a = (byte)Math.Max(0, Math.Min(0xff, Math.Round(0xff * double.Parse(rgba[3].Trim(), System.Globalization.CultureInfo.InvariantCulture), 0)));
 
                 rv = System.Drawing.Color.FromArgb(a, r, g, b);
 
