@@ -357,7 +357,7 @@ namespace DormeRo.Tests
                 client.Send("2 call KioApp.EndSession()");
                 client.Expect("loaded 2 " + new Uri(client.Data + "AttractLooper/index.html").AbsoluteUri);
                 client.Send("2 call KioApp.GetSimpleLooperSettings()");
-                Assert.Contains("http://example.com/a.png", client.Expect("result 2"));
+                Assert.Contains("http://example.com/a.png", client.Expect("result 2 \"{"));
                 client.Send("2 call KioApp.DoUrlSubstitution(\"$$KIO_USERDATA$$AttractLooper/\")");
                 Assert.Equal("result 2 \"" + new Uri(client.Data + "UserData/AttractLooper/").AbsoluteUri + "\"", client.Expect("result 2"));
             }
