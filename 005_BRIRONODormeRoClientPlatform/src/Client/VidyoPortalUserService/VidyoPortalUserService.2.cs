@@ -11,177 +11,177 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.VidyoPortalUserService {
             // Each accessor combines into its own backing delegate, so a handler fires only for
             // its own call. Pointing two events at one field would make either call's completion
             // reach both sets of handlers.
-            add { hn += value; }
+            add { leaveConferenceCompletedHandler += value; }
             // Removing a handler that was never added leaves the delegate unchanged and throws
             // nothing. When the last handler is removed the field becomes null, so whatever raises
             // the event must check for null first.
-            remove { hn -= value; }
+            remove { leaveConferenceCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event muteAudioCompletedEventHandler muteAudioCompleted {
             // Adding the same handler twice makes it run twice for each completion. Each removal
             // takes away only one of those copies, the one added most recently.
-            add { ho += value; }
-            remove { ho -= value; }
+            add { muteAudioCompletedHandler += value; }
+            remove { muteAudioCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event unmuteAudioCompletedEventHandler unmuteAudioCompleted {
-            add { hp += value; }
-            remove { hp -= value; }
+            add { unmuteAudioCompletedHandler += value; }
+            remove { unmuteAudioCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event startVideoCompletedEventHandler startVideoCompleted {
-            add { hq += value; }
-            remove { hq -= value; }
+            add { startVideoCompletedHandler += value; }
+            remove { startVideoCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event stopVideoCompletedEventHandler stopVideoCompleted {
-            add { hr += value; }
-            remove { hr -= value; }
+            add { stopVideoCompletedHandler += value; }
+            remove { stopVideoCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event myAccountCompletedEventHandler myAccountCompleted {
-            add { hs += value; }
-            remove { hs -= value; }
+            add { myAccountCompletedHandler += value; }
+            remove { myAccountCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event createRoomURLCompletedEventHandler createRoomURLCompleted {
-            add { ht += value; }
-            remove { ht -= value; }
+            add { createRoomURLCompletedHandler += value; }
+            remove { createRoomURLCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event removeRoomURLCompletedEventHandler removeRoomURLCompleted {
-            add { hu += value; }
-            remove { hu -= value; }
+            add { removeRoomURLCompletedHandler += value; }
+            remove { removeRoomURLCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event createRoomPINCompletedEventHandler createRoomPINCompleted {
-            add { hv += value; }
-            remove { hv -= value; }
+            add { createRoomPINCompletedHandler += value; }
+            remove { createRoomPINCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event removeRoomPINCompletedEventHandler removeRoomPINCompleted {
-            add { hw += value; }
-            remove { hw -= value; }
+            add { removeRoomPINCompletedHandler += value; }
+            remove { removeRoomPINCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event createRoomCompletedEventHandler createRoomCompleted {
-            add { hx += value; }
-            remove { hx -= value; }
+            add { createRoomCompletedHandler += value; }
+            remove { createRoomCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event deleteRoomCompletedEventHandler deleteRoomCompleted {
-            add { hy += value; }
-            remove { hy -= value; }
+            add { deleteRoomCompletedHandler += value; }
+            remove { deleteRoomCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event updatePasswordCompletedEventHandler updatePasswordCompleted {
-            add { hz += value; }
-            remove { hz -= value; }
+            add { updatePasswordCompletedHandler += value; }
+            remove { updatePasswordCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event updateLanguageCompletedEventHandler updateLanguageCompleted {
-            add { ia += value; }
-            remove { ia -= value; }
+            add { updateLanguageCompletedHandler += value; }
+            remove { updateLanguageCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event lockRoomCompletedEventHandler lockRoomCompleted {
-            add { ib += value; }
-            remove { ib -= value; }
+            add { lockRoomCompletedHandler += value; }
+            remove { lockRoomCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event unlockRoomCompletedEventHandler unlockRoomCompleted {
-            add { ic += value; }
-            remove { ic -= value; }
+            add { unlockRoomCompletedHandler += value; }
+            remove { unlockRoomCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event setMemberModeCompletedEventHandler setMemberModeCompleted {
             // Handlers run in the order they were added, because a combined delegate keeps its
             // invocation list in that order.
-            add { ie += value; }
-            remove { ie -= value; }
+            add { setMemberModeCompletedHandler += value; }
+            remove { setMemberModeCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event getRecordingProfilesCompletedEventHandler getRecordingProfilesCompleted {
-            add { ig += value; }
-            remove { ig -= value; }
+            add { getRecordingProfilesCompletedHandler += value; }
+            remove { getRecordingProfilesCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event startRecordingCompletedEventHandler startRecordingCompleted {
-            add { ih += value; }
-            remove { ih -= value; }
+            add { startRecordingCompletedHandler += value; }
+            remove { startRecordingCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event getPortalVersionCompletedEventHandler getPortalVersionCompleted {
-            add { ii += value; }
-            remove { ii -= value; }
+            add { getPortalVersionCompletedHandler += value; }
+            remove { getPortalVersionCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event pauseRecordingCompletedEventHandler pauseRecordingCompleted {
-            add { ij += value; }
-            remove { ij -= value; }
+            add { pauseRecordingCompletedHandler += value; }
+            remove { pauseRecordingCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event resumeRecordingCompletedEventHandler resumeRecordingCompleted {
-            add { ik += value; }
-            remove { ik -= value; }
+            add { resumeRecordingCompletedHandler += value; }
+            remove { resumeRecordingCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event stopRecordingCompletedEventHandler stopRecordingCompleted {
-            add { il += value; }
-            remove { il -= value; }
+            add { stopRecordingCompletedHandler += value; }
+            remove { stopRecordingCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event createWebcastURLCompletedEventHandler createWebcastURLCompleted {
-            add { im += value; }
-            remove { im -= value; }
+            add { createWebcastURLCompletedHandler += value; }
+            remove { createWebcastURLCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event createWebcastPINCompletedEventHandler createWebcastPINCompleted {
-            add { io += value; }
-            remove { io -= value; }
+            add { createWebcastPINCompletedHandler += value; }
+            remove { createWebcastPINCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event removeWebcastURLCompletedEventHandler removeWebcastURLCompleted {
-            add { ip += value; }
-            remove { ip -= value; }
+            add { removeWebcastURLCompletedHandler += value; }
+            remove { removeWebcastURLCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event removeWebcastPINCompletedEventHandler removeWebcastPINCompleted {
-            add { iq += value; }
-            remove { iq -= value; }
+            add { removeWebcastPINCompletedHandler += value; }
+            remove { removeWebcastPINCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event getWebcastURLCompletedEventHandler getWebcastURLCompleted {
-            add { ir += value; }
-            remove { ir -= value; }
+            add { getWebcastURLCompletedHandler += value; }
+            remove { getWebcastURLCompletedHandler -= value; }
         }
 
         /// <remarks/>
@@ -189,14 +189,14 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.VidyoPortalUserService {
             // A handler left attached keeps its target object reachable for as long as this client
             // lives. Callers that subscribe once per call should unsubscribe after the completion
             // arrives, or later calls will also reach the earlier handlers.
-            add { iu += value; }
-            remove { iu -= value; }
+            add { getUserNameCompletedHandler += value; }
+            remove { getUserNameCompletedHandler -= value; }
         }
 
         /// <remarks/>
         public event getEntityByRoomKeyCompletedEventHandler getEntityByRoomKeyCompleted {
-            add { iv += value; }
-            remove { iv -= value; }
+            add { getEntityByRoomKeyCompletedHandler += value; }
+            remove { getEntityByRoomKeyCompletedHandler -= value; }
         }
     }
 }

@@ -9,121 +9,121 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.VidyoPortalUserService {
 
 
     public partial class VidyoPortalUserService : System.Web.Services.Protocols.SoapHttpClientProtocol {
-        private leaveConferenceCompletedEventHandler hn;
+        private leaveConferenceCompletedEventHandler leaveConferenceCompletedHandler;
 
-        private muteAudioCompletedEventHandler ho;
+        private muteAudioCompletedEventHandler muteAudioCompletedHandler;
 
-        private unmuteAudioCompletedEventHandler hp;
+        private unmuteAudioCompletedEventHandler unmuteAudioCompletedHandler;
 
-        private startVideoCompletedEventHandler hq;
+        private startVideoCompletedEventHandler startVideoCompletedHandler;
 
-        private stopVideoCompletedEventHandler hr;
+        private stopVideoCompletedEventHandler stopVideoCompletedHandler;
 
-        private myAccountCompletedEventHandler hs;
+        private myAccountCompletedEventHandler myAccountCompletedHandler;
 
-        private createRoomURLCompletedEventHandler ht;
+        private createRoomURLCompletedEventHandler createRoomURLCompletedHandler;
 
-        private removeRoomURLCompletedEventHandler hu;
+        private removeRoomURLCompletedEventHandler removeRoomURLCompletedHandler;
 
-        private createRoomPINCompletedEventHandler hv;
+        private createRoomPINCompletedEventHandler createRoomPINCompletedHandler;
 
-        private removeRoomPINCompletedEventHandler hw;
+        private removeRoomPINCompletedEventHandler removeRoomPINCompletedHandler;
 
-        private createRoomCompletedEventHandler hx;
+        private createRoomCompletedEventHandler createRoomCompletedHandler;
 
-        private deleteRoomCompletedEventHandler hy;
+        private deleteRoomCompletedEventHandler deleteRoomCompletedHandler;
 
-        private updatePasswordCompletedEventHandler hz;
+        private updatePasswordCompletedEventHandler updatePasswordCompletedHandler;
 
-        private updateLanguageCompletedEventHandler ia;
+        private updateLanguageCompletedEventHandler updateLanguageCompletedHandler;
 
-        private lockRoomCompletedEventHandler ib;
+        private lockRoomCompletedEventHandler lockRoomCompletedHandler;
 
-        private unlockRoomCompletedEventHandler ic;
+        private unlockRoomCompletedEventHandler unlockRoomCompletedHandler;
 
-        private setMemberModeCompletedEventHandler ie;
+        private setMemberModeCompletedEventHandler setMemberModeCompletedHandler;
 
-        private getRecordingProfilesCompletedEventHandler ig;
+        private getRecordingProfilesCompletedEventHandler getRecordingProfilesCompletedHandler;
 
-        private startRecordingCompletedEventHandler ih;
+        private startRecordingCompletedEventHandler startRecordingCompletedHandler;
 
-        private getPortalVersionCompletedEventHandler ii;
+        private getPortalVersionCompletedEventHandler getPortalVersionCompletedHandler;
 
-        private pauseRecordingCompletedEventHandler ij;
+        private pauseRecordingCompletedEventHandler pauseRecordingCompletedHandler;
 
-        private resumeRecordingCompletedEventHandler ik;
+        private resumeRecordingCompletedEventHandler resumeRecordingCompletedHandler;
 
-        private stopRecordingCompletedEventHandler il;
+        private stopRecordingCompletedEventHandler stopRecordingCompletedHandler;
 
-        private createWebcastURLCompletedEventHandler im;
+        private createWebcastURLCompletedEventHandler createWebcastURLCompletedHandler;
 
-        private createWebcastPINCompletedEventHandler io;
+        private createWebcastPINCompletedEventHandler createWebcastPINCompletedHandler;
 
-        private removeWebcastURLCompletedEventHandler ip;
+        private removeWebcastURLCompletedEventHandler removeWebcastURLCompletedHandler;
 
-        private removeWebcastPINCompletedEventHandler iq;
+        private removeWebcastPINCompletedEventHandler removeWebcastPINCompletedHandler;
 
-        private getWebcastURLCompletedEventHandler ir;
+        private getWebcastURLCompletedEventHandler getWebcastURLCompletedHandler;
 
-        private getUserNameCompletedEventHandler iu;
+        private getUserNameCompletedEventHandler getUserNameCompletedHandler;
 
-        private getEntityByRoomKeyCompletedEventHandler iv;
+        private getEntityByRoomKeyCompletedEventHandler getEntityByRoomKeyCompletedHandler;
 
-        private getInviteContentCompletedEventHandler iw;
+        private getInviteContentCompletedEventHandler getInviteContentCompletedHandler;
 
-        private getRoomProfilesCompletedEventHandler ix;
+        private getRoomProfilesCompletedEventHandler getRoomProfilesCompletedHandler;
 
-        private getRoomProfileCompletedEventHandler iy;
+        private getRoomProfileCompletedEventHandler getRoomProfileCompletedHandler;
 
-        private setRoomProfileCompletedEventHandler iz;
+        private setRoomProfileCompletedEventHandler setRoomProfileCompletedHandler;
 
-        private removeRoomProfileCompletedEventHandler jb;
+        private removeRoomProfileCompletedEventHandler removeRoomProfileCompletedHandler;
 
-        private createModeratorURLCompletedEventHandler jc;
+        private createModeratorURLCompletedEventHandler createModeratorURLCompletedHandler;
 
-        private removeModeratorURLCompletedEventHandler jd;
+        private removeModeratorURLCompletedEventHandler removeModeratorURLCompletedHandler;
 
-        private getModeratorURLCompletedEventHandler je;
+        private getModeratorURLCompletedEventHandler getModeratorURLCompletedHandler;
 
-        private getModeratorURLWithTokenCompletedEventHandler jf;
+        private getModeratorURLWithTokenCompletedEventHandler getModeratorURLWithTokenCompletedHandler;
 
-        private createModeratorPINCompletedEventHandler jg;
+        private createModeratorPINCompletedEventHandler createModeratorPINCompletedHandler;
 
-        private removeModeratorPINCompletedEventHandler jh;
+        private removeModeratorPINCompletedEventHandler removeModeratorPINCompletedHandler;
 
-        private getConferenceIDCompletedEventHandler ji;
+        private getConferenceIDCompletedEventHandler getConferenceIDCompletedHandler;
 
-        private generateAuthTokenCompletedEventHandler jj;
+        private generateAuthTokenCompletedEventHandler generateAuthTokenCompletedHandler;
 
-        private createScheduledRoomCompletedEventHandler jk;
+        private createScheduledRoomCompletedEventHandler createScheduledRoomCompletedHandler;
 
-        private deleteScheduledRoomCompletedEventHandler jl;
+        private deleteScheduledRoomCompletedEventHandler deleteScheduledRoomCompletedHandler;
 
-        private getPortalFeaturesCompletedEventHandler jm;
+        private getPortalFeaturesCompletedEventHandler getPortalFeaturesCompletedHandler;
 
-        private setEndpointDetailsCompletedEventHandler jn;
+        private setEndpointDetailsCompletedEventHandler setEndpointDetailsCompletedHandler;
 
-        private getActiveSessionsCompletedEventHandler jo;
+        private getActiveSessionsCompletedEventHandler getActiveSessionsCompletedHandler;
 
-        private logoutAllOtherSessionsCompletedEventHandler jp;
+        private logoutAllOtherSessionsCompletedEventHandler logoutAllOtherSessionsCompletedHandler;
 
-        private disconnectConferenceAllCompletedEventHandler jq;
+        private disconnectConferenceAllCompletedEventHandler disconnectConferenceAllCompletedHandler;
 
-        private muteAudioServerAllCompletedEventHandler jr;
+        private muteAudioServerAllCompletedEventHandler muteAudioServerAllCompletedHandler;
 
-        private muteAudioClientAllCompletedEventHandler jt;
+        private muteAudioClientAllCompletedEventHandler muteAudioClientAllCompletedHandler;
 
-        private muteVideoServerAllCompletedEventHandler ju;
+        private muteVideoServerAllCompletedEventHandler muteVideoServerAllCompletedHandler;
 
-        private muteVideoClientAllCompletedEventHandler jv;
+        private muteVideoClientAllCompletedEventHandler muteVideoClientAllCompletedHandler;
 
-        private getOnetimeAccessUrlCompletedEventHandler jw;
+        private getOnetimeAccessUrlCompletedEventHandler getOnetimeAccessUrlCompletedHandler;
 
-        private getRoomAccessOptionsCompletedEventHandler jx;
+        private getRoomAccessOptionsCompletedEventHandler getRoomAccessOptionsCompletedHandler;
 
-        private getPortalPrefixCompletedEventHandler jy;
+        private getPortalPrefixCompletedEventHandler getPortalPrefixCompletedHandler;
 
-        private getLoginAndWelcomeBannerCompletedEventHandler jz;
+        private getLoginAndWelcomeBannerCompletedEventHandler getLoginAndWelcomeBannerCompletedHandler;
 
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("search", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Bare)]
