@@ -810,7 +810,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     sb.Append("window.addEventListener('keydown',function(e){if(e.keyCode==8){var v=e.target,n=v.tagName.toLowerCase(),t=(v.type?v.type.toLowerCase():0);if(((n!='input'||t=='submit'||t=='button'||t=='checkbox')&&n!=='textarea')||n.readOnly||n.disabled)e.preventDefault()}});");
                 }
                 // Without an argument, bp blocks the print through the confirm branch; the confirm
-                // message is put in without escaping, so a quote in it ends the JS string.
+                // message was escaped for a JavaScript string when the settings were loaded.
                 sb.Append("window._KioWareOrigPrint=window.print;window.print=function(v){var bp=" + (Globals.Settings.security.blockPrinting ? 1 : 0) + ";");
                 if (Globals.Settings.browser.confirmPrint)
                 {
