@@ -32,11 +32,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
                 target &= ~flag;
 
             // targetType must be the enum type of the bound property.
-            object result = Enum.ToObject(targetType, target);
-
-            
-            return result;
-                       
+            return Enum.ToObject(targetType, target);
         }
     }
 }

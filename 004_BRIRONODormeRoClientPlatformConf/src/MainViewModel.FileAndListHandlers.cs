@@ -277,7 +277,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
 							if (!pkgstatus.Finished)
 							{
-								BusyState.CurrentDecimal = (double)((double)pkgstatus.ProcessedAssetSize / (double)pkgstatus.TotalAssetSize);
+								BusyState.CurrentDecimal = (double)pkgstatus.ProcessedAssetSize / (double)pkgstatus.TotalAssetSize;
 								return;
 							}
 
@@ -334,8 +334,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 				case "kwconfig":
 					try
 					{
-						var settings = KioSettings.FromJSONFile(szFilePath);
-						Settings = settings;
+						Settings = KioSettings.FromJSONFile(szFilePath);
 					}
 					catch (Exception jFail)
 					{
@@ -373,7 +372,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 							}
 
 							var args = string.Format("/waitpid={0} /import=\"{1}\"", Process.GetCurrentProcess().Id, szFilePath);
-							Process.Start(Assembly.GetExecutingAssembly().Location, args);;
+							Process.Start(Assembly.GetExecutingAssembly().Location, args);
 							ViewCallbacks.Close();
 							return;
 						}
@@ -423,7 +422,7 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 			{
 				if (!pkgstatus.Finished)
 				{
-					BusyState.CurrentDecimal = (double)((double)pkgstatus.ProcessedAssetSize / (double)pkgstatus.TotalAssetSize);
+					BusyState.CurrentDecimal = (double)pkgstatus.ProcessedAssetSize / (double)pkgstatus.TotalAssetSize;
 					return;
 				}
 
