@@ -95,36 +95,31 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
         public static ShutdownScheduledAction DoOnce(Action action, TimeSpan delay, object syncObject = null, Action<ShutdownScheduledAction> onCompleteCallback = null)
         {
             var sa = ActionScheduler.DoOnce(action, delay, syncObject);
-            var ssa = new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
-            return ssa;
+            return new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
         }
 
         public static ShutdownScheduledAction DoInfinite(Action action, TimeSpan interval, object syncObject = null, Action<ShutdownScheduledAction> onCompleteCallback = null)
         {
             var sa = ActionScheduler.DoInfinite(action, interval, syncObject);
-            var ssa = new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
-            return ssa;
+            return new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
         }
 
         public static ShutdownScheduledAction DoInfinite(Action action, TimeSpan delay, TimeSpan interval, object syncObject = null, Action<ShutdownScheduledAction> onCompleteCallback = null)
         {
             var sa = ActionScheduler.DoInfinite(action, delay, interval, syncObject);
-            var ssa = new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
-            return ssa;
+            return new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
         }
 
         public static ShutdownScheduledAction DoMultiple(Action action, TimeSpan interval, int maxRuns, object syncObject = null, Action<ShutdownScheduledAction> onCompleteCallback = null)
         {
             var sa = ActionScheduler.DoMultiple(action, interval, maxRuns, syncObject);
-            var ssa = new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
-            return ssa;
+            return new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
         }
 
         public static ShutdownScheduledAction DoMultiple(Action action, TimeSpan delay, TimeSpan interval, int maxRuns, object syncObject = null, Action<ShutdownScheduledAction> onCompleteCallback = null)
         {
             var sa = ActionScheduler.DoMultiple(action, delay, interval, maxRuns, syncObject);
-            var ssa = new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
-            return ssa;
+            return new ShutdownScheduledAction(sa, onCompleteCallback, syncObject);
         }
     }
 }
