@@ -439,33 +439,33 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
             this);
         }
 
-        private void CommandBinding_CanExecute_1(object sender, CanExecuteRoutedEventArgs e)
+        private void SystemCommand_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             e.CanExecute = true;
         }
 
-        private void CommandBinding_Executed_1(object sender, ExecutedRoutedEventArgs e)
+        private void CloseWindow_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.CloseWindow(this);
         }
 
-        private void CommandBinding_Executed_2(object sender, ExecutedRoutedEventArgs e)
+        private void MaximizeWindow_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.MaximizeWindow(this);
 
             // Only one of the maximize and restore buttons is visible at a time.
-            // CommandBinding_Executed_4 reverses this.
+            // RestoreWindow_Executed reverses this.
             maxbutton.Visibility = Visibility.Collapsed;
             restorebutton.Visibility = Visibility.Visible;
             
         }
 
-        private void CommandBinding_Executed_3(object sender, ExecutedRoutedEventArgs e)
+        private void MinimizeWindow_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.MinimizeWindow(this);
         }
 
-        private void CommandBinding_Executed_4(object sender, ExecutedRoutedEventArgs e)
+        private void RestoreWindow_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             SystemCommands.RestoreWindow(this);
             maxbutton.Visibility = Visibility.Visible;
