@@ -639,12 +639,20 @@ namespace DormeRo.Tests
 
             public ServerProcess(params string[] options)
             {
-                int port = ProgramRunner.FreePort();
-                Url = "http://127.0.0.1:" + port + "/";
-                _process = Process.Start(ProgramRunner.StartInfo(Path.Combine(ProgramRunner.RootDir, "stubs", "ManagementServer", "bin", "Debug", "ManagementServer.exe"),
-                    port + " " + string.Join(" ", options.Select(o => "\"" + o + "\""))));
+                // A port taken by another program since the probe ends the server at once; it
+                // is started again on another one.
+                do
+                {
+                    int port = ProgramRunner.FreePort();
+                    Url = "http://127.0.0.1:" + port + "/";
+                    _process = Process.Start(ProgramRunner.StartInfo(Path.Combine(ProgramRunner.RootDir, "stubs", "ManagementServer", "bin", "Debug", "ManagementServer.exe"),
+                        port + " " + string.Join(" ", options.Select(o => "\"" + o + "\""))));
+                }
+                while (_process.WaitForExit(3000));
                 _process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
+                _process.ErrorDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
                 _process.BeginOutputReadLine();
+                _process.BeginErrorReadLine();
                 Expect("Listening on");
             }
 

@@ -46,8 +46,14 @@ namespace DormeRo.Tests
 
         static bool IsGone(int pid)
         {
-            string stat = "/proc/" + pid + "/stat";
-            return !File.Exists(stat) || File.ReadAllText(stat).Split(')').Last().Trim().StartsWith("Z");
+            try
+            {
+                return File.ReadAllText("/proc/" + pid + "/stat").Split(')').Last().Trim().StartsWith("Z");
+            }
+            catch (IOException)
+            {
+                return true;
+            }
         }
 
         static Process StartWaiter(string pidFile)
