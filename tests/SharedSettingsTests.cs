@@ -120,10 +120,11 @@ namespace DormeRo.Tests
 
         /// <summary>
         /// The config tool polls the package status until Finished: an export, and the import of
-        /// a package without assets (its own default), must reach it.
+        /// a package without assets (its own default), must reach it; a failed export or import
+        /// reaches it too, with its exception, and leaves the process running.
         /// </summary>
         [Fact]
-        public void SettingsPackage_ExportAndImportWithoutAssets_Finish()
+        public void SettingsPackage_ExportAndImportWithoutAssets_Finish_AlsoWhenTheyFail()
         {
             string dir = ProgramRunner.NewTempDir();
             string package = Path.Combine(dir, "export.kwpkg");
@@ -138,6 +139,18 @@ namespace DormeRo.Tests
                 var imported = new KioSettingsPackageStatus();
                 KioSettings.ImportPackageAsync(package, imported);
                 Assert.True(SpinWait.SpinUntil(() => imported.Finished, 10000));
+
+                // A file stands where the export's folder would go, and is no package.
+                string file = Path.Combine(dir, "notes.txt");
+                File.WriteAllText(file, "minutes");
+                var exportFailed = new KioSettingsPackageStatus();
+                new KioSettings().ExportPackageAsync(Path.Combine(file, "export.kwpkg"), exportFailed, KioSettings.PackageOptions.Default);
+                Assert.True(SpinWait.SpinUntil(() => exportFailed.Finished, 10000));
+                Assert.NotNull(exportFailed.Exception);
+                var importFailed = new KioSettingsPackageStatus();
+                KioSettings.ImportPackageAsync(file, importFailed);
+                Assert.True(SpinWait.SpinUntil(() => importFailed.Finished, 10000));
+                Assert.NotNull(importFailed.Exception);
             }
             finally
             {

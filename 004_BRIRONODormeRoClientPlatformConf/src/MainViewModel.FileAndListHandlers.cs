@@ -439,6 +439,13 @@ namespace BRIRONO.DormeRo.Client.Platform.ConfigTool
 
 				BusyState.IsShowing = false;
 				OnPropertyChanged("");
+
+				if (pkgstatus.Exception != null)
+				{
+					var msg = "The import failed.  " + pkgstatus.Exception;
+					Log.Err(msg);
+					ViewCallbacks.MessageBox(msg, "Import FAILED", MessageBoxButton.OK, MessageBoxImage.Error);
+				}
 			}, TimeSpan.FromMilliseconds(100), Globals.MainThreadSyncObject);
 
 			// The poller is scheduled before the import starts, so no status change is missed.

@@ -200,22 +200,30 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 
         /// <summary>
         /// async void means callers cannot await the export or catch its errors; failures show up
-        /// only in the status object, when one is passed.
+        /// only in the status object, when one is passed: it is then Finished with its Exception.
         /// </summary>
         public async void ExportPackageAsync(string filePath, PackageOptions pkgOpts = PackageOptions.Default)
         {
-            await Task.Run(() =>
+            try
             {
-                ExportPackage(filePath, pkgOpts);
-            });
+                await Task.Run(() =>
+                {
+                    ExportPackage(filePath, pkgOpts);
+                });
+            }
+            catch (Exception) { }
         }
 
         public async void ExportPackageAsync(string filePath, KioSettingsPackageStatus status, PackageOptions pkgOpts = PackageOptions.Default)
         {
-            await Task.Run(() =>
+            try
             {
-                ExportPackage(filePath, status, pkgOpts);
-            });
+                await Task.Run(() =>
+                {
+                    ExportPackage(filePath, status, pkgOpts);
+                });
+            }
+            catch (Exception) { status.Finished = true; }
         }
 
         public void ExportPackage(string filePath, PackageOptions pkgOpts = PackageOptions.Default)
@@ -533,18 +541,26 @@ namespace BRIRONO.DormeRo.Client.Platform.Shared
 
         public static async void ImportPackageAsync(string filePath)
         {
-            await Task.Run(() =>
+            try
             {
-                ImportPackage(filePath);
-            });
+                await Task.Run(() =>
+                {
+                    ImportPackage(filePath);
+                });
+            }
+            catch (Exception) { }
         }
 
         public static async void ImportPackageAsync(string filePath, KioSettingsPackageStatus status)
         {
-            await Task.Run(() =>
+            try
             {
-                ImportPackage(filePath, status);
-            });
+                await Task.Run(() =>
+                {
+                    ImportPackage(filePath, status);
+                });
+            }
+            catch (Exception) { status.Finished = true; }
         }
 
         public static void ImportPackage(string filePath)
