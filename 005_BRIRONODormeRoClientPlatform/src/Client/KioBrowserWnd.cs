@@ -221,17 +221,17 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
 			}
 			Globals.BrowserWndList.Add(popup);
 			//
-			var scrnSize		= Screen.FromControl(this).WorkingArea.Size;
+			var scrnArea		= Screen.FromControl(this).WorkingArea;
 			// A negative x or y keeps this window's position, and a zero w or h keeps its size.
-			// Only the right and bottom edges are clipped, against the working-area size. Example:
-			// x 1500 with width 800 on a 1920 px area gives right 2300, so the width drops by 380
+			// Only the right and bottom edges are clipped, against the working area's edges. Example:
+			// x 1500 with width 800 on a 1920 px area at 0 gives right 2300, so the width drops by 380
 			// to 420.
 			var newBounds		= new Rectangle(x<0?Bounds.X:x, y<0?Bounds.Y:y, w==0?Bounds.Width:w, h==0?Bounds.Height:h);
-			var diff			= newBounds.Right-scrnSize.Width;
+			var diff			= newBounds.Right-scrnArea.Right;
 			if( diff>0 ) {
 				newBounds.Width -= diff;
 			}
-			diff				= newBounds.Bottom-scrnSize.Height;
+			diff				= newBounds.Bottom-scrnArea.Bottom;
 			if( diff>0 ) {
 				newBounds.Height-= diff;
 			}

@@ -1024,12 +1024,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                     {
                         y = wa.Y;
                     }
-                    int off = x + width - wa.Width;
+                    int off = x + width - wa.Right;
                     if (off > 0)
                     {
                         x -= off;
                     }
-                    off = y + height - wa.Height;
+                    off = y + height - wa.Bottom;
                     if (off > 0)
                     {
                         y -= off;
@@ -1070,12 +1070,12 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                         h = wa.Height;
                     }
 
-                    int off = x + w - wa.Width;
+                    int off = x + w - wa.Right;
                     if (off > 0)
                     {
                         x -= off;
                     }
-                    off = y + h - wa.Height;
+                    off = y + h - wa.Bottom;
                     if (off > 0)
                     {
                         y -= off;
