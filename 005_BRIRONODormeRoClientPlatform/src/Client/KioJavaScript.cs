@@ -2607,30 +2607,30 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                 if (UserInterface.IsKeyboardShowing())
                 {
                     string url = UserInterface._vkBrowserWnd.ActiveBrowser.MainFrame.GetUrl();
-                    System.Collections.Specialized.NameValueCollection qsNv = System.Web.HttpUtility.ParseQueryString(url);
                     var ub = new UriBuilder(url);
-                    if (qsNv.Count > 1)
+                    System.Collections.Specialized.NameValueCollection qsNv = System.Web.HttpUtility.ParseQueryString(ub.Query);
+                    if (qsNv.Count > 0)
                     {
-                        ub.Query = "?";
+                        string query = "";
                         for(int i = 0; i < qsNv.Count; i++)
                         {
                             if (qsNv.Keys[i] == "language")
                             {
                                 continue;
                             }
-                            ub.Query += qsNv[i] + '&';
+                            query += qsNv.Keys[i] + '=' + Uri.EscapeDataString(qsNv[i]) + '&';
                         }
-                        ub.Query = ub.Query.Remove(ub.Query.Length - 1, 1);
+                        ub.Query = query.TrimEnd('&');
                     }
                     else
                     {
                         ub.Query = "";
                     }
-                    string[] segments = ub.Fragment.Remove(0, 1).Split('/'); // remove initial '#'
+                    string[] segments = ub.Fragment.Remove(0, 1).Split('/'); // remove initial '#'; "/type/tag/id/name" gives an empty first segment
                     ub.Fragment = "";
-                    if (segments.Length >= 4)
+                    if (segments.Length >= 5)
                     {
-                        UserInterface.StartKeyboard(UserInterface._lastVkOwnerWnd, KioSettings.UserInterface.VirtualKeyboardType.HTML, ub.Uri.AbsoluteUri, segments[1], segments[2], segments[3], segments[0], true);
+                        UserInterface.StartKeyboard(UserInterface._lastVkOwnerWnd, KioSettings.UserInterface.VirtualKeyboardType.HTML, ub.Uri.AbsoluteUri, segments[2], segments[3], segments[4], segments[1], true);
                     }
                     else
                     {
