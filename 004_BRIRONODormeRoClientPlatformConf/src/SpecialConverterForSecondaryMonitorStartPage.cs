@@ -10,10 +10,9 @@ do not use ConverterParameter as you can not pass a form of Binding or like Mark
 */
     public class SpecialConverterForSecondaryMonitorStartPage : IMultiValueConverter {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) {
-            // Missing or non-bool inputs fall back to false, KioWareScreenSaver and 0 monitors.
+            // Missing or mistyped inputs (such as an unset value) fall back to false, SimpleLooper and 0 monitors.
             var showAttractScreen = values[0] as bool? ?? false;
-            // A cast rather than "as", so a non-null value of another type throws.
-            var attractModeType = (AttractDisplay.AttractModes?)values[1] ?? AttractDisplay.AttractModes.SimpleLooper;
+            var attractModeType = values[1] as AttractDisplay.AttractModes? ?? AttractDisplay.AttractModes.SimpleLooper;
             var additionalMonitorsActive = values[2] as int? ?? 0;
 
             // Shown when the attract screen is on, when the screen saver mode is used, or when web
