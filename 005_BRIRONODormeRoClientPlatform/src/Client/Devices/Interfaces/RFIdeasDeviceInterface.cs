@@ -92,8 +92,8 @@ namespace BRIRONO.DormeRo.Client.Platform.Client.Devices.Interfaces
             byte[] data = new byte[8];
             int bits = RFIDeas_pcProxAPI.pcProxDLLAPI.getActiveID(8);
 
-            // The ID must fill whole bytes, because it is copied byte by byte below.
-            if ((bits % 8) != 0)
+            // The ID must fit the eight bytes copied below; a 26-bit card fills part of them.
+            if (bits > data.Length * 8)
             {
                 throw new Exception("getActiveID returned wrong number of bits");
             }
