@@ -500,7 +500,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client {
                             if (dev.Setts.debug) Log.Warn("Closed a Twain process dialog with title: " + windowText);
                             return 1;
                         }
-                        // A busy scanner during an active session restarts the user session.
+                        // A busy scanner keeps an active session alive: Begin restarts only its inactivity countdown.
                         if (dev.IsBusy() && UserSession.Active) {
                             UserSession.Begin(false);
                         }
