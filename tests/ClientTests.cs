@@ -126,7 +126,7 @@ namespace DormeRo.Tests
         [Fact]
         public void Exit_WithANonInteractiveSecondaryDisplay()
         {
-            using (var display = new TwoScreenDisplay())
+            using (var display = new XvfbDisplay("-screen 0 800x600x24 -screen 1 800x600x24 +xinerama"))
             {
                 var settings = new KioSettings();
                 settings.userSession.attractDisplays.Add(new KioSettings.UserSession.AttractDisplay { startPage = "about:blank" });
@@ -136,6 +136,35 @@ namespace DormeRo.Tests
                     client.Expect("exit dialog");
                     client.Expect("exited");
                     Assert.Equal(0, client.End());
+                }
+            }
+        }
+
+        /// <summary>
+        /// A popup window on a desktop whose panels leave a work area that does not start at the
+        /// screen's corner (no desktop lockdown, the area 400x300 at 200,100): it opens over its
+        /// opener, and its page's resize and move keep it inside that area.
+        /// </summary>
+        [Fact]
+        public void Popup_ResizedAndMovedByItsPage_StaysInsideAWorkAreaAwayFromTheCorner()
+        {
+            using (var display = new XvfbDisplay("-extension RANDR -screen 0 800x600x24", "200, 100, 400, 300"))
+            {
+                var settings = new KioSettings();
+                settings.security.noDesktopLockdown = true;
+                settings.browser.popupMode = KioSettings.Browser.PopupModes.ForcePopups;
+                using (var client = new ClientProcess(settings, display: display.Name))
+                {
+                    client.Expect("page DormeRo Client");
+                    client.Send("2 popup " + client.StartPage);
+                    string popup = client.Expect("popup 2").Split(' ')[2];
+                    Assert.Equal("popup bounds {X=200,Y=100,Width=400,Height=300}", client.Expect("popup bounds"));
+                    client.Send(popup + " call KioBrowser.Resize(300, 200)");
+                    Assert.Equal("popup bounds {X=200,Y=100,Width=300,Height=200}", client.Expect("popup bounds"));
+                    client.Send(popup + " call KioBrowser.Move(350, 150)");
+                    Assert.Equal("popup bounds {X=300,Y=150,Width=300,Height=200}", client.Expect("popup bounds"));
+                    client.Send(popup + " call KioBrowser.Resize(380, 250)");
+                    Assert.Equal("popup bounds {X=220,Y=150,Width=380,Height=250}", client.Expect("popup bounds"));
                 }
             }
         }
@@ -218,17 +247,20 @@ namespace DormeRo.Tests
         /// What the engine and Windows stand-ins give the page's jobs: F5 reloads the tab (through
         /// the browser window's own procedure), the HTML keyboard opens on focus in a text input, a
         /// download over http is written, WriteFileData writes the bytes given, and the master
-        /// volume that is set reads back.
+        /// volume that is set reads back. A language set while the keyboard shows reloads it with
+        /// its own query and focused element kept.
         /// </summary>
         [Fact]
         public void StandIns_F5Reloads_KeyboardOnFocus_HttpDownload_FileBytes_Volume()
         {
             string content = ProgramRunner.NewTempDir();
             File.WriteAllText(Path.Combine(content, "notes.txt"), "minutes");
+            File.WriteAllText(Path.Combine(content, "keyboard.html"), "<title>Keyboard</title>");
             using (var server = new ServerProcess("content=" + content))
             {
                 var settings = new KioSettings();
                 settings.userInterface.enableVirtualKeyboard = KioSettings.UserInterface.VirtualKeyboardType.HTML;
+                settings.userInterface.HtmlVirtKBSettings.Url = server.Url + "content/keyboard.html?layout=compact";
                 settings.userInterface.autoShowVirtualKeyboard = true;
                 settings.browser.downloadManager.rules.Add(new KioSettings.Browser.DownloadManager.DownloadRule { name = "Text", mimeType = "text/plain", action = KioSettings.Browser.DownloadManager.DownloadRule.Action.Download });
                 using (var client = new ClientProcess(settings))
@@ -241,6 +273,8 @@ namespace DormeRo.Tests
                     client.Expect("result 2");
                     client.Send("2 focus INPUT text");
                     Assert.Equal("focus 2 1", client.Expect("focus 2"));
+                    client.Send("2 call KioApp.SetHtmlVkLanguage(\"fr\")");
+                    Assert.EndsWith(" " + server.Url + "content/keyboard.html?layout=compact&language=fr#/text/INPUT//", client.Expect("navigate 3 " + server.Url + "content/keyboard.html?layout=compact&"));
 
                     client.Send("2 download " + server.Url + "content/notes.txt");
                     Assert.EndsWith("notes.txt 7", client.Expect("download 2"));
@@ -461,7 +495,7 @@ namespace DormeRo.Tests
                     client.Expect("page DormeRo Client");
                     client.Send("2 call KioVidyo.CallUserByEmail(\"ann@example.com\")");
                     Assert.Equal("Portal SearchByEmailRequest user=kiosk emailAddress=ann@example.com", server.Expect("Portal"));
-                    client.Expect("video controls");
+                    client.ExpectBoth("result 2", "video controls");
                     client.Send("2 call KioVidyo.CallRoomById(\"42\")");
                     server.Expect("Portal JoinConferenceRequest");
                     Assert.Equal("result 2 \"{\\\"errCode\\\":0,\\\"msg\\\":null}\"", client.Expect("result 2"));
@@ -604,20 +638,35 @@ namespace DormeRo.Tests
             return Newtonsoft.Json.Linq.JObject.Parse(json)["DataList"][0];
         }
 
-        /// <summary>An X server of two screens side by side (Xvfb with Xinerama) for one client.</summary>
-        sealed class TwoScreenDisplay : IDisposable
+        /// <summary>
+        /// An X server of its own (Xvfb) for one client, with the screens given and, when one is
+        /// given, the work area that a desktop's panels leave (as a window manager sets it).
+        /// </summary>
+        sealed class XvfbDisplay : IDisposable
         {
             readonly Process _server;
             public readonly string Name;
 
-            public TwoScreenDisplay()
+            public XvfbDisplay(string screens, string workArea = null)
             {
                 int number = Enumerable.Range(50, 50).First(n => !File.Exists("/tmp/.X11-unix/X" + n) && !File.Exists("/tmp/.X" + n + "-lock"));
                 Name = ":" + number;
-                _server = Process.Start(new ProcessStartInfo("Xvfb", Name + " -screen 0 800x600x24 -screen 1 800x600x24 +xinerama") { UseShellExecute = false });
+                _server = Process.Start(new ProcessStartInfo("Xvfb", Name + " -noreset " + screens) { UseShellExecute = false });
                 var clock = Stopwatch.StartNew();
                 while (!File.Exists("/tmp/.X11-unix/X" + number) && clock.ElapsedMilliseconds < 10000)
                     System.Threading.Thread.Sleep(100);
+                if (workArea != null)
+                {
+                    SetRootProperty("_NET_CURRENT_DESKTOP", "0");
+                    SetRootProperty("_NET_WORKAREA", workArea);
+                }
+            }
+
+            void SetRootProperty(string name, string value)
+            {
+                var xprop = new ProcessStartInfo("xprop", "-root -f " + name + " 32c -set " + name + " \"" + value + "\"") { UseShellExecute = false };
+                xprop.EnvironmentVariables["DISPLAY"] = Name;
+                Process.Start(xprop).WaitForExit();
             }
 
             public void Dispose()
@@ -722,6 +771,14 @@ namespace DormeRo.Tests
             public string Expect(string start, int seconds = 30)
             {
                 return Next(_lines, start, _seen, seconds);
+            }
+
+            /// <summary>Lines that start with each text, in whichever order they come.</summary>
+            public void ExpectBoth(string one, string other)
+            {
+                Expect(one);
+                if (!_seen.Any(line => line.StartsWith(other)))
+                    Expect(other);
             }
 
             /// <summary>The next line that starts with the text; fails after the time given with what was read.</summary>

@@ -17,7 +17,7 @@ namespace DormeRo.Tests.ClientStart
     /// OK to the client's message boxes ("answered &lt;text&gt;") and the default passcode to its exit
     /// dialog ("exit dialog"; with "cancel", the first is cancelled: "exit dialog cancelled"),
     /// prints "nag" for each licence reminder shown, "video hidden|shown|controls" when the video window
-    /// changes, and "exited" when Main has returned through KioApp.Exit. With "escape", Esc closes the
+    /// changes, "popup bounds &lt;bounds&gt;" when the popup windows are placed anew, and "exited" when Main has returned through KioApp.Exit. With "escape", Esc closes the
     /// first exit dialog ("exit dialog escaped") and Alt+F4 follows, as keys from the X server (xdotool).
     /// The page's actions come on standard input, to the engine stand-in.
     /// </summary>
@@ -40,7 +40,7 @@ namespace DormeRo.Tests.ClientStart
 
             bool cancelFirst = args.Length > 1 && args[1] == "cancel", escapeFirst = args.Length > 1 && args[1] == "escape";
             var answered = new HashSet<Form>();
-            string video = "video hidden";
+            string video = "video hidden", popups = "";
             while (!main.Join(100))
             {
                 // The video window as a person sees it: hidden, shown, or shown with its controls panel.
@@ -49,6 +49,10 @@ namespace DormeRo.Tests.ClientStart
                     : Descendants(call).OfType<Button>().Any(b => b.Tag is KioSettings.Communication.BrironoCF.ControlType && b.Visible) ? "video controls" : "video shown";
                 if (seen != video)
                     Console.WriteLine(video = seen);
+                // Where the client has put its popup windows.
+                string placed = string.Join(" ", Application.OpenForms.Cast<Form>().ToArray().OfType<KioBrowserWnd>().Where(w => w.IsPopup).Select(w => w.Bounds));
+                if (placed != popups)
+                    Console.WriteLine("popup bounds " + (popups = placed));
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Visible && answered.Add(f)))
                 {
                     if (form is KioExitDialog && cancelFirst)
