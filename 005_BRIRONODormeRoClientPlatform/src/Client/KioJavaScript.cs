@@ -2618,7 +2618,7 @@ namespace BRIRONO.DormeRo.Client.Platform.Client
                             {
                                 continue;
                             }
-                            query += qsNv.Keys[i] + '=' + Uri.EscapeDataString(qsNv[i]) + '&';
+                            query += (qsNv.Keys[i] == null ? "" : qsNv.Keys[i] + '=') + Uri.EscapeDataString(qsNv[i]) + '&';
                         }
                         ub.Query = query.TrimEnd('&');
                     }
