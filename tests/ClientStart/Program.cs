@@ -17,8 +17,9 @@ namespace DormeRo.Tests.ClientStart
     /// OK to the client's message boxes ("answered &lt;text&gt;") and the default passcode to its exit
     /// dialog ("exit dialog"; with "cancel", the first is cancelled: "exit dialog cancelled"),
     /// prints "nag" for each licence reminder shown, "video hidden|shown|controls" when the video window
-    /// changes, "popup bounds &lt;bounds&gt;" when the popup windows are placed anew, and "exited" when Main has returned through KioApp.Exit. With "escape", Esc closes the
-    /// first exit dialog ("exit dialog escaped") and Alt+F4 follows, as keys from the X server (xdotool).
+    /// changes, "popup bounds &lt;bounds&gt;" when the popup windows are placed anew, and "exited" when
+    /// Main has returned through KioApp.Exit. With "escape", Esc closes the first exit dialog
+    /// ("exit dialog escaped") and Alt+F4 follows, as keys from the X server (xdotool).
     /// The page's actions come on standard input, to the engine stand-in.
     /// </summary>
     static class Program
